@@ -1,0 +1,38 @@
+using ZentaVia.Core.Models.AI;
+using ZentaVia.Core.Services;
+using ZentaVia.Dialogs;
+using ZentaVia.Services;
+using ZentaVia.ViewModels;
+using ZentaVia.ViewModels.Models;
+using Avalonia.Controls;
+using Avalonia.Media;
+
+namespace ZentaVia.Views;
+
+public partial class ExpensesPage : UserControl
+{
+    public async Task<bool> RequestSaveAsync()
+    {
+        if (DataContext is ExpensesPageViewModel viewModel)
+        {
+            // Save all work in parallel every navigation - Save() bails out if nothing changed
+            await Task.WhenAll(
+                Task.Run(viewModel.SaveRecurringSchedule),
+                Task.Run(viewModel.ReceiptAttachmentService.SaveAttachments),
+                Task.Run(viewModel.SaveExpenseSortSettings));
+
+            // Save is a no-op when not dirty/running, so always call it regardless
+            ReceiptSearchTaskService.Instance.Save();
+            await AutomationRuleService.Instance.FlushAsync();
+
+            // Persist a pending email account the user just verified
+            var step = StoriesService.Instance.ProfileSetupStep;
+            if (step == ProfileSetupStep.VerificationSuccess && !AuthService.Instance.IsLoggedIn)
+            {
+                await EmailAccountService.Instance.AddVerifiedAccountAsync();
+                StoriesService.Instance.SetProfileSetupStep(ProfileSetupStep.Complete);
+            }
+        }
+        return true;
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace ZentaVia.Modals;
+
+public partial class ExpenseModals : UserControl
+{
+}

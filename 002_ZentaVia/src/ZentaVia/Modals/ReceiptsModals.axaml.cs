@@ -1,0 +1,41 @@
+using System;
+using ZentaVia.Converters;
+using ZentaVia.Core.Enums;
+using ZentaVia.Core.Models.Transactions;
+using ZentaVia.Core.Models.Common;
+using ZentaVia.Core.Services;
+using ZentaVia.ViewModels;
+using ZentaVia.ViewModels.Modals;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Layout;
+using ZentaVia.Core.Utilities;
+
+namespace ZentaVia.Modals
+{
+    public partial class ReceiptsModals : UserControl
+    {
+        private partial class XamlClosure_58
+        {
+            public static object Build_14(IServiceProvider p)
+            {
+                return new StackPanel
+                {
+                    Orientation = Orientation.Vertical,
+                    Spacing = 12
+                };
+            }
+
+            public static object Build_15(IServiceProvider p)
+            {
+                var image = new Image();
+                image.Bind(Image.SourceProperty, new ReflectionBinding { Converter = BoolConverters.ToImageSource });
+                image.Stretch = Stretch.None;
+                return image;
+            }
+        }
+    }
+}

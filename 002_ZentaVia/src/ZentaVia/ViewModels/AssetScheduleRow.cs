@@ -1,0 +1,3 @@
+namespace ZentaVia.ViewModels;
+
+public record AssetScheduleRow(int Year, string Amount, string BookValueAfter);
