@@ -1,0 +1,36 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Styling;
+using ZentaVia.Views;
+
+namespace ZentaVia;
+
+public partial class App : Application
+{
+    public override void Initialize()
+    {
+        AvaloniaXamlLoader.Load(this);
+        var tableStyles = new Styles();
+        CompiledAvaloniaXaml.bed.alxs(new RootServiceProvider(tableStyles, XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)), tableStyles);
+        Styles.Add(tableStyles);
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = new MainWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The root object that compiled XAML templates ask for, over Avalonia's root services.</summary>
+    private sealed class RootServiceProvider(object root, IServiceProvider services) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => root;
+
+        public object IntermediateRootObject => root;
+
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : services.GetService(serviceType);
+    }
+}
