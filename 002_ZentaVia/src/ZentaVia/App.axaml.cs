@@ -3,12 +3,22 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
+using ZentaVia.Services;
+using ZentaVia.ViewModels;
 using ZentaVia.Views;
 
 namespace ZentaVia;
 
 public partial class App : Application
 {
+    public static CompanyManager CompanyManager { get; } = new();
+
+    public static UndoRedoManager UndoRedoManager { get; } = new();
+
+    public static ErrorLogger ErrorLogger { get; } = new();
+
+    public static EditCompanyModalViewModel EditCompanyModalViewModel { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -20,7 +30,7 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            desktop.MainWindow = new MainWindow();
+            desktop.MainWindow = new MainWindow(desktop.Args?.FirstOrDefault());
         base.OnFrameworkInitializationCompleted();
     }
 

@@ -15,6 +15,8 @@ namespace ZentaVia.Modals
 {
     public partial class EditCompanyModal : UserControl
     {
+        public EditCompanyModal() => Populate(null!, this);
+
         private static void Populate(IServiceProvider serviceProvider, EditCompanyModal modal)
         {
             var sp = serviceProvider;

@@ -1,29 +1,114 @@
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.Input;
+using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
+using ZentaVia.Modals;
 
 namespace ZentaVia.Views;
 
 /// <summary>
 /// The program's window: the page navigation on the left, the chosen page beside it, and the modals above both.
+/// With no company open it offers to create or open one.
 /// </summary>
 public partial class MainWindow : Window
 {
+    private static readonly FilePickerFileType CompanyFileType = new("ZentaVia company") { Patterns = ["*.zentavia"] };
+
     /// <summary>One entry per page in the build: its title and how to make its view with its view model.</summary>
     private static readonly (string Title, Func<Control> Create)[] Pages = [];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
-    private static readonly Func<Control>[] Modals = [];
+    private static readonly Func<Control>[] Modals =
+    [
+        () => new EditCompanyModal { DataContext = App.EditCompanyModalViewModel },
+        () => new SaveErrorModal { DataContext = App.CompanyManager },
+    ];
 
-    public MainWindow()
+    public MainWindow() : this(null)
+    {
+    }
+
+    /// <param name="companyFile">A company file to open at start, as given on the command line.</param>
+    public MainWindow(string? companyFile)
     {
         InitializeComponent();
         foreach (var (title, create) in Pages)
         {
             var button = new Button { Content = title.Translate(), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, Classes = { "ghost" } };
-            button.Click += (_, _) => PageHost.Content = create();
+            button.Click += (_, _) =>
+            {
+                App.UndoRedoManager.CurrentPage = title;
+                PageHost.Content = create();
+            };
             Navigation.Children.Add(button);
         }
         foreach (var create in Modals)
             ModalLayer.Children.Add(create());
+        KeyBindings.Add(new KeyBinding { Gesture = new KeyGesture(Key.Z, KeyModifiers.Control), Command = new RelayCommand(App.UndoRedoManager.Undo) });
+        KeyBindings.Add(new KeyBinding { Gesture = new KeyGesture(Key.Y, KeyModifiers.Control), Command = new RelayCommand(App.UndoRedoManager.Redo) });
+
+        App.CompanyManager.CompanyChanged += (_, _) => ShowCompany();
+        App.CompanyManager.CompanyDataChanged += (_, _) => ShowCompany();
+        if (companyFile != null)
+            Open(companyFile);
+        ShowCompany();
     }
+
+    private void ShowCompany()
+    {
+        var data = App.CompanyManager.CompanyData;
+        Welcome.IsVisible = data == null;
+        CompanyPanel.IsVisible = Navigation.IsVisible = CloseCompanyButton.IsVisible = data != null;
+        CompanyButton.Content = data?.Settings.Company.Name;
+        Title = data == null ? "ZentaVia" : $"{data.Settings.Company.Name} - ZentaVia";
+        if (data == null)
+            PageHost.Content = null;
+    }
+
+    private void Open(string path)
+    {
+        try
+        {
+            App.CompanyManager.OpenCompany(path);
+            WelcomeError.Text = null;
+        }
+        catch (Exception ex)
+        {
+            App.ErrorLogger.LogError(ex, ErrorCategory.FileSystem, "MainWindow.Open");
+            WelcomeError.Text = "Unable to open {0}: {1}".TranslateFormat(path, ex.Message);
+        }
+    }
+
+    private async void OnCreateCompany(object? sender, RoutedEventArgs e)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Create company".Translate(),
+            SuggestedFileName = "My Company",
+            DefaultExtension = "zentavia",
+            FileTypeChoices = [CompanyFileType]
+        });
+        if (file?.TryGetLocalPath() is not { } path)
+            return;
+        App.CompanyManager.CreateCompany(path, Path.GetFileNameWithoutExtension(path));
+        App.EditCompanyModalViewModel.OpenModal();
+    }
+
+    private async void OnOpenCompany(object? sender, RoutedEventArgs e)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Open company".Translate(),
+            FileTypeFilter = [CompanyFileType]
+        });
+        if (files.Count > 0 && files[0].TryGetLocalPath() is { } path)
+            Open(path);
+    }
+
+    private void OnEditCompany(object? sender, RoutedEventArgs e) => App.EditCompanyModalViewModel.OpenModal();
+
+    private void OnCloseCompany(object? sender, RoutedEventArgs e) => App.CompanyManager.CloseCompany();
 }

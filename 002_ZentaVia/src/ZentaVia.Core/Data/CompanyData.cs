@@ -1,0 +1,59 @@
+using System.Text.Json.Serialization;
+
+namespace ZentaVia.Core.Data;
+
+/// <summary>
+/// Everything one company file holds: the company's settings and one list per kind of record.
+/// The file is this object as JSON.
+/// </summary>
+public class CompanyData
+{
+    public CompanySettings Settings { get; set; } = new();
+
+    /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
+    public Dictionary<string, decimal> ExchangeRates { get; set; } = new();
+
+    /// <summary>Raised when the data changed and should be saved.</summary>
+    public event EventHandler? Modified;
+
+    public void MarkAsModified() => Modified?.Invoke(this, EventArgs.Empty);
+}
+
+public class CompanySettings
+{
+    public CompanyInfo Company { get; set; } = new();
+
+    public LocalizationSettings Localization { get; set; } = new();
+
+    /// <summary>The money in the bank on the day the books start, in the company currency.</summary>
+    public decimal OpeningBankBalance { get; set; }
+
+    public CompanySettings Clone() => new()
+    {
+        Company = Company with { },
+        Localization = new LocalizationSettings { Currency = Localization.Currency },
+        OpeningBankBalance = OpeningBankBalance
+    };
+}
+
+public record CompanyInfo
+{
+    public string Name { get; set; } = "";
+    public string BusinessType { get; set; } = "";
+    public string Industry { get; set; } = "";
+    public string PhoneCountry { get; set; } = "";
+    public string Phone { get; set; } = "";
+    public string Email { get; set; } = "";
+    public string Country { get; set; } = "";
+    public string Region { get; set; } = "";
+    public string City { get; set; } = "";
+    public string Address { get; set; } = "";
+
+    /// <summary>The logo image (PNG or JPG) as base64, or null.</summary>
+    public string? Logo { get; set; }
+}
+
+public class LocalizationSettings
+{
+    public string Currency { get; set; } = "USD";
+}
