@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
+using ZentaVia.Controls.ColumnWidths;
 using ZentaVia.Services;
 using ZentaVia.ViewModels;
 using ZentaVia.Views;
@@ -18,6 +19,12 @@ public partial class App : Application
     public static ErrorLogger ErrorLogger { get; } = new();
 
     public static EditCompanyModalViewModel EditCompanyModalViewModel { get; } = new();
+
+    public static ConfirmModalViewModel ConfirmModalViewModel { get; } = new();
+
+    public static CustomerModalsViewModel CustomerModalsViewModel { get; } = new();
+
+    public static CustomersTableColumnWidths CustomersColumnWidths { get; } = new();
 
     public override void Initialize()
     {

@@ -1,4 +1,4 @@
-using System.Text.Json.Serialization;
+using ZentaVia.Core.Models;
 
 namespace ZentaVia.Core.Data;
 
@@ -9,6 +9,8 @@ namespace ZentaVia.Core.Data;
 public class CompanyData
 {
     public CompanySettings Settings { get; set; } = new();
+
+    public List<Customer> Customers { get; set; } = [];
 
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();

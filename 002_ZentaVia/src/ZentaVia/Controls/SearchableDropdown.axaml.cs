@@ -34,12 +34,12 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
 
         public object? Convert(IList<object?> values, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
         {
-            if (values.Count != 3)
+            if (values.Count != 2)
                 return null;
 
-            var isActive = values[0] is true;
-            var accentBrush = values[1] as IBrush;
-            var cardBackground = values[2] as IBrush;
+            var isActive = values[0] != null && Equals(values[0], values[1]);
+            var accentBrush = Application.Current?.FindResource("PrimaryLightBrush") as IBrush;
+            IBrush? cardBackground = Brushes.Transparent;
 
             if (isActive)
             {
@@ -62,8 +62,8 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
             if (values.Count != 2)
                 return null;
 
-            var isActive = values[0] is true;
-            var accentBrush = values[1] as IBrush;
+            var isActive = values[0] != null && Equals(values[0], values[1]);
+            var accentBrush = Application.Current?.FindResource("PrimaryBrush") as IBrush;
 
             return isActive ? accentBrush : null;
         }
@@ -81,7 +81,7 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
             if (values.Count != 2)
                 return new Thickness(0);
 
-            var isActive = values[0] is true;
+            var isActive = values[0] != null && Equals(values[0], values[1]);
 
             return isActive ? new Thickness(1) : new Thickness(0);
         }
@@ -106,17 +106,17 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
                 return null;
 
             var image = GetPropertyValue(item, memberPath);
-            return image?.ToString();
+            return image as IImage ?? (image is string path && System.IO.File.Exists(path) ? new Avalonia.Media.Imaging.Bitmap(path) : null);
         }
 
-        private static string? GetPropertyValue(object? obj, string memberPath)
+        private static object? GetPropertyValue(object? obj, string memberPath)
         {
             if (obj == null || string.IsNullOrEmpty(memberPath))
                 return null;
 
             var type = obj.GetType();
             var prop = type.GetProperty(memberPath);
-            return prop?.GetValue(obj)?.ToString();
+            return prop?.GetValue(obj);
         }
     }
 
@@ -153,6 +153,15 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
         }
     }
     #endregion
+
+    public SearchableDropdown()
+    {
+        InitializeComponent();
+        foreach (var converter in new object[] { HighlightBrushMultiConverter.Instance, HighlightBorderBrushMultiConverter.Instance,
+                     HighlightBorderThicknessMultiConverter.Instance, ImageMemberMultiConverter.Instance, DisplayMemberMultiConverter.Instance })
+            Resources[converter.GetType().Name] = converter;
+        ItemsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildItemButton());
+    }
 
     #region Item Template
 
@@ -214,7 +223,8 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(SearchableDropdown)
+                AncestorType = typeof(SearchableDropdown),
+                Tree = TreeType.Logical
             }
         };
     }

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 using ZentaVia.Modals;
+using ZentaVia.ViewModels;
 
 namespace ZentaVia.Views;
 
@@ -18,13 +19,18 @@ public partial class MainWindow : Window
     private static readonly FilePickerFileType CompanyFileType = new("ZentaVia company") { Patterns = ["*.zentavia"] };
 
     /// <summary>One entry per page in the build: its title and how to make its view with its view model.</summary>
-    private static readonly (string Title, Func<Control> Create)[] Pages = [];
+    private static readonly (string Title, Func<Control> Create)[] Pages =
+    [
+        ("Customers", () => new CustomersPage { DataContext = new CustomersPageViewModel() }),
+    ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
     private static readonly Func<Control>[] Modals =
     [
         () => new EditCompanyModal { DataContext = App.EditCompanyModalViewModel },
         () => new SaveErrorModal { DataContext = App.CompanyManager },
+        () => new CustomerModals { DataContext = App.CustomerModalsViewModel },
+        () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
     ];
 
     public MainWindow() : this(null)
@@ -41,7 +47,7 @@ public partial class MainWindow : Window
             button.Click += (_, _) =>
             {
                 App.UndoRedoManager.CurrentPage = title;
-                PageHost.Content = create();
+                ShowPage(create());
             };
             Navigation.Children.Add(button);
         }
@@ -65,7 +71,13 @@ public partial class MainWindow : Window
         CompanyButton.Content = data?.Settings.Company.Name;
         Title = data == null ? "ZentaVia" : $"{data.Settings.Company.Name} - ZentaVia";
         if (data == null)
-            PageHost.Content = null;
+            ShowPage(null);
+    }
+
+    private void ShowPage(Control? page)
+    {
+        ((PageHost.Content as Control)?.DataContext as SortablePageViewModelBase)?.Cleanup();
+        PageHost.Content = page;
     }
 
     private void Open(string path)

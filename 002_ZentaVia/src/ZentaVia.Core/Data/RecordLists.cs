@@ -1,0 +1,22 @@
+namespace ZentaVia.Core.Data;
+
+/// <summary>Takes records out of and back into the company's lists, for delete and its undo.</summary>
+public static class RecordLists
+{
+    public static void RemoveRecord<T>(List<T> list, T record) => list.Remove(record);
+
+    public static void RestoreRecord<T>(List<T> list, T record)
+    {
+        if (!list.Contains(record))
+            list.Add(record);
+    }
+}
+
+/// <summary>Makes the ids of new records: a prefix and the next number after the highest in use.</summary>
+public class IdGenerator(CompanyData data)
+{
+    public string NextCustomerId() => Next("CUS", data.Customers.Select(c => c.Id));
+
+    private static string Next(string prefix, IEnumerable<string> ids) =>
+        $"{prefix}-{ids.Select(id => int.TryParse(id.AsSpan(prefix.Length + 1), out var n) && id.StartsWith(prefix + "-") ? n : 0).DefaultIfEmpty(0).Max() + 1:000}";
+}

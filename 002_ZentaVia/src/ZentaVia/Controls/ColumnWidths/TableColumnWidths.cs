@@ -1,0 +1,42 @@
+using System.Globalization;
+using CommunityToolkit.Mvvm.ComponentModel;
+using ZentaVia.Services;
+
+namespace ZentaVia.Controls.ColumnWidths;
+
+/// <summary>
+/// The column widths of one page's table. A header drag sets a width; widths are kept in the per-user settings.
+/// </summary>
+public abstract partial class TableColumnWidths(string page, Dictionary<string, double> defaults) : ObservableObject
+{
+    public const double MinimumWidth = 60;
+
+    /// <summary>Where the column menu opens, in the page.</summary>
+    [ObservableProperty] private double _columnMenuX;
+    [ObservableProperty] private double _columnMenuY;
+
+    protected double Width(string column) =>
+        double.TryParse(UserSettings.Get($"Widths.{page}.{column}"), CultureInfo.InvariantCulture, out var width) ? width : defaults[column];
+
+    public void SetWidth(string column, double width)
+    {
+        if (!defaults.ContainsKey(column))
+            return;
+        UserSettings.Set($"Widths.{page}.{column}", Math.Max(MinimumWidth, width).ToString(CultureInfo.InvariantCulture));
+        OnPropertyChanged(string.Empty);
+    }
+}
+
+/// <summary>Column widths of the Customers table.</summary>
+public class CustomersTableColumnWidths() : TableColumnWidths("Customers", new()
+{
+    ["Customer"] = 280, ["Phone"] = 150, ["Address"] = 240, ["LastTransaction"] = 150, ["Status"] = 110, ["Actions"] = 130
+})
+{
+    public double CustomerColumnWidth => Width("Customer");
+    public double PhoneColumnWidth => Width("Phone");
+    public double AddressColumnWidth => Width("Address");
+    public double LastTransactionColumnWidth => Width("LastTransaction");
+    public double StatusColumnWidth => Width("Status");
+    public double ActionsColumnWidth => Width("Actions");
+}

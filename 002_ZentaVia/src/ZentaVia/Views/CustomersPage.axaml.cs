@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using ZentaVia.ViewModels;
+
+namespace ZentaVia.Views;
+
+/// <summary>The Customers page: its rows are built by <see cref="XamlClosure_92"/>.</summary>
+public partial class CustomersPage : UserControl
+{
+    public CustomersPage()
+    {
+        InitializeComponent();
+        Rows.ItemTemplate = new FuncDataTemplate<CustomerDisplayItem>((_, _) => (Control)XamlClosure_92.Build_1(null!));
+    }
+}
