@@ -30,7 +30,7 @@ public abstract partial class TableColumnWidths(string page, Dictionary<string, 
 /// <summary>Column widths of the Customers table.</summary>
 public class CustomersTableColumnWidths() : TableColumnWidths("Customers", new()
 {
-    ["Customer"] = 280, ["Phone"] = 150, ["Address"] = 240, ["LastTransaction"] = 150, ["Status"] = 110, ["Actions"] = 130
+    ["Customer"] = 240, ["Phone"] = 140, ["Address"] = 200, ["LastTransaction"] = 140, ["Status"] = 100, ["Actions"] = 130
 })
 {
     public double CustomerColumnWidth => Width("Customer");
