@@ -1,4 +1,6 @@
 using ZentaVia.Core.Models;
+using ZentaVia.Core.Models.Assets;
+using ZentaVia.Core.Models.Transactions;
 
 namespace ZentaVia.Core.Data;
 
@@ -11,6 +13,10 @@ public class CompanyData
     public CompanySettings Settings { get; set; } = new();
 
     public List<Customer> Customers { get; set; } = [];
+
+    public List<Expense> Expenses { get; set; } = [];
+
+    public List<FixedAsset> Assets { get; set; } = [];
 
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();

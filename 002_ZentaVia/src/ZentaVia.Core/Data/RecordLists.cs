@@ -17,6 +17,8 @@ public class IdGenerator(CompanyData data)
 {
     public string NextCustomerId() => Next("CUS", data.Customers.Select(c => c.Id));
 
+    public string NextAssetId(string? prefix) => Next(prefix ?? "AST", data.Assets.Select(a => a.Id));
+
     private static string Next(string prefix, IEnumerable<string> ids) =>
         $"{prefix}-{ids.Select(id => int.TryParse(id.AsSpan(prefix.Length + 1), out var n) && id.StartsWith(prefix + "-") ? n : 0).DefaultIfEmpty(0).Max() + 1:000}";
 }

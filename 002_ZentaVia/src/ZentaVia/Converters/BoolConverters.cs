@@ -28,3 +28,17 @@ public class TranslateConverter : IValueConverter
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+/// <summary>A <c>decimal?</c> as text: empty text is null; the parameter is the format (e.g. "0.##").</summary>
+public class OptionalDecimalConverter : IValueConverter
+{
+    public static readonly OptionalDecimalConverter Instance = new();
+
+    public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+        value is decimal amount ? amount.ToString(parameter as string, System.Globalization.CultureInfo.InvariantCulture) : "";
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+        string.IsNullOrWhiteSpace(value as string) ? null
+        : decimal.TryParse((string)value!, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount
+        : Avalonia.Data.BindingOperations.DoNothing;
+}

@@ -5,13 +5,13 @@ namespace ZentaVia.Helpers;
 /// <summary>Sorts table rows by the column the user chose, then by a fallback key.</summary>
 public static class SortHelper
 {
-    public static IEnumerable<T> ApplySort<T>(List<T> items, string? column, SortDirection direction,
+    public static List<T> ApplySort<T>(List<T> items, string? column, SortDirection direction,
         Dictionary<string, Func<T, object?>> keys, Func<T, object?> fallbackKey)
     {
         if (direction == SortDirection.None || column is null || !keys.TryGetValue(column, out var key))
-            return items.OrderBy(fallbackKey, Comparer);
+            return items.OrderBy(fallbackKey, Comparer).ToList();
         var sorted = direction == SortDirection.Ascending ? items.OrderBy(key, Comparer) : items.OrderByDescending(key, Comparer);
-        return sorted.ThenBy(fallbackKey, Comparer);
+        return sorted.ThenBy(fallbackKey, Comparer).ToList();
     }
 
     /// <summary>Text compares without case; other values by their own order; empty values sort first.</summary>

@@ -76,7 +76,7 @@ public partial class AssetModals : UserControl
 
         // Informational notice shown above the form
         var noticeText = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap };
-        noticeText[!TextBlock.TextProperty] = new Binding("InfoMessage");
+        noticeText[!TextBlock.TextProperty] = new Binding("SourceExpenseText");
         noticeText[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("InfoTextBrush");
         var notice = new Border
         {
@@ -85,7 +85,7 @@ public partial class AssetModals : UserControl
             Child = noticeText
         };
         notice[!Border.BackgroundProperty] = new DynamicResourceExtension("InfoLightBrush");
-        notice[!Visual.IsVisibleProperty] = new Binding("InfoMessage") { Converter = StringConverters.IsNotNullOrEmpty };
+        notice[!Visual.IsVisibleProperty] = new Binding("SourceExpenseText") { Converter = StringConverters.IsNotNullOrEmpty };
         form.Children.Add(notice);
 
         // Name and type
@@ -95,16 +95,16 @@ public partial class AssetModals : UserControl
             PlaceholderText = Loc("Enter asset name"),
             MaxLength = 100
         };
-        nameBox[!TextBox.TextProperty] = new Binding("AssetName", BindingMode.TwoWay);
+        nameBox[!TextBox.TextProperty] = new Binding("ModalName") { Mode = BindingMode.TwoWay };
         form.Children.Add(Columns(
             Field(RequiredLabel("Asset name"), nameBox),
-            Field(FieldLabel("Type"), FormComboBox("AssetTypeOptions", "SelectedAssetType",
+            Field(FieldLabel("Type"), FormComboBox("TypeOptions", "ModalType",
                 new FuncDataTemplate<AssetTypeOption>((option, _) => BuildAssetTypeItem(option))))));
 
         // Purchase date and cost
         form.Children.Add(Columns(
-            Field(RequiredLabel("Purchase date"), FormDatePicker("PurchaseDate")),
-            Field(RequiredLabel("Cost"), AmountTextBox("Cost", 13, "0.00"))));
+            Field(RequiredLabel("Purchase date"), FormDatePicker("ModalPurchaseDate")),
+            Field(RequiredLabel("Cost"), AmountTextBox("ModalCost", 13, "0.00"))));
 
         // Land notice
         var landIcon = new PathIcon
@@ -150,14 +150,14 @@ public partial class AssetModals : UserControl
             PlaceholderText = Loc("Enter notes"),
             MaxLength = 500
         };
-        notesBox[!TextBox.TextProperty] = new Binding("Notes", BindingMode.TwoWay);
+        notesBox[!TextBox.TextProperty] = new Binding("ModalNotes") { Mode = BindingMode.TwoWay };
         form.Children.Add(Field(FieldLabel("Notes"), notesBox));
 
-        form.Children.Add(ErrorText("AddErrorMessage"));
+        form.Children.Add(ErrorText("ModalError"));
 
         var header = new ModalHeader();
-        header[!ModalHeader.TitleProperty] = new Binding("AddModalTitle");
-        header[!ModalHeader.CloseCommandProperty] = new Binding("CloseAddModalCommand");
+        header[!ModalHeader.TitleProperty] = new Binding("FormTitle");
+        header[!ModalHeader.CloseCommandProperty] = new Binding("RequestCloseFormCommand");
 
         var body = new ScrollViewer
         {
@@ -166,15 +166,15 @@ public partial class AssetModals : UserControl
             Content = form
         };
 
-        var cancel = ActionButton("secondary-button", "CloseAddModalCommand");
+        var cancel = ActionButton("secondary-button", "RequestCloseFormCommand");
         cancel.Content = Loc("Cancel");
-        var save = ActionButton("primary-button", "SaveAssetCommand");
-        save[!ContentControl.ContentProperty] = new Binding("SaveButtonText");
+        var save = ActionButton("primary-button", "SaveFormCommand");
+        save[!ContentControl.ContentProperty] = new Binding("FormSaveText");
 
         var card = Card(620, header, body, Footer(cancel, save));
         card.MaxHeight = 760;
 
-        return Overlay("IsAddModalOpen", "CloseAddModalCommand", card);
+        return Overlay("IsFormOpen", "RequestCloseFormCommand", card);
     }
 
     private Control BuildDepreciationSection()
@@ -187,28 +187,28 @@ public partial class AssetModals : UserControl
         };
 
         var methodDescription = new TextBlock { Classes = { "hint" } };
-        methodDescription[!TextBlock.TextProperty] = new Binding("MethodDescription");
-        methodDescription[!Visual.IsVisibleProperty] = new Binding("MethodDescription") { Converter = StringConverters.IsNotNullOrEmpty };
+        methodDescription[!TextBlock.TextProperty] = new Binding("CcaClassHint");
+        methodDescription[!Visual.IsVisibleProperty] = new Binding("CcaClassHint") { Converter = StringConverters.IsNotNullOrEmpty };
 
         // Method with either useful life or yearly rate
         var methodRow = Columns(
-            Field(FieldLabel("Method"), FormComboBox("MethodOptions", "SelectedMethod",
+            Field(FieldLabel("Method"), FormComboBox("MethodOptions", "ModalMethod",
                 new FuncDataTemplate<object>((item, _) => BuildMethodItem(item)))),
             ShownWhen(Field(FieldLabel("Useful life (years)"),
-                AmountTextBox("UsefulLifeYears", 5, Loc("e.g. 5"), "0.##")), "UsesUsefulLife"),
+                AmountTextBox("ModalUsefulLife", 5, Loc("e.g. 5"), "0.##")), "IsStraightLine"),
             ShownWhen(Field(FieldLabel("Rate per year (%)"),
-                AmountTextBox("AnnualRate", 6, Loc("e.g. 30"), "0.##")), "!UsesUsefulLife"));
+                AmountTextBox("ModalRate", 6, Loc("e.g. 30"), "0.##")), "!IsStraightLine"));
 
         // End value and depreciation already taken
         var openingLabel = new TextBlock { Classes = { "field-label" }, TextWrapping = TextWrapping.Wrap };
-        openingLabel[!TextBlock.TextProperty] = new Binding("OpeningDepreciationLabel");
+        openingLabel[!TextBlock.TextProperty] = new Binding("PriorDepreciationLabel");
         var valuesRow = Columns(
             Field(FieldLabel("Value at end (optional)"),
-                AmountTextBox("SalvageValue", 13, "0.00"),
+                AmountTextBox("ModalEndValue", 13, "0.00"),
                 Hint("What you expect to sell it for when you are done with it.")),
             ShownWhen(Field(openingLabel,
-                AmountTextBox("OpeningAccumulatedDepreciation", 13, "0.00"),
-                Hint("The total from your earlier books or tax returns.")), "ShowOpeningDepreciation"));
+                AmountTextBox("ModalPriorDepreciation", 13, "0.00"),
+                Hint("The total from your earlier books or tax returns.")), "ShowPriorDepreciation"));
 
         var section = new StackPanel
         {
@@ -241,7 +241,7 @@ public partial class AssetModals : UserControl
     private Control BuildSchedulePreview()
     {
         var summaryValue = new TextBlock { FontSize = 15, FontWeight = FontWeight.SemiBold };
-        summaryValue[!TextBlock.TextProperty] = new Binding("DepreciationPreviewText");
+        summaryValue[!TextBlock.TextProperty] = new Binding("YearlyFigureText");
         var summary = new StackPanel
         {
             Spacing = 2,
@@ -258,10 +258,10 @@ public partial class AssetModals : UserControl
             Spacing = 4,
             Children =
             {
-                ShownWhen(new TextBlock { Text = Loc("Show schedule") }, "!IsScheduleExpanded"),
-                ShownWhen(new TextBlock { Text = Loc("Hide schedule") }, "IsScheduleExpanded"),
-                ShownWhen(new PathIcon { Data = Geometry.Parse("M7 10l5 5 5-5z"), Width = 14, Height = 14 }, "!IsScheduleExpanded"),
-                ShownWhen(new PathIcon { Data = Geometry.Parse("M7 14l5-5 5 5z"), Width = 14, Height = 14 }, "IsScheduleExpanded")
+                ShownWhen(new TextBlock { Text = Loc("Show schedule") }, "!IsScheduleOpen"),
+                ShownWhen(new TextBlock { Text = Loc("Hide schedule") }, "IsScheduleOpen"),
+                ShownWhen(new PathIcon { Data = Geometry.Parse("M7 10l5 5 5-5z"), Width = 14, Height = 14 }, "!IsScheduleOpen"),
+                ShownWhen(new PathIcon { Data = Geometry.Parse("M7 14l5-5 5 5z"), Width = 14, Height = 14 }, "IsScheduleOpen")
             }
         };
         Grid.SetColumn(toggle, 1);
@@ -299,7 +299,7 @@ public partial class AssetModals : UserControl
         {
             Spacing = 0,
             Children = { scheduleHeader, scheduleRows }
-        }, "IsScheduleExpanded");
+        }, "IsScheduleOpen");
 
         var preview = new Border
         {
@@ -312,7 +312,7 @@ public partial class AssetModals : UserControl
             }
         };
         preview[!Border.BackgroundProperty] = new DynamicResourceExtension("SurfaceAltBrush");
-        return ShownWhen(preview, "HasDepreciationPreview");
+        return ShownWhen(preview, "HasYearlyFigure");
     }
 
     // ========================================================================
@@ -358,13 +358,13 @@ public partial class AssetModals : UserControl
         });
 
         form.Children.Add(Field(FieldLabel("What happened to it?"),
-            FormComboBox("DisposalTypeOptions", "SelectedDisposalType",
+            FormComboBox("DisposalKindOptions", "DisposeKind",
                 new FuncDataTemplate<object>((item, _) => BuildDisposalTypeItem(item)))));
 
-        form.Children.Add(Field(FieldLabel("Date"), FormDatePicker("DisposalDate")));
+        form.Children.Add(Field(FieldLabel("Date"), FormDatePicker("DisposeDate")));
 
         form.Children.Add(ShownWhen(Field(FieldLabel("Sale price"),
-            AmountTextBox("SalePrice", 13, "0.00")), "IsSale"));
+            AmountTextBox("DisposeSalePrice", 13, "0.00")), "IsSale"));
 
         // Gain or loss
         var result = new TextBlock
@@ -373,8 +373,8 @@ public partial class AssetModals : UserControl
             FontSize = 15,
             FontWeight = FontWeight.SemiBold
         };
-        result.BindClass("gain", new Binding("IsGain"), null!);
-        result[!TextBlock.TextProperty] = new Binding("GainLossText");
+        result.BindClass("gain", new Binding("IsDisposeGain"), null!);
+        result[!TextBlock.TextProperty] = new Binding("DisposeResultText");
         var resultBorder = new Border
         {
             CornerRadius = new CornerRadius(8),
@@ -396,19 +396,19 @@ public partial class AssetModals : UserControl
             Hint("The sale price counts as money coming in, so there is no need to also record this sale as revenue."),
             "IsSale"));
 
-        form.Children.Add(ErrorText("DisposeErrorMessage"));
+        form.Children.Add(ErrorText("DisposeError"));
 
         var header = new ModalHeader { Title = Loc("Sell or dispose") };
-        header[!ModalHeader.CloseCommandProperty] = new Binding("CloseDisposeModalCommand");
+        header[!ModalHeader.CloseCommandProperty] = new Binding("RequestCloseDisposeCommand");
 
-        var cancel = ActionButton("secondary-button", "CloseDisposeModalCommand");
+        var cancel = ActionButton("secondary-button", "RequestCloseDisposeCommand");
         cancel.Content = Loc("Cancel");
-        var save = ActionButton("primary-button", "SaveDisposalCommand");
+        var save = ActionButton("primary-button", "SaveDisposeCommand");
         save.Content = Loc("Save");
 
         var card = Card(460, header, form, Footer(cancel, save));
 
-        return Overlay("IsDisposeModalOpen", "CloseDisposeModalCommand", card);
+        return Overlay("IsDisposeOpen", "RequestCloseDisposeCommand", card);
     }
 
     // ========================================================================
@@ -468,8 +468,9 @@ public partial class AssetModals : UserControl
             PlaceholderText = placeholder,
             MaxLength = maxLength
         };
-        textBox[!TextBox.TextProperty] = new Binding(path, BindingMode.TwoWay)
+        textBox[!TextBox.TextProperty] = new Binding(path)
         {
+            Mode = BindingMode.TwoWay,
             Converter = OptionalDecimalConverter.Instance,
             ConverterParameter = format
         };
@@ -551,7 +552,7 @@ public partial class AssetModals : UserControl
     private static ModalOverlay Overlay(string isOpenPath, string closingCommandPath, Border card)
     {
         var overlay = new ModalOverlay { ModalContent = card };
-        overlay[!ModalOverlay.IsOpenProperty] = new Binding(isOpenPath, BindingMode.OneWay);
+        overlay[!ModalOverlay.IsOpenProperty] = new Binding(isOpenPath) { Mode = BindingMode.OneWay };
         overlay[!ModalOverlay.ClosingCommandProperty] = new Binding(closingCommandPath);
         return overlay;
     }

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Controls.ColumnWidths;
 using ZentaVia.Helpers;
+using ZentaVia.Utilities;
 using ZentaVia.Services;
 
 namespace ZentaVia.ViewModels;
@@ -102,7 +103,7 @@ public partial class CustomersPageViewModel : SortablePageViewModelBase
                 ["Address"] = c => c.Address,
                 ["LastTransaction"] = c => c.LastTransaction,
                 ["Status"] = c => c.Status,
-            }, c => c.Name).ToList();
+            }, c => c.Name);
         }
         Customers.ReplaceAll(Paginate(results, "customer"));
     }

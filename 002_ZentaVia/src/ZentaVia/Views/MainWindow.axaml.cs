@@ -22,6 +22,7 @@ public partial class MainWindow : Window
     private static readonly (string Title, Func<Control> Create)[] Pages =
     [
         ("Customers", () => new CustomersPage { DataContext = new CustomersPageViewModel() }),
+        ("Assets", () => new AssetsPage { DataContext = new AssetsPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -30,6 +31,7 @@ public partial class MainWindow : Window
         () => new EditCompanyModal { DataContext = App.EditCompanyModalViewModel },
         () => new SaveErrorModal { DataContext = App.CompanyManager },
         () => new CustomerModals { DataContext = App.CustomerModalsViewModel },
+        () => new AssetModals { DataContext = App.AssetModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
     ];
 

@@ -40,3 +40,21 @@ public class CustomersTableColumnWidths() : TableColumnWidths("Customers", new()
     public double StatusColumnWidth => Width("Status");
     public double ActionsColumnWidth => Width("Actions");
 }
+
+/// <summary>Column widths of the Assets table.</summary>
+public class AssetsTableColumnWidths() : TableColumnWidths("Assets", new()
+{
+    ["Asset"] = 170, ["Type"] = 130, ["Purchased"] = 100, ["Cost"] = 100, ["ThisYear"] = 90, ["BookValue"] = 100,
+    ["SoldFor"] = 90, ["Status"] = 80, ["Actions"] = 120
+})
+{
+    public double AssetColumnWidth => Width("Asset");
+    public double TypeColumnWidth => Width("Type");
+    public double PurchasedColumnWidth => Width("Purchased");
+    public double CostColumnWidth => Width("Cost");
+    public double ThisYearColumnWidth => Width("ThisYear");
+    public double BookValueColumnWidth => Width("BookValue");
+    public double SoldForColumnWidth => Width("SoldFor");
+    public double StatusColumnWidth => Width("Status");
+    public double ActionsColumnWidth => Width("Actions");
+}

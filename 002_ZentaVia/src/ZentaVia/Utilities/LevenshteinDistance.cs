@@ -1,4 +1,4 @@
-namespace ZentaVia.Helpers;
+namespace ZentaVia.Utilities;
 
 /// <summary>Search that forgives typing slips: items are ranked by how closely a field matches the query.</summary>
 public static class LevenshteinDistance
