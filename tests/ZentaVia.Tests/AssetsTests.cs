@@ -34,6 +34,7 @@ public class AssetsTests
         var window = new Window { Width = 1200, Height = 900, Content = new AssetModals { DataContext = Form } };
         window.Show();
         Form.OpenAddModal();
+        window.UpdateLayout();
         var boxes = window.GetVisualDescendants().OfType<TextBox>().Where(b => b.IsEffectivelyVisible).ToList();
         boxes[0].Text = "Desk";
         boxes[1].Text = "1200";
