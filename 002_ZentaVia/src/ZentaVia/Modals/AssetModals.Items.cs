@@ -8,11 +8,11 @@ namespace ZentaVia.Modals;
 /// <summary>The items of the asset forms' lists and the schedule preview's rows.</summary>
 public partial class AssetModals
 {
-    private static Control BuildAssetTypeItem(AssetTypeOption option) => new TextBlock { Text = option.Label.Translate() };
+    private static Control BuildAssetTypeItem(AssetTypeOption? option) => new TextBlock { Text = option?.Label.Translate() };
 
-    private static Control BuildMethodItem(object item) => new TextBlock { Text = item.ToString()?.Translate() };
+    private static Control BuildMethodItem(object? item) => new TextBlock { Text = item?.ToString()?.Translate() };
 
-    private static Control BuildDisposalTypeItem(object item) => new TextBlock { Text = item.ToString()?.Translate() };
+    private static Control BuildDisposalTypeItem(object? item) => new TextBlock { Text = item?.ToString()?.Translate() };
 
     /// <summary>Year on the left; the year's depreciation and the book value after it on the right, as the header's columns.</summary>
     private static Control BuildScheduleRow(AssetScheduleRow row)
