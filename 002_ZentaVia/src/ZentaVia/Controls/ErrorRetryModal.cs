@@ -47,17 +47,9 @@ public class ErrorRetryModal : UserControl
         _overlay.Bind(ModalOverlay.ClosingCommandProperty, Own(nameof(DismissCommand)));
 
         var title = Text(18, FontWeight.SemiBold, "TextPrimaryBrush");
-        title.Bind(TextBlock.TextProperty, new MultiBinding
-        {
-            Bindings = { Own(nameof(IsBusy)), Own(nameof(Title)), Own(nameof(BusyTitle)) },
-            Converter = new FuncMultiValueConverter<object?, object?>(v => v.First() is true ? v.Last() : v.ElementAt(1))
-        });
+        title.Bind(TextBlock.TextProperty, BusyOr(nameof(Title), nameof(BusyTitle)));
         var message = Text(14, FontWeight.Normal, "TextSecondaryBrush");
-        message.Bind(TextBlock.TextProperty, new MultiBinding
-        {
-            Bindings = { Own(nameof(IsBusy)), Own(nameof(Message)), Own(nameof(BusyMessage)) },
-            Converter = new FuncMultiValueConverter<object?, object?>(v => v.First() is true ? v.Last() : v.ElementAt(1))
-        });
+        message.Bind(TextBlock.TextProperty, BusyOr(nameof(Message), nameof(BusyMessage)));
         var spinner = new LoadingSpinner();
         spinner.Bind(LoadingSpinner.IsSpinningProperty, Own(nameof(IsBusy)));
         spinner.Bind(IsVisibleProperty, Own(nameof(IsBusy)));
@@ -80,6 +72,13 @@ public class ErrorRetryModal : UserControl
     }
 
     private Binding Own(string property) => new(property) { Source = this };
+
+    /// <summary>The <paramref name="busy"/> text while <see cref="IsBusy"/>, else the <paramref name="normal"/> one.</summary>
+    private MultiBinding BusyOr(string normal, string busy) => new()
+    {
+        Bindings = { Own(nameof(IsBusy)), Own(normal), Own(busy) },
+        Converter = new FuncMultiValueConverter<object?, object?>(v => v.First() is true ? v.Last() : v.ElementAt(1))
+    };
 
     private static TextBlock Text(double size, FontWeight weight, string brush)
     {
