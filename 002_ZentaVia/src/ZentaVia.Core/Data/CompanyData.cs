@@ -14,6 +14,8 @@ public class CompanyData
 
     public List<Customer> Customers { get; set; } = [];
 
+    public List<Supplier> Suppliers { get; set; } = [];
+
     public List<Expense> Expenses { get; set; } = [];
 
     public List<FixedAsset> Assets { get; set; } = [];

@@ -17,6 +17,8 @@ public class IdGenerator(CompanyData data)
 {
     public string NextCustomerId() => Next("CUS", data.Customers.Select(c => c.Id));
 
+    public string NextSupplierId() => Next("SUP", data.Suppliers.Select(s => s.Id));
+
     public string NextAssetId(string? prefix) => Next(prefix ?? "AST", data.Assets.Select(a => a.Id));
 
     private static string Next(string prefix, IEnumerable<string> ids) =>
