@@ -1,5 +1,6 @@
 using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Assets;
+using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Transactions;
 
 namespace ZentaVia.Core.Data;
@@ -19,6 +20,14 @@ public class CompanyData
     public List<Expense> Expenses { get; set; } = [];
 
     public List<FixedAsset> Assets { get; set; } = [];
+
+    public List<Product> Products { get; set; } = [];
+
+    public List<Category> Categories { get; set; } = [];
+
+    public List<Location> Locations { get; set; } = [];
+
+    public List<StockAdjustment> StockAdjustments { get; set; } = [];
 
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();

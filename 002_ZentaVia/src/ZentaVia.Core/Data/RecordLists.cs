@@ -21,6 +21,14 @@ public class IdGenerator(CompanyData data)
 
     public string NextAssetId(string? prefix) => Next(prefix ?? "AST", data.Assets.Select(a => a.Id));
 
+    public string NextProductId() => Next("PRD", data.Products.Select(p => p.Id));
+
+    public string NextCategoryId() => Next("CAT", data.Categories.Select(c => c.Id));
+
+    public string NextLocationId() => Next("LOC", data.Locations.Select(l => l.Id));
+
+    public string NextStockAdjustmentId() => Next("ADJ", data.StockAdjustments.Select(a => a.Id));
+
     private static string Next(string prefix, IEnumerable<string> ids) =>
         $"{prefix}-{ids.Select(id => int.TryParse(id.AsSpan(prefix.Length + 1), out var n) && id.StartsWith(prefix + "-") ? n : 0).DefaultIfEmpty(0).Max() + 1:000}";
 }
