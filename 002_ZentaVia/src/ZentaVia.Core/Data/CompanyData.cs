@@ -1,6 +1,8 @@
 using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Assets;
 using ZentaVia.Core.Models.Inventory;
+using ZentaVia.Core.Models.Invoices;
+using ZentaVia.Core.Models.Quotes;
 using ZentaVia.Core.Models.Transactions;
 
 namespace ZentaVia.Core.Data;
@@ -28,6 +30,14 @@ public class CompanyData
     public List<Location> Locations { get; set; } = [];
 
     public List<StockAdjustment> StockAdjustments { get; set; } = [];
+
+    public List<Invoice> Invoices { get; set; } = [];
+
+    public List<RecurringInvoice> RecurringInvoices { get; set; } = [];
+
+    public List<InvoiceTemplate> InvoiceTemplates { get; set; } = [];
+
+    public List<Quote> Quotes { get; set; } = [];
 
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();

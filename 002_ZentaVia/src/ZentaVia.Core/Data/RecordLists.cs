@@ -29,6 +29,14 @@ public class IdGenerator(CompanyData data)
 
     public string NextStockAdjustmentId() => Next("ADJ", data.StockAdjustments.Select(a => a.Id));
 
+    public string NextInvoiceId() => Next("INV", data.Invoices.Select(i => i.Id));
+
+    public string NextRecurringInvoiceId() => Next("REC", data.RecurringInvoices.Select(r => r.Id));
+
+    public string NextInvoiceTemplateId() => Next("TPL", data.InvoiceTemplates.Select(t => t.Id));
+
+    public string NextQuoteId() => Next("QUO", data.Quotes.Select(q => q.Id));
+
     private static string Next(string prefix, IEnumerable<string> ids) =>
         $"{prefix}-{ids.Select(id => int.TryParse(id.AsSpan(prefix.Length + 1), out var n) && id.StartsWith(prefix + "-") ? n : 0).DefaultIfEmpty(0).Max() + 1:000}";
 }
