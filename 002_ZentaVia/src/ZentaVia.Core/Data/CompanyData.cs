@@ -21,6 +21,8 @@ public class CompanyData
 
     public List<Expense> Expenses { get; set; } = [];
 
+    public List<RecurringExpenseSchedule> RecurringExpenses { get; set; } = [];
+
     public List<FixedAsset> Assets { get; set; } = [];
 
     public List<Product> Products { get; set; } = [];

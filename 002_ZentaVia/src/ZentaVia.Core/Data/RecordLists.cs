@@ -19,6 +19,10 @@ public class IdGenerator(CompanyData data)
 
     public string NextSupplierId() => Next("SUP", data.Suppliers.Select(s => s.Id));
 
+    public string NextExpenseId() => Next("EXP", data.Expenses.Select(e => e.Id));
+
+    public string NextRecurringExpenseId() => Next("REC", data.RecurringExpenses.Select(r => r.Id));
+
     public string NextAssetId(string? prefix) => Next(prefix ?? "AST", data.Assets.Select(a => a.Id));
 
     public string NextProductId() => Next("PRD", data.Products.Select(p => p.Id));
