@@ -26,6 +26,10 @@ public partial class App : Application
 
     public static CustomersTableColumnWidths CustomersColumnWidths { get; } = new();
 
+    public static SupplierModalsViewModel SupplierModalsViewModel { get; } = new();
+
+    public static SuppliersTableColumnWidths SuppliersColumnWidths { get; } = new();
+
     public static AssetModalsViewModel AssetModalsViewModel { get; } = new();
 
     public static AssetsTableColumnWidths AssetsColumnWidths { get; } = new();

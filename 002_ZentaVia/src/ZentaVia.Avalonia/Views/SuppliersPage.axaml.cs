@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using ZentaVia.Controls;
 using ZentaVia.Controls.DravonexTable;
-using ZentaVia.Controls.Dashboard;
 using ZentaVia.Localization;
 using static ZentaVia.Localization.LocalizationService;
 using ZentaVia.ViewModels;

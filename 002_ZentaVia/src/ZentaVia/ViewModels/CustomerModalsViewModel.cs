@@ -95,13 +95,12 @@ public partial class CustomerModalsViewModel : ViewModelBase
             var before = customer.Clone();
             values.Id = customer.Id;
             Copy(values, customer);
-            Record($"Edit customer '{customer.Name}'", () => Copy(before, customer), () => Copy(values, customer));
+            RecordChange($"Edit customer '{customer.Name}'", () => Copy(before, customer), () => Copy(values, customer), Changed);
         }
         else
         {
             values.Id = new IdGenerator(data).NextCustomerId();
-            data.Customers.Add(values);
-            Record($"Add customer '{values.Name}'", () => RecordLists.RemoveRecord(data.Customers, values), () => RecordLists.RestoreRecord(data.Customers, values));
+            AddRecord(data.Customers, values, $"Add customer '{values.Name}'", Changed);
         }
         IsModalOpen = false;
     }
@@ -112,10 +111,8 @@ public partial class CustomerModalsViewModel : ViewModelBase
         {
             if (Data is not { } data || data.Customers.FirstOrDefault(c => c.Id == id) is not { } customer)
                 return;
-            if (!await ConfirmDeleteAsync("Delete Customer".Translate(), "Are you sure you want to delete this customer?\n\n{0}".TranslateFormat(customer.Name)))
-                return;
-            RecordLists.RemoveRecord(data.Customers, customer);
-            Record($"Delete customer '{customer.Name}'", () => RecordLists.RestoreRecord(data.Customers, customer), () => RecordLists.RemoveRecord(data.Customers, customer));
+            await DeleteRecordAsync(data.Customers, customer, "Delete Customer".Translate(), "Are you sure you want to delete this customer?\n\n{0}".TranslateFormat(customer.Name),
+                $"Delete customer '{customer.Name}'", Changed);
         }
         catch (Exception ex)
         {
@@ -134,15 +131,5 @@ public partial class CustomerModalsViewModel : ViewModelBase
     private static void Copy(Customer from, Customer to) =>
         (to.Name, to.Email, to.Phone, to.Address, to.Status) = (from.Name, from.Email, from.Phone, from.Address, from.Status);
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Changed()
-        {
-            data?.MarkAsModified();
-            CustomersChanged?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
-        Changed();
-    }
+    private void Changed() => CustomersChanged?.Invoke(this, EventArgs.Empty);
 }

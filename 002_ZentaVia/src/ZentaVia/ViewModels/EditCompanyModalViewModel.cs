@@ -138,39 +138,51 @@ public partial class EditCompanyModalViewModel : ViewModelBase
     [RelayCommand]
     private async Task UploadLogo()
     {
+        if (await PickLogoAsync() is { } path)
+            LoadLogo(path);
+    }
+
+    /// <summary>Asks for a PNG or JPG file; its path, or null when none was chosen.</summary>
+    public static async Task<string?> PickLogoAsync()
+    {
         var storage = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.StorageProvider;
         if (storage is null)
-            return;
+            return null;
         var files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Upload Logo".Translate(),
             FileTypeFilter = [new FilePickerFileType("PNG, JPG") { Patterns = ["*.png", "*.jpg", "*.jpeg"] }]
         });
-        if (files.Count > 0 && files[0].TryGetLocalPath() is { } path)
-            LoadLogo(path);
+        return files.Count > 0 ? files[0].TryGetLocalPath() : null;
     }
 
     /// <summary>Takes a PNG or JPG of up to 5 MB as the logo; anything else is refused with a message.</summary>
     public void LoadLogo(string path)
     {
-        var extension = Path.GetExtension(path).ToLowerInvariant();
-        if (extension is not (".png" or ".jpg" or ".jpeg") || new FileInfo(path).Length > MaxLogoBytes)
+        if (ReadLogo(path) is not { } logo)
         {
             LogoMessage = "The logo has to be a PNG or JPG file of up to 5 MB.".Translate();
             return;
         }
+        (_logo, LogoSource) = logo;
+        LogoMessage = null;
+    }
+
+    /// <summary>A PNG or JPG of up to 5 MB as base64 and image; null for anything else.</summary>
+    public static (string Base64, Bitmap Image)? ReadLogo(string path)
+    {
+        var extension = Path.GetExtension(path).ToLowerInvariant();
+        if (extension is not (".png" or ".jpg" or ".jpeg") || new FileInfo(path).Length > MaxLogoBytes)
+            return null;
         var bytes = File.ReadAllBytes(path);
         try
         {
-            LogoSource = new Bitmap(new MemoryStream(bytes));
+            return (Convert.ToBase64String(bytes), new Bitmap(new MemoryStream(bytes)));
         }
         catch (Exception)
         {
-            LogoMessage = "The logo has to be a PNG or JPG file of up to 5 MB.".Translate();
-            return;
+            return null;
         }
-        _logo = Convert.ToBase64String(bytes);
-        LogoMessage = null;
     }
 
     [RelayCommand]

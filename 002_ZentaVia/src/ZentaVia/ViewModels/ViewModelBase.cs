@@ -1,5 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZentaVia.Core.Data;
 using ZentaVia.Localization;
+using ZentaVia.Services;
 
 namespace ZentaVia.ViewModels;
 
@@ -16,6 +18,38 @@ public abstract class ViewModelBase : ObservableObject
     /// <summary>Asks whether to close a new item's form that has something typed in it.</summary>
     protected static Task<bool> ConfirmDiscardNewAsync() =>
         App.ConfirmModalViewModel.ShowAsync("Discard this item?".Translate(), "What you entered has not been saved. Close without saving it?".Translate(), "Discard".Translate());
+
+    /// <summary>
+    /// Records a change just made as undoable; after it, its undo and its redo the company is marked modified and
+    /// <paramref name="changed"/> runs.
+    /// </summary>
+    protected static void RecordChange(string description, Action undo, Action redo, Action changed)
+    {
+        var data = App.CompanyManager.CompanyData;
+        void Changed()
+        {
+            data?.MarkAsModified();
+            changed();
+        }
+        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
+        Changed();
+    }
+
+    /// <summary>Adds a record to its list as an undoable change.</summary>
+    protected static void AddRecord<T>(List<T> list, T record, string description, Action changed)
+    {
+        list.Add(record);
+        RecordChange(description, () => RecordLists.RemoveRecord(list, record), () => RecordLists.RestoreRecord(list, record), changed);
+    }
+
+    /// <summary>Asks, then takes a record out of its list as an undoable change.</summary>
+    protected static async Task DeleteRecordAsync<T>(List<T> list, T record, string title, string message, string description, Action changed)
+    {
+        if (!await ConfirmDeleteAsync(title, message))
+            return;
+        RecordLists.RemoveRecord(list, record);
+        RecordChange(description, () => RecordLists.RestoreRecord(list, record), () => RecordLists.RemoveRecord(list, record), changed);
+    }
 }
 
 /// <summary>The one confirm modal of the main window: a question with Cancel and a confirm button.</summary>

@@ -23,6 +23,7 @@ public partial class MainWindow : Window
     [
         ("Customers", () => new CustomersPage { DataContext = new CustomersPageViewModel() }),
         ("Assets", () => new AssetsPage { DataContext = new AssetsPageViewModel() }),
+        ("Suppliers", () => new SuppliersPage { DataContext = new SuppliersPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -32,6 +33,7 @@ public partial class MainWindow : Window
         () => new SaveErrorModal { DataContext = App.CompanyManager },
         () => new CustomerModals { DataContext = App.CustomerModalsViewModel },
         () => new AssetModals { DataContext = App.AssetModalsViewModel },
+        () => new SupplierModals { DataContext = App.SupplierModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
     ];
 

@@ -58,3 +58,17 @@ public class AssetsTableColumnWidths() : TableColumnWidths("Assets", new()
     public double StatusColumnWidth => Width("Status");
     public double ActionsColumnWidth => Width("Actions");
 }
+
+/// <summary>Column widths of the Suppliers table.</summary>
+public class SuppliersTableColumnWidths() : TableColumnWidths("Suppliers", new()
+{
+    ["Supplier"] = 240, ["Contact"] = 150, ["Phone"] = 140, ["Country"] = 130, ["Terms"] = 120, ["Actions"] = 100
+})
+{
+    public double SupplierColumnWidth => Width("Supplier");
+    public double ContactColumnWidth => Width("Contact");
+    public double PhoneColumnWidth => Width("Phone");
+    public double CountryColumnWidth => Width("Country");
+    public double TermsColumnWidth => Width("Terms");
+    public double ActionsColumnWidth => Width("Actions");
+}
