@@ -41,6 +41,10 @@ public class CompanyData
 
     public List<Quote> Quotes { get; set; } = [];
 
+    public List<Revenue> Revenues { get; set; } = [];
+
+    public List<Receipt> Receipts { get; set; } = [];
+
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();
 

@@ -41,6 +41,10 @@ public class IdGenerator(CompanyData data)
 
     public string NextQuoteId() => Next("QUO", data.Quotes.Select(q => q.Id));
 
+    public string NextRevenueId() => Next("REV", data.Revenues.Select(r => r.Id));
+
+    public string NextReceiptId() => Next("RCT", data.Receipts.Select(r => r.Id));
+
     private static string Next(string prefix, IEnumerable<string> ids) =>
         $"{prefix}-{ids.Select(id => int.TryParse(id.AsSpan(prefix.Length + 1), out var n) && id.StartsWith(prefix + "-") ? n : 0).DefaultIfEmpty(0).Max() + 1:000}";
 }

@@ -17,6 +17,8 @@ public static class BoolConverters
 public static class IntConverters
 {
     public static readonly IValueConverter IsPositive = new FuncValueConverter<int, bool>(value => value > 0);
+
+    public static readonly IValueConverter IsGreaterThanOne = new FuncValueConverter<int, bool>(value => value > 1);
 }
 
 /// <summary>Shows a text value in the current language.</summary>
