@@ -4,6 +4,8 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
 using ZentaVia.Controls.ColumnWidths;
+using ZentaVia.Core.Services;
+using ZentaVia.Desktop.Services;
 using ZentaVia.Services;
 using ZentaVia.ViewModels;
 using ZentaVia.Views;
@@ -34,6 +36,10 @@ public partial class App : Application
 
     public static AssetsTableColumnWidths AssetsColumnWidths { get; } = new();
 
+    public static IUpdateService UpdateService { get; } = new VelopackUpdateService(ErrorLogger);
+
+    public static UpdateViewModel UpdateViewModel { get; } = new(UpdateService);
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -45,7 +51,12 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
             desktop.MainWindow = new MainWindow(desktop.Args?.FirstOrDefault());
+            // Unsaved work is saved before the program closes to install; if that fails the update waits.
+            UpdateService.ApplyingUpdate += (_, e) => e.Cancel = CompanyManager.CompanyData != null && !CompanyManager.SaveCompany();
+            _ = UpdateViewModel.CheckForUpdates();
+        }
         base.OnFrameworkInitializationCompleted();
     }
 

@@ -19,10 +19,11 @@ public sealed class VelopackUpdateService : IUpdateService
     public const string PackId = "ZentaViaApp";
 
     // The Velopack feed; downloads are checked against the public half of the release key.
-    private static readonly string FeedUrl =
-        "https://bookkeeping.example/resources/" + (ApiConfig.IsSandbox ? "updates-sandbox" : "updates");
+    // ZENTAVIA_UPDATE_URL and ZENTAVIA_UPDATE_PUBLIC_KEY point them elsewhere (a local feed).
+    private readonly string FeedUrl = ApiConfig.Setting("UPDATE_URL",
+        "https://bookkeeping.example/resources/" + (ApiConfig.IsSandbox ? "updates-sandbox" : "updates"));
 
-    private const string UpdatePublicKey = "Of6Zmn6HdF02vdJCJB6nutS4ceAPmIpC7fOAXZrb4no=";
+    private readonly string UpdatePublicKey = ApiConfig.Setting("UPDATE_PUBLIC_KEY", "Of6Zmn6HdF02vdJCJB6nutS4ceAPmIpC7fOAXZrb4no=");
 
     private const string WindowsSetupFileName = $"{PackId}-win-Setup.exe";
 

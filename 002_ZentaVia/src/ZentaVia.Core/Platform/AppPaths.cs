@@ -1,7 +1,7 @@
 namespace ZentaVia.Core.Platform;
 
 /// <summary>The per-user data folder; the environment variable ZENTAVIA_DATA_DIR moves it.</summary>
-public static class AppPaths
+public static partial class AppPaths
 {
     public static string LocalData
     {

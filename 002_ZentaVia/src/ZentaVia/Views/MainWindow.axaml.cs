@@ -35,6 +35,7 @@ public partial class MainWindow : Window
         () => new AssetModals { DataContext = App.AssetModalsViewModel },
         () => new SupplierModals { DataContext = App.SupplierModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
+        () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
     ];
 
     public MainWindow() : this(null)
@@ -55,6 +56,7 @@ public partial class MainWindow : Window
             };
             Navigation.Children.Add(button);
         }
+        UpdatePanel.DataContext = App.UpdateViewModel;
         foreach (var create in Modals)
             ModalLayer.Children.Add(create());
         KeyBindings.Add(new KeyBinding { Gesture = new KeyGesture(Key.Z, KeyModifiers.Control), Command = new RelayCommand(App.UndoRedoManager.Undo) });
