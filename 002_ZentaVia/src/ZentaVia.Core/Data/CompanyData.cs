@@ -3,6 +3,7 @@ using ZentaVia.Core.Models.Assets;
 using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Quotes;
+using ZentaVia.Core.Models.Employees;
 using ZentaVia.Core.Models.Transactions;
 
 namespace ZentaVia.Core.Data;
@@ -40,6 +41,9 @@ public class CompanyData
     public List<InvoiceTemplate> InvoiceTemplates { get; set; } = [];
 
     public List<Quote> Quotes { get; set; } = [];
+    public List<Employee> Employees { get; set; } = [];
+
+    public List<PayRun> PayRuns { get; set; } = [];
 
     public List<Revenue> Revenues { get; set; } = [];
 

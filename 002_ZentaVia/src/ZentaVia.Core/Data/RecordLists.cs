@@ -22,6 +22,9 @@ public class IdGenerator(CompanyData data)
     public string NextExpenseId() => Next("EXP", data.Expenses.Select(e => e.Id));
 
     public string NextRecurringExpenseId() => Next("REC", data.RecurringExpenses.Select(r => r.Id));
+    public string NextEmployeeId() => Next("EMP", data.Employees.Select(e => e.Id));
+
+    public string NextPayRunId() => Next("PAY", data.PayRuns.Select(p => p.Id));
 
     public string NextAssetId(string? prefix) => Next(prefix ?? "AST", data.Assets.Select(a => a.Id));
 
