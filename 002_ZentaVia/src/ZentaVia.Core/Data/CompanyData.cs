@@ -41,6 +41,7 @@ public class CompanyData
     public List<InvoiceTemplate> InvoiceTemplates { get; set; } = [];
 
     public List<Quote> Quotes { get; set; } = [];
+
     public List<Employee> Employees { get; set; } = [];
 
     public List<PayRun> PayRuns { get; set; } = [];
