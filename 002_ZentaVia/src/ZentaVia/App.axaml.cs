@@ -40,6 +40,12 @@ public partial class App : Application
 
     public static UpdateViewModel UpdateViewModel { get; } = new(UpdateService);
 
+    public static SettingsModalViewModel SettingsModalViewModel { get; } = new();
+
+    public static SwitchAccountModalViewModel SwitchAccountModalViewModel { get; } = new();
+
+    public static UpdateEmailModalViewModel UpdateEmailModalViewModel { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

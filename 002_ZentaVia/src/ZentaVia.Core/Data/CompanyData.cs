@@ -50,6 +50,9 @@ public class CompanyData
 
     public List<Receipt> Receipts { get; set; } = [];
 
+    /// <summary>The rules that categorise new expenses (Settings).</summary>
+    public List<CategoryRule> CategoryRules { get; set; } = [];
+
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();
 

@@ -66,6 +66,7 @@ public partial class SettingsModal : UserControl
         categoryDropdown.ShowAddNew = true;
         SetLocalized(categoryDropdown, SearchableDropdown.AddNewTextProperty, "Create one");
         categoryDropdown.Bind(SearchableDropdown.AddNewCommandProperty, AncestorViewModelBinding("CreateCategoryCommand"));
+        categoryDropdown.Bind(SearchableDropdown.AddNewCommandParameterProperty, new Binding());
         categoryDropdown.Classes.Add("compact");
         categoryDropdown.VerticalAlignment = VerticalAlignment.Center;
 

@@ -10,6 +10,12 @@ namespace ZentaVia.Modals;
 /// </summary>
 public partial class SwitchAccountModal : UserControl
 {
+    public SwitchAccountModal()
+    {
+        InitializeComponent();
+        KeyDown += Modal_KeyDown;
+    }
+
     private void Modal_KeyDown(object? sender, KeyEventArgs e)
     {
         if (DataContext is not SwitchAccountModalViewModel vm)

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 using ZentaVia.Modals;
+using ZentaVia.Services;
 using ZentaVia.ViewModels;
 
 namespace ZentaVia.Views;
@@ -34,6 +35,9 @@ public partial class MainWindow : Window
         () => new CustomerModals { DataContext = App.CustomerModalsViewModel },
         () => new AssetModals { DataContext = App.AssetModalsViewModel },
         () => new SupplierModals { DataContext = App.SupplierModalsViewModel },
+        () => new SettingsModal { DataContext = App.SettingsModalViewModel },
+        () => new SwitchAccountModal { DataContext = App.SwitchAccountModalViewModel },
+        () => new UpdateEmailModal { DataContext = App.UpdateEmailModalViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
     ];
@@ -59,8 +63,10 @@ public partial class MainWindow : Window
         UpdatePanel.DataContext = App.UpdateViewModel;
         foreach (var create in Modals)
             ModalLayer.Children.Add(create());
-        KeyBindings.Add(new KeyBinding { Gesture = new KeyGesture(Key.Z, KeyModifiers.Control), Command = new RelayCommand(App.UndoRedoManager.Undo) });
-        KeyBindings.Add(new KeyBinding { Gesture = new KeyGesture(Key.Y, KeyModifiers.Control), Command = new RelayCommand(App.UndoRedoManager.Redo) });
+        BindShortcuts();
+        KeyboardShortcuts.Changed += (_, _) => BindShortcuts();
+        AuthService.Instance.AccountChanged += (_, _) => ShowAccount();
+        ShowAccount();
 
         App.CompanyManager.CompanyChanged += (_, _) => ShowCompany();
         App.CompanyManager.CompanyDataChanged += (_, _) => ShowCompany();
@@ -68,6 +74,24 @@ public partial class MainWindow : Window
             Open(companyFile);
         ShowCompany();
     }
+
+    /// <summary>The window's keyboard shortcuts, with the keys set in Settings.</summary>
+    private void BindShortcuts()
+    {
+        var commands = new Dictionary<string, Action>
+        {
+            ["Undo"] = App.UndoRedoManager.Undo,
+            ["Redo"] = App.UndoRedoManager.Redo,
+            ["Settings"] = () => _ = App.SettingsModalViewModel.OpenAsync(),
+            ["SwitchAccount"] = () => _ = App.SwitchAccountModalViewModel.OpenAsync(),
+        };
+        KeyBindings.Clear();
+        foreach (var (name, _, _) in KeyboardShortcuts.All)
+            KeyBindings.Add(new KeyBinding { Gesture = KeyboardShortcuts.Gesture(name), Command = new RelayCommand(commands[name]) });
+    }
+
+    private void ShowAccount() =>
+        SwitchAccountButton.Content = AuthService.Instance.AccountName is { } name ? "Account: {0}".TranslateFormat(name) : "Sign in".Translate();
 
     private void ShowCompany()
     {
@@ -127,6 +151,12 @@ public partial class MainWindow : Window
     }
 
     private void OnEditCompany(object? sender, RoutedEventArgs e) => App.EditCompanyModalViewModel.OpenModal();
+
+    private void OnSettings(object? sender, RoutedEventArgs e) => _ = App.SettingsModalViewModel.OpenAsync();
+
+    private void OnSwitchAccount(object? sender, RoutedEventArgs e) => _ = App.SwitchAccountModalViewModel.OpenAsync();
+
+    private void OnProductUpdates(object? sender, RoutedEventArgs e) => App.UpdateEmailModalViewModel.Open();
 
     private void OnCloseCompany(object? sender, RoutedEventArgs e) => App.CompanyManager.CloseCompany();
 }

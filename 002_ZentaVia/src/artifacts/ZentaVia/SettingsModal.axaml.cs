@@ -58,7 +58,7 @@ public partial class SettingsModal : UserControl
         {
             FontSize = 12
         };
-        lastSeenText.Bind(TextBlock.TextProperty, new Binding("Text") { StringFormat = "Last seen {0}" });
+        lastSeenText.Bind(TextBlock.TextProperty, new Binding("LastSeen") { StringFormat = LocalizationManager.GetString("Last seen {0}") });
         lastSeenText.Bind(TextBlock.ForegroundProperty, lastSeenText.GetResourceObservable("TextTertiaryBrush"));
         infoPanel.Children.Add(lastSeenText);
 

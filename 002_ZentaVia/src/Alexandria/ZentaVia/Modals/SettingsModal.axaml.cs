@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace ZentaVia.Modals;
 
@@ -7,5 +8,7 @@ public partial class SettingsModal : UserControl
     public SettingsModal()
     {
         InitializeComponent();
+        SessionsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSessionItem(NullServiceProvider.Instance));
+        CategoryRulesList.ItemTemplate = new FuncDataTemplate<object>(BuildCategoryRuleRow);
     }
 }
