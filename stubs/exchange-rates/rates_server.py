@@ -11,11 +11,13 @@ from the two currencies' rows for that exact date. A date or currency with no ro
 Point the program at it with ZENTAVIA_EXCHANGE_RATES_URL=http://127.0.0.1:PORT
 """
 import csv
-import json
+import os
 import sys
 from decimal import Decimal
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from json_server import JsonHandler, serve  # noqa: E402
 
 
 def load(path):
@@ -27,13 +29,13 @@ def load(path):
     return table
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(JsonHandler):
     def do_GET(self):
         url = urlparse(self.path)
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
         if url.path != "/rate" or not all(k in query for k in ("from", "to", "date")):
             return self.answer(400, {"error": "Ask for /rate?from=XXX&to=YYY&date=YYYY-MM-DD."})
-        table = load(self.server.rates_path)
+        table = load(self.server.data_path)
         source, target, date = query["from"].upper(), query["to"].upper(), query["date"]
         per_usd = {c: table.get((date, c)) for c in (source, target)}
         per_usd["USD"] = Decimal(1)
@@ -42,20 +44,6 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(404, {"error": f"No {'/'.join(missing)} exchange rate is known for {date}."})
         self.answer(200, {"rate": float(per_usd[target] / per_usd[source])})
 
-    def answer(self, status, body):
-        data = json.dumps(body).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
-    def log_message(self, *args):
-        pass
-
 
 if __name__ == "__main__":
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
-    server.rates_path = sys.argv[2]
-    print(f"rates on http://127.0.0.1:{server.server_port}", flush=True)
-    server.serve_forever()
+    serve(Handler, "rates")

@@ -15,10 +15,12 @@ import os
 import re
 import secrets
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+from json_server import JsonHandler, serve  # noqa: E402
 
 
-class Handler(BaseHTTPRequestHandler):
+class Handler(JsonHandler):
     def do_POST(self):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
         email = str(body.get("email", "")).strip().lower()
@@ -33,20 +35,6 @@ class Handler(BaseHTTPRequestHandler):
             json.dump(subscribers, f, indent=1)
         self.answer(200, {"status": entry["status"], "message": f"A confirmation link was sent to {email}."})
 
-    def answer(self, status, body):
-        data = json.dumps(body).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
-    def log_message(self, *args):
-        pass
-
 
 if __name__ == "__main__":
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
-    server.data_path = sys.argv[2]
-    print(f"mailing list on http://127.0.0.1:{server.server_port}", flush=True)
-    server.serve_forever()
+    serve(Handler, "mailing list")

@@ -143,16 +143,5 @@ public class CompanyTests
     }
 
     /// <summary>Starts the exchange-rate stand-in (stubs/exchange-rates) on a free port and points the program at it.</summary>
-    private static Process StartRatesServer(string rates)
-    {
-        var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/exchange-rates/rates_server.py"));
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} \"{rates}\"") { RedirectStandardOutput = true })!;
-        process.StandardOutput.ReadLine();
-        Environment.SetEnvironmentVariable("ZENTAVIA_EXCHANGE_RATES_URL", $"http://127.0.0.1:{port}");
-        return process;
-    }
+    private static Process StartRatesServer(string rates) => TestApp.StartStandIn("exchange-rates/rates_server.py", rates, "ZENTAVIA_EXCHANGE_RATES_URL");
 }

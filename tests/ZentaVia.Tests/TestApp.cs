@@ -32,4 +32,18 @@ public static class TestApp
     }
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("zentavia-test").FullName;
+
+    /// <summary>Starts a stand-in server of stubs/ on a free port with its data file and points the program's setting at it.</summary>
+    public static System.Diagnostics.Process StartStandIn(string script, string dataFile, string setting)
+    {
+        var path = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs", script));
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"\"{path}\" {port} \"{dataFile}\"") { RedirectStandardOutput = true })!;
+        process.StandardOutput.ReadLine();
+        Environment.SetEnvironmentVariable(setting, $"http://127.0.0.1:{port}");
+        return process;
+    }
 }

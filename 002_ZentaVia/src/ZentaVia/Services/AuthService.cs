@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 
 namespace ZentaVia.Services;
@@ -75,6 +76,24 @@ public static class MailingListService
 
     public static Task<Answer> SubscribeAsync(string email) =>
         Client.SendAsync<Answer>("ZENTAVIA_MAILING_LIST_URL", HttpMethod.Post, "subscribe", new { email });
+}
+
+public static class ServiceCall
+{
+    /// <summary>Runs a call to an outside service: null when it worked, else the failure's message (also logged).</summary>
+    public static async Task<string?> RunAsync(Func<Task> call, string source)
+    {
+        try
+        {
+            await call();
+            return null;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException)
+        {
+            App.ErrorLogger.LogError(ex, ErrorCategory.Network, source);
+            return ex.Message;
+        }
+    }
 }
 
 /// <summary>JSON over HTTP to a service whose address is an environment variable; a refusal throws with the service's message.</summary>

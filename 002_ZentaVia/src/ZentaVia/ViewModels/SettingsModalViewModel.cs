@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Models;
-using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 using ZentaVia.Services;
 
@@ -74,19 +73,7 @@ public partial class SettingsModalViewModel : ViewModelBase
     }
 
     /// <summary>Runs a call to the sign-in service; its failure is shown as the account message.</summary>
-    private async Task CallService(Func<Task> call)
-    {
-        try
-        {
-            AccountMessage = null;
-            await call();
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException)
-        {
-            App.ErrorLogger.LogError(ex, ErrorCategory.Network, "SettingsModalViewModel");
-            AccountMessage = ex.Message;
-        }
-    }
+    private async Task CallService(Func<Task> call) => AccountMessage = await ServiceCall.RunAsync(call, "SettingsModalViewModel");
 
     [RelayCommand]
     private async Task Back()

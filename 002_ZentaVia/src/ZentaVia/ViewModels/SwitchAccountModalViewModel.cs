@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 using ZentaVia.Services;
 
@@ -75,19 +74,7 @@ public partial class SwitchAccountModalViewModel : ViewModelBase
             IsOpen = false;
     }
 
-    private async Task Call(Func<Task> call)
-    {
-        try
-        {
-            StatusMessage = null;
-            await call();
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException)
-        {
-            App.ErrorLogger.LogError(ex, ErrorCategory.Network, "SwitchAccountModalViewModel");
-            StatusMessage = ex.Message;
-        }
-    }
+    private async Task Call(Func<Task> call) => StatusMessage = await ServiceCall.RunAsync(call, "SwitchAccountModalViewModel");
 }
 
 /// <summary>One account in the list, with its initials on a colour of its own.</summary>

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 using ZentaVia.Services;
 
@@ -34,17 +33,11 @@ public partial class UpdateEmailModalViewModel : ViewModelBase
         }
         IsSubmitting = true;
         StatusMessage = "Signing up...".Translate();
-        try
-        {
-            var answer = await MailingListService.SubscribeAsync(Email.Trim());
+        MailingListService.Answer? answer = null;
+        var error = await ServiceCall.RunAsync(async () => answer = await MailingListService.SubscribeAsync(Email.Trim()), "UpdateEmailModalViewModel.SignUp");
+        if (answer != null)
             UserSettings.Set("Updates.Email", Email.Trim());
-            (IsSubscribed, StatusMessage) = (true, answer.Message);
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException)
-        {
-            App.ErrorLogger.LogError(ex, ErrorCategory.Network, "UpdateEmailModalViewModel.SignUp");
-            StatusMessage = "Could not sign up: {0}".TranslateFormat(ex.Message);
-        }
+        (IsSubscribed, StatusMessage) = (answer != null, answer?.Message ?? "Could not sign up: {0}".TranslateFormat(error!));
         IsSubmitting = false;
     }
 }
