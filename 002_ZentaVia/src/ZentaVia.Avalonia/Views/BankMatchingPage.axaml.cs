@@ -85,7 +85,7 @@ public partial class BankMatchingPage : UserControl
             var amountCell = new DravonexTableCell();
             amountCell.Bind(DravonexTableCell.TextProperty, new Binding("Transaction.Amount") { Converter = global::ZentaVia.Converters.Converters.Money });
             amountCell.ShowSeparator = false;
-            amountCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("BankWidth"));
+            amountCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("AmountColumnWidth"));
             cells.Children.Add(amountCell);
 
             return row;
@@ -93,7 +93,7 @@ public partial class BankMatchingPage : UserControl
 
         private static Binding ColumnWidthBinding(string columnWidthProperty)
         {
-            return new Binding("DataContext.Columns." + columnWidthProperty)
+            return new Binding("DataContext.MissingColumnWidths." + columnWidthProperty)
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

@@ -4,6 +4,7 @@ using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Quotes;
 using ZentaVia.Core.Models.Employees;
+using ZentaVia.Core.Models.BankMatching;
 using ZentaVia.Core.Models.Transactions;
 
 namespace ZentaVia.Core.Data;
@@ -41,6 +42,7 @@ public class CompanyData
     public List<InvoiceTemplate> InvoiceTemplates { get; set; } = [];
 
     public List<Quote> Quotes { get; set; } = [];
+    public List<BankStatementLine> BankLines { get; set; } = [];
 
     public List<Employee> Employees { get; set; } = [];
 

@@ -15,7 +15,7 @@ public partial class BankMatchingPage : UserControl
     {
         public static object Build_1(IServiceProvider serviceProvider)
         {
-            Binding ColumnWidth(string column) => new Binding("DataContext.ColumnWidths." + column)
+            Binding ColumnWidth(string column) => new Binding("DataContext.BankLinesColumnWidths." + column + "ColumnWidth")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -60,13 +60,12 @@ public partial class BankMatchingPage : UserControl
             border.Child = row;
 
             var bankCell = new DravonexTableCell();
-            row.Children.Add(bankCell);
-            bankCell.Bind(DravonexTableCell.TextProperty, new Binding("Bank"));
-            bankCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("NoBank"));
+            bankCell.Bind(DravonexTableCell.TextProperty, new Binding("Matched"));
+            bankCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Matched"));
 
             var dateCell = new DravonexTableCell();
             row.Children.Add(dateCell);
-            dateCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("NoDate"));
+            dateCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Date"));
             var dateText = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
@@ -78,8 +77,7 @@ public partial class BankMatchingPage : UserControl
             dateCell.CellContent = dateText;
 
             var amountCell = new DravonexTableCell();
-            row.Children.Add(amountCell);
-            amountCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("NoAmount"));
+            amountCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Amount"));
             var amountText = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
@@ -92,7 +90,8 @@ public partial class BankMatchingPage : UserControl
 
             var descriptionCell = new DravonexTableCell();
             row.Children.Add(descriptionCell);
-            descriptionCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("NoDescription"));
+            row.Children.Add(amountCell);
+            descriptionCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Description"));
             var descriptionText = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
@@ -106,11 +105,12 @@ public partial class BankMatchingPage : UserControl
             var statusCell = new DravonexTableCell();
             row.Children.Add(statusCell);
             statusCell.Bind(DravonexTableCell.TextProperty, new Binding("Status"));
-            statusCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("NoStatus"));
+            statusCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Status"));
 
             var actionsCell = new DravonexTableCell { ShowSeparator = false };
+            row.Children.Add(bankCell);
             row.Children.Add(actionsCell);
-            actionsCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("NoActions"));
+            actionsCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Actions"));
 
             var actionsPanel = new StackPanel
             {

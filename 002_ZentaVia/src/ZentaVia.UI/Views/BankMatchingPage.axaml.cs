@@ -41,6 +41,10 @@ public partial class BankMatchingPage : UserControl
         Content = root;
     }
 
+    private static Control BuildBankLineRow() => (Control)XamlClosure_90.Build_1(null!);
+
+    private static Control BuildBookRecordRow() => (Control)XamlClosure_90.Build_2(null!);
+
     private static StackPanel CreateEmptyState()
     {
         var emptyState = new StackPanel

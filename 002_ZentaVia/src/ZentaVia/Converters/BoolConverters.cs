@@ -44,3 +44,10 @@ public class OptionalDecimalConverter : IValueConverter
         : decimal.TryParse((string)value!, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount
         : Avalonia.Data.BindingOperations.DoNothing;
 }
+
+public static class Converters
+{
+    /// <summary>An amount in the company's currency.</summary>
+    public static readonly IValueConverter Money = new FuncValueConverter<decimal, string>(amount =>
+        Core.Models.Common.CurrencyInfo.FormatAmount(amount, Services.CurrencyService.CurrentCurrencyCode));
+}

@@ -25,6 +25,7 @@ public partial class MainWindow : Window
         ("Customers", () => new CustomersPage { DataContext = new CustomersPageViewModel() }),
         ("Assets", () => new AssetsPage { DataContext = new AssetsPageViewModel() }),
         ("Suppliers", () => new SuppliersPage { DataContext = new SuppliersPageViewModel() }),
+        ("Bank Matching", () => new BankMatchingPage { DataContext = new BankMatchingPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -38,6 +39,7 @@ public partial class MainWindow : Window
         () => new SettingsModal { DataContext = App.SettingsModalViewModel },
         () => new SwitchAccountModal { DataContext = App.SwitchAccountModalViewModel },
         () => new UpdateEmailModal { DataContext = App.UpdateEmailModalViewModel },
+        () => new BankMatchModals { DataContext = App.BankMatchModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
     ];

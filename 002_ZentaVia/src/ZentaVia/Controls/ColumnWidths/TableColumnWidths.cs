@@ -72,3 +72,27 @@ public class SuppliersTableColumnWidths() : TableColumnWidths("Suppliers", new()
     public double TermsColumnWidth => Width("Terms");
     public double ActionsColumnWidth => Width("Actions");
 }
+/// <summary>Column widths of the Bank matching page's bank lines table.</summary>
+public class BankLinesTableColumnWidths() : TableColumnWidths("BankLines", new()
+{
+    ["Date"] = 110, ["Description"] = 220, ["Amount"] = 110, ["Status"] = 130, ["Matched"] = 260, ["Actions"] = 170
+})
+{
+    public double DateColumnWidth => Width("Date");
+    public double DescriptionColumnWidth => Width("Description");
+    public double AmountColumnWidth => Width("Amount");
+    public double StatusColumnWidth => Width("Status");
+    public double MatchedColumnWidth => Width("Matched");
+    public double ActionsColumnWidth => Width("Actions");
+}
+
+/// <summary>Column widths of the Bank matching page's "Missing from statement" table.</summary>
+public class MissingRecordsTableColumnWidths() : TableColumnWidths("MissingRecords", new()
+{
+    ["Date"] = 120, ["Description"] = 320, ["Amount"] = 140
+})
+{
+    public double DateColumnWidth => Width("Date");
+    public double DescriptionColumnWidth => Width("Description");
+    public double AmountColumnWidth => Width("Amount");
+}
