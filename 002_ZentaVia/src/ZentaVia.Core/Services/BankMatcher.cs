@@ -16,6 +16,10 @@ public static class BankMatcher
         {
             Id = "Expense:" + e.Id, Date = e.Date, Description = e.Description, Amount = -(e.Amount + e.Tax)
         }).ToList();
+        records.AddRange(data.Invoices.SelectMany(i => i.Payments.Select((p, n) => new BookRecord
+        {
+            Id = $"InvoicePayment:{i.Id}#{n}", Date = p.Date, Description = $"Payment of {i.Id}", Amount = p.Amount
+        })));
         foreach (var record in records)
             record.IsPossibleDuplicate = records.Count(r => r.Date == record.Date && r.Amount == record.Amount && r.Description == record.Description) > 1;
         return records;
