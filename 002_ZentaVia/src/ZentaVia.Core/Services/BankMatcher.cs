@@ -12,9 +12,9 @@ public static class BankMatcher
     /// <summary>Every record of the books a bank line can match, signed as on a statement.</summary>
     public static List<BookRecord> BookRecords(CompanyData data)
     {
-        var records = data.Expenses.Select(e => new BookRecord
+        var records = data.Expenses.Where(e => !e.IsPendingAcceptance).Select(e => new BookRecord
         {
-            Id = "Expense:" + e.Id, Date = e.Date, Description = e.Description, Amount = -(e.Amount + e.Tax)
+            Id = "Expense:" + e.Id, Date = e.Date, Description = e.Description == "" ? e.Payee : e.Description, Amount = -e.Total
         }).ToList();
         records.AddRange(data.Invoices.SelectMany(i => i.Payments.Select((p, n) => new BookRecord
         {
