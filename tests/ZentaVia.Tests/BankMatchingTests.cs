@@ -16,7 +16,7 @@ public class BankMatchingTests
 {
     private static BankMatchModalsViewModel Modals => App.BankMatchModalsViewModel;
 
-    /// <summary>A company with two expenses and an invoice payment in November 2026.</summary>
+    /// <summary>A company with two expenses, an invoice payment and a sale in November 2026.</summary>
     private static string Company()
     {
         var folder = TestApp.NewFolder();
@@ -25,6 +25,7 @@ public class BankMatchingTests
         data.Expenses.Add(new Expense { Id = "EXP-001", Date = new(2026, 11, 3), Description = "Office chairs", Amount = 400, Tax = 52 });
         data.Expenses.Add(new Expense { Id = "EXP-002", Date = new(2026, 11, 20), Description = "Internet", Amount = 80 });
         data.Invoices.Add(new Invoice { Id = "INV-001", Payments = [new InvoicePayment { Date = new(2026, 11, 10), Amount = 1500 }] });
+        data.Revenues.Add(new Revenue { Id = "REV-001", Date = new(2026, 11, 12), Description = "Counter sale", LineItems = [new LineItem { Quantity = 2, UnitPrice = 30 }], Tax = 5 });
         return folder;
     }
 
@@ -41,6 +42,7 @@ public class BankMatchingTests
         2026-11-05,"CHAIRS, INC",-452.00
         11/12/2026,Deposit Acme,"1,500.00"
         2026-11-21,Internet,-79.50
+        2026-11-14,Cash sale,65.00
         ,Closing balance,968.50
         """;
 
@@ -55,9 +57,9 @@ public class BankMatchingTests
         window.UpdateLayout();
 
         Assert.True(page.HasStatement);
-        Assert.Equal(["CHAIRS, INC", "Deposit Acme", "Internet"], page.BankLines.Select(r => r.Description));
-        Assert.Equal(["Suggested", "Suggested", "Unmatched"], page.BankLines.Select(r => r.Status));
-        Assert.Equal(("0", "3", "3"), (page.MatchedCountText, page.UnmatchedBankCountText, page.UnmatchedBookCountText));
+        Assert.Equal(["CHAIRS, INC", "Deposit Acme", "Cash sale", "Internet"], page.BankLines.Select(r => r.Description));
+        Assert.Equal(["Suggested", "Suggested", "Suggested", "Unmatched"], page.BankLines.Select(r => r.Status));
+        Assert.Equal(("0", "4", "4"), (page.MatchedCountText, page.UnmatchedBankCountText, page.UnmatchedBookCountText));
         var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
         Assert.Contains("Office chairs · Nov 3, 2026 · -$452.00", shown);
         var cells = window.GetVisualDescendants().OfType<DravonexTableCell>().Where(c => c.IsEffectivelyVisible).Take(6).Select(c => c.ColumnWidth);
@@ -65,8 +67,8 @@ public class BankMatchingTests
 
         page.AcceptCandidateCommand.Execute(page.BankLines[0]);
         page.AcceptCandidateCommand.Execute(page.BankLines[1]);
-        Assert.Equal(("2", "$0.00", "1"), (page.MatchedCountText, page.DifferenceText, page.UnmatchedBookCountText));
-        Assert.Equal(["Expense:EXP-002"], page.MissingRecords.Select(r => r.Transaction.Id));
+        Assert.Equal(("2", "$0.00", "2"), (page.MatchedCountText, page.DifferenceText, page.UnmatchedBookCountText));
+        Assert.Equal(["Revenue:REV-001", "Expense:EXP-002"], page.MissingRecords.Select(r => r.Transaction.Id));
 
         page.UnlinkCommand.Execute(page.BankLines[0]);
         Assert.Equal(("1", "Suggested"), (page.MatchedCountText, page.BankLines[0].Status));
@@ -84,11 +86,11 @@ public class BankMatchingTests
         Modals.Import(path);
 
         // Internet is 50 cents off: no suggestion; chosen by hand, the difference shows it.
-        var internet = page.BankLines[2];
+        var internet = page.BankLines[3];
         page.ShowCandidateMatchesCommand.Execute(internet);
         Assert.Equal(["Internet", "Office chairs"], Modals.Candidates.Select(c => c.Record.Description));
         Modals.ChooseCommand.Execute(Modals.Candidates[0]);
-        Assert.Equal(("Matched", "$0.50"), (page.BankLines[2].Status, page.DifferenceText));
+        Assert.Equal(("Matched", "$0.50"), (page.BankLines[3].Status, page.DifferenceText));
 
         page.IgnoreLineCommand.Execute(page.BankLines[0]);
         Assert.Equal(("Ignored", false, true), (page.BankLines[0].Status, page.BankLines[0].CanAccept, page.BankLines[0].CanRestore));
@@ -97,16 +99,16 @@ public class BankMatchingTests
 
         // The same statement again: every line flagged, the book records already suggested stay with the first lines.
         Modals.Import(path);
-        Assert.Equal(6, page.BankLines.Count);
-        Assert.All(App.CompanyManager.CompanyData!.BankLines.Skip(3), l => Assert.True(l.IsPossibleDuplicate));
-        Assert.Equal(2, page.BankLines.Count(r => r.Status == "Suggested"));
+        Assert.Equal(8, page.BankLines.Count);
+        Assert.All(App.CompanyManager.CompanyData!.BankLines.Skip(4), l => Assert.True(l.IsPossibleDuplicate));
+        Assert.Equal(3, page.BankLines.Count(r => r.Status == "Suggested"));
 
         Modals.OpenFilter(Modals.BankLineFilter);
         Modals.FilterStatus = "Possible duplicate";
         Modals.ApplyFilterCommand.Execute(null);
-        Assert.Equal((3, 1), (page.BankLines.Count, page.BankLinesFilterCount));
+        Assert.Equal((4, 1), (page.BankLines.Count, page.BankLinesFilterCount));
         page.ClearBankLinesFiltersCommand.Execute(null);
-        Assert.Equal(6, page.BankLines.Count);
+        Assert.Equal(8, page.BankLines.Count);
     }
 
     [AvaloniaFact]

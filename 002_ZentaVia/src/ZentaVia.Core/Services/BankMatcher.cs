@@ -16,6 +16,11 @@ public static class BankMatcher
         {
             Id = "Expense:" + e.Id, Date = e.Date, Description = e.Description == "" ? e.Payee : e.Description, Amount = -e.Total
         }).ToList();
+        // Revenue for an invoice came in as the invoice's payments, which are records of their own.
+        records.AddRange(data.Revenues.Where(r => !r.IsPendingAcceptance && r.InvoiceId == null).Select(r => new BookRecord
+        {
+            Id = "Revenue:" + r.Id, Date = r.Date, Description = r.Description, Amount = r.Total
+        }));
         records.AddRange(data.Invoices.SelectMany(i => i.Payments.Select((p, n) => new BookRecord
         {
             Id = $"InvoicePayment:{i.Id}#{n}", Date = p.Date, Description = $"Payment of {i.Id}", Amount = p.Amount
