@@ -39,6 +39,7 @@ public partial class App : Application
     public static IUpdateService UpdateService { get; } = new VelopackUpdateService(ErrorLogger);
 
     public static UpdateViewModel UpdateViewModel { get; } = new(UpdateService);
+
     public static BankMatchModalsViewModel BankMatchModalsViewModel { get; } = new();
 
     public static BankLinesTableColumnWidths BankLinesColumnWidths { get; } = new();

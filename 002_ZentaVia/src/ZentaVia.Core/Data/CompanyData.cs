@@ -42,6 +42,7 @@ public class CompanyData
     public List<InvoiceTemplate> InvoiceTemplates { get; set; } = [];
 
     public List<Quote> Quotes { get; set; } = [];
+
     public List<BankStatementLine> BankLines { get; set; } = [];
 
     public List<Employee> Employees { get; set; } = [];
