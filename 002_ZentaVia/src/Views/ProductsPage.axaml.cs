@@ -17,6 +17,12 @@ namespace ZentaVia.Views;
 
 public partial class ProductsPage : UserControl
 {
+    public ProductsPage()
+    {
+        InitializeComponent();
+        Rows.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ProductViewModel>((_, _) => BuildProductRow(null!));
+    }
+
     private void OnRowCheckBoxClick(object? sender, RoutedEventArgs e)
     {
         if (sender is not CheckBox cb || cb.DataContext is not ProductViewModel item)

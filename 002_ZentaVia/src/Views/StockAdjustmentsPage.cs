@@ -14,6 +14,8 @@ namespace ZentaVia.Views;
 /// </summary>
 public partial class StockAdjustmentsPage : UserControl
 {
+    public StockAdjustmentsPage() => InitializeComponent();
+
     /// <summary>
     /// Builds a single row of the adjustments table.
     /// </summary>
@@ -31,7 +33,7 @@ public partial class StockAdjustmentsPage : UserControl
         row.Child = cells;
 
         // Date and time
-        var dateCell = CreateCell("DateColumn", "IsDateColumnVisible");
+        var dateCell = CreateCell("Date", "ShowDateColumn");
         cells.Children.Add(dateCell);
         var dateStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var dateText = CreateText("DateFormatted", 14, "TextPrimaryBrush");
@@ -40,7 +42,7 @@ public partial class StockAdjustmentsPage : UserControl
         dateCell.CellContent = dateStack;
 
         // Reference
-        var referenceCell = CreateCell("ReferenceColumn", "IsReferenceColumnVisible");
+        var referenceCell = CreateCell("Reference", "ShowReferenceColumn");
         cells.Children.Add(referenceCell);
         var referenceText = CreateText("Reference", 13, "TextPrimaryBrush");
         referenceText.FontFamily = new FontFamily("Consolas, monospace");
@@ -49,7 +51,7 @@ public partial class StockAdjustmentsPage : UserControl
         referenceCell.CellContent = referenceText;
 
         // Item
-        var itemCell = CreateCell("ItemColumn", "IsItemColumnVisible");
+        var itemCell = CreateCell("Product", "ShowProductColumn");
         cells.Children.Add(itemCell);
         var itemStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var itemName = CreateText("ItemName", 14, "TextPrimaryBrush");
@@ -60,12 +62,12 @@ public partial class StockAdjustmentsPage : UserControl
         itemCell.CellContent = itemStack;
 
         // Location
-        var locationCell = CreateCell("LocationColumn", "IsLocationColumnVisible");
+        var locationCell = CreateCell("Location", "ShowLocationColumn");
         locationCell.Bind(DravonexTableCell.TextProperty, new Binding("LocationName"));
         cells.Children.Add(locationCell);
 
         // Change in quantity
-        var changeCell = CreateCell("ChangeInQuantityColumn", "IsChangeInQuantityColumnVisible");
+        var changeCell = CreateCell("Adjustment", "ShowAdjustmentColumn");
         cells.Children.Add(changeCell);
         var changeText = new TextBlock
         {
@@ -78,19 +80,24 @@ public partial class StockAdjustmentsPage : UserControl
         changeText.Bind(TextBlock.ForegroundProperty, new Binding("ChangeInQuantityColor"));
         changeCell.CellContent = changeText;
 
+        // Previous quantity
+        var previousQuantityCell = CreateCell("Previous", "ShowPreviousColumn");
+        previousQuantityCell.Bind(DravonexTableCell.TextProperty, new Binding("PreviousQuantityDisplay"));
+        cells.Children.Add(previousQuantityCell);
+
         // New quantity
-        var newQuantityCell = CreateCell("NewQuantityColumn", "IsNewQuantityColumnVisible");
+        var newQuantityCell = CreateCell("New", "ShowNewColumn");
         newQuantityCell.Bind(DravonexTableCell.TextProperty, new Binding("NewQuantityDisplay"));
         cells.Children.Add(newQuantityCell);
 
         // Reason
-        var reasonsCell = CreateCell("ReasonsColumn", "IsReasonsColumnVisible");
+        var reasonsCell = CreateCell("Reason", "ShowReasonColumn");
         reasonsCell.Bind(DravonexTableCell.TextProperty, new Binding("Reason"));
         cells.Children.Add(reasonsCell);
 
         // Actions
         var actionsCell = new DravonexTableCell { ShowSeparator = false };
-        actionsCell.Bind(DravonexTableCell.ColumnWidthProperty, CreatePageBinding("ColumnWidths.ActionsColumn"));
+        actionsCell.Bind(DravonexTableCell.ColumnWidthProperty, CreatePageBinding(ColumnWidthsPath + ".Actions"));
         cells.Children.Add(actionsCell);
         var actions = new StackPanel
         {
@@ -122,7 +129,7 @@ public partial class StockAdjustmentsPage : UserControl
     private static DravonexTableCell CreateCell(string widthName, string visibilityName)
     {
         var cell = new DravonexTableCell();
-        cell.Bind(DravonexTableCell.ColumnWidthProperty, CreatePageBinding("ColumnWidths." + widthName));
+        cell.Bind(DravonexTableCell.ColumnWidthProperty, CreatePageBinding(ColumnWidthsPath + "." + widthName));
         cell.Bind(DravonexTableCell.IsColumnVisibleProperty, CreatePageBinding(visibilityName));
         return cell;
     }

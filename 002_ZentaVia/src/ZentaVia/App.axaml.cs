@@ -52,6 +52,16 @@ public partial class App : Application
 
     public static UpdateEmailModalViewModel UpdateEmailModalViewModel { get; } = new();
 
+    public static ProductModalsViewModel ProductModalsViewModel { get; } = new();
+
+    public static StockAdjustmentsModalsViewModel StockAdjustmentsModalsViewModel { get; } = new();
+
+    public static ProductsTableColumnWidths ProductsColumnWidths { get; } = new();
+
+    public static StockLevelsTableColumnWidths StockLevelsColumnWidths { get; } = new();
+
+    public static StockAdjustmentsTableColumnWidths StockAdjustmentsColumnWidths { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

@@ -46,4 +46,27 @@ public static class StockLevels
         : available <= product.ReorderPoint ? "Low Stock"
         : product.OverstockLevel > 0 && available > product.OverstockLevel ? "Overstock"
         : "In Stock";
+
+    /// <summary>The location with this name, added to the company's locations when new ("Main Location" when blank).</summary>
+    public static Location LocationNamed(CompanyData data, string? name)
+    {
+        name = string.IsNullOrWhiteSpace(name) ? "Main Location" : name.Trim();
+        if (data.Locations.FirstOrDefault(l => l.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) is { } location)
+            return location;
+        location = new Location { Id = new IdGenerator(data).NextLocationId(), Name = name };
+        data.Locations.Add(location);
+        return location;
+    }
+
+    /// <summary>The category with this name, added when new; none when blank.</summary>
+    public static Category? CategoryNamed(CompanyData data, string? name)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+            return null;
+        if (data.Categories.FirstOrDefault(c => c.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase)) is { } category)
+            return category;
+        category = new Category { Id = new IdGenerator(data).NextCategoryId(), Name = name.Trim() };
+        data.Categories.Add(category);
+        return category;
+    }
 }

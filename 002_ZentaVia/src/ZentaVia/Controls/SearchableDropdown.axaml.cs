@@ -135,10 +135,10 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
             var item = values[0];
             var memberPath = values[1] as string;
 
-            if (item == null || string.IsNullOrEmpty(memberPath))
+            if (item == null)
                 return string.Empty;
 
-            var value = GetPropertyValue(item, memberPath);
+            var value = string.IsNullOrEmpty(memberPath) ? item.ToString() : GetPropertyValue(item, memberPath);
             return value ?? string.Empty;
         }
 

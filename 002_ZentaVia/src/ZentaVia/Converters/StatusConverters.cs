@@ -5,7 +5,7 @@ using Avalonia.Media;
 namespace ZentaVia.Converters;
 
 /// <summary>The colours of a status badge, by the status text.</summary>
-public static class StatusConverters
+public static partial class StatusConverters
 {
     public static readonly IValueConverter TransactionStatusBackground = new FuncValueConverter<string?, IBrush?>(s => Brush(Tone(s) + "LightBrush"));
 
@@ -20,6 +20,13 @@ public static class StatusConverters
         _ => "Primary"
     };
 
-    private static IBrush? Brush(string key) =>
+    /// <summary>The theme brush with this key.</summary>
+    public static IBrush? Brush(string key) =>
         Application.Current?.TryGetResource(key, Application.Current.ActualThemeVariant, out var brush) == true ? brush as IBrush : null;
+
+    public static readonly IValueConverter ItemTypeBadgeBackground =
+        new FuncValueConverter<string?, IBrush?>(type => Brush(type == "Service" ? "InfoLightBrush" : "PrimaryLightBrush"));
+
+    public static readonly IValueConverter ItemTypeBadgeForeground =
+        new FuncValueConverter<string?, IBrush?>(type => Brush(type == "Service" ? "InfoTextBrush" : "PrimaryBrush"));
 }

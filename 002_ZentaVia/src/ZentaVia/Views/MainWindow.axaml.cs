@@ -26,6 +26,9 @@ public partial class MainWindow : Window
         ("Assets", () => new AssetsPage { DataContext = new AssetsPageViewModel() }),
         ("Suppliers", () => new SuppliersPage { DataContext = new SuppliersPageViewModel() }),
         ("Bank Matching", () => new BankMatchingPage { DataContext = new BankMatchingPageViewModel() }),
+        ("Products", () => new ProductsPage { DataContext = new ProductsPageViewModel() }),
+        ("Stock Levels", () => new StockLevelsPage { DataContext = new StockLevelsViewModel() }),
+        ("Stock Adjustments", () => new StockAdjustmentsPage { DataContext = new StockAdjustmentsPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -40,6 +43,8 @@ public partial class MainWindow : Window
         () => new SwitchAccountModal { DataContext = App.SwitchAccountModalViewModel },
         () => new UpdateEmailModal { DataContext = App.UpdateEmailModalViewModel },
         () => new BankMatchModals { DataContext = App.BankMatchModalsViewModel },
+        () => new ProductModals { DataContext = App.ProductModalsViewModel },
+        () => new StockAdjustmentsModals { DataContext = App.StockAdjustmentsModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
     ];
@@ -52,14 +57,11 @@ public partial class MainWindow : Window
     public MainWindow(string? companyFile)
     {
         InitializeComponent();
-        foreach (var (title, create) in Pages)
+        _current = this;
+        foreach (var (title, _) in Pages)
         {
             var button = new Button { Content = title.Translate(), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch, Classes = { "ghost" } };
-            button.Click += (_, _) =>
-            {
-                App.UndoRedoManager.CurrentPage = title;
-                ShowPage(create());
-            };
+            button.Click += (_, _) => Navigate(title);
             Navigation.Children.Add(button);
         }
         UpdatePanel.DataContext = App.UpdateViewModel;
@@ -94,6 +96,17 @@ public partial class MainWindow : Window
 
     private void ShowAccount() =>
         SwitchAccountButton.Content = AuthService.Instance.AccountName is { } name ? "Account: {0}".TranslateFormat(name) : "Sign in".Translate();
+
+    private static MainWindow? _current;
+
+    /// <summary>Shows the page with this title (a page's link to another page).</summary>
+    public static void Navigate(string title)
+    {
+        if (_current == null || Array.Find(Pages, p => p.Title == title).Create is not { } create)
+            return;
+        App.UndoRedoManager.CurrentPage = title;
+        _current.ShowPage(create());
+    }
 
     private void ShowCompany()
     {

@@ -23,6 +23,7 @@ public partial class StockLevelsPage : UserControl
     public StockLevelsPage()
     {
         InitializeComponent();
+        LocalizationManager.Instance.LanguageChanged += OnLanguageChangedDebounced;
         Unloaded += (_, _) => LocalizationManager.Instance.LanguageChanged -= OnLanguageChangedDebounced;
     }
 
@@ -84,6 +85,7 @@ public partial class StockLevelsPage : UserControl
         table.Bind(DravonexTable.ItemsSourceProperty, new Binding("PaginatedItems"));
         table.Bind(DravonexTable.SearchQueryProperty, new Binding("SearchQuery") { Mode = BindingMode.TwoWay });
         SetLocalized(table, DravonexTable.SearchPlaceholderProperty, "Search inventory...");
+        table.ShowFilterButton = false;
         table.Bind(DravonexTable.FilterCommandProperty, new Binding("OpenFilterModalCommand"));
         table.Bind(DravonexTable.FilterCountProperty, new Binding("ActiveFilterCount"));
         table.Bind(DravonexTable.ClearFiltersCommandProperty, new Binding("ClearFiltersCommand"));
@@ -131,7 +133,7 @@ public partial class StockLevelsPage : UserControl
         // Table rows
         var rows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<StockLevelDisplayItem>((_, _) => CreateRowTemplate())
+            ItemTemplate = new FuncDataTemplate<StockLevelDisplayItem>((_, _) => CreateLocationRow())
         };
         rows.Classes.Add("table-rows");
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("PaginatedItems"));
@@ -200,7 +202,7 @@ public partial class StockLevelsPage : UserControl
         header.Bind(DravonexTableHeader.IsColumnVisibleProperty, new Binding(visibilityPath));
         header.Bind(DravonexTableHeader.SortColumnProperty, new Binding("SortColumn"));
         header.Bind(DravonexTableHeader.SortDirectionProperty, new Binding("SortDirection"));
-        header.Bind(DravonexTableHeader.SortCommandProperty, new Binding("SortByCommand"));
+        header.Bind(DravonexTableHeader.SortCommandProperty, new Binding("SortCommand"));
         header.Bind(DravonexTableHeader.ColumnWidthsProperty, new Binding("ColumnWidths"));
         return header;
     }

@@ -1,5 +1,4 @@
 using ZentaVia.Controls.DravonexTable;
-using ZentaVia.Core.Localization;
 using ZentaVia.Localization;
 using ZentaVia.ViewModels;
 using Avalonia;
@@ -20,14 +19,6 @@ public partial class StockLevelsPage : UserControl
 {
     private const string AdjustStockIcon = "M3 17v2h6v-2H3zM3 5v2h10V5H3zm10 16v-2h8v-2h-8v-2h-2v6h2zM7 9v2H3v2h4v2h2V9H7zm14 4v-2H11v2h10zm-6-4h2V7h4V5h-4V3h-2v6z";
     private const string TransferStockIcon = "M6.99 11L3 15l3.99 4v-3H14v-2H6.99v-3zM21 9l-3.99-4v3H10v2h7.01v3L21 9z";
-
-    /// <summary>
-    /// Initializes a new instance of the <see cref="StockLevelsPage"/> class.
-    /// </summary>
-    public StockLevelsPage()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Template for an indented stock row shown beneath its parent in the tree grid.
@@ -67,6 +58,7 @@ public partial class StockLevelsPage : UserControl
         nameCell.CellContent = namePanel;
         cells.Children.Add(nameCell);
 
+        cells.Children.Add(CreateTextCell("Sku", "SkuColumn", "ShowSkuColumn"));
         cells.Children.Add(CreateTextCell("CategoryName", "CategoryColumn", "ShowCategoryColumn"));
         cells.Children.Add(CreateTextCell("LocationName", "LocationColumn", "ShowLocationColumn"));
 

@@ -89,14 +89,14 @@ public partial class StockAdjustmentsPage : UserControl
         SetLocalized(table, DravonexTable.AddButtonTextProperty, "New Adjustment");
         SetLocalized(table, DravonexTable.AddButtonTooltipProperty, "New Adjustment");
         BindTo(table, DravonexTable.ColumnWidthsManagerProperty, ColumnWidthsPath);
-        BindTo(table, DravonexTable.CurrentPageProperty, "AdjustmentCurrentPage", BindingMode.TwoWay);
-        BindTo(table, DravonexTable.TotalPagesProperty, "AdjustmentTotalPages");
-        BindTo(table, DravonexTable.PageSizeProperty, "AdjustmentPageSize", BindingMode.TwoWay);
-        BindTo(table, DravonexTable.PaginationTextProperty, "TablePaginationText");
+        BindTo(table, DravonexTable.CurrentPageProperty, "CurrentPage", BindingMode.TwoWay);
+        BindTo(table, DravonexTable.TotalPagesProperty, "TotalPages");
+        BindTo(table, DravonexTable.PageSizeProperty, "PageSize", BindingMode.TwoWay);
+        BindTo(table, DravonexTable.PaginationTextProperty, "PaginationText");
         BindTo(table, DravonexTable.GoToPageCommandProperty, "GoToPageCommand");
         BindTo(table, DravonexTable.GoToPreviousPageCommandProperty, "GoToPreviousPageCommand");
         BindTo(table, DravonexTable.GoToNextPageCommandProperty, "GoToNextPageCommand");
-        BindTo(table, DravonexTable.ToggleColumnMenuCommandProperty, "ToggleStockAdjustmentsColumnMenuCommand");
+        BindTo(table, DravonexTable.ToggleColumnMenuCommandProperty, "ToggleColumnMenuCommand");
         table.EmptyIcon = AdjustmentsIcon;
         SetLocalized(table, DravonexTable.EmptyTitleProperty, "No adjustments found");
         SetLocalized(table, DravonexTable.EmptyMessageProperty, "Stock adjustments will appear here when you add, remove, or set inventory quantities.");
@@ -125,7 +125,7 @@ public partial class StockAdjustmentsPage : UserControl
         var rows = new ItemsControl();
         rows.Classes.Add("table-rows");
         BindTo(rows, ItemsControl.ItemsSourceProperty, "Adjustments");
-        rows.ItemTemplate = new FuncDataTemplate<StockAdjustmentDisplayItem>((_, _) => CreateAdjustmentRow());
+        rows.ItemTemplate = new FuncDataTemplate<StockAdjustmentDisplayItem>((_, _) => BuildAdjustmentRow(null!));
         table.RowsContent = rows;
 
         return table;
@@ -138,7 +138,7 @@ public partial class StockAdjustmentsPage : UserControl
         BindTo(menu, ColumnVisibilityMenu.MenuXProperty, ColumnWidthsPath + ".ColumnMenuX");
         BindTo(menu, ColumnVisibilityMenu.MenuYProperty, ColumnWidthsPath + ".ColumnMenuY");
         BindTo(menu, ColumnVisibilityMenu.CloseCommandProperty, "CloseColumnMenuCommand");
-        BindTo(menu, ColumnVisibilityMenu.ResetCommandProperty, "ResetColumnsCommand");
+        BindTo(menu, ColumnVisibilityMenu.ResetCommandProperty, "ResetColumnVisibilityCommand");
 
         var toggles = new StackPanel { Spacing = 4 };
         toggles.Children.Add(CreateColumnToggle("Date", "ShowDateColumn"));
@@ -172,9 +172,9 @@ public partial class StockAdjustmentsPage : UserControl
         header.SortProperty = columnName;
         BindTo(header, DravonexTableHeader.ColumnWidthProperty, ColumnWidthsPath + "." + widthProperty);
         BindTo(header, DravonexTableHeader.IsColumnVisibleProperty, visibilityPath);
-        BindTo(header, DravonexTableHeader.SortColumnProperty, "StockAdjustmentSortColumn");
-        BindTo(header, DravonexTableHeader.SortDirectionProperty, "StockAdjustmentSortDirection");
-        BindTo(header, DravonexTableHeader.SortCommandProperty, "SortStockAdjustmentsCommand");
+        BindTo(header, DravonexTableHeader.SortColumnProperty, "SortColumn");
+        BindTo(header, DravonexTableHeader.SortDirectionProperty, "SortDirection");
+        BindTo(header, DravonexTableHeader.SortCommandProperty, "SortCommand");
         BindTo(header, DravonexTableHeader.ColumnWidthsProperty, ColumnWidthsPath);
         return header;
     }
