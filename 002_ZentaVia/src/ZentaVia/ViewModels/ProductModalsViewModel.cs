@@ -99,13 +99,12 @@ public partial class ProductModalsViewModel : ViewModelBase
             var before = product.Clone();
             values.Id = product.Id;
             Copy(values, product);
-            Record($"Edit product '{product.Name}'", () => Copy(before, product), () => Copy(values, product));
+            RecordChange($"Edit product '{product.Name}'", () => Copy(before, product), () => Copy(values, product), Changed);
         }
         else
         {
             values.Id = new IdGenerator(data).NextProductId();
-            data.Products.Add(values);
-            Record($"Add product '{values.Name}'", () => RecordLists.RemoveRecord(data.Products, values), () => RecordLists.RestoreRecord(data.Products, values));
+            AddRecord(data.Products, values, $"Add product '{values.Name}'", Changed);
         }
         IsModalOpen = false;
     }
@@ -116,10 +115,8 @@ public partial class ProductModalsViewModel : ViewModelBase
         {
             if (Data is not { } data || data.Products.FirstOrDefault(p => p.Id == id) is not { } product)
                 return;
-            if (!await ConfirmDeleteAsync("Delete Product".Translate(), "Are you sure you want to delete this product?\n\n{0}".TranslateFormat(product.Name)))
-                return;
-            RecordLists.RemoveRecord(data.Products, product);
-            Record($"Delete product '{product.Name}'", () => RecordLists.RestoreRecord(data.Products, product), () => RecordLists.RemoveRecord(data.Products, product));
+            await DeleteRecordAsync(data.Products, product, "Delete Product".Translate(),
+                "Are you sure you want to delete this product?\n\n{0}".TranslateFormat(product.Name), $"Delete product '{product.Name}'", Changed);
         }
         catch (Exception ex)
         {
@@ -150,15 +147,5 @@ public partial class ProductModalsViewModel : ViewModelBase
         (to.UnitPrice, to.CostPrice, to.ReorderPoint, to.OverstockLevel, to.Stock) = (from.UnitPrice, from.CostPrice, from.ReorderPoint, from.OverstockLevel, from.Stock.ToList());
     }
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Changed()
-        {
-            data?.MarkAsModified();
-            ProductsChanged?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
-        Changed();
-    }
+    private void Changed() => ProductsChanged?.Invoke(this, EventArgs.Empty);
 }

@@ -145,9 +145,9 @@ public partial class StockAdjustmentsModalsViewModel : ViewModelBase
             added.Add(Adjust(data, item.Product, item.LocationId, Enum.Parse<StockAdjustmentType>(SelectedAdjustmentType!), quantity!.Value,
                 ReferenceNumber.Trim(), AdjustmentReason.Trim()));
         }
-        Record($"Adjust stock of '{item.Product.Name}'",
+        RecordChange($"Adjust stock of '{item.Product.Name}'",
             () => added.ForEach(a => RecordLists.RemoveRecord(data.StockAdjustments, a)),
-            () => added.ForEach(a => RecordLists.RestoreRecord(data.StockAdjustments, a)));
+            () => added.ForEach(a => RecordLists.RestoreRecord(data.StockAdjustments, a)), Changed);
         IsAddModalOpen = false;
     }
 
@@ -181,11 +181,8 @@ public partial class StockAdjustmentsModalsViewModel : ViewModelBase
         {
             if (Data is not { } data || data.StockAdjustments.FirstOrDefault(a => a.Id == id) is not { } adjustment)
                 return;
-            if (!await ConfirmDeleteAsync("Delete Adjustment".Translate(), "Are you sure you want to delete this stock adjustment?\n\n{0}".TranslateFormat(adjustment.Id)))
-                return;
-            RecordLists.RemoveRecord(data.StockAdjustments, adjustment);
-            Record($"Delete stock adjustment '{adjustment.Id}'", () => RecordLists.RestoreRecord(data.StockAdjustments, adjustment),
-                () => RecordLists.RemoveRecord(data.StockAdjustments, adjustment));
+            await DeleteRecordAsync(data.StockAdjustments, adjustment, "Delete Adjustment".Translate(),
+                "Are you sure you want to delete this stock adjustment?\n\n{0}".TranslateFormat(adjustment.Id), $"Delete stock adjustment '{adjustment.Id}'", Changed);
         }
         catch (Exception ex)
         {
@@ -229,15 +226,5 @@ public partial class StockAdjustmentsModalsViewModel : ViewModelBase
 
     private static CompanyData? Data => App.CompanyManager.CompanyData;
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Changed()
-        {
-            data?.MarkAsModified();
-            AdjustmentsChanged?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
-        Changed();
-    }
+    private void Changed() => AdjustmentsChanged?.Invoke(this, EventArgs.Empty);
 }
