@@ -1,5 +1,6 @@
 using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Assets;
+using ZentaVia.Core.Models.Rentals;
 using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Quotes;
@@ -20,6 +21,10 @@ public class CompanyData
     public List<Customer> Customers { get; set; } = [];
 
     public List<Supplier> Suppliers { get; set; } = [];
+
+    public List<RentalItem> RentalItems { get; set; } = [];
+
+    public List<RentalRecord> RentalRecords { get; set; } = [];
 
     public List<Expense> Expenses { get; set; } = [];
 

@@ -19,6 +19,10 @@ public class IdGenerator(CompanyData data)
 
     public string NextSupplierId() => Next("SUP", data.Suppliers.Select(s => s.Id));
 
+    public string NextRentalItemId() => Next("RNT", data.RentalItems.Select(r => r.Id));
+
+    public string NextRentalRecordId() => Next("RR", data.RentalRecords.Select(r => r.Id));
+
     public string NextExpenseId() => Next("EXP", data.Expenses.Select(e => e.Id));
 
     public string NextRecurringExpenseId() => Next("REC", data.RecurringExpenses.Select(r => r.Id));
