@@ -62,6 +62,14 @@ public partial class App : Application
 
     public static StockAdjustmentsTableColumnWidths StockAdjustmentsColumnWidths { get; } = new();
 
+    public static InvoiceModalsViewModel InvoiceModalsViewModel { get; } = new();
+
+    public static InvoiceTemplateDesignerViewModel InvoiceTemplateDesignerViewModel { get; } = new();
+
+    public static InvoicesTableColumnWidths InvoicesColumnWidths { get; } = new();
+
+    public static RecurringInvoicesColumnWidths RecurringInvoicesColumnWidths { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

@@ -6,6 +6,7 @@ namespace ZentaVia.Views
 	using Avalonia.Controls;
 	using Avalonia.Data;
 	using Avalonia.Data.Converters;
+	using Avalonia.Input;
 	using Avalonia.Layout;
 	using Avalonia.Markup.Xaml.MarkupExtensions;
 	using Avalonia.Media;
@@ -46,7 +47,7 @@ namespace ZentaVia.Views
 				FontWeight = FontWeight.Medium,
 			};
 			idCell.Bind(DravonexTableCell.TextProperty, new Binding("Id"));
-			BindColumn(idCell, "Id", "IsIdColumnVisible");
+			BindColumn(idCell, "Id", "ShowIdColumn");
 			cells.Children.Add(idCell);
 
 			// Customer with logo or initials
@@ -110,19 +111,19 @@ namespace ZentaVia.Views
 					},
 				},
 			};
-			BindColumn(customerCell, "Customer", "IsCustomerColumnVisible");
+			BindColumn(customerCell, "Customer", "ShowCustomerColumn");
 			cells.Children.Add(customerCell);
 
 			// Issue date
 			var dateCell = new DravonexTableCell();
 			dateCell.Bind(DravonexTableCell.TextProperty, new Binding("IssueDate"));
-			BindColumn(dateCell, "Date", "IsDateColumnVisible");
+			BindColumn(dateCell, "Date", "ShowDateColumn");
 			cells.Children.Add(dateCell);
 
 			// Due date
 			var dueDateCell = new DravonexTableCell();
 			dueDateCell.Bind(DravonexTableCell.TextProperty, new Binding("DueDate"));
-			BindColumn(dueDateCell, "DueDate", "IsDueDateColumnVisible");
+			BindColumn(dueDateCell, "DueDate", "ShowDueDateColumn");
 			cells.Children.Add(dueDateCell);
 
 			// Total
@@ -131,7 +132,7 @@ namespace ZentaVia.Views
 				FontWeight = FontWeight.Medium,
 			};
 			totalCell.Bind(DravonexTableCell.TextProperty, new Binding("Total"));
-			BindColumn(totalCell, "Total", "IsTotalColumnVisible");
+			BindColumn(totalCell, "Total", "ShowTotalColumn");
 			cells.Children.Add(totalCell);
 
 			// Status badge
@@ -166,7 +167,7 @@ namespace ZentaVia.Views
 			{
 				CellContent = statusBadge,
 			};
-			BindColumn(statusCell, "Status", "IsStatusColumnVisible");
+			BindColumn(statusCell, "Status", "ShowStatusColumn");
 			cells.Children.Add(statusCell);
 
 			// Actions

@@ -29,6 +29,7 @@ public partial class MainWindow : Window
         ("Products", () => new ProductsPage { DataContext = new ProductsPageViewModel() }),
         ("Stock Levels", () => new StockLevelsPage { DataContext = new StockLevelsViewModel() }),
         ("Stock Adjustments", () => new StockAdjustmentsPage { DataContext = new StockAdjustmentsPageViewModel() }),
+        ("Invoices", () => new InvoicesPage { DataContext = new InvoicesPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -45,6 +46,8 @@ public partial class MainWindow : Window
         () => new BankMatchModals { DataContext = App.BankMatchModalsViewModel },
         () => new ProductModals { DataContext = App.ProductModalsViewModel },
         () => new StockAdjustmentsModals { DataContext = App.StockAdjustmentsModalsViewModel },
+        () => new InvoiceModals { DataContext = App.InvoiceModalsViewModel },
+        () => new InvoiceTemplateDesignerModal { DataContext = App.InvoiceTemplateDesignerViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
     ];

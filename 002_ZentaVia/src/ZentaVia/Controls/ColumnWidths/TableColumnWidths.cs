@@ -72,6 +72,7 @@ public class SuppliersTableColumnWidths() : TableColumnWidths("Suppliers", new()
     public double TermsColumnWidth => Width("Terms");
     public double ActionsColumnWidth => Width("Actions");
 }
+
 /// <summary>Column widths of the Bank matching page's bank lines table.</summary>
 public class BankLinesTableColumnWidths() : TableColumnWidths("BankLines", new()
 {
@@ -95,4 +96,48 @@ public class MissingRecordsTableColumnWidths() : TableColumnWidths("MissingRecor
     public double DateColumnWidth => Width("Date");
     public double DescriptionColumnWidth => Width("Description");
     public double AmountColumnWidth => Width("Amount");
+}
+
+/// <summary>Column widths of the Invoices table, under the names its row binds.</summary>
+public class InvoicesTableColumnWidths() : TableColumnWidths("Invoices", new()
+{
+    ["Id"] = 110, ["Customer"] = 220, ["Date"] = 120, ["DueDate"] = 120, ["Total"] = 120, ["Status"] = 120, ["Actions"] = 280
+})
+{
+    public double Id => Width("Id");
+    public double Customer => Width("Customer");
+    public double Date => Width("Date");
+    public double DueDate => Width("DueDate");
+    public double Total => Width("Total");
+    public double Status => Width("Status");
+    public double Actions => Width("Actions");
+}
+
+/// <summary>Column widths of the recurring invoices table, under the names its row binds.</summary>
+public class RecurringInvoicesColumnWidths() : TableColumnWidths("RecurringInvoices", new()
+{
+    ["Header"] = 200, ["Date"] = 130, ["Customer"] = 200, ["Invoice"] = 130, ["Amount"] = 120, ["Actions"] = 130
+})
+{
+    public double HeaderWidth => Width("Header");
+    public double DateWidth => Width("Date");
+    public double CustomerWidth => Width("Customer");
+    public double InvoiceWidth => Width("Invoice");
+    public double AmountWidth => Width("Amount");
+    public double ActionsWidth => Width("Actions");
+}
+
+/// <summary>Column widths of the Quotes table.</summary>
+public class QuotesTableColumnWidths() : TableColumnWidths("Quotes", new()
+{
+    ["QuoteNumber"] = 110, ["Date"] = 120, ["Customer"] = 200, ["ValidUntil"] = 120, ["Total"] = 120, ["Status"] = 110, ["Actions"] = 300
+})
+{
+    public double QuoteNumberColumnWidth => Width("QuoteNumber");
+    public double DateColumnWidth => Width("Date");
+    public double CustomerColumnWidth => Width("Customer");
+    public double ValidUntilColumnWidth => Width("ValidUntil");
+    public double TotalColumnWidth => Width("Total");
+    public double StatusColumnWidth => Width("Status");
+    public double ActionsColumnWidth => Width("Actions");
 }

@@ -12,7 +12,7 @@ namespace ZentaVia.Views;
 
 public partial class InvoicesPage : UserControl
 {
-    private static object BuildInvoiceRow(IServiceProvider serviceProvider)
+    private static object BuildRecurringInvoiceRow(IServiceProvider serviceProvider)
     {
         var row = new Border
         {

@@ -1,0 +1,338 @@
+using Avalonia.Media.Imaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using ZentaVia.Core.Data;
+using ZentaVia.Core.Models.Common;
+using ZentaVia.Core.Models.Invoices;
+using ZentaVia.Core.Models.Telemetry;
+using ZentaVia.Core.Services;
+using ZentaVia.Localization;
+using ZentaVia.Services;
+
+namespace ZentaVia.ViewModels;
+
+/// <summary>One line of an invoice's history.</summary>
+public record InvoiceHistoryItem(DateTime Date, string Action, string Details)
+{
+    public string DateText => Date.ToString("MMM d, yyyy HH:mm");
+}
+
+/// <summary>
+/// The invoice modals shared by the Invoices and Quotes pages: the draft form (also for recurring invoices), the
+/// rendered view, e-mail sending, payments, refund, history, duplicate and delete. Every change is undoable and
+/// raises <see cref="InvoicesChanged"/>.
+/// </summary>
+public partial class InvoiceModalsViewModel : ViewModelBase
+{
+    public SalesFormViewModel Form { get; } = new();
+
+    public IReadOnlyList<RecurrenceFrequency> Frequencies { get; } = Enum.GetValues<RecurrenceFrequency>();
+
+    [ObservableProperty] private bool _isFormOpen;
+    [ObservableProperty] private bool _isRecurringForm;
+    [ObservableProperty] private string _formTitle = "";
+    [ObservableProperty] private string _recurringName = "";
+    [ObservableProperty] private RecurrenceFrequency _frequency = RecurrenceFrequency.Monthly;
+
+    [ObservableProperty] private bool _isViewOpen;
+    [ObservableProperty] private string _viewTitle = "";
+    [ObservableProperty] private Bitmap? _viewImage;
+    [ObservableProperty] private bool _canSendViewed;
+    [ObservableProperty] private string? _viewMessage;
+
+    [ObservableProperty] private bool _isPaymentOpen;
+    [ObservableProperty] private string _paymentTitle = "";
+    [ObservableProperty] private string _balanceText = "";
+    [ObservableProperty] private decimal _paymentAmount;
+    [ObservableProperty] private DateTime? _paymentDate;
+    [ObservableProperty] private string _paymentMethod = "";
+    [ObservableProperty] private string? _paymentError;
+
+    [ObservableProperty] private bool _isHistoryOpen;
+    [ObservableProperty] private string _historyTitle = "";
+    [ObservableProperty] private IReadOnlyList<InvoiceHistoryItem> _historyItems = [];
+
+    private Invoice? _editing;
+    private string? _viewedId;
+    private string? _paymentId;
+
+    public event EventHandler? InvoicesChanged;
+
+    /// <summary>Sending needs an e-mail server or pickup folder.</summary>
+    public bool CanSendEmails => EmailService.IsConfigured;
+
+    private static CompanyData? Data => App.CompanyManager.CompanyData;
+
+    public void OpenAddModal()
+    {
+        if (Data is not { } data)
+            return;
+        _editing = null;
+        (IsRecurringForm, FormTitle) = (false, "New Invoice".Translate());
+        Form.Load(data, "Issue date".Translate(), "Due date".Translate(), "", DateTime.Today, DateTime.Today.AddDays(30), [], 0, "");
+        IsFormOpen = true;
+    }
+
+    /// <summary>Opens a draft to continue it.</summary>
+    public void OpenEditModal(string id)
+    {
+        if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return;
+        _editing = invoice;
+        (IsRecurringForm, FormTitle) = (false, "Edit Invoice {0}".TranslateFormat(id));
+        Form.Load(data, "Issue date".Translate(), "Due date".Translate(), invoice.CustomerId, invoice.IssueDate, invoice.DueDate, invoice.LineItems, invoice.TaxRate, invoice.Notes);
+        IsFormOpen = true;
+    }
+
+    public void OpenAddRecurringModal()
+    {
+        if (Data is not { } data)
+            return;
+        _editing = null;
+        (IsRecurringForm, FormTitle, RecurringName, Frequency) = (true, "New Recurring Invoice".Translate(), "", RecurrenceFrequency.Monthly);
+        Form.Load(data, "First invoice".Translate(), "First due date".Translate(), "", DateTime.Today, DateTime.Today.AddDays(30), [], 0, "");
+        IsFormOpen = true;
+    }
+
+    [RelayCommand]
+    private void CloseForm() => IsFormOpen = false;
+
+    /// <summary>Saves the form as a draft (or a recurring invoice); refused while a required value is missing.</summary>
+    [RelayCommand]
+    private void Save() => SaveForm();
+
+    private Invoice? SaveForm()
+    {
+        if (Data is not { } data || !Form.Validate())
+            return null;
+        var (date, due) = (Form.Date!.Value.Date, Form.DueDate!.Value.Date);
+        if (IsRecurringForm)
+        {
+            var recurring = new RecurringInvoice
+            {
+                Id = new IdGenerator(data).NextRecurringInvoiceId(), Name = RecurringName.Trim(), CustomerId = Form.Customer!.Id,
+                LineItems = Form.ToLineItems(), TaxRate = Form.TaxRate, Frequency = Frequency, NextDate = date, PaymentTermsDays = (due - date).Days
+            };
+            if (recurring.Name.Length == 0)
+                recurring.Name = Form.Customer.Name;
+            data.RecurringInvoices.Add(recurring);
+            InvoiceRules.GenerateDue(data, DateTime.Today);
+            Record($"Add recurring invoice '{recurring.Name}'", () => RecordLists.RemoveRecord(data.RecurringInvoices, recurring), () => RecordLists.RestoreRecord(data.RecurringInvoices, recurring));
+            IsFormOpen = false;
+            return null;
+        }
+        void Fill(Invoice invoice) =>
+            (invoice.CustomerId, invoice.IssueDate, invoice.DueDate, invoice.LineItems, invoice.TaxRate, invoice.Notes) =
+            (Form.Customer!.Id, date, due, Form.ToLineItems(), Form.TaxRate, Form.Notes.Trim());
+        Invoice saved;
+        if (_editing is { } editing)
+        {
+            saved = Change(editing, $"Edit invoice {editing.Id}", invoice =>
+            {
+                Fill(invoice);
+                invoice.AddHistory("Edited");
+            });
+        }
+        else
+        {
+            saved = new Invoice { Id = new IdGenerator(data).NextInvoiceId(), CreatedAt = DateTime.Now };
+            Fill(saved);
+            saved.AddHistory("Created");
+            Add(saved);
+        }
+        IsFormOpen = false;
+        return saved;
+    }
+
+    /// <summary>Adds an invoice made elsewhere (a quote's conversion), undoably.</summary>
+    public void Add(Invoice invoice)
+    {
+        if (Data is not { } data)
+            return;
+        data.Invoices.Add(invoice);
+        Record($"Add invoice {invoice.Id}", () => RecordLists.RemoveRecord(data.Invoices, invoice), () => RecordLists.RestoreRecord(data.Invoices, invoice));
+    }
+
+    /// <summary>Shows the invoice drawn with its template.</summary>
+    public void OpenView(string id)
+    {
+        if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return;
+        _viewedId = id;
+        ShowImage("Invoice {0}".TranslateFormat(id), InvoiceRenderer.FromInvoice(data, invoice), InvoiceRules.TemplateFor(data, invoice));
+        CanSendViewed = invoice.Status is not (InvoiceStatus.Paid or InvoiceStatus.Refunded);
+    }
+
+    /// <summary>Shows the next invoice a recurring invoice will make.</summary>
+    public void OpenRecurringPreview(string id)
+    {
+        if (Data is not { } data || data.RecurringInvoices.FirstOrDefault(r => r.Id == id) is not { } recurring)
+            return;
+        _viewedId = null;
+        var next = InvoiceRules.FromRecurring(recurring, new IdGenerator(data).NextInvoiceId(), recurring.NextDate);
+        ShowImage("Next invoice of {0} on {1}".TranslateFormat(recurring.Name, DateFormatService.Format(recurring.NextDate)),
+            InvoiceRenderer.FromInvoice(data, next), InvoiceRules.TemplateFor(data, null));
+        CanSendViewed = false;
+    }
+
+    private void ShowImage(string title, InvoiceRenderer.Document document, InvoiceTemplate template)
+    {
+        ViewTitle = title;
+        ViewMessage = null;
+        ViewImage = new Bitmap(new MemoryStream(InvoiceRenderer.RenderPng(Data!, document, template, 1.5f)));
+        IsViewOpen = true;
+    }
+
+    [RelayCommand]
+    private void CloseView() => IsViewOpen = false;
+
+    [RelayCommand]
+    private async Task SendViewed()
+    {
+        if (_viewedId != null)
+            ViewMessage = await SendAsync(_viewedId) ?? "Invoice sent.".Translate();
+        if (Data?.Invoices.FirstOrDefault(i => i.Id == _viewedId) is { } invoice)
+            OpenView(invoice.Id);
+    }
+
+    /// <summary>E-mails the invoice as a PDF to its customer and marks it sent; the error message, or null.</summary>
+    public async Task<string?> SendAsync(string id)
+    {
+        if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return null;
+        if (!CanSendEmails)
+            return "E-mail is not set up.".Translate();
+        var customer = data.Customers.FirstOrDefault(c => c.Id == invoice.CustomerId);
+        if (string.IsNullOrWhiteSpace(customer?.Email))
+            return "The customer has no e-mail address.".Translate();
+        try
+        {
+            var company = data.Settings.Company;
+            var pdf = InvoiceRenderer.RenderPdf(data, InvoiceRenderer.FromInvoice(data, invoice), InvoiceRules.TemplateFor(data, invoice));
+            await EmailService.SendAsync(string.IsNullOrWhiteSpace(company.Email) ? "invoices@zentavia.local" : company.Email, customer.Email,
+                "Invoice {0} from {1}".TranslateFormat(invoice.Id, company.Name),
+                "Please find invoice {0} for {1} attached, due {2}.".TranslateFormat(invoice.Id, CurrencyInfo.FormatAmount(invoice.Balance, data.Settings.Localization.Currency), DateFormatService.Format(invoice.DueDate)),
+                $"{invoice.Id}.pdf", pdf);
+            Change(invoice, $"Send invoice {invoice.Id}", i => InvoiceRules.MarkSent(i, customer.Email));
+            return null;
+        }
+        catch (Exception ex)
+        {
+            App.ErrorLogger.LogError(ex, ErrorCategory.Network, "Invoice.Send");
+            return "The invoice could not be sent: {0}".TranslateFormat(ex.Message);
+        }
+    }
+
+    public void OpenPaymentModal(string id)
+    {
+        if (Data?.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return;
+        _paymentId = id;
+        PaymentTitle = "Record Payment for {0}".TranslateFormat(id);
+        BalanceText = "Balance owed: {0}".TranslateFormat(CurrencyInfo.FormatAmount(invoice.Balance, CurrencyService.CurrentCurrencyCode));
+        (PaymentAmount, PaymentDate, PaymentMethod, PaymentError) = (invoice.Balance, DateTime.Today, "", null);
+        IsPaymentOpen = true;
+    }
+
+    [RelayCommand]
+    private void ClosePayment() => IsPaymentOpen = false;
+
+    /// <summary>Records the payment; refused above the balance owed or at zero.</summary>
+    [RelayCommand]
+    private void SavePayment()
+    {
+        if (Data?.Invoices.FirstOrDefault(i => i.Id == _paymentId) is not { } invoice)
+            return;
+        PaymentError = InvoiceRules.PaymentError(invoice, PaymentAmount)?.Translate();
+        if (PaymentError != null)
+            return;
+        Change(invoice, $"Record payment on {invoice.Id}", i => InvoiceRules.RecordPayment(i, PaymentAmount, PaymentDate ?? DateTime.Today, PaymentMethod.Trim()));
+        IsPaymentOpen = false;
+    }
+
+    public void OpenHistoryModal(string id)
+    {
+        if (Data?.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return;
+        HistoryTitle = "History of {0}".TranslateFormat(id);
+        HistoryItems = invoice.History.OrderByDescending(h => h.Date).Select(h => new InvoiceHistoryItem(h.Date, h.Action.Translate(), h.Details)).ToList();
+        IsHistoryOpen = true;
+    }
+
+    [RelayCommand]
+    private void CloseHistory() => IsHistoryOpen = false;
+
+    public async Task RefundAsync(string id)
+    {
+        if (Data?.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice || !InvoiceRules.CanRefund(invoice))
+            return;
+        if (await App.ConfirmModalViewModel.ShowAsync("Refund Invoice".Translate(), "Refund the {0} paid on {1}?".TranslateFormat(
+                CurrencyInfo.FormatAmount(invoice.AmountPaid, CurrencyService.CurrentCurrencyCode), id), "Refund".Translate()))
+            Change(invoice, $"Refund invoice {id}", InvoiceRules.Refund);
+    }
+
+    public void Duplicate(string id)
+    {
+        if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return;
+        Add(InvoiceRules.Duplicate(invoice, new IdGenerator(data).NextInvoiceId(), DateTime.Today));
+    }
+
+    public async Task DeleteAsync(string id)
+    {
+        if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
+            return;
+        if (!await ConfirmDeleteAsync("Delete Invoice".Translate(), "Are you sure you want to delete invoice {0}?".TranslateFormat(id)))
+            return;
+        RecordLists.RemoveRecord(data.Invoices, invoice);
+        Record($"Delete invoice {id}", () => RecordLists.RestoreRecord(data.Invoices, invoice), () => RecordLists.RemoveRecord(data.Invoices, invoice));
+    }
+
+    public void TogglePause(string id)
+    {
+        if (Data?.RecurringInvoices.FirstOrDefault(r => r.Id == id) is not { } recurring)
+            return;
+        recurring.IsPaused = !recurring.IsPaused;
+        Record($"{(recurring.IsPaused ? "Pause" : "Resume")} recurring invoice '{recurring.Name}'",
+            () => recurring.IsPaused = !recurring.IsPaused, () => recurring.IsPaused = !recurring.IsPaused);
+    }
+
+    public async Task DeleteRecurringAsync(string id)
+    {
+        if (Data is not { } data || data.RecurringInvoices.FirstOrDefault(r => r.Id == id) is not { } recurring)
+            return;
+        if (!await ConfirmDeleteAsync("Delete Recurring Invoice".Translate(), "Stop and delete the recurring invoice '{0}'? Invoices it made stay.".TranslateFormat(recurring.Name)))
+            return;
+        RecordLists.RemoveRecord(data.RecurringInvoices, recurring);
+        Record($"Delete recurring invoice '{recurring.Name}'", () => RecordLists.RestoreRecord(data.RecurringInvoices, recurring), () => RecordLists.RemoveRecord(data.RecurringInvoices, recurring));
+    }
+
+    /// <summary>Applies a change to an invoice, recording the before and after copies for undo and redo.</summary>
+    private Invoice Change(Invoice invoice, string description, Action<Invoice> change)
+    {
+        var data = Data!;
+        var before = invoice.Clone();
+        change(invoice);
+        var after = invoice.Clone();
+        void Put(Invoice snapshot)
+        {
+            var index = data.Invoices.FindIndex(i => i.Id == snapshot.Id);
+            if (index >= 0)
+                data.Invoices[index] = snapshot.Clone();
+        }
+        Record(description, () => Put(before), () => Put(after));
+        return invoice;
+    }
+
+    private void Record(string description, Action undo, Action redo)
+    {
+        var data = Data;
+        void Changed()
+        {
+            data?.MarkAsModified();
+            InvoicesChanged?.Invoke(this, EventArgs.Empty);
+        }
+        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
+        Changed();
+    }
+}
