@@ -36,6 +36,8 @@ public partial class App : Application
 
     public static AssetsTableColumnWidths AssetsColumnWidths { get; } = new();
 
+    public static ViewModels.Dashboard.WidgetCatalogViewModel WidgetCatalogViewModel { get; } = new();
+
     public static IUpdateService UpdateService { get; } = new VelopackUpdateService(ErrorLogger);
 
     public static UpdateViewModel UpdateViewModel { get; } = new(UpdateService);

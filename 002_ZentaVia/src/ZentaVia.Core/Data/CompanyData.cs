@@ -1,6 +1,7 @@
 using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Assets;
 using ZentaVia.Core.Models.Rentals;
+using ZentaVia.Core.Models.Dashboard;
 using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Quotes;
@@ -60,6 +61,12 @@ public class CompanyData
 
     /// <summary>The rules that categorise new expenses (Settings).</summary>
     public List<CategoryRule> CategoryRules { get; set; } = [];
+
+    /// <summary>The dashboard's rows of widgets as last saved; null until the layout is first changed (the default shows).</summary>
+    public List<DashboardRowData>? DashboardLayout { get; set; }
+
+    /// <summary>A sample company to look around in: dashboard changes are not kept.</summary>
+    public bool IsSampleCompany { get; set; }
 
     /// <summary>Exchange rates fetched for this company, by <c>FROM>TO@yyyy-MM-dd</c>.</summary>
     public Dictionary<string, decimal> ExchangeRates { get; set; } = new();

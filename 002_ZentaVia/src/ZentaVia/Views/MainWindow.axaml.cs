@@ -7,7 +7,9 @@ using ZentaVia.Core.Models.Telemetry;
 using ZentaVia.Localization;
 using ZentaVia.Modals;
 using ZentaVia.Services;
+using ZentaVia.Controls.Dashboard;
 using ZentaVia.ViewModels;
+using ZentaVia.ViewModels.Dashboard;
 
 namespace ZentaVia.Views;
 
@@ -22,6 +24,7 @@ public partial class MainWindow : Window
     /// <summary>One entry per page in the build: its title and how to make its view with its view model.</summary>
     private static readonly (string Title, Func<Control> Create)[] Pages =
     [
+        ("Dashboard", () => new DashboardPage { DataContext = new DashboardPageViewModel() }),
         ("Customers", () => new CustomersPage { DataContext = new CustomersPageViewModel() }),
         ("Assets", () => new AssetsPage { DataContext = new AssetsPageViewModel() }),
         ("Suppliers", () => new SuppliersPage { DataContext = new SuppliersPageViewModel() }),
@@ -49,6 +52,7 @@ public partial class MainWindow : Window
         () => new InvoiceModals { DataContext = App.InvoiceModalsViewModel },
         () => new InvoiceTemplateDesignerModal { DataContext = App.InvoiceTemplateDesignerViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
+        () => new WidgetCatalogPanel { DataContext = App.WidgetCatalogViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
     ];
 
@@ -120,6 +124,8 @@ public partial class MainWindow : Window
         Title = data == null ? "ZentaVia" : $"{data.Settings.Company.Name} - ZentaVia";
         if (data == null)
             ShowPage(null);
+        else if (PageHost.Content == null)
+            Navigation.Children[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
     private void ShowPage(Control? page)

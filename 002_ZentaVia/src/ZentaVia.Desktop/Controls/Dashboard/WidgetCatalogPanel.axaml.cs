@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -16,6 +17,8 @@ public partial class WidgetCatalogPanel : UserControl
     public WidgetCatalogPanel()
     {
         InitializeComponent();
+        foreach (var list in new[] { StatCardList, ChartList, TableList, OtherList })
+            list.ItemTemplate = new FuncDataTemplate<CatalogItem>((_, _) => BuildCatalogItemButton());
     }
 
     /// <summary>

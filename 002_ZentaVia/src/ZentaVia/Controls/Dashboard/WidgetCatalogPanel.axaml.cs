@@ -7,8 +7,4 @@ namespace ZentaVia.Controls.Dashboard;
 
 public partial class WidgetCatalogPanel : UserControl
 {
-    public WidgetCatalogPanel()
-    {
-        InitializeComponent();
-    }
 }

@@ -684,7 +684,7 @@ namespace ZentaVia.Views
         private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, LocExtension text)
         {
             object? value = text.ProvideValue(null!);
-            if (value is IBinding binding)
+            if (value is BindingBase binding)
             {
                 target.Bind(property, binding);
             }

@@ -1,0 +1,187 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using ZentaVia.Core.Platform;
+using ZentaVia.Localization;
+using ZentaVia.Services;
+
+namespace ZentaVia.ViewModels.Dashboard;
+
+/// <summary>
+/// The dashboard: its layout of widgets computed for the chosen date range and chart type, the banners, and the
+/// chart right-click menu (save as image, export to Excel or Google Sheets).
+/// </summary>
+public partial class DashboardPageViewModel : ObservableObject
+{
+    private const string NewsletterDismissedKey = "Dashboard.NewsletterDismissed";
+    private const string ReviewDismissedKey = "Dashboard.ReviewDismissed";
+
+    public DashboardPageViewModel()
+    {
+        Layout = new DashboardLayoutViewModel(this);
+        Layout.Load();
+    }
+
+    public DashboardLayoutViewModel Layout { get; }
+
+    public IReadOnlyList<string> DateRangeOptions { get; } =
+        ["This Month", "Last Month", "Last 3 Months", "Last 6 Months", "This Year", "Last Year", "All Time"];
+
+    public IReadOnlyList<string> ChartTypeOptions { get; } = ["Column", "Line"];
+
+    [ObservableProperty]
+    private string _selectedDateRange = "This Year";
+
+    [ObservableProperty]
+    private string _selectedChartType = "Column";
+
+    [ObservableProperty]
+    private string? _selectedDateRangeDescription;
+
+    [ObservableProperty]
+    private bool _showNoDataMessage;
+
+    [ObservableProperty]
+    private bool _showQuestionBanner;
+
+    [ObservableProperty]
+    private string? _questionBannerMessage;
+
+    [ObservableProperty]
+    private bool _showNewsletterBanner;
+
+    [ObservableProperty]
+    private bool _showReviewBanner;
+
+    [ObservableProperty]
+    private bool _isChartContextMenuOpen;
+
+    [ObservableProperty]
+    private double _chartContextMenuX;
+
+    [ObservableProperty]
+    private double _chartContextMenuY;
+
+    public bool ShowChartResetZoom => false;
+
+    public bool ShowChartExportOptions => true;
+
+    public bool ShowGoogleSheetsExport => true;
+
+    public bool ShowSampleCompanyNotice => App.CompanyManager.CompanyData?.IsSampleCompany == true;
+
+    /// <summary>Asks the user where to save a file (title, suggested name, extension); set by the view.</summary>
+    public Func<string, string, string, Task<string?>>? PickSavePath { get; set; }
+
+    /// <summary>The chart the right-click menu was opened on.</summary>
+    public DashboardWidgetViewModel? ContextMenuWidget { get; private set; }
+
+    partial void OnSelectedDateRangeChanged(string value) => Refresh();
+
+    partial void OnSelectedChartTypeChanged(string value) => Layout.Changed();
+
+    public DashboardRange Range
+    {
+        get
+        {
+            var today = DateTime.Today;
+            var month = new DateTime(today.Year, today.Month, 1);
+            var data = App.CompanyManager.CompanyData ?? new();
+            var (from, to) = SelectedDateRange switch
+            {
+                "This Month" => (month, today),
+                "Last Month" => (month.AddMonths(-1), month.AddDays(-1)),
+                "Last 3 Months" => (month.AddMonths(-2), today),
+                "Last 6 Months" => (month.AddMonths(-5), today),
+                "Last Year" => (new DateTime(today.Year - 1, 1, 1), new DateTime(today.Year - 1, 12, 31)),
+                "All Time" => (data.Expenses.Select(e => e.Date).Concat(data.Revenues.Select(r => r.Date))
+                    .Concat(data.Invoices.Select(i => i.IssueDate)).DefaultIfEmpty(today).Min().Date, today),
+                _ => (new DateTime(today.Year, 1, 1), today),
+            };
+            return new DashboardRange(data, from, to);
+        }
+    }
+
+    /// <summary>Recomputes every widget, the range text and the banners from the company's records.</summary>
+    public void Refresh()
+    {
+        var range = Range;
+        foreach (var widget in Layout.Widgets)
+            widget.Content = widget.Definition.Compute(range);
+        SelectedDateRangeDescription = "{0} to {1}".TranslateFormat(DateFormatService.Format(range.From), DateFormatService.Format(range.To));
+        ShowNoDataMessage = !range.HasData;
+        var company = range.Data.Settings.Company;
+        ShowQuestionBanner = App.CompanyManager.CompanyData != null && string.IsNullOrEmpty(company.Industry);
+        QuestionBannerMessage = "What kind of business is {0}? Add its industry to the company details.".TranslateFormat(company.Name);
+        ShowNewsletterBanner = UserSettings.Get(NewsletterDismissedKey) == null;
+        ShowReviewBanner = UserSettings.Get(ReviewDismissedKey) == null
+            && range.Data.Expenses.Count + range.Data.Revenues.Count + range.Data.Invoices.Count >= 20;
+        OnPropertyChanged(nameof(ShowSampleCompanyNotice));
+    }
+
+    [RelayCommand]
+    private void AnswerQuestion() => App.EditCompanyModalViewModel.OpenModal();
+
+    [RelayCommand]
+    private void SignUpNewsletter() => SystemOpener.Open(ApiConfig.Setting("NEWSLETTER_URL", "https://bookkeeping.example/newsletter/"));
+
+    [RelayCommand]
+    private void DismissNewsletterBanner()
+    {
+        UserSettings.Set(NewsletterDismissedKey, "1");
+        ShowNewsletterBanner = false;
+    }
+
+    [RelayCommand]
+    private void LeaveReview()
+    {
+        SystemOpener.Open(ApiConfig.Setting("REVIEW_URL", "https://bookkeeping.example/review/"));
+        DismissReviewBanner();
+    }
+
+    [RelayCommand]
+    private void DismissReviewBanner()
+    {
+        UserSettings.Set(ReviewDismissedKey, "1");
+        ShowReviewBanner = false;
+    }
+
+    public void OpenChartContextMenu(DashboardWidgetViewModel widget, double x, double y)
+    {
+        ContextMenuWidget = widget;
+        (ChartContextMenuX, ChartContextMenuY) = (x, y);
+        IsChartContextMenuOpen = true;
+    }
+
+    [RelayCommand]
+    private void CloseChartContextMenu() => IsChartContextMenuOpen = false;
+
+    [RelayCommand]
+    private void ResetChartZoom() => IsChartContextMenuOpen = false;
+
+    [RelayCommand]
+    private async Task SaveChartAsImage()
+    {
+        IsChartContextMenuOpen = false;
+        if (ContextMenuWidget is { } widget && await Pick("Save chart as image", widget, "png") is { } path)
+            ChartExport.SavePng(ChartExport.Chart(widget.Content, SelectedChartType == "Line"), path);
+    }
+
+    [RelayCommand]
+    private async Task ExportToExcel()
+    {
+        IsChartContextMenuOpen = false;
+        if (ContextMenuWidget is { } widget && await Pick("Export to Excel", widget, "xlsx") is { } path)
+            ChartExport.SaveXlsx(widget.Definition.Name, widget.Content, path);
+    }
+
+    [RelayCommand]
+    private async Task ExportToGoogleSheets()
+    {
+        IsChartContextMenuOpen = false;
+        if (ContextMenuWidget is { } widget)
+            SystemOpener.Open(await GoogleSheets.ExportAsync(widget.Definition.Name, ChartExport.Rows(widget.Content)));
+    }
+
+    private Task<string?> Pick(string title, DashboardWidgetViewModel widget, string extension) =>
+        PickSavePath?.Invoke(title.Translate(), widget.Definition.Name, extension) ?? Task.FromResult<string?>(null);
+}
