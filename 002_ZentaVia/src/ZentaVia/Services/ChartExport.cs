@@ -71,7 +71,8 @@ public static class GoogleSheets
     {
         using var http = new HttpClient();
         var url = ApiConfig.Setting("GOOGLE_SHEETS_URL", "https://sheets.googleapis.com/v4").TrimEnd('/') + "/spreadsheets";
-        var response = await http.PostAsJsonAsync(url, new { title, rows });
+        var body = new StringContent(System.Text.Json.JsonSerializer.Serialize(new { title, rows }), System.Text.Encoding.UTF8, "application/json");
+        var response = await http.PostAsync(url, body);
         response.EnsureSuccessStatusCode();
         var created = await response.Content.ReadFromJsonAsync<Dictionary<string, string>>();
         return created!["spreadsheetUrl"];

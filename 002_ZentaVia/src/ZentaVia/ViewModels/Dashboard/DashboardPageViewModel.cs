@@ -178,8 +178,16 @@ public partial class DashboardPageViewModel : ObservableObject
     private async Task ExportToGoogleSheets()
     {
         IsChartContextMenuOpen = false;
-        if (ContextMenuWidget is { } widget)
+        if (ContextMenuWidget is not { } widget)
+            return;
+        try
+        {
             SystemOpener.Open(await GoogleSheets.ExportAsync(widget.Definition.Name, ChartExport.Rows(widget.Content)));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            App.ErrorLogger.LogWarning($"Export to Google Sheets failed: {ex.Message}", "Dashboard");
+        }
     }
 
     private Task<string?> Pick(string title, DashboardWidgetViewModel widget, string extension) =>
