@@ -122,7 +122,7 @@ public partial class DashboardPageViewModel : ObservableObject
     private void AnswerQuestion() => App.EditCompanyModalViewModel.OpenModal();
 
     [RelayCommand]
-    private void SignUpNewsletter() => SystemOpener.Open(ApiConfig.Setting("NEWSLETTER_URL", "https://bookkeeping.example/newsletter/"));
+    private void SignUpNewsletter() => App.UpdateEmailModalViewModel.Open();
 
     [RelayCommand]
     private void DismissNewsletterBanner()
