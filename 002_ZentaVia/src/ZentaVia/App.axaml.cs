@@ -71,6 +71,9 @@ public partial class App : Application
     public static InvoicesTableColumnWidths InvoicesColumnWidths { get; } = new();
 
     public static RecurringInvoicesColumnWidths RecurringInvoicesColumnWidths { get; } = new();
+    public static ExpenseModalsViewModel ExpenseModalsViewModel { get; } = new();
+
+    public static ExpensesTableColumnWidths ExpensesColumnWidths { get; } = new();
 
     public override void Initialize()
     {

@@ -5,12 +5,38 @@ using ZentaVia.Services;
 using ZentaVia.ViewModels;
 using ZentaVia.ViewModels.Models;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 
 namespace ZentaVia.Views;
 
 public partial class ExpensesPage : UserControl
 {
+    public ExpensesPage()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is ExpensesPageViewModel viewModel)
+                viewModel.PickSaveFile = PickSaveFileAsync;
+        };
+    }
+
+    private async Task<string?> PickSaveFileAsync(string title, string suggestedName)
+    {
+        var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = title,
+            SuggestedFileName = suggestedName,
+            DefaultExtension = Path.GetExtension(suggestedName).TrimStart('.'),
+        });
+        return file?.TryGetLocalPath();
+    }
+
+    /// <summary>A row's checkbox changed: the page counts the selection again.</summary>
+    private void OnRowCheckBoxClick(object? sender, RoutedEventArgs e) => (DataContext as ExpensesPageViewModel)?.UpdateSelection();
+
     public async Task<bool> RequestSaveAsync()
     {
         if (DataContext is ExpensesPageViewModel viewModel)

@@ -31,6 +31,8 @@ public class CompanyData
 
     public List<RecurringExpenseSchedule> RecurringExpenses { get; set; } = [];
 
+    public List<ReceiptSearchTask> ReceiptSearchTasks { get; set; } = [];
+
     public List<FixedAsset> Assets { get; set; } = [];
 
     public List<Product> Products { get; set; } = [];

@@ -22,7 +22,7 @@ public static partial class StatusConverters
 
     private static string Tone(string? status) => status switch
     {
-        "Completed" or "Paid" or "Accepted" => "Success",
+        "Completed" or "Paid" or "Accepted" or "Confirmed" => "Success",
         "Pending" or "Partially Paid" or "Expired" => "Warning",
         "Lost/Damaged" or "Overdue" or "Cancelled" or "Declined" => "Error",
         "Returned" or "Invoiced" or "Sent" or "Refunded" => "Info",

@@ -16,13 +16,10 @@ using Avalonia.Threading;
 using ZentaVia.Services;
 using ZentaVia.Core.Enums;
 using ZentaVia.Core.Data;
-using ZentaVia.Core.Locale;
 using ZentaVia.Core.Models;
-using ZentaVia.Shared.Gamification;
 using ZentaVia.Controls;
 using ZentaVia.Core.Services;
 using ZentaVia.Utilities;
-using ZentaVia.ViewModels.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -30,7 +27,6 @@ public partial class ExpenseModals : UserControl
 {
     public ExpenseModals()
     {
-        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
         InitializeComponent();
     }
 

@@ -33,6 +33,7 @@ public partial class MainWindow : Window
         ("Stock Levels", () => new StockLevelsPage { DataContext = new StockLevelsViewModel() }),
         ("Stock Adjustments", () => new StockAdjustmentsPage { DataContext = new StockAdjustmentsPageViewModel() }),
         ("Invoices", () => new InvoicesPage { DataContext = new InvoicesPageViewModel() }),
+        ("Expenses", () => new ExpensesPage { DataContext = new ExpensesPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -51,6 +52,7 @@ public partial class MainWindow : Window
         () => new StockAdjustmentsModals { DataContext = App.StockAdjustmentsModalsViewModel },
         () => new InvoiceModals { DataContext = App.InvoiceModalsViewModel },
         () => new InvoiceTemplateDesignerModal { DataContext = App.InvoiceTemplateDesignerViewModel },
+        () => new ExpenseModals { DataContext = App.ExpenseModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new WidgetCatalogPanel { DataContext = App.WidgetCatalogViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
@@ -130,6 +132,7 @@ public partial class MainWindow : Window
 
     private void ShowPage(Control? page)
     {
+        (PageHost.Content as ExpensesPage)?.RequestSaveAsync();
         ((PageHost.Content as Control)?.DataContext as SortablePageViewModelBase)?.Cleanup();
         PageHost.Content = page;
     }

@@ -1,6 +1,6 @@
-namespace ZentaVia.Core.Models.Transactions;
+using ZentaVia.Core.Enums;
 
-public enum RecurrenceFrequency { Weekly, Monthly, Quarterly, Yearly }
+namespace ZentaVia.Core.Models.Transactions;
 
 /// <summary>An expense that comes back on a schedule: each due date makes a copy of <see cref="Template"/> to accept or deny.</summary>
 public class RecurringExpenseSchedule

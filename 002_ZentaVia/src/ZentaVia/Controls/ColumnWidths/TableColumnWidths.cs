@@ -138,6 +138,28 @@ public class QuotesTableColumnWidths() : TableColumnWidths("Quotes", new()
     public double CustomerColumnWidth => Width("Customer");
     public double ValidUntilColumnWidth => Width("ValidUntil");
     public double TotalColumnWidth => Width("Total");
+
+/// <summary>Column widths of the Expenses table; the Receipt column keeps the name ExpectedValue.</summary>
+public class ExpensesTableColumnWidths() : TableColumnWidths("Expenses", new()
+{
+    ["Checkbox"] = 40, ["Id"] = 100, ["Date"] = 110, ["Type"] = 90, ["Category"] = 130, ["Payee"] = 150, ["Description"] = 180,
+    ["PaymentMethod"] = 120, ["Quantity"] = 70, ["Amount"] = 110, ["Tax"] = 90, ["Total"] = 110, ["ExpectedValue"] = 80,
+    ["Status"] = 130, ["Actions"] = 300
+})
+{
+    public double CheckboxColumnWidth => Width("Checkbox");
+    public double IdColumnWidth => Width("Id");
+    public double DateColumnWidth => Width("Date");
+    public double TypeColumnWidth => Width("Type");
+    public double CategoryColumnWidth => Width("Category");
+    public double PayeeColumnWidth => Width("Payee");
+    public double DescriptionColumnWidth => Width("Description");
+    public double PaymentMethodColumnWidth => Width("PaymentMethod");
+    public double QuantityColumnWidth => Width("Quantity");
+    public double AmountColumnWidth => Width("Amount");
+    public double TaxColumnWidth => Width("Tax");
+    public double TotalColumnWidth => Width("Total");
+    public double ExpectedValueColumnWidth => Width("ExpectedValue");
     public double StatusColumnWidth => Width("Status");
     public double ActionsColumnWidth => Width("Actions");
 }
