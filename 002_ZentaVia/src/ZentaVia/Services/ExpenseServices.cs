@@ -182,7 +182,8 @@ public static class AiReconciliationService
     {
         var url = Environment.GetEnvironmentVariable("ZENTAVIA_AI_URL")
                   ?? throw new InvalidOperationException(Localization.LocalizationService.Translate("The AI service is not set up."));
-        using var response = await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(Http, $"{url.TrimEnd('/')}/reconcile", request);
+        var body = new StringContent(System.Text.Json.JsonSerializer.Serialize(request, System.Text.Json.JsonSerializerOptions.Web), System.Text.Encoding.UTF8, "application/json");
+        using var response = await Http.PostAsync($"{url.TrimEnd('/')}/reconcile", body);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"{(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
         return await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<Core.Models.AI.AiReconciliationAnswer>(response.Content)

@@ -93,11 +93,10 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         var sort = UserSettings.Get("Sort.Expenses")?.Split('|');
         if (sort is [var column, var direction] && Enum.TryParse<SortDirection>(direction, out var parsed))
             (SortColumn, SortDirection) = (column, parsed);
-        LoadTransactions();
-        GenerateDueExpenses();
         EnableDeferredUndoRefresh(p => p == "Expenses", LoadTransactions);
         App.ExpenseModalsViewModel.ExpensesChanged += OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged += OnExpensesChanged;
+        OnExpensesChanged(this, EventArgs.Empty);
     }
 
     public override void Cleanup()
