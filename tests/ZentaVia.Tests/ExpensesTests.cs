@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -267,25 +266,12 @@ public class ExpensesTests
         await page.ReconcileSelectedWithAiCommand.ExecuteAsync(null);
         Assert.Equal((true, "AI reconciliation failed: The AI service is not set up."), (page.AiStatusIsError, page.AiStatusMessage));
 
-        using var server = StartAiServer();
+        var server = TestApp.StartStandIn("ai/ai_server.py", "", "ZENTAVIA_AI_URL");
         await page.ReconcileSelectedWithAiCommand.ExecuteAsync(null);
+        server.Kill();
         Assert.Equal("The AI selected the 2 transaction(s) that explain the difference.", page.AiStatusMessage);
         Assert.Equal(["EXP-001", "EXP-002"], page.SelectedTransactions.Select(t => t.Id).Order());
         Assert.Contains("EXP-001 Acme Hardware -271.20 is on the statement.", page.AiOutputLines);
         Assert.True(page.IsExpensesBalanceMatching);
-    }
-
-    /// <summary>Starts the AI stand-in (stubs/ai) on a free port and points the program at it.</summary>
-    private static Process StartAiServer()
-    {
-        var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/ai/ai_server.py"));
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port}") { RedirectStandardOutput = true })!;
-        process.StandardOutput.ReadLine();
-        Environment.SetEnvironmentVariable("ZENTAVIA_AI_URL", $"http://127.0.0.1:{port}");
-        return process;
     }
 }

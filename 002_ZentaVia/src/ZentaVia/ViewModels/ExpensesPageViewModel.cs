@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Globalization;
 using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -188,16 +187,6 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
 
     public void SaveExpenseSortSettings() =>
         UserSettings.Set("Sort.Expenses", SortColumn == null ? null : $"{SortColumn}|{SortDirection}");
-
-    /// <summary>Keeps each Is{Column}ColumnVisible choice in the per-user settings.</summary>
-    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
-    {
-        base.OnPropertyChanged(e);
-        var name = e.PropertyName ?? "";
-        if (name.StartsWith("Is") && name.EndsWith("ColumnVisible") && ColumnDefaults.Defaults.ContainsKey(name[2..^13])
-            && GetType().GetProperty(name)?.GetValue(this) is bool visible)
-            ColumnVisibility.Save(name[2..^13], visible);
-    }
 
     [RelayCommand]
     private void ClearSearch() => SearchText = "";

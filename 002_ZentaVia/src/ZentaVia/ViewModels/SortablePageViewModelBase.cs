@@ -131,13 +131,14 @@ public abstract partial class SortablePageViewModelBase : ViewModelBase
             App.UndoRedoManager.UndoRedoPerformed -= _undoHandler;
     }
 
-    /// <summary>Keeps each Show{Column}Column choice in the per-user settings.</summary>
+    /// <summary>Keeps each Show{Column}Column (or Is{Column}ColumnVisible) choice in the per-user settings.</summary>
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
         base.OnPropertyChanged(e);
         var name = e.PropertyName ?? "";
-        if (name.StartsWith("Show") && name.EndsWith("Column") && ColumnVisibility.Defaults.ContainsKey(name[4..^6])
-            && GetType().GetProperty(name)?.GetValue(this) is bool visible)
-            ColumnVisibility.Save(name[4..^6], visible);
+        var column = name.StartsWith("Show") && name.EndsWith("Column") ? name[4..^6]
+            : name.StartsWith("Is") && name.EndsWith("ColumnVisible") ? name[2..^13] : "";
+        if (ColumnVisibility.Defaults.ContainsKey(column) && GetType().GetProperty(name)?.GetValue(this) is bool visible)
+            ColumnVisibility.Save(column, visible);
     }
 }
