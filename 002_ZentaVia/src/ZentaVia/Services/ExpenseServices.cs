@@ -35,14 +35,6 @@ public class ReceiptAttachmentService
         : null;
 }
 
-/// <summary>Rules that file new transactions on their own. Nothing in the program makes one yet, so there is nothing to write.</summary>
-public class AutomationRuleService
-{
-    public static AutomationRuleService Instance { get; } = new();
-
-    public Task FlushAsync() => Task.CompletedTask;
-}
-
 /// <summary>The guided first steps; keeps how far the profile setup has come in the per-user settings.</summary>
 public class StoriesService
 {
@@ -52,14 +44,6 @@ public class StoriesService
         Enum.TryParse<ProfileSetupStep>(UserSettings.Get("ProfileSetupStep"), out var step) ? step : ProfileSetupStep.None;
 
     public void SetProfileSetupStep(ProfileSetupStep step) => UserSettings.Set("ProfileSetupStep", step.ToString());
-}
-
-/// <summary>The user's sign-in to a ZentaVia account; the program runs signed out until an account is signed in.</summary>
-public class AuthService
-{
-    public static AuthService Instance { get; } = new();
-
-    public bool IsLoggedIn { get; set; }
 }
 
 /// <summary>The user's e-mail accounts, kept in the per-user settings; an address is added once the user has verified it.</summary>

@@ -14,12 +14,6 @@ using ZentaVia.ViewModels.Models;
 
 namespace ZentaVia.ViewModels;
 
-/// <summary>Whether the table's rows show their selection checkboxes.</summary>
-public partial class SelectionState : ObservableObject
-{
-    [ObservableProperty] private bool _showCheckboxes = true;
-}
-
 /// <summary>
 /// The Expenses page: the expense table with search, sort, paging, column choice and selection, and the row
 /// actions. The expense form and delete are owned by <see cref="ExpenseModalsViewModel"/>; this page reloads on its changes.
@@ -28,7 +22,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
 {
     public ExpensesTableColumnWidths ColumnWidths => App.ExpensesColumnWidths;
 
-    public SelectionState SelectionState { get; } = new();
+    public SelectionState SelectionState { get; } = new() { ShowCheckboxes = true };
 
     public ReceiptAttachmentService ReceiptAttachmentService { get; } = new();
 

@@ -138,6 +138,9 @@ public class QuotesTableColumnWidths() : TableColumnWidths("Quotes", new()
     public double CustomerColumnWidth => Width("Customer");
     public double ValidUntilColumnWidth => Width("ValidUntil");
     public double TotalColumnWidth => Width("Total");
+    public double StatusColumnWidth => Width("Status");
+    public double ActionsColumnWidth => Width("Actions");
+}
 
 /// <summary>Column widths of the Expenses table; the Receipt column keeps the name ExpectedValue.</summary>
 public class ExpensesTableColumnWidths() : TableColumnWidths("Expenses", new()
