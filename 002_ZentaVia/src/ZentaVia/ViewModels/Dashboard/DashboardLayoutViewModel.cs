@@ -125,11 +125,11 @@ public partial class DashboardLayoutViewModel : ObservableObject
         Changed();
     }
 
-    /// <summary>Opens the catalog to add a widget to the given row (the last row when none is given).</summary>
+    /// <summary>Opens the catalog to add a widget to the given row (the last row, or a new one when that is full, when none is given).</summary>
     [RelayCommand]
     private void OpenWidgetCatalog(DashboardRowViewModel? row)
     {
-        if (row == null && (Rows.Count == 0 || Rows[^1].FreeColumns == 0 && Rows[^1].Widgets.Count == 0))
+        if (row == null && (Rows.Count == 0 || Rows[^1].FreeColumns == 0))
             AddRow();
         App.WidgetCatalogViewModel.Open(this, row ?? Rows[^1]);
     }
