@@ -30,9 +30,10 @@ public static class InvoiceRenderer
         [new LineItem { Description = "Consulting", Quantity = 10, UnitPrice = 120 }, new LineItem { Description = "Materials", Quantity = 3, UnitPrice = 45 }],
         13, 0, "");
 
-    public static byte[] RenderPng(CompanyData data, Document document, InvoiceTemplate template, float scale = 1)
+    /// <summary>The page, or its top down to <paramref name="height"/>, as a PNG.</summary>
+    public static byte[] RenderPng(CompanyData data, Document document, InvoiceTemplate template, float scale = 1, float height = PageHeight)
     {
-        var info = new SKImageInfo((int)(PageWidth * scale), (int)(PageHeight * scale));
+        var info = new SKImageInfo((int)(PageWidth * scale), (int)(height * scale));
         using var surface = SKSurface.Create(info);
         surface.Canvas.Scale(scale);
         Draw(surface.Canvas, data, document, template);

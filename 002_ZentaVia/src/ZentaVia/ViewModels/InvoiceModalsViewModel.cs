@@ -189,10 +189,11 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SendViewed()
     {
-        if (_viewedId != null)
-            ViewMessage = await SendAsync(_viewedId) ?? "Invoice sent.".Translate();
-        if (Data?.Invoices.FirstOrDefault(i => i.Id == _viewedId) is { } invoice)
-            OpenView(invoice.Id);
+        if (_viewedId is not { } id)
+            return;
+        var message = await SendAsync(id) ?? "Invoice sent.".Translate();
+        OpenView(id);
+        ViewMessage = message;
     }
 
     /// <summary>E-mails the invoice as a PDF to its customer and marks it sent; the error message, or null.</summary>

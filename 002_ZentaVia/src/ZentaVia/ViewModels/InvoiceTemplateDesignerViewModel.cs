@@ -64,7 +64,7 @@ public partial class InvoiceTemplateDesignerViewModel : ViewModelBase
         if (Data is not { } data)
             return;
         foreach (var template in InvoiceRules.Templates(data))
-            Templates.Add(new InvoiceTemplateCardViewModel(template, Convert.ToBase64String(InvoiceRenderer.RenderPng(data, InvoiceRenderer.Sample(), template, 0.4f))));
+            Templates.Add(new InvoiceTemplateCardViewModel(template, Convert.ToBase64String(InvoiceRenderer.RenderPng(data, InvoiceRenderer.Sample(), template, 0.4f, InvoiceRenderer.PageWidth * 160 / 220))));
     }
 
     [RelayCommand]

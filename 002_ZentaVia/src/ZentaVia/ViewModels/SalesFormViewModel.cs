@@ -34,6 +34,8 @@ public partial class LineItemViewModel(SalesFormViewModel form) : ObservableObje
 
     partial void OnUnitPriceChanged(decimal value) => form.Refresh();
 
+    partial void OnDescriptionChanged(string value) => form.Refresh();
+
     public LineItem ToLineItem() => new() { ProductId = ProductId, Description = Description.Trim(), Quantity = Quantity, UnitPrice = UnitPrice };
 }
 

@@ -72,7 +72,7 @@ namespace ZentaVia.Modals
                 Icon = new PathIcon { Data = Geometry.Parse(EditIconData), Width = 14, Height = 14 }
             };
             BindLocalized(editItem, MenuItem.HeaderProperty, "Edit");
-            editItem.Bind(MenuItem.CommandProperty, CreateDesignerCommandBinding("EditTemplateCommand"));
+            editItem.Bind(MenuItem.CommandProperty, CreateDesignerCommandBinding("EditTemplateCommand", 2));
             editItem.Bind(MenuItem.CommandParameterProperty, new Binding("."));
             contextMenu.Items.Add(editItem);
 
@@ -80,7 +80,7 @@ namespace ZentaVia.Modals
             BindResource(deleteIcon, PathIcon.ForegroundProperty, "ErrorBrush");
             var deleteItem = new MenuItem { Icon = deleteIcon };
             BindLocalized(deleteItem, MenuItem.HeaderProperty, "Delete");
-            deleteItem.Bind(MenuItem.CommandProperty, CreateDesignerCommandBinding("DeleteTemplateCommand"));
+            deleteItem.Bind(MenuItem.CommandProperty, CreateDesignerCommandBinding("DeleteTemplateCommand", 2));
             deleteItem.Bind(MenuItem.CommandParameterProperty, new Binding("."));
             contextMenu.Items.Add(deleteItem);
 
@@ -206,11 +206,12 @@ namespace ZentaVia.Modals
             return bar;
         }
 
-        private static Binding CreateDesignerCommandBinding(string commandName)
+        // A context menu's items first meet the menu itself (an ItemsControl): they look two levels up the logical tree.
+        private static Binding CreateDesignerCommandBinding(string commandName, int level = 1)
         {
             return new Binding("DataContext." + commandName)
             {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl), AncestorLevel = level, Tree = level > 1 ? TreeType.Logical : TreeType.Visual }
             };
         }
 
@@ -240,6 +241,7 @@ namespace ZentaVia.Modals
         private void OnTemplateCardPressed(object? sender, PointerPressedEventArgs e)
         {
             if (sender is Border border &&
+                e.GetCurrentPoint(border).Properties.IsLeftButtonPressed &&
                 border.DataContext is InvoiceTemplateCardViewModel template &&
                 DataContext is InvoiceTemplateDesignerViewModel viewModel)
             {
