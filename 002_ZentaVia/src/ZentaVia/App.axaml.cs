@@ -32,6 +32,12 @@ public partial class App : Application
 
     public static SuppliersTableColumnWidths SuppliersColumnWidths { get; } = new();
 
+    public static RentalRecordsModalsViewModel RentalRecordsModalsViewModel { get; } = new();
+
+    public static RentalAvailabilityViewModel RentalAvailabilityViewModel { get; } = new();
+
+    public static RentalInventoryTableColumnWidths RentalInventoryColumnWidths { get; } = new();
+
     public static AssetModalsViewModel AssetModalsViewModel { get; } = new();
 
     public static AssetsTableColumnWidths AssetsColumnWidths { get; } = new();

@@ -94,9 +94,7 @@ public partial class RentalAvailabilityModal : UserControl
         Bound(nameRun, Run.TextProperty, "ItemName");
         Resource(nameRun, TextElement.ForegroundProperty, "TextPrimaryBrush");
         title.Inlines!.Add(nameRun);
-        title.Inlines.Add(" ");
         title.Inlines.Add(Resource(new Run(": "), TextElement.ForegroundProperty, "TextSecondaryBrush"));
-        title.Inlines.Add(" ");
         var availabilityRun = Localized(new Run(), Run.TextProperty, "Availability");
         title.Inlines.Add(Resource(availabilityRun, TextElement.ForegroundProperty, "TextSecondaryBrush"));
         titles.Children.Add(title);
@@ -163,8 +161,6 @@ public partial class RentalAvailabilityModal : UserControl
         var fleet = new TextBlock { FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center };
         fleet.Bind(TextBlock.ForegroundProperty, new Binding("IsQuantityOverFleet") { Converter = BoolConverters.ToErrorOrTertiaryBrush });
         fleet.Inlines!.Add(Localized(new Run(), Run.TextProperty, "Total fleet:"));
-        fleet.Inlines.Add(" ");
-        fleet.Inlines.Add(new Run(" "));
         fleet.Inlines.Add(" ");
         fleet.Inlines.Add(Bound(new Run(), Run.TextProperty, "TotalFleetCount"));
         quantity.Children.Add(fleet);

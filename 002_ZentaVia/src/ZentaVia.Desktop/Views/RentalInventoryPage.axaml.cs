@@ -14,74 +14,43 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
-using CompiledAvaloniaXaml;
 #pragma warning disable AVLN3001, AVLN3002, AVLN3003
 
 namespace ZentaVia.Views;
 
-partial class RentalInventoryPage
+/// <summary>The Rental Inventory page: its rows are built by <see cref="XamlClosure_104"/>.</summary>
+public partial class RentalInventoryPage : UserControl
 {
+    public RentalInventoryPage()
+    {
+        InitializeComponent();
+        Rows.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RentalItemDisplayItem>((_, _) => (Control)XamlClosure_104.Build_1(null!));
+    }
+
     partial class XamlClosure_104
     {
         public static object Build_1(IServiceProvider prov)
         {
-            var ctx = CreateContext(prov);
-            var inpcAccessor = new Func<WeakReference<object>, IPropertyInfo, IPropertyAccessor>(PropertyInfoAccessorFactory.CreateInpcPropertyAccessor);
-            var avaloniaAccessor = new Func<WeakReference<object>, IPropertyInfo, IPropertyAccessor>(PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor);
-
             // Binding to a property of the row item.
-            CompiledBindingExtension ItemBinding(IPropertyInfo property) =>
-                new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                    .Property(property, inpcAccessor)
-                    .Build());
+            Binding ItemBinding(string property) => new(property);
 
             // Path to the page view model via the enclosing ItemsControl.
-            CompiledBindingPathBuilder PageViewModelPath() =>
-                new CompiledBindingPathBuilder()
-                    .Ancestor(typeof(ItemsControl), 0)
-                    .Property((IPropertyInfo)(StyledProperty<object>)StyledElement.DataContextProperty, avaloniaAccessor)
-                    .TypeCast<RentalInventoryPageViewModel>();
+            Binding PageBinding(string property) =>
+                new($"DataContext.{property}") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } };
 
-            CompiledBindingExtension PageBinding(IPropertyInfo property) =>
-                new CompiledBindingExtension(PageViewModelPath()
-                    .Property(property, inpcAccessor)
-                    .Build());
+            Binding ColumnWidthBinding(string column) => PageBinding($"ColumnWidths.{column}");
 
-            CompiledBindingExtension ColumnWidthBinding(IPropertyInfo column) =>
-                new CompiledBindingExtension(PageViewModelPath()
-                    .Property(XamlIlHelpers.ajix(), inpcAccessor)
-                    .Property(column, inpcAccessor)
-                    .Build());
+            void BindCompiled(AvaloniaObject target, AvaloniaProperty property, Binding binding) => target.Bind(property, binding);
 
-            void BindCompiled(AvaloniaObject target, AvaloniaProperty property, CompiledBindingExtension binding)
-            {
-                ctx.ProvideTargetProperty = property;
-                CompiledBinding value = binding.ProvideValue(ctx);
-                ctx.ProvideTargetProperty = null;
-                target.Bind(property, (BindingBase)value);
-            }
+            void BindResource(AvaloniaObject target, AvaloniaProperty property, string key) => target[!property] = new DynamicResourceExtension(key);
 
-            void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)
-            {
-                var resource = new DynamicResourceExtension((object)key);
-                ctx.ProvideTargetProperty = property;
-                BindingBase value = resource.ProvideValue(ctx);
-                ctx.ProvideTargetProperty = null;
-                target.Bind(property, value);
-            }
-
-            void EndElement(object element)
-            {
-                ctx.PopParent();
-                ((ISupportInitialize)element).EndInit();
-            }
+            void EndElement(object element) => ((ISupportInitialize)element).EndInit();
 
             DravonexTableCell BeginCell(Panel panel)
             {
                 var cell = new DravonexTableCell();
                 ((ISupportInitialize)cell).BeginInit();
                 panel.Children.Add(cell);
-                ctx.PushParent(cell);
                 return cell;
             }
 
@@ -90,11 +59,10 @@ partial class RentalInventoryPage
                 var textBlock = new TextBlock();
                 ((ISupportInitialize)textBlock).BeginInit();
                 panel.Children.Add(textBlock);
-                ctx.PushParent(textBlock);
                 return textBlock;
             }
 
-            void AddTextCell(Panel panel, IPropertyInfo text, IPropertyInfo width, IPropertyInfo visible)
+            void AddTextCell(Panel panel, string text, string width, string visible)
             {
                 var cell = BeginCell(panel);
                 BindCompiled(cell, DravonexTableCell.TextProperty, ItemBinding(text));
@@ -103,26 +71,21 @@ partial class RentalInventoryPage
                 EndElement(cell);
             }
 
-            Button BeginIconButton(Panel panel, string toolTip, IPropertyInfo command, string? extraClass = null)
+            Button BeginIconButton(Panel panel, string toolTip, string command, string? extraClass = null)
             {
                 var button = new Button();
                 ((ISupportInitialize)button).BeginInit();
                 panel.Children.Add(button);
-                ctx.PushParent(button);
                 button.Classes.Add("icon-button");
                 if (extraClass != null)
                 {
                     button.Classes.Add(extraClass);
                 }
 
-                var tip = new LocExtension(toolTip);
-                ctx.ProvideTargetProperty = ToolTip.TipProperty;
-                object tipValue = tip.ProvideValue(ctx);
-                ctx.ProvideTargetProperty = null;
-                XamlDynamicSetters.alva(button, tipValue);
+                ToolTip.SetTip(button, new LocExtension(toolTip).ProvideValue(null!));
 
                 BindCompiled(button, Button.CommandProperty, PageBinding(command));
-                BindCompiled(button, Button.CommandParameterProperty, new CompiledBindingExtension());
+                BindCompiled(button, Button.CommandParameterProperty, new Binding());
                 return button;
             }
 
@@ -138,11 +101,9 @@ partial class RentalInventoryPage
                 EndElement(button);
             }
 
-            ctx.IntermediateRoot = new Border();
-            object root = ctx.IntermediateRoot;
+            object root = new Border();
             ((ISupportInitialize)root).BeginInit();
             var rowBorder = (Border)root;
-            ctx.PushParent(rowBorder);
             rowBorder.Padding = new Thickness(24d, 0d, 0d, 0d);
             BindResource(rowBorder, Border.BorderBrushProperty, "BorderBrush");
             rowBorder.BorderThickness = new Thickness(0d, 0d, 0d, 1d);
@@ -151,21 +112,19 @@ partial class RentalInventoryPage
             var row = new StackPanel();
             ((ISupportInitialize)row).BeginInit();
             rowBorder.Child = row;
-            ctx.PushParent(row);
             row.Orientation = Orientation.Horizontal;
 
             // Name and detail column
             var nameCell = BeginCell(row);
-            BindCompiled(nameCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding(XamlIlHelpers.ajja()));
-            BindCompiled(nameCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding(XamlIlHelpers.ajjd()));
+            BindCompiled(nameCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("NameColumnWidth"));
+            BindCompiled(nameCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding("ShowNameColumn"));
             var nameStack = new StackPanel();
             ((ISupportInitialize)nameStack).BeginInit();
             nameCell.CellContent = nameStack;
-            ctx.PushParent(nameStack);
             nameStack.VerticalAlignment = VerticalAlignment.Center;
 
             var nameText = BeginTextBlock(nameStack);
-            BindCompiled(nameText, TextBlock.TextProperty, ItemBinding(XamlIlHelpers.ajkn()));
+            BindCompiled(nameText, TextBlock.TextProperty, ItemBinding("Name"));
             nameText.FontSize = 14d;
             nameText.FontWeight = FontWeight.Medium;
             BindResource(nameText, TextBlock.ForegroundProperty, "TextPrimaryBrush");
@@ -173,7 +132,7 @@ partial class RentalInventoryPage
             EndElement(nameText);
 
             var detailText = BeginTextBlock(nameStack);
-            BindCompiled(detailText, TextBlock.TextProperty, ItemBinding(XamlIlHelpers.ajkq()));
+            BindCompiled(detailText, TextBlock.TextProperty, ItemBinding("Detail"));
             detailText.FontSize = 12d;
             BindResource(detailText, TextBlock.ForegroundProperty, "TextTertiaryBrush");
             detailText.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -184,36 +143,28 @@ partial class RentalInventoryPage
 
             // Status badge column
             var statusCell = BeginCell(row);
-            BindCompiled(statusCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding(XamlIlHelpers.ajjg()));
-            BindCompiled(statusCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding(XamlIlHelpers.ajjj()));
+            BindCompiled(statusCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("StatusColumnWidth"));
+            BindCompiled(statusCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding("ShowStatusColumn"));
             var statusBadge = new Border();
             ((ISupportInitialize)statusBadge).BeginInit();
             statusCell.CellContent = statusBadge;
-            ctx.PushParent(statusBadge);
             statusBadge.VerticalAlignment = VerticalAlignment.Center;
             statusBadge.HorizontalAlignment = HorizontalAlignment.Left;
             statusBadge.Padding = new Thickness(8d, 4d, 8d, 4d);
             statusBadge.CornerRadius = new CornerRadius(4d, 4d, 4d, 4d);
-            var statusBackground = ItemBinding(XamlIlHelpers.ajkt());
+            var statusBackground = ItemBinding("Status");
             statusBackground.Converter = StatusConverters.RentalItemStatusBackground;
             BindCompiled(statusBadge, Border.BackgroundProperty, statusBackground);
 
             var statusText = new TextBlock();
             ((ISupportInitialize)statusText).BeginInit();
             statusBadge.Child = statusText;
-            ctx.PushParent(statusText);
-            var statusTextBinding = ItemBinding(XamlIlHelpers.ajkt());
-            ctx.PushParent(statusTextBinding);
-            var translateConverter = new StaticResourceExtension((object)"TranslateConverter");
-            ctx.ProvideTargetProperty = XamlIlHelpers.vwm();
-            object translateValue = translateConverter.ProvideValue(ctx);
-            ctx.ProvideTargetProperty = null;
-            statusTextBinding.Converter = (IValueConverter)translateValue;
-            ctx.PopParent();
+            var statusTextBinding = ItemBinding("Status");
+            statusTextBinding.Converter = (IValueConverter)Application.Current!.FindResource("TranslateConverter")!;
             BindCompiled(statusText, TextBlock.TextProperty, statusTextBinding);
             statusText.FontSize = 12d;
             statusText.FontWeight = FontWeight.Medium;
-            var statusForeground = ItemBinding(XamlIlHelpers.ajkt());
+            var statusForeground = ItemBinding("Status");
             statusForeground.Converter = StatusConverters.RentalItemStatusForeground;
             BindCompiled(statusText, TextBlock.ForegroundProperty, statusForeground);
             EndElement(statusText);
@@ -222,37 +173,34 @@ partial class RentalInventoryPage
             EndElement(statusCell);
 
             // Plain text columns
-            AddTextCell(row, XamlIlHelpers.ajkw(), XamlIlHelpers.ajjm(), XamlIlHelpers.ajjp());
-            AddTextCell(row, XamlIlHelpers.ajky(), XamlIlHelpers.ajjs(), XamlIlHelpers.ajjv());
-            AddTextCell(row, XamlIlHelpers.ajla(), XamlIlHelpers.ajke(), XamlIlHelpers.ajkh());
-            AddTextCell(row, XamlIlHelpers.ajlc(), XamlIlHelpers.ajjy(), XamlIlHelpers.ajkb());
-            AddTextCell(row, XamlIlHelpers.ajlj(), XamlIlHelpers.ajjm(), XamlIlHelpers.ajjp());
-            AddTextCell(row, XamlIlHelpers.ajlc(), XamlIlHelpers.ajke(), XamlIlHelpers.ajkh());
+            AddTextCell(row, "AvailableText", "AvailableColumnWidth", "ShowAvailableColumn");
+            AddTextCell(row, "DailyRateText", "DailyRateColumnWidth", "ShowDailyRateColumn");
+            AddTextCell(row, "WeeklyRateText", "WeeklyRateColumnWidth", "ShowWeeklyRateColumn");
+            AddTextCell(row, "MonthlyRateText", "MonthlyRateColumnWidth", "ShowMonthlyRateColumn");
 
             // Actions column
             var actionsCell = BeginCell(row);
-            BindCompiled(actionsCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding(XamlIlHelpers.ajkk()));
+            BindCompiled(actionsCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("ActionsColumnWidth"));
             actionsCell.ShowSeparator = false;
             var actions = new StackPanel();
             ((ISupportInitialize)actions).BeginInit();
             actionsCell.CellContent = actions;
-            ctx.PushParent(actions);
             actions.Orientation = Orientation.Horizontal;
             actions.HorizontalAlignment = HorizontalAlignment.Left;
             actions.VerticalAlignment = VerticalAlignment.Center;
             actions.Spacing = 4d;
 
-            var calendarButton = BeginIconButton(actions, "View Availability Calendar", XamlIlHelpers.ajle());
+            var calendarButton = BeginIconButton(actions, "View Availability Calendar", "ViewAvailabilityCommand");
             EndIconButton(calendarButton, "M19 3h-1V1h-2v2H8V1H6v2H5c-1.11 0-1.99.9-1.99 2L3 19c0 1.1.89 2 2 2h14c1.1 0 2-.9 2-2V5c0-1.1-.9-2-2-2zm0 16H5V8h14v11zM9 10H7v2h2v-2zm4 0h-2v2h2v-2zm4 0h-2v2h2v-2z");
 
-            var rentOutButton = BeginIconButton(actions, "Rent Out", XamlIlHelpers.ajlg());
-            BindCompiled(rentOutButton, Visual.IsVisibleProperty, ItemBinding(XamlIlHelpers.ajlj()));
+            var rentOutButton = BeginIconButton(actions, "Rent Out", "RentOutCommand");
+            BindCompiled(rentOutButton, Visual.IsVisibleProperty, ItemBinding("CanRentOut"));
             EndIconButton(rentOutButton, "M12.65 10C11.83 7.67 9.61 6 7 6c-3.31 0-6 2.69-6 6s2.69 6 6 6c2.61 0 4.83-1.67 5.65-4H17v4h4v-4h2v-4H12.65zM7 14c-1.1 0-2-.9-2-2s.9-2 2-2 2 .9 2 2-.9 2-2 2z");
 
-            var editButton = BeginIconButton(actions, "Edit", XamlIlHelpers.ajll());
+            var editButton = BeginIconButton(actions, "Edit", "EditItemCommand");
             EndIconButton(editButton, "M3 17.25V21h3.75L17.81 9.94l-3.75-3.75L3 17.25zM20.71 7.04c.39-.39.39-1.02 0-1.41l-2.34-2.34c-.39-.39-1.02-.39-1.41 0l-1.83 1.83 3.75 3.75 1.83-1.83z");
 
-            var deleteButton = BeginIconButton(actions, "Delete", XamlIlHelpers.ajln(), "danger");
+            var deleteButton = BeginIconButton(actions, "Delete", "DeleteItemCommand", "danger");
             EndIconButton(deleteButton, "M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z");
 
             EndElement(actions);

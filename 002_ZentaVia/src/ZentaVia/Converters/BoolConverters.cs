@@ -6,6 +6,10 @@ namespace ZentaVia.Converters;
 
 public static class BoolConverters
 {
+    /// <summary>The error colour when true, else the tertiary text colour.</summary>
+    public static readonly IValueConverter ToErrorOrTertiaryBrush =
+        new FuncValueConverter<bool, Avalonia.Media.IBrush?>(error => StatusConverters.Brush(error ? "ErrorBrush" : "TextTertiaryBrush"));
+
     /// <summary>A bottom rule under a table header when true.</summary>
     public static readonly IValueConverter ToHeaderBorderThickness =
         new FuncValueConverter<bool, Thickness>(show => show ? new Thickness(0, 0, 0, 1) : default);

@@ -20,6 +20,12 @@ public static partial class StatusConverters
 
     public static IBrush? Foreground(string? status) => Brush(Tone(status) + "Brush");
 
+    public static readonly IValueConverter RentalItemStatusBackground = new FuncValueConverter<string?, IBrush?>(s => Brush(RentalTone(s) + "LightBrush"));
+
+    public static readonly IValueConverter RentalItemStatusForeground = new FuncValueConverter<string?, IBrush?>(s => Brush(RentalTone(s) + "Brush"));
+
+    private static string RentalTone(string? status) => status switch { "Available" => "Success", "Rented Out" => "Warning", _ => "Error" };
+
     private static string Tone(string? status) => status switch
     {
         "Completed" or "Paid" or "Accepted" or "Confirmed" => "Success",

@@ -11,6 +11,8 @@ namespace ZentaVia.Modals;
 /// </summary>
 public partial class RentalRecordsModals : UserControl
 {
+    public RentalRecordsModals() => InitializeComponent();
+
     /// <summary>
     /// Styled property for the view model.
     /// </summary>

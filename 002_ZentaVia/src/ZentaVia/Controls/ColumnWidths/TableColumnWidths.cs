@@ -166,3 +166,18 @@ public class ExpensesTableColumnWidths() : TableColumnWidths("Expenses", new()
     public double StatusColumnWidth => Width("Status");
     public double ActionsColumnWidth => Width("Actions");
 }
+
+/// <summary>Column widths of the Rental Inventory table.</summary>
+public class RentalInventoryTableColumnWidths() : TableColumnWidths("RentalInventory", new()
+{
+    ["Name"] = 240, ["Status"] = 130, ["Available"] = 110, ["DailyRate"] = 110, ["WeeklyRate"] = 110, ["MonthlyRate"] = 120, ["Actions"] = 170
+})
+{
+    public double NameColumnWidth => Width("Name");
+    public double StatusColumnWidth => Width("Status");
+    public double AvailableColumnWidth => Width("Available");
+    public double DailyRateColumnWidth => Width("DailyRate");
+    public double WeeklyRateColumnWidth => Width("WeeklyRate");
+    public double MonthlyRateColumnWidth => Width("MonthlyRate");
+    public double ActionsColumnWidth => Width("Actions");
+}
