@@ -70,6 +70,12 @@ public partial class App : Application
 
     public static StockAdjustmentsTableColumnWidths StockAdjustmentsColumnWidths { get; } = new();
 
+    public static EmployeeModalsViewModel EmployeeModalsViewModel { get; } = new();
+
+    public static EmployeesTableColumnWidths EmployeesColumnWidths { get; } = new();
+
+    public static PayRunModalsViewModel PayRunModalsViewModel { get; } = new();
+
     public static InvoiceModalsViewModel InvoiceModalsViewModel { get; } = new();
 
     public static InvoiceTemplateDesignerViewModel InvoiceTemplateDesignerViewModel { get; } = new();

@@ -203,7 +203,7 @@ public partial class PayRunModals : UserControl
         // Step 3: review
         var warnings = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildWarningItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSecondaryTextItem())
         };
         warnings.Bind(ItemsControl.ItemsSourceProperty, new Binding("Warnings"));
 
@@ -226,7 +226,7 @@ public partial class PayRunModals : UserControl
 
         var reviewRows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<PayRunReviewRow>((_, _) => BuildReviewRowItem())
+            ItemTemplate = new FuncDataTemplate<PayRunReviewRow>((_, _) => BuildReviewEmployeeRow(NoServices))
         };
         reviewRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReviewRows"));
 

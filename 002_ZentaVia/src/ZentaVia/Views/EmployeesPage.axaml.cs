@@ -1,7 +1,9 @@
 using ZentaVia.Controls.DravonexTable;
 using ZentaVia.Localization;
+using ZentaVia.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
@@ -14,6 +16,12 @@ namespace ZentaVia.Views;
 /// </summary>
 public partial class EmployeesPage : UserControl
 {
+    public EmployeesPage()
+    {
+        InitializeComponent();
+        Rows.ItemTemplate = new FuncDataTemplate<EmployeeDisplayItem>((_, _) => BuildEmployeeRow());
+    }
+
     /// <summary>
     /// Builds the layout of one employee row in the employees table.
     /// </summary>

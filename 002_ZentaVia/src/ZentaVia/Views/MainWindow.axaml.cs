@@ -35,6 +35,7 @@ public partial class MainWindow : Window
         ("Stock Adjustments", () => new StockAdjustmentsPage { DataContext = new StockAdjustmentsPageViewModel() }),
         ("Invoices", () => new InvoicesPage { DataContext = new InvoicesPageViewModel() }),
         ("Expenses", () => new ExpensesPage { DataContext = new ExpensesPageViewModel() }),
+        ("Employees", () => new EmployeesPage { DataContext = new EmployeesPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -56,6 +57,8 @@ public partial class MainWindow : Window
         () => new InvoiceModals { DataContext = App.InvoiceModalsViewModel },
         () => new InvoiceTemplateDesignerModal { DataContext = App.InvoiceTemplateDesignerViewModel },
         () => new ExpenseModals { DataContext = App.ExpenseModalsViewModel },
+        () => new EmployeeModals { DataContext = App.EmployeeModalsViewModel },
+        () => new PayRunModals { DataContext = App.PayRunModalsViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new WidgetCatalogPanel { DataContext = App.WidgetCatalogViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },

@@ -98,6 +98,20 @@ public class MissingRecordsTableColumnWidths() : TableColumnWidths("MissingRecor
     public double AmountColumnWidth => Width("Amount");
 }
 
+/// <summary>Column widths of the Employees table.</summary>
+public class EmployeesTableColumnWidths() : TableColumnWidths("Employees", new()
+{
+    ["Name"] = 220, ["Position"] = 180, ["EmploymentType"] = 130, ["PayRate"] = 140, ["Status"] = 100, ["Actions"] = 130
+})
+{
+    public double NameColumn => Width("Name");
+    public double PositionColumn => Width("Position");
+    public double EmploymentTypeColumn => Width("EmploymentType");
+    public double PayRateColumn => Width("PayRate");
+    public double StatusColumn => Width("Status");
+    public double ActionsColumn => Width("Actions");
+}
+
 /// <summary>Column widths of the Invoices table, under the names its row binds.</summary>
 public class InvoicesTableColumnWidths() : TableColumnWidths("Invoices", new()
 {
