@@ -94,7 +94,10 @@ public class ExpensesTests
         Assert.Equal(("Enter who was paid.", "Choose a category.", true), (Form.PayeeError, Form.CategoryError, Form.Items[0].HasProductError));
         Assert.Empty(Data.Expenses);
 
-        Form.Items[0].SelectedProduct = Form.Products[0];
+        Form.CreateProductCommand.Execute(Form.Items[0]);
+        (App.ProductModalsViewModel.Name, App.ProductModalsViewModel.CostPrice) = ("Saw", 30);
+        App.ProductModalsViewModel.SaveCommand.Execute(null);
+        Assert.Equal(("Saw", 3), (Form.Items[0].SelectedProduct?.Name, Form.Products.Count));
         Assert.Equal((false, 2.5m), (Form.Items[0].HasProductError, Form.Items[0].Price));
         Form.AddItemCommand.Execute(null);
         (Form.Payee, Form.Category) = ("Acme", "Equipment");
@@ -102,7 +105,7 @@ public class ExpensesTests
         Assert.True(Form.Items[1].HasProductError);
         Form.RemoveSelectedItemCommand.Execute(Form.Items[1]);
         Form.SaveCommand.Execute(null);
-        Assert.Equal(7.5m, Data.Expenses.Single().Amount);
+        Assert.Equal((7.5m, "PRD-003"), (Data.Expenses.Single().Amount, Data.Expenses[0].LineItems[0].ProductId));
     }
 
     [AvaloniaFact]

@@ -184,6 +184,24 @@ public partial class ExpenseModalsViewModel : ViewModelBase
 
     private void OpenProductForm()
     {
+        if (!_watchingProducts)
+        {
+            _watchingProducts = true;
+            App.ProductModalsViewModel.ProductsChanged += OnProductsChanged;
+        }
+        App.ProductModalsViewModel.OpenAddModal();
+    }
+
+    private bool _watchingProducts;
+
+    /// <summary>A product saved from this form joins the list and is chosen on the line that asked for it.</summary>
+    private void OnProductsChanged(object? sender, EventArgs e)
+    {
+        var known = Products.ToHashSet();
+        Products = Data?.Products.OrderBy(p => p.Name).ToList() ?? [];
+        if (_productLine != null && Products.FirstOrDefault(p => !known.Contains(p)) is { } added)
+            _productLine.SelectedProduct = added;
+        _productLine = null;
     }
 
     [RelayCommand]
