@@ -86,7 +86,8 @@ public class ExpensesTests
     {
         Company();
         Form.OpenAddModal();
-        Form.Items[0].Quantity = 3;
+        Form.Items[0].Quantity = 2.6m;
+        Assert.Equal(3, Form.Items[0].Quantity);
         Form.Items[0].Price = 2.5m;
         Assert.Equal("$7.50", Form.Items[0].SubtotalDisplay);
         Form.SaveCommand.Execute(null);
@@ -148,7 +149,7 @@ public class ExpensesTests
         page.FilteredTransactions.Single(t => t.Id == "EXP-001").IsChecked = true;
         page.UpdateSelection();
         await page.ExportExpensesCommand.ExecuteAsync(null);
-        Assert.Equal(["ID,Date,Category,Payee,Amount,Tax,Total", "EXP-001,2026-03-01,Equipment,\"Acme, Inc.\",120,15.6,135.6"], File.ReadAllLines(file));
+        Assert.Equal(["ID,Date,Category,Payee,Amount,Tax,Total", "EXP-001,2026-03-01,Equipment,\"Acme, Inc.\",120.00,15.60,135.60"], File.ReadAllLines(file));
     }
 
     [AvaloniaFact]

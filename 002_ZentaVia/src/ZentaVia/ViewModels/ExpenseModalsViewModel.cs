@@ -37,7 +37,14 @@ public partial class ExpenseLineItemViewModel : ObservableObject
             Price = value.CostPrice;
     }
 
-    partial void OnQuantityChanged(decimal? value) => Changed?.Invoke(this, EventArgs.Empty);
+    /// <summary>A quantity is a whole number of at least one.</summary>
+    partial void OnQuantityChanged(decimal? value)
+    {
+        if (value is { } quantity && (quantity < 1 || quantity != decimal.Truncate(quantity)))
+            Quantity = Math.Max(1, Math.Round(quantity));
+        else
+            Changed?.Invoke(this, EventArgs.Empty);
+    }
 
     partial void OnPriceChanged(decimal? value) => Changed?.Invoke(this, EventArgs.Empty);
 }

@@ -33,8 +33,8 @@ public partial class ExpensesPageViewModel
     /// <summary>The selected expenses not yet confirmed: confirming them takes their totals off the confirmed balance.</summary>
     private List<Transaction> SelectedUnconfirmed => SelectedTransactions.Where(t => !t.Expense.IsConfirmed && !t.Expense.IsPendingAcceptance).ToList();
 
-    /// <summary>The typed bank balance less what the confirmed balance would be once the selected expenses are confirmed.</summary>
-    public decimal ModalReconcileDifference => (BankBalance ?? 0) - (ModalReconcileExpectedTotal - SelectedUnconfirmed.Sum(t => t.Expense.Total));
+    /// <summary>The typed bank balance less what the confirmed balance would be once the selected expenses are confirmed (0 before one is typed).</summary>
+    public decimal ModalReconcileDifference => BankBalance is { } bank ? bank - (ModalReconcileExpectedTotal - SelectedUnconfirmed.Sum(t => t.Expense.Total)) : 0;
 
     public bool IsExpensesBalanceMatching => BankBalance != null && ModalReconcileDifference == 0;
 

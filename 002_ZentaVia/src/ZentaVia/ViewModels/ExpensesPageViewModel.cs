@@ -266,14 +266,14 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
             ("ID", IsIdColumnVisible, t => t.Id), ("Date", IsDateColumnVisible, t => t.Expense.Date.ToString("yyyy-MM-dd")),
             ("Type", IsTypeColumnVisible, t => t.TransactionType), ("Category", IsCategoryColumnVisible, t => t.Category),
             ("Payee", IsPayeeColumnVisible, t => t.Payee), ("Description", IsDescriptionColumnVisible, t => t.Description),
-            ("Payment Method", IsPaymentMethodColumnVisible, t => t.PaymentMethod), ("Quantity", IsQuantityColumnVisible, t => t.Quantity),
+            ("Payment Method", IsPaymentMethodColumnVisible, t => t.PaymentMethod), ("Quantity", IsQuantityColumnVisible, t => t.Quantity.ToString(CultureInfo.InvariantCulture)),
             ("Amount", IsAmountColumnVisible, t => t.Expense.Amount), ("Tax", IsTaxColumnVisible, t => t.Expense.Tax),
             ("Total", IsTotalColumnVisible, t => t.Expense.Total), ("Receipt", IsExpectedValueColumnVisible, t => t.HasReceipt ? "Yes" : "No"),
             ("Status", IsStatusColumnVisible, t => t.Status),
         }.Where(c => c.Shown).ToList();
         static string Field(object value)
         {
-            var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+            var text = value is decimal amount ? amount.ToString("0.00", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
             return text.IndexOfAny([',', '"', '\n']) >= 0 ? $"\"{text.Replace("\"", "\"\"")}\"" : text;
         }
         var csv = new StringBuilder().AppendLine(string.Join(",", columns.Select(c => Field(c.Header.Translate()))));

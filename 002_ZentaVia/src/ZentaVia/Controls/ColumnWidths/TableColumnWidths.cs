@@ -160,7 +160,7 @@ public class QuotesTableColumnWidths() : TableColumnWidths("Quotes", new()
 public class ExpensesTableColumnWidths() : TableColumnWidths("Expenses", new()
 {
     ["Checkbox"] = 40, ["Id"] = 100, ["Date"] = 110, ["Type"] = 90, ["Category"] = 130, ["Payee"] = 150, ["Description"] = 180,
-    ["PaymentMethod"] = 120, ["Quantity"] = 70, ["Amount"] = 110, ["Tax"] = 90, ["Total"] = 110, ["ExpectedValue"] = 80,
+    ["PaymentMethod"] = 120, ["Quantity"] = 70, ["Amount"] = 125, ["Tax"] = 100, ["Total"] = 125, ["ExpectedValue"] = 80,
     ["Status"] = 130, ["Actions"] = 300
 })
 {
