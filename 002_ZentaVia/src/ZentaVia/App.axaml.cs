@@ -87,6 +87,10 @@ public partial class App : Application
 
     public static ExpensesTableColumnWidths ExpensesColumnWidths { get; } = new();
 
+    public static RevenueModalsViewModel RevenueModalsViewModel { get; } = new();
+
+    public static RevenueTableColumnWidths RevenueColumnWidths { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

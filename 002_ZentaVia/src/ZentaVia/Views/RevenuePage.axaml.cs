@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -20,6 +21,15 @@ namespace ZentaVia.Views;
 /// </summary>
 public partial class RevenuePage : UserControl
 {
+    public RevenuePage()
+    {
+        InitializeComponent();
+        Rows.ItemTemplate = new FuncDataTemplate<ViewModels.RevenueDisplayItem>((_, _) => BuildRevenueRow());
+    }
+
+    /// <summary>A row's check box changed: the page counts the selection again.</summary>
+    private void OnRowCheckBoxClick(object? sender, RoutedEventArgs e) => (DataContext as ViewModels.RevenuePageViewModel)?.UpdateSelection();
+
     /// <summary>
     /// Builds one revenue row. Cell widths, column visibility and row commands come from
     /// the page view model found on the enclosing items control.

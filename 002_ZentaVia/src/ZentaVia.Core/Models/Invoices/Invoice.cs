@@ -30,6 +30,9 @@ public class Invoice
     public string? RecurringInvoiceId { get; set; }
     public string? QuoteId { get; set; }
 
+    /// <summary>The revenue entry it was made for, or null.</summary>
+    public string? RevenueId { get; set; }
+
     public decimal RefundedAmount { get; set; }
     public DateTime CreatedAt { get; set; }
 

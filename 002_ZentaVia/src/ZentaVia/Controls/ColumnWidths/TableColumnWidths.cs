@@ -195,3 +195,27 @@ public class RentalInventoryTableColumnWidths() : TableColumnWidths("RentalInven
     public double MonthlyRateColumnWidth => Width("MonthlyRate");
     public double ActionsColumnWidth => Width("Actions");
 }
+
+/// <summary>Column widths of the Revenue table, named as the code-built revenue row binds them.</summary>
+public class RevenueTableColumnWidths() : TableColumnWidths("Revenue", new()
+{
+    ["Checkbox"] = 40, ["Id"] = 110, ["Customer"] = 180, ["Product"] = 160, ["Date"] = 110, ["Quantity"] = 70, ["UnitPrice"] = 100,
+    ["Shipping"] = 90, ["Tax"] = 90, ["Discount"] = 90, ["Total"] = 110, ["Receipt"] = 80, ["Status"] = 120, ["Invoice"] = 100, ["Actions"] = 250
+})
+{
+    public double Checkbox => Width("Checkbox");
+    public double Id => Width("Id");
+    public double Customer => Width("Customer");
+    public double Product => Width("Product");
+    public double Date => Width("Date");
+    public double Quantity => Width("Quantity");
+    public double UnitPrice => Width("UnitPrice");
+    public double Shipping => Width("Shipping");
+    public double Tax => Width("Tax");
+    public double Discount => Width("Discount");
+    public double Total => Width("Total");
+    public double Receipt => Width("Receipt");
+    public double Status => Width("Status");
+    public double Invoice => Width("Invoice");
+    public double Actions => Width("Actions");
+}
