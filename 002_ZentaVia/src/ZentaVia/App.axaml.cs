@@ -76,6 +76,8 @@ public partial class App : Application
 
     public static PayRunModalsViewModel PayRunModalsViewModel { get; } = new();
 
+    public static YearEndModalViewModel YearEndModalViewModel { get; } = new();
+
     public static InvoiceModalsViewModel InvoiceModalsViewModel { get; } = new();
 
     public static InvoiceTemplateDesignerViewModel InvoiceTemplateDesignerViewModel { get; } = new();

@@ -145,4 +145,7 @@ public partial class EmployeesPageViewModel : SortablePageViewModelBase
 
     [RelayCommand]
     private void RunPayroll() => App.PayRunModalsViewModel.Open();
+
+    [RelayCommand]
+    private void OpenYearEnd() => App.YearEndModalViewModel.Open();
 }

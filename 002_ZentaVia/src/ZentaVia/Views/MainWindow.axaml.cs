@@ -61,6 +61,7 @@ public partial class MainWindow : Window
         () => new InvoiceTemplateDesignerModal { DataContext = App.InvoiceTemplateDesignerViewModel },
         () => new EmployeeModals { DataContext = App.EmployeeModalsViewModel },
         () => new PayRunModals { DataContext = App.PayRunModalsViewModel },
+        () => new YearEndModal { DataContext = App.YearEndModalViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new WidgetCatalogPanel { DataContext = App.WidgetCatalogViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
