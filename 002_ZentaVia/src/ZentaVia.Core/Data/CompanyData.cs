@@ -2,6 +2,7 @@ using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Assets;
 using ZentaVia.Core.Models.Rentals;
 using ZentaVia.Core.Models.Dashboard;
+using ZentaVia.Core.Models.Insights;
 using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Quotes;
@@ -66,6 +67,9 @@ public class CompanyData
 
     /// <summary>The dashboard's rows of widgets as last saved; null until the layout is first changed (the default shows).</summary>
     public List<DashboardRowData>? DashboardLayout { get; set; }
+
+    /// <summary>Live predictions (Insights), kept when made so they can be checked once their month has passed.</summary>
+    public List<StoredPrediction> Predictions { get; set; } = [];
 
     /// <summary>A sample company to look around in: dashboard changes are not kept.</summary>
     public bool IsSampleCompany { get; set; }

@@ -14,10 +14,14 @@ namespace ZentaVia.Services;
 /// <summary>Charts drawn from a widget's figures, saved as PNG, or written out as a table (.xlsx, Google Sheets).</summary>
 public static class ChartExport
 {
-    private static readonly SKColor[] Colors = [new(0x25, 0x63, 0xEB), new(0xEF, 0x44, 0x44), new(0x10, 0xB9, 0x81), new(0x8B, 0x5C, 0xF6)];
+    private static readonly SKColor[] Colors = [new(0x25, 0x63, 0xEB), new(0x7C, 0x3A, 0xED), new(0x16, 0xA3, 0x4A), new(0xD9, 0x77, 0x06)];
 
     public static ISeries[] Series(WidgetContent content, bool line) => (content.Series ?? []).Select((s, i) => line
-        ? (ISeries)new LineSeries<double> { Name = s.Name, Values = s.Values, Fill = null, GeometrySize = 6, Stroke = new SolidColorPaint(Colors[i % 4], 2) }
+        ? (ISeries)new LineSeries<double>
+        {
+            Name = s.Name, Values = s.Values, Fill = null, GeometrySize = 6, Stroke = new SolidColorPaint(Colors[i % 4], 2),
+            GeometryStroke = new SolidColorPaint(Colors[i % 4], 2), GeometryFill = new SolidColorPaint(SKColors.White)
+        }
         : new ColumnSeries<double> { Name = s.Name, Values = s.Values, Fill = new SolidColorPaint(Colors[i % 4]) }).ToArray();
 
     public static Axis[] XAxes(WidgetContent content) => [new Axis { Labels = content.Labels ?? [], LabelsRotation = 0, TextSize = 11 }];

@@ -25,6 +25,7 @@ public partial class MainWindow : Window
     private static readonly (string Title, Func<Control> Create)[] Pages =
     [
         ("Dashboard", () => new DashboardPage { DataContext = new DashboardPageViewModel() }),
+        ("Insights", () => new InsightsPage { DataContext = new AnalyticsPageViewModel() }),
         ("Customers", () => new CustomersPage { DataContext = new CustomersPageViewModel() }),
         ("Assets", () => new AssetsPage { DataContext = new AssetsPageViewModel() }),
         ("Revenue", () => new RevenuePage { DataContext = new RevenuePageViewModel() }),

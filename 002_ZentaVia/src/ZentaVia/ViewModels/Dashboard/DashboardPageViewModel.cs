@@ -10,7 +10,7 @@ namespace ZentaVia.ViewModels.Dashboard;
 /// The dashboard: its layout of widgets computed for the chosen date range and chart type, the banners, and the
 /// chart right-click menu (save as image, export to Excel or Google Sheets).
 /// </summary>
-public partial class DashboardPageViewModel : ObservableObject
+public partial class DashboardPageViewModel : ChartMenuViewModel
 {
     private const string NewsletterDismissedKey = "Dashboard.NewsletterDismissed";
     private const string ReviewDismissedKey = "Dashboard.ReviewDismissed";
@@ -52,15 +52,6 @@ public partial class DashboardPageViewModel : ObservableObject
     [ObservableProperty]
     private bool _showReviewBanner;
 
-    [ObservableProperty]
-    private bool _isChartContextMenuOpen;
-
-    [ObservableProperty]
-    private double _chartContextMenuX;
-
-    [ObservableProperty]
-    private double _chartContextMenuY;
-
     public bool ShowChartResetZoom => false;
 
     public bool ShowChartExportOptions => true;
@@ -68,9 +59,6 @@ public partial class DashboardPageViewModel : ObservableObject
     public bool ShowGoogleSheetsExport => true;
 
     public bool ShowSampleCompanyNotice => App.CompanyManager.CompanyData?.IsSampleCompany == true;
-
-    /// <summary>Asks the user where to save a file (title, suggested name, extension); set by the view.</summary>
-    public Func<string, string, string, Task<string?>>? PickSavePath { get; set; }
 
     /// <summary>The chart the right-click menu was opened on.</summary>
     public DashboardWidgetViewModel? ContextMenuWidget { get; private set; }
@@ -145,51 +133,12 @@ public partial class DashboardPageViewModel : ObservableObject
         ShowReviewBanner = false;
     }
 
+    protected override (string Name, WidgetContent Content, bool Line)? MenuChart =>
+        ContextMenuWidget is { } widget ? (widget.Definition.Name, widget.Content, SelectedChartType == "Line") : null;
+
     public void OpenChartContextMenu(DashboardWidgetViewModel widget, double x, double y)
     {
         ContextMenuWidget = widget;
-        (ChartContextMenuX, ChartContextMenuY) = (x, y);
-        IsChartContextMenuOpen = true;
+        OpenChartContextMenu(x, y);
     }
-
-    [RelayCommand]
-    private void CloseChartContextMenu() => IsChartContextMenuOpen = false;
-
-    [RelayCommand]
-    private void ResetChartZoom() => IsChartContextMenuOpen = false;
-
-    [RelayCommand]
-    private async Task SaveChartAsImage()
-    {
-        IsChartContextMenuOpen = false;
-        if (ContextMenuWidget is { } widget && await Pick("Save chart as image", widget, "png") is { } path)
-            ChartExport.SavePng(ChartExport.Chart(widget.Content, SelectedChartType == "Line"), path);
-    }
-
-    [RelayCommand]
-    private async Task ExportToExcel()
-    {
-        IsChartContextMenuOpen = false;
-        if (ContextMenuWidget is { } widget && await Pick("Export to Excel", widget, "xlsx") is { } path)
-            ChartExport.SaveXlsx(widget.Definition.Name, widget.Content, path);
-    }
-
-    [RelayCommand]
-    private async Task ExportToGoogleSheets()
-    {
-        IsChartContextMenuOpen = false;
-        if (ContextMenuWidget is not { } widget)
-            return;
-        try
-        {
-            SystemOpener.Open(await GoogleSheets.ExportAsync(widget.Definition.Name, ChartExport.Rows(widget.Content)));
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            App.ErrorLogger.LogWarning($"Export to Google Sheets failed: {ex.Message}", "Dashboard");
-        }
-    }
-
-    private Task<string?> Pick(string title, DashboardWidgetViewModel widget, string extension) =>
-        PickSavePath?.Invoke(title.Translate(), widget.Definition.Name, extension) ?? Task.FromResult<string?>(null);
 }

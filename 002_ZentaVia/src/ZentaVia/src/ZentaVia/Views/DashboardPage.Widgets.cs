@@ -4,8 +4,8 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using LiveChartsCore.SkiaSharpView.Avalonia;
+using ZentaVia.Helpers;
 using ZentaVia.Localization;
 using ZentaVia.Services;
 using ZentaVia.ViewModels.Dashboard;
@@ -42,7 +42,7 @@ namespace ZentaVia.Views
             if (viewModel == null)
                 return;
             viewModel.Layout.LayoutChanged += OnLayoutChanged;
-            viewModel.PickSavePath = PickSavePathAsync;
+            viewModel.PickSavePath = (title, name, extension) => SavePicker.PickAsync(this, title, name, extension);
             DrawRows();
         }
 
@@ -207,18 +207,6 @@ namespace ZentaVia.Views
                 return;
             CloseSettings();
             e.Handled = true;
-        }
-
-        private async Task<string?> PickSavePathAsync(string title, string name, string extension)
-        {
-            var file = await TopLevel.GetTopLevel(this)!.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-            {
-                Title = title,
-                SuggestedFileName = name,
-                DefaultExtension = extension,
-                FileTypeChoices = [new FilePickerFileType(extension.ToUpperInvariant()) { Patterns = ["*." + extension] }]
-            });
-            return file?.TryGetLocalPath();
         }
     }
 }
