@@ -47,7 +47,7 @@ public class InsightsTests
         Assert.Null(Forecasting.Predict([500, 500]));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Accuracy_is_how_close_a_forecast_came_and_backtests_check_each_month_against_the_months_before()
     {
         Assert.Equal((90.0, 90.0, 0.0, 100.0, 0.0), (Forecasting.Accuracy(90, 100), Forecasting.Accuracy(110, 100),
