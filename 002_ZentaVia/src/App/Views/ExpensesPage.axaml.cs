@@ -6,6 +6,7 @@ using ZentaVia.ViewModels;
 using ZentaVia.ViewModels.Models;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 
@@ -16,6 +17,10 @@ public partial class ExpensesPage : UserControl
     public ExpensesPage()
     {
         InitializeComponent();
+        // A choice in the Add or Reconcile menu closes the menu.
+        foreach (var split in this.GetLogicalDescendants().OfType<SplitButton>())
+            if (split.Flyout is Flyout { Content: Control menu } flyout)
+                menu.AddHandler(Button.ClickEvent, (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(flyout.Hide));
         DataContextChanged += (_, _) =>
         {
             if (DataContext is ExpensesPageViewModel viewModel)
