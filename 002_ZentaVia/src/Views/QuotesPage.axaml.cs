@@ -13,11 +13,6 @@ namespace ZentaVia.Views;
 
 public partial class QuotesPage : UserControl
 {
-    public QuotesPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row of the quotes table for a quote item.
     /// </summary>
@@ -37,13 +32,13 @@ public partial class QuotesPage : UserControl
         var cells = new StackPanel { Orientation = Orientation.Horizontal };
         row.Child = cells;
 
-        var idCell = CreateTextCell("Id", "IdColumnWidth", "ShowIdColumn");
+        var idCell = CreateTextCell("Id", "QuoteNumberColumnWidth", "ShowQuoteNumberColumn");
         idCell.FontWeight = FontWeight.Medium;
         cells.Children.Add(idCell);
 
-        cells.Children.Add(CreateTextCell("CustomerName", "CustomerColumnWidth", "ShowCustomerColumn"));
         cells.Children.Add(CreateTextCell("DateFormatted", "DateColumnWidth", "ShowDateColumn"));
-        cells.Children.Add(CreateTextCell("ExpiryDateFormatted", "ExpiryDateColumnWidth", "ShowExpiryDateColumn"));
+        cells.Children.Add(CreateTextCell("CustomerName", "CustomerColumnWidth", "ShowCustomerColumn"));
+        cells.Children.Add(CreateTextCell("ExpiryDateFormatted", "ValidUntilColumnWidth", "ShowValidUntilColumn"));
 
         var totalCell = CreateTextCell("TotalFormatted", "TotalColumnWidth", "ShowTotalColumn");
         totalCell.FontWeight = FontWeight.Medium;

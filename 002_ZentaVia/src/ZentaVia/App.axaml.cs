@@ -85,6 +85,10 @@ public partial class App : Application
     public static InvoicesTableColumnWidths InvoicesColumnWidths { get; } = new();
 
     public static RecurringInvoicesColumnWidths RecurringInvoicesColumnWidths { get; } = new();
+
+    public static QuoteModalsViewModel QuoteModalsViewModel { get; } = new();
+
+    public static QuotesTableColumnWidths QuotesColumnWidths { get; } = new();
     public static ExpenseModalsViewModel ExpenseModalsViewModel { get; } = new();
 
     public static ExpensesTableColumnWidths ExpensesColumnWidths { get; } = new();

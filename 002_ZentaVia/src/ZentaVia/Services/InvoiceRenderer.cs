@@ -2,6 +2,7 @@ using SkiaSharp;
 using ZentaVia.Core.Data;
 using ZentaVia.Core.Models.Common;
 using ZentaVia.Core.Models.Invoices;
+using ZentaVia.Core.Models.Quotes;
 using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Localization;
 
@@ -13,19 +14,26 @@ public static class InvoiceRenderer
     public const float PageWidth = 612, PageHeight = 792;
 
     /// <summary>What a page shows: the document's title, number, dates, customer and lines.</summary>
-    public record Document(string Title, string Number, DateTime Date, string DateLabel, DateTime DueDate, string DueLabel,
+    public record Document(string Kind, string Title, string Number, DateTime Date, string DateLabel, DateTime DueDate, string DueLabel,
         string CustomerName, string CustomerEmail, string CustomerAddress, IReadOnlyList<LineItem> Lines, decimal TaxRate,
         decimal Paid, string Notes);
 
-    public static Document FromInvoice(CompanyData data, Invoice invoice)
+    public static Document FromInvoice(CompanyData data, Invoice invoice) =>
+        For(data, invoice.CustomerId, "Invoice", invoice.Id, invoice.IssueDate, "Issue date", invoice.DueDate, "Due date", invoice.LineItems, invoice.TaxRate, invoice.AmountPaid, invoice.Notes);
+
+    public static Document FromQuote(CompanyData data, Quote quote) =>
+        For(data, quote.CustomerId, "Quote", quote.Id, quote.Date, "Date", quote.ExpiryDate, "Valid until", quote.LineItems, quote.TaxRate, 0, quote.Notes);
+
+    private static Document For(CompanyData data, string customerId, string kind, string number, DateTime date, string dateLabel, DateTime dueDate,
+        string dueLabel, IReadOnlyList<LineItem> lines, decimal taxRate, decimal paid, string notes)
     {
-        var customer = data.Customers.FirstOrDefault(c => c.Id == invoice.CustomerId);
-        return new Document("INVOICE".Translate(), invoice.Id, invoice.IssueDate, "Issue date".Translate(), invoice.DueDate, "Due date".Translate(),
-            customer?.Name ?? "", customer?.Email ?? "", customer?.Address ?? "", invoice.LineItems, invoice.TaxRate, invoice.AmountPaid, invoice.Notes);
+        var customer = data.Customers.FirstOrDefault(c => c.Id == customerId);
+        return new Document(kind.Translate(), kind.ToUpperInvariant().Translate(), number, date, dateLabel.Translate(), dueDate, dueLabel.Translate(),
+            customer?.Name ?? "", customer?.Email ?? "", customer?.Address ?? "", lines, taxRate, paid, notes);
     }
 
     /// <summary>A made-up invoice for showing what a template looks like.</summary>
-    public static Document Sample() => new("INVOICE".Translate(), "INV-001", DateTime.Today, "Issue date".Translate(), DateTime.Today.AddDays(30),
+    public static Document Sample() => new("Invoice".Translate(), "INVOICE".Translate(), "INV-001", DateTime.Today, "Issue date".Translate(), DateTime.Today.AddDays(30),
         "Due date".Translate(), "Sample Customer", "customer@example.com", "1 Main Street",
         [new LineItem { Description = "Consulting", Quantity = 10, UnitPrice = 120 }, new LineItem { Description = "Materials", Quantity = 3, UnitPrice = 45 }],
         13, 0, "");

@@ -117,7 +117,8 @@ public partial class InvoiceModalsViewModel : ViewModelBase
                 recurring.Name = Form.Customer.Name;
             data.RecurringInvoices.Add(recurring);
             InvoiceRules.GenerateDue(data, DateTime.Today);
-            Record($"Add recurring invoice '{recurring.Name}'", () => RecordLists.RemoveRecord(data.RecurringInvoices, recurring), () => RecordLists.RestoreRecord(data.RecurringInvoices, recurring));
+            RecordChange($"Add recurring invoice '{recurring.Name}'", () => RecordLists.RemoveRecord(data.RecurringInvoices, recurring),
+                () => RecordLists.RestoreRecord(data.RecurringInvoices, recurring), OnChanged);
             IsFormOpen = false;
             return null;
         }
@@ -127,7 +128,8 @@ public partial class InvoiceModalsViewModel : ViewModelBase
         Invoice saved;
         if (_editing is { } editing)
         {
-            saved = Change(editing, $"Edit invoice {editing.Id}", invoice =>
+            saved = editing;
+            Change(editing, $"Edit invoice {editing.Id}", invoice =>
             {
                 Fill(invoice);
                 invoice.AddHistory("Edited");
@@ -147,10 +149,8 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     /// <summary>Adds an invoice made elsewhere (a quote's conversion), undoably.</summary>
     public void Add(Invoice invoice)
     {
-        if (Data is not { } data)
-            return;
-        data.Invoices.Add(invoice);
-        Record($"Add invoice {invoice.Id}", () => RecordLists.RemoveRecord(data.Invoices, invoice), () => RecordLists.RestoreRecord(data.Invoices, invoice));
+        if (Data is { } data)
+            AddRecord(data.Invoices, invoice, $"Add invoice {invoice.Id}", OnChanged);
     }
 
     /// <summary>Shows the invoice drawn with its template.</summary>
@@ -201,26 +201,33 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     {
         if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
             return null;
-        if (!CanSendEmails)
+        var error = await SendDocumentAsync(data, invoice.CustomerId, InvoiceRenderer.FromInvoice(data, invoice), InvoiceRules.TemplateFor(data, invoice),
+            "Please find invoice {0} for {1} attached, due {2}.".TranslateFormat(invoice.Id, CurrencyInfo.FormatAmount(invoice.Balance, data.Settings.Localization.Currency), DateFormatService.Format(invoice.DueDate)));
+        if (error is null)
+            Change(invoice, $"Send invoice {invoice.Id}", i => InvoiceRules.MarkSent(i, data.Customers.First(c => c.Id == i.CustomerId).Email));
+        return error;
+    }
+
+    /// <summary>E-mails a document drawn as a PDF to its customer; the error message, or null once sent.</summary>
+    public static async Task<string?> SendDocumentAsync(CompanyData data, string customerId, InvoiceRenderer.Document document, InvoiceTemplate template, string body)
+    {
+        if (!EmailService.IsConfigured)
             return "E-mail is not set up.".Translate();
-        var customer = data.Customers.FirstOrDefault(c => c.Id == invoice.CustomerId);
+        var customer = data.Customers.FirstOrDefault(c => c.Id == customerId);
         if (string.IsNullOrWhiteSpace(customer?.Email))
             return "The customer has no e-mail address.".Translate();
         try
         {
             var company = data.Settings.Company;
-            var pdf = InvoiceRenderer.RenderPdf(data, InvoiceRenderer.FromInvoice(data, invoice), InvoiceRules.TemplateFor(data, invoice));
             await EmailService.SendAsync(string.IsNullOrWhiteSpace(company.Email) ? "invoices@zentavia.local" : company.Email, customer.Email,
-                "Invoice {0} from {1}".TranslateFormat(invoice.Id, company.Name),
-                "Please find invoice {0} for {1} attached, due {2}.".TranslateFormat(invoice.Id, CurrencyInfo.FormatAmount(invoice.Balance, data.Settings.Localization.Currency), DateFormatService.Format(invoice.DueDate)),
-                $"{invoice.Id}.pdf", pdf);
-            Change(invoice, $"Send invoice {invoice.Id}", i => InvoiceRules.MarkSent(i, customer.Email));
+                "{0} {1} from {2}".TranslateFormat(document.Kind, document.Number, company.Name), body, $"{document.Number}.pdf",
+                InvoiceRenderer.RenderPdf(data, document, template));
             return null;
         }
         catch (Exception ex)
         {
             App.ErrorLogger.LogError(ex, ErrorCategory.Network, "Invoice.Send");
-            return "The invoice could not be sent: {0}".TranslateFormat(ex.Message);
+            return "It could not be sent: {0}".TranslateFormat(ex.Message);
         }
     }
 
@@ -283,10 +290,7 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     {
         if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
             return;
-        if (!await ConfirmDeleteAsync("Delete Invoice".Translate(), "Are you sure you want to delete invoice {0}?".TranslateFormat(id)))
-            return;
-        RecordLists.RemoveRecord(data.Invoices, invoice);
-        Record($"Delete invoice {id}", () => RecordLists.RestoreRecord(data.Invoices, invoice), () => RecordLists.RemoveRecord(data.Invoices, invoice));
+        await DeleteRecordAsync(data.Invoices, invoice, "Delete Invoice".Translate(), "Are you sure you want to delete invoice {0}?".TranslateFormat(id), $"Delete invoice {id}", OnChanged);
     }
 
     public void TogglePause(string id)
@@ -294,46 +298,21 @@ public partial class InvoiceModalsViewModel : ViewModelBase
         if (Data?.RecurringInvoices.FirstOrDefault(r => r.Id == id) is not { } recurring)
             return;
         recurring.IsPaused = !recurring.IsPaused;
-        Record($"{(recurring.IsPaused ? "Pause" : "Resume")} recurring invoice '{recurring.Name}'",
-            () => recurring.IsPaused = !recurring.IsPaused, () => recurring.IsPaused = !recurring.IsPaused);
+        RecordChange($"{(recurring.IsPaused ? "Pause" : "Resume")} recurring invoice '{recurring.Name}'",
+            () => recurring.IsPaused = !recurring.IsPaused, () => recurring.IsPaused = !recurring.IsPaused, OnChanged);
     }
 
     public async Task DeleteRecurringAsync(string id)
     {
         if (Data is not { } data || data.RecurringInvoices.FirstOrDefault(r => r.Id == id) is not { } recurring)
             return;
-        if (!await ConfirmDeleteAsync("Delete Recurring Invoice".Translate(), "Stop and delete the recurring invoice '{0}'? Invoices it made stay.".TranslateFormat(recurring.Name)))
-            return;
-        RecordLists.RemoveRecord(data.RecurringInvoices, recurring);
-        Record($"Delete recurring invoice '{recurring.Name}'", () => RecordLists.RestoreRecord(data.RecurringInvoices, recurring), () => RecordLists.RemoveRecord(data.RecurringInvoices, recurring));
+        await DeleteRecordAsync(data.RecurringInvoices, recurring, "Delete Recurring Invoice".Translate(),
+            "Stop and delete the recurring invoice '{0}'? Invoices it made stay.".TranslateFormat(recurring.Name), $"Delete recurring invoice '{recurring.Name}'", OnChanged);
     }
 
     /// <summary>Applies a change to an invoice, recording the before and after copies for undo and redo.</summary>
-    private Invoice Change(Invoice invoice, string description, Action<Invoice> change)
-    {
-        var data = Data!;
-        var before = invoice.Clone();
-        change(invoice);
-        var after = invoice.Clone();
-        void Put(Invoice snapshot)
-        {
-            var index = data.Invoices.FindIndex(i => i.Id == snapshot.Id);
-            if (index >= 0)
-                data.Invoices[index] = snapshot.Clone();
-        }
-        Record(description, () => Put(before), () => Put(after));
-        return invoice;
-    }
+    private void Change(Invoice invoice, string description, Action<Invoice> change) =>
+        ChangeRecord(Data!.Invoices, invoice, i => i.Clone(), description, change, OnChanged);
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Changed()
-        {
-            data?.MarkAsModified();
-            InvoicesChanged?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
-        Changed();
-    }
+    private void OnChanged() => InvoicesChanged?.Invoke(this, EventArgs.Empty);
 }

@@ -47,8 +47,6 @@ public partial class InvoiceTemplateDesignerViewModel : ViewModelBase
 
     public ObservableCollection<InvoiceTemplateCardViewModel> Templates { get; } = [];
 
-    public event EventHandler? TemplatesChanged;
-
     private static CompanyData? Data => App.CompanyManager.CompanyData;
 
     public void Open()
@@ -163,16 +161,5 @@ public partial class InvoiceTemplateDesignerViewModel : ViewModelBase
         Record($"Delete invoice template '{card.Name}'", Restore, Remove);
     }
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Changed()
-        {
-            data?.MarkAsModified();
-            Load();
-            TemplatesChanged?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
-        Changed();
-    }
+    private void Record(string description, Action undo, Action redo) => RecordChange(description, undo, redo, Load);
 }

@@ -50,6 +50,23 @@ public abstract class ViewModelBase : ObservableObject
         RecordLists.RemoveRecord(list, record);
         RecordChange(description, () => RecordLists.RestoreRecord(list, record), () => RecordLists.RemoveRecord(list, record), changed);
     }
+
+    /// <summary>Changes a record in its list as an undoable change: undo and redo put back copies made before and after.</summary>
+    protected static void ChangeRecord<T>(List<T> list, T record, Func<T, T> copy, string description, Action<T> change, Action changed)
+    {
+        var current = record;
+        var before = copy(record);
+        change(record);
+        var after = copy(record);
+        void Put(T snapshot)
+        {
+            var index = list.IndexOf(current);
+            current = copy(snapshot);
+            if (index >= 0)
+                list[index] = current;
+        }
+        RecordChange(description, () => Put(before), () => Put(after), changed);
+    }
 }
 
 /// <summary>The one confirm modal of the main window: a question with Cancel and a confirm button.</summary>

@@ -36,6 +36,7 @@ public partial class MainWindow : Window
         ("Stock Levels", () => new StockLevelsPage { DataContext = new StockLevelsViewModel() }),
         ("Stock Adjustments", () => new StockAdjustmentsPage { DataContext = new StockAdjustmentsPageViewModel() }),
         ("Invoices", () => new InvoicesPage { DataContext = new InvoicesPageViewModel() }),
+        ("Quotes", () => new QuotesPage { DataContext = new QuotesPageViewModel() }),
         ("Expenses", () => new ExpensesPage { DataContext = new ExpensesPageViewModel() }),
         ("Employees", () => new EmployeesPage { DataContext = new EmployeesPageViewModel() }),
     ];
@@ -58,6 +59,7 @@ public partial class MainWindow : Window
         () => new RevenueFormModal { DataContext = App.RevenueModalsViewModel },
         () => new ProductModals { DataContext = App.ProductModalsViewModel },
         () => new StockAdjustmentsModals { DataContext = App.StockAdjustmentsModalsViewModel },
+        () => new QuoteModals { DataContext = App.QuoteModalsViewModel },
         () => new InvoiceModals { DataContext = App.InvoiceModalsViewModel },
         () => new InvoiceTemplateDesignerModal { DataContext = App.InvoiceTemplateDesignerViewModel },
         () => new EmployeeModals { DataContext = App.EmployeeModalsViewModel },

@@ -128,7 +128,7 @@ public partial class QuotesPage : UserControl
         var rows = new ItemsControl();
         rows.Classes.Add("table-rows");
         rows.Bind(ItemsControl.ItemsSourceProperty, Path("PagedQuotes"));
-        rows.ItemTemplate = new FuncDataTemplate<QuoteDisplayItem>((_, _) => CreateQuoteRow());
+        rows.ItemTemplate = new FuncDataTemplate<QuoteDisplayItem>((_, _) => BuildQuoteRow());
         table.RowsContent = rows;
 
         return table;
