@@ -156,9 +156,17 @@ public class DashboardTests
             Assert.Equal(("Rent", 315.0), (book.Worksheet(1).Cell(2, 1).GetString(), book.Worksheet(1).Cell(2, 2).GetDouble()));
 
         var drive = TestApp.NewFolder();
-        using var server = StartSheetsServer(drive);
+        var server = StartSheetsServer(drive);
         Environment.SetEnvironmentVariable("ZENTAVIA_OPENER", "true");
-        await vm.ExportToGoogleSheetsCommand.ExecuteAsync(null);
+        try
+        {
+            await vm.ExportToGoogleSheetsCommand.ExecuteAsync(null);
+        }
+        finally
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
         Assert.Equal(",Expenses\nRent,315", File.ReadAllText(Path.Combine(drive, "Expenses by Category-1.csv")).Replace("\r", "").Trim());
     }
 
