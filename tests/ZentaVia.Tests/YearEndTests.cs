@@ -62,10 +62,10 @@ public class YearEndTests
         Assert.Equal(2025, YearEnd.SelectedYear);
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "*** *** 286" && t.IsEffectivelyVisible);
         var ana = YearEnd.EmployeeRows.Single(r => r.EmployeeName == "Ana Lee");
-        Assert.Equal((4000m, 221.98m, 65.60m, 537.90m), (ana.Income, ana.CppTotal, ana.EiTotal, ana.Tax));
+        Assert.Equal(("$4,000.00", "$221.98", "$65.60", "$537.90"), (ana.Income, ana.CppTotal, ana.EiTotal, ana.Tax));
         // Marc is in Quebec: box 22 holds only the federal tax; the Quebec tax goes on the RL-1.
         var marc = YearEnd.EmployeeRows.Single(r => r.EmployeeName == "Marc Roy");
-        Assert.Equal((6000m, 592.60m), (marc.Income, marc.Tax));
+        Assert.Equal(("$6,000.00", "$592.60"), (marc.Income, marc.Tax));
         Assert.Equal("$10,000.00", YearEnd.TotalEmploymentIncome);
         // To the CRA: Ana's CPP x2 443.96 + EI x2.4 157.44 + tax 537.90, Marc's EI x2.4 188.64 + federal 592.60.
         Assert.Equal("$1,920.54", YearEnd.TotalRemittable);

@@ -174,7 +174,8 @@ public static class YearEndFiling
                     new XElement("cntc_email_area", d.ContactEmail)),
                 new XElement("Return", t4)));
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        document.Save(path);
+        using var writer = System.Xml.XmlWriter.Create(path, new System.Xml.XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) });
+        document.Save(writer);
     }
 
     /// <summary>The RL-1 figures per Quebec employee: boxes A (income), B.A (QPP), C (EI), H (QPIP), E (Quebec tax), G and I.</summary>

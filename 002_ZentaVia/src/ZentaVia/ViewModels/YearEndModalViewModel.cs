@@ -13,16 +13,21 @@ namespace ZentaVia.ViewModels;
 /// <summary>One line in the year-end issue or warning lists.</summary>
 public record YearEndMessage(string Message);
 
-/// <summary>One employee's T4 amounts for the year.</summary>
+/// <summary>
+/// One employee's T4 amounts for the year, written in the company currency (the view's <c>{0:C}</c> format leaves a
+/// text as it is, where it would write a number in the culture's currency).
+/// </summary>
 public class T4RowViewModel(T4Slip slip)
 {
     public T4Slip Slip { get; } = slip;
     public string EmployeeName => Slip.Employee.Name;
     public string SinDisplay => YearEndFiling.MaskSin(Slip.Employee.Sin);
-    public decimal Income => Slip.Income;
-    public decimal CppTotal => Slip.Cpp + Slip.Cpp2;
-    public decimal EiTotal => Slip.Ei;
-    public decimal Tax => Slip.T4Tax;
+    public string Income => Money(Slip.Income);
+    public string CppTotal => Money(Slip.Cpp + Slip.Cpp2);
+    public string EiTotal => Money(Slip.Ei);
+    public string Tax => Money(Slip.T4Tax);
+
+    private static string Money(decimal amount) => CurrencyInfo.FormatAmount(amount, CurrencyService.CurrentCurrencyCode);
 }
 
 /// <summary>
@@ -146,8 +151,7 @@ public partial class YearEndModalViewModel : ViewModelBase
         ContactEmailError = string.IsNullOrWhiteSpace(ContactEmail) ? "Enter the contact's e-mail.".Translate()
             : !Regex.IsMatch(ContactEmail.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$") ? "Enter a valid e-mail address.".Translate() : null;
         var ok = PayrollAccountNumberError == null && ContactNameError == null && ContactPhoneError == null && ContactEmailError == null
-                 && (!forFiling || !IsAmending || !string.IsNullOrWhiteSpace(Explanation))
-                 && (!forFiling || !RequiresRl1 || !string.IsNullOrWhiteSpace(RlIdentificationNumber));
+                 && (!forFiling || !IsAmending || !string.IsNullOrWhiteSpace(Explanation));
         NeedsCompletion = !ok;
         return ok;
     }
@@ -176,7 +180,7 @@ public partial class YearEndModalViewModel : ViewModelBase
             "T4 return for filing saved to {0}");
     }
 
-    /// <summary>Download RL-1 worksheets: the RL-1 boxes of each Quebec employee as CSV.</summary>
+    /// <summary>Download RL-1 worksheets: the RL-1 boxes of each Quebec employee as CSV; the Revenu Québec number is required.</summary>
     [RelayCommand]
     private void ExportWorksheets()
     {
