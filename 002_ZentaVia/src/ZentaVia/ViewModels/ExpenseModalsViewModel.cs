@@ -251,17 +251,14 @@ public partial class ExpenseModalsViewModel : ViewModelBase
         {
             Id = new IdGenerator(data).NextRecurringExpenseId(), Frequency = Frequency, StartDate = template.Date, EndDate = EndDate?.Date, Template = template,
         };
-        data.RecurringExpenses.Add(schedule);
-        Record($"Add recurring expense '{schedule.Id}'", () => RecordLists.RemoveRecord(data.RecurringExpenses, schedule),
-            () => RecordLists.RestoreRecord(data.RecurringExpenses, schedule));
+        AddRecord(data.RecurringExpenses, schedule, $"Add recurring expense '{schedule.Id}'", OnExpensesChanged);
     }
 
     /// <summary>Adds an expense with a new id, undoably.</summary>
-    public void Add(CompanyData data, Expense expense)
+    private void Add(CompanyData data, Expense expense)
     {
         expense.Id = new IdGenerator(data).NextExpenseId();
-        data.Expenses.Add(expense);
-        Record($"Add expense '{expense.Id}'", () => RecordLists.RemoveRecord(data.Expenses, expense), () => RecordLists.RestoreRecord(data.Expenses, expense));
+        AddRecord(data.Expenses, expense, $"Add expense '{expense.Id}'", OnExpensesChanged);
     }
 
     /// <summary>Deletes the expenses after the user confirms; one undo brings them all back.</summary>
@@ -339,15 +336,7 @@ public partial class ExpenseModalsViewModel : ViewModelBase
         (from.Date, from.Payee, from.SupplierId, from.Category, from.PaymentMethod, from.Description, from.Notes, from.Tax, from.Amount, from.ReceiptPath,
             from.LineItems.Select(l => l.Clone()).ToList(), from.OriginalCurrency);
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Changed()
-        {
-            data?.MarkAsModified();
-            ExpensesChanged?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Changed(); }, () => { redo(); Changed(); }));
-        Changed();
-    }
+    private void Record(string description, Action undo, Action redo) => RecordChange(description, undo, redo, OnExpensesChanged);
+
+    private void OnExpensesChanged() => ExpensesChanged?.Invoke(this, EventArgs.Empty);
 }
