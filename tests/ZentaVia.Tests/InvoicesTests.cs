@@ -19,14 +19,35 @@ public class InvoicesTests
     /// <summary>A new company with two customers and the page as the main window shows it.</summary>
     private static (InvoicesPageViewModel Page, Window Window) ShowPage()
     {
-        App.CompanyManager.CreateCompany(Path.Combine(TestApp.NewFolder(), "Shop.zentavia"), "Shop");
-        App.CompanyManager.CompanyData!.Customers.AddRange([
-            new Customer { Id = "CUS-001", Name = "Alice Martin", Email = "alice@example.test" },
-            new Customer { Id = "CUS-002", Name = "Bob Stone" }]);
+        CompanyWithCustomers();
         var page = new InvoicesPageViewModel();
         var window = new Window { Width = 1400, Height = 900, Content = new InvoicesPage { DataContext = page } };
         window.Show();
         return (page, window);
+    }
+
+    /// <summary>A new company with two customers, the first with an e-mail address.</summary>
+    internal static void CompanyWithCustomers()
+    {
+        App.CompanyManager.CreateCompany(Path.Combine(TestApp.NewFolder(), "Shop.zentavia"), "Shop");
+        App.CompanyManager.CompanyData!.Customers.AddRange([
+            new Customer { Id = "CUS-001", Name = "Alice Martin", Email = "alice@example.test" },
+            new Customer { Id = "CUS-002", Name = "Bob Stone" }]);
+    }
+
+    /// <summary>Runs with mail written to a new pickup folder.</summary>
+    internal static async Task WithMailFolder(Func<string, Task> run)
+    {
+        var mail = TestApp.NewFolder();
+        Environment.SetEnvironmentVariable("ZENTAVIA_SMTP_PICKUP_DIR", mail);
+        try
+        {
+            await run(mail);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZENTAVIA_SMTP_PICKUP_DIR", null);
+        }
     }
 
     /// <summary>Fills the New Invoice form for a customer with one line and saves it.</summary>
@@ -65,30 +86,21 @@ public class InvoicesTests
     }
 
     [AvaloniaFact]
-    public async Task Sending_mails_the_pdf_to_the_customer_and_marks_it_sent()
+    public Task Sending_mails_the_pdf_to_the_customer_and_marks_it_sent() => WithMailFolder(async mail =>
     {
-        var mail = TestApp.NewFolder();
-        Environment.SetEnvironmentVariable("ZENTAVIA_SMTP_PICKUP_DIR", mail);
-        try
-        {
-            var (page, _) = ShowPage();
-            CreateInvoice(1, 50);
-            Assert.Equal("The customer has no e-mail address.", await Modals.SendAsync("INV-001"));
-            CreateInvoice(0, 500);
-            Assert.Null(await Modals.SendAsync("INV-002"));
+        var (page, _) = ShowPage();
+        CreateInvoice(1, 50);
+        Assert.Equal("The customer has no e-mail address.", await Modals.SendAsync("INV-001"));
+        CreateInvoice(0, 500);
+        Assert.Null(await Modals.SendAsync("INV-002"));
 
-            var eml = File.ReadAllText(Assert.Single(Directory.GetFiles(mail, "*.eml")));
-            Assert.Contains("To: alice@example.test", eml);
-            Assert.Contains("INV-002.pdf", eml);
-            Assert.Contains("application/pdf", eml);
-            Assert.Equal(InvoiceStatus.Sent, Invoice(1).Status);
-            Assert.True(page.Invoices.Single(i => i.Id == "INV-002").CanRecordPayment);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("ZENTAVIA_SMTP_PICKUP_DIR", null);
-        }
-    }
+        var eml = File.ReadAllText(Assert.Single(Directory.GetFiles(mail, "*.eml")));
+        Assert.Contains("To: alice@example.test", eml);
+        Assert.Contains("INV-002.pdf", eml);
+        Assert.Contains("application/pdf", eml);
+        Assert.Equal(InvoiceStatus.Sent, Invoice(1).Status);
+        Assert.True(page.Invoices.Single(i => i.Id == "INV-002").CanRecordPayment);
+    });
 
     [AvaloniaFact]
     public async Task Payments_change_the_status_up_to_paid_and_a_refund_is_undoable()

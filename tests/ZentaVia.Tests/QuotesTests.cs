@@ -3,7 +3,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Xunit;
 using ZentaVia.Controls;
-using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Quotes;
 using ZentaVia.ViewModels;
 using ZentaVia.Views;
@@ -16,10 +15,7 @@ public class QuotesTests
 
     private static (QuotesPageViewModel Page, Window Window) ShowPage()
     {
-        App.CompanyManager.CreateCompany(Path.Combine(TestApp.NewFolder(), "Shop.zentavia"), "Shop");
-        App.CompanyManager.CompanyData!.Customers.AddRange([
-            new Customer { Id = "CUS-001", Name = "Alice Martin", Email = "alice@example.test" },
-            new Customer { Id = "CUS-002", Name = "Bob Stone" }]);
+        InvoicesTests.CompanyWithCustomers();
         Modals.ClearFilters();
         var page = new QuotesPageViewModel();
         var window = new Window { Width = 1400, Height = 900, Content = new QuotesPage { DataContext = page } };
@@ -64,38 +60,29 @@ public class QuotesTests
     }
 
     [AvaloniaFact]
-    public async Task Sending_accepting_and_converting_makes_one_linked_invoice()
+    public Task Sending_accepting_and_converting_makes_one_linked_invoice() => InvoicesTests.WithMailFolder(async mail =>
     {
-        var mail = TestApp.NewFolder();
-        Environment.SetEnvironmentVariable("ZENTAVIA_SMTP_PICKUP_DIR", mail);
-        try
-        {
-            var (page, _) = ShowPage();
-            CreateQuote(0, 400);
-            await page.SendQuoteCommand.ExecuteAsync(page.PagedQuotes[0]);
-            Assert.Contains("QUO-001.pdf", File.ReadAllText(Assert.Single(Directory.GetFiles(mail, "*.eml"))));
-            Assert.Equal("Sent", page.PagedQuotes[0].Status);
+        var (page, _) = ShowPage();
+        CreateQuote(0, 400);
+        await page.SendQuoteCommand.ExecuteAsync(page.PagedQuotes[0]);
+        Assert.Contains("QUO-001.pdf", File.ReadAllText(Assert.Single(Directory.GetFiles(mail, "*.eml"))));
+        Assert.Equal("Sent", page.PagedQuotes[0].Status);
 
-            page.MarkAsAcceptedCommand.Execute(page.PagedQuotes[0]);
-            Assert.Equal((1, false, true), (page.AcceptedCount, page.PagedQuotes[0].CanSend, page.PagedQuotes[0].CanConvert));
-            page.ConvertToInvoiceCommand.Execute(page.PagedQuotes[0]);
-            var invoice = Assert.Single(App.CompanyManager.CompanyData!.Invoices);
-            Assert.Equal(("INV-001", "QUO-001", 400m), (invoice.Id, invoice.QuoteId, invoice.Total));
-            Assert.Equal(("INV-001", true, false), (page.PagedQuotes[0].ConvertedInvoiceId, page.PagedQuotes[0].HasInvoice, page.PagedQuotes[0].CanConvert));
-            Assert.Null(Modals.ConvertToInvoice("QUO-001"));
+        page.MarkAsAcceptedCommand.Execute(page.PagedQuotes[0]);
+        Assert.Equal((1, false, true), (page.AcceptedCount, page.PagedQuotes[0].CanSend, page.PagedQuotes[0].CanConvert));
+        page.ConvertToInvoiceCommand.Execute(page.PagedQuotes[0]);
+        var invoice = Assert.Single(App.CompanyManager.CompanyData!.Invoices);
+        Assert.Equal(("INV-001", "QUO-001", 400m), (invoice.Id, invoice.QuoteId, invoice.Total));
+        Assert.Equal(("INV-001", true, false), (page.PagedQuotes[0].ConvertedInvoiceId, page.PagedQuotes[0].HasInvoice, page.PagedQuotes[0].CanConvert));
+        Assert.Null(Modals.ConvertToInvoice("QUO-001"));
 
-            page.ViewInvoiceCommand.Execute("INV-001");
-            Assert.True(App.InvoiceModalsViewModel.IsViewOpen);
-            Assert.Equal("Invoice INV-001", App.InvoiceModalsViewModel.ViewTitle);
-            App.UndoRedoManager.Undo();
-            Assert.Empty(App.CompanyManager.CompanyData!.Invoices);
-            Assert.True(page.PagedQuotes[0].CanConvert);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("ZENTAVIA_SMTP_PICKUP_DIR", null);
-        }
-    }
+        page.ViewInvoiceCommand.Execute("INV-001");
+        Assert.True(App.InvoiceModalsViewModel.IsViewOpen);
+        Assert.Equal("Invoice INV-001", App.InvoiceModalsViewModel.ViewTitle);
+        App.UndoRedoManager.Undo();
+        Assert.Empty(App.CompanyManager.CompanyData!.Invoices);
+        Assert.True(page.PagedQuotes[0].CanConvert);
+    });
 
     [AvaloniaFact]
     public async Task Tabs_cards_filter_and_delete_with_undo()

@@ -1,4 +1,3 @@
-using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Data;
@@ -22,23 +21,14 @@ public record InvoiceHistoryItem(DateTime Date, string Action, string Details)
 /// rendered view, e-mail sending, payments, refund, history, duplicate and delete. Every change is undoable and
 /// raises <see cref="InvoicesChanged"/>.
 /// </summary>
-public partial class InvoiceModalsViewModel : ViewModelBase
+public partial class InvoiceModalsViewModel : SalesDocumentModalsViewModel
 {
-    public SalesFormViewModel Form { get; } = new();
-
     public IReadOnlyList<RecurrenceFrequency> Frequencies { get; } = Enum.GetValues<RecurrenceFrequency>();
 
-    [ObservableProperty] private bool _isFormOpen;
     [ObservableProperty] private bool _isRecurringForm;
-    [ObservableProperty] private string _formTitle = "";
     [ObservableProperty] private string _recurringName = "";
     [ObservableProperty] private RecurrenceFrequency _frequency = RecurrenceFrequency.Monthly;
 
-    [ObservableProperty] private bool _isViewOpen;
-    [ObservableProperty] private string _viewTitle = "";
-    [ObservableProperty] private Bitmap? _viewImage;
-    [ObservableProperty] private bool _canSendViewed;
-    [ObservableProperty] private string? _viewMessage;
 
     [ObservableProperty] private bool _isPaymentOpen;
     [ObservableProperty] private string _paymentTitle = "";
@@ -53,15 +43,9 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     [ObservableProperty] private IReadOnlyList<InvoiceHistoryItem> _historyItems = [];
 
     private Invoice? _editing;
-    private string? _viewedId;
     private string? _paymentId;
 
     public event EventHandler? InvoicesChanged;
-
-    /// <summary>Sending needs an e-mail server or pickup folder.</summary>
-    public bool CanSendEmails => EmailService.IsConfigured;
-
-    private static CompanyData? Data => App.CompanyManager.CompanyData;
 
     public void OpenAddModal()
     {
@@ -93,9 +77,6 @@ public partial class InvoiceModalsViewModel : ViewModelBase
         Form.Load(data, "First invoice".Translate(), "First due date".Translate(), "", DateTime.Today, DateTime.Today.AddDays(30), [], 0, "");
         IsFormOpen = true;
     }
-
-    [RelayCommand]
-    private void CloseForm() => IsFormOpen = false;
 
     /// <summary>Saves the form as a draft (or a recurring invoice); refused while a required value is missing.</summary>
     [RelayCommand]
@@ -154,13 +135,12 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     }
 
     /// <summary>Shows the invoice drawn with its template.</summary>
-    public void OpenView(string id)
+    public override void OpenView(string id)
     {
         if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
             return;
-        _viewedId = id;
-        ShowImage("Invoice {0}".TranslateFormat(id), InvoiceRenderer.FromInvoice(data, invoice), InvoiceRules.TemplateFor(data, invoice));
-        CanSendViewed = invoice.Status is not (InvoiceStatus.Paid or InvoiceStatus.Refunded);
+        ShowImage(id, "Invoice {0}".TranslateFormat(id), InvoiceRenderer.FromInvoice(data, invoice), InvoiceRules.TemplateFor(data, invoice),
+            invoice.Status is not (InvoiceStatus.Paid or InvoiceStatus.Refunded));
     }
 
     /// <summary>Shows the next invoice a recurring invoice will make.</summary>
@@ -168,36 +148,12 @@ public partial class InvoiceModalsViewModel : ViewModelBase
     {
         if (Data is not { } data || data.RecurringInvoices.FirstOrDefault(r => r.Id == id) is not { } recurring)
             return;
-        _viewedId = null;
         var next = InvoiceRules.FromRecurring(recurring, new IdGenerator(data).NextInvoiceId(), recurring.NextDate);
-        ShowImage("Next invoice of {0} on {1}".TranslateFormat(recurring.Name, DateFormatService.Format(recurring.NextDate)),
-            InvoiceRenderer.FromInvoice(data, next), InvoiceRules.TemplateFor(data, null));
-        CanSendViewed = false;
+        ShowImage(null, "Next invoice of {0} on {1}".TranslateFormat(recurring.Name, DateFormatService.Format(recurring.NextDate)),
+            InvoiceRenderer.FromInvoice(data, next), InvoiceRules.TemplateFor(data, null), false);
     }
 
-    private void ShowImage(string title, InvoiceRenderer.Document document, InvoiceTemplate template)
-    {
-        ViewTitle = title;
-        ViewMessage = null;
-        ViewImage = new Bitmap(new MemoryStream(InvoiceRenderer.RenderPng(Data!, document, template, 1.5f)));
-        IsViewOpen = true;
-    }
-
-    [RelayCommand]
-    private void CloseView() => IsViewOpen = false;
-
-    [RelayCommand]
-    private async Task SendViewed()
-    {
-        if (_viewedId is not { } id)
-            return;
-        var message = await SendAsync(id) ?? "Invoice sent.".Translate();
-        OpenView(id);
-        ViewMessage = message;
-    }
-
-    /// <summary>E-mails the invoice as a PDF to its customer and marks it sent; the error message, or null.</summary>
-    public async Task<string?> SendAsync(string id)
+    public override async Task<string?> SendAsync(string id)
     {
         if (Data is not { } data || data.Invoices.FirstOrDefault(i => i.Id == id) is not { } invoice)
             return null;

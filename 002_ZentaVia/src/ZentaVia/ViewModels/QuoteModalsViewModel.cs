@@ -1,4 +1,3 @@
-using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Data;
@@ -15,33 +14,19 @@ namespace ZentaVia.ViewModels;
 /// The quote modals of the Quotes page: the form, the drawn quote with Send, the filter; and the quote jobs:
 /// accept, decline, convert to an invoice, delete. Every change is undoable and raises <see cref="QuotesChanged"/>.
 /// </summary>
-public partial class QuoteModalsViewModel : ViewModelBase
+public partial class QuoteModalsViewModel : SalesDocumentModalsViewModel
 {
-    public SalesFormViewModel Form { get; } = new();
-
     /// <summary>The statuses the filter offers; "All" filters nothing.</summary>
     public IReadOnlyList<string> FilterStatuses { get; } = ["All", .. Enum.GetNames<QuoteStatus>()];
 
-    [ObservableProperty] private bool _isFormOpen;
-    [ObservableProperty] private string _formTitle = "";
-    [ObservableProperty] private bool _isViewOpen;
-    [ObservableProperty] private string _viewTitle = "";
-    [ObservableProperty] private Bitmap? _viewImage;
-    [ObservableProperty] private bool _canSendViewed;
-    [ObservableProperty] private string? _viewMessage;
     [ObservableProperty] private bool _isFilterOpen;
     [ObservableProperty] private string _filterStatus = "All";
     [ObservableProperty] private Customer? _filterCustomer;
     [ObservableProperty] private IReadOnlyList<Customer> _filterCustomers = [];
 
     private Quote? _editing;
-    private string? _viewedId;
 
     public event EventHandler? QuotesChanged;
-
-    public bool CanSendEmails => EmailService.IsConfigured;
-
-    private static CompanyData? Data => App.CompanyManager.CompanyData;
 
     public void OpenAddModal()
     {
@@ -63,9 +48,6 @@ public partial class QuoteModalsViewModel : ViewModelBase
         IsFormOpen = true;
     }
 
-    [RelayCommand]
-    private void CloseForm() => IsFormOpen = false;
-
     /// <summary>Saves the quote; refused while a required value is missing.</summary>
     [RelayCommand]
     private void Save()
@@ -86,34 +68,16 @@ public partial class QuoteModalsViewModel : ViewModelBase
         IsFormOpen = false;
     }
 
-    public void OpenView(string id)
+    public override void OpenView(string id)
     {
         if (Data is not { } data || data.Quotes.FirstOrDefault(q => q.Id == id) is not { } quote)
             return;
-        _viewedId = id;
-        (ViewTitle, ViewMessage) = ("Quote {0}".TranslateFormat(id), null);
-        ViewImage = new Bitmap(new MemoryStream(InvoiceRenderer.RenderPng(data, InvoiceRenderer.FromQuote(data, quote), InvoiceRules.TemplateFor(data, null), 1.5f)));
-        CanSendViewed = CanSend(quote);
-        IsViewOpen = true;
-    }
-
-    [RelayCommand]
-    private void CloseView() => IsViewOpen = false;
-
-    [RelayCommand]
-    private async Task SendViewed()
-    {
-        if (_viewedId is not { } id)
-            return;
-        var message = await SendAsync(id) ?? "Quote sent.".Translate();
-        OpenView(id);
-        ViewMessage = message;
+        ShowImage(id, "Quote {0}".TranslateFormat(id), InvoiceRenderer.FromQuote(data, quote), InvoiceRules.TemplateFor(data, null), CanSend(quote));
     }
 
     public static bool CanSend(Quote quote) => quote.CurrentStatus(DateTime.Today) is QuoteStatus.Draft or QuoteStatus.Sent;
 
-    /// <summary>E-mails the quote as a PDF and marks it sent; the error message, or null.</summary>
-    public async Task<string?> SendAsync(string id)
+    public override async Task<string?> SendAsync(string id)
     {
         if (Data is not { } data || data.Quotes.FirstOrDefault(q => q.Id == id) is not { } quote || !CanSend(quote))
             return null;

@@ -1,10 +1,12 @@
 using System.Collections.ObjectModel;
+using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Data;
 using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Common;
 using ZentaVia.Core.Models.Inventory;
+using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Localization;
 using ZentaVia.Services;
@@ -125,5 +127,55 @@ public partial class SalesFormViewModel : ObservableObject
         if (line != null && Lines.Count > 1)
             Lines.Remove(line);
         Refresh();
+    }
+}
+
+/// <summary>What the invoice and quote modals share: the form, and the document drawn with its template, with Send.</summary>
+public abstract partial class SalesDocumentModalsViewModel : ViewModelBase
+{
+    public SalesFormViewModel Form { get; } = new();
+
+    [ObservableProperty] private bool _isFormOpen;
+    [ObservableProperty] private string _formTitle = "";
+    [ObservableProperty] private bool _isViewOpen;
+    [ObservableProperty] private string _viewTitle = "";
+    [ObservableProperty] private Bitmap? _viewImage;
+    [ObservableProperty] private bool _canSendViewed;
+    [ObservableProperty] private string? _viewMessage;
+
+    private string? _viewedId;
+
+    /// <summary>Sending needs an e-mail server or pickup folder.</summary>
+    public bool CanSendEmails => EmailService.IsConfigured;
+
+    protected static CompanyData? Data => App.CompanyManager.CompanyData;
+
+    public abstract void OpenView(string id);
+
+    /// <summary>E-mails the document as a PDF and marks it sent; the error message, or null.</summary>
+    public abstract Task<string?> SendAsync(string id);
+
+    /// <summary>Shows a document drawn with a template; <paramref name="id"/> is what Send sends, or null.</summary>
+    protected void ShowImage(string? id, string title, InvoiceRenderer.Document document, InvoiceTemplate template, bool canSend)
+    {
+        (_viewedId, ViewTitle, ViewMessage, CanSendViewed) = (id, title, null, canSend);
+        ViewImage = new Bitmap(new MemoryStream(InvoiceRenderer.RenderPng(Data!, document, template, 1.5f)));
+        IsViewOpen = true;
+    }
+
+    [RelayCommand]
+    private void CloseForm() => IsFormOpen = false;
+
+    [RelayCommand]
+    private void CloseView() => IsViewOpen = false;
+
+    [RelayCommand]
+    private async Task SendViewed()
+    {
+        if (_viewedId is not { } id)
+            return;
+        var message = await SendAsync(id) ?? "Sent by e-mail.".Translate();
+        OpenView(id);
+        ViewMessage = message;
     }
 }
