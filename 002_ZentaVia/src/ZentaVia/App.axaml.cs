@@ -97,6 +97,8 @@ public partial class App : Application
 
     public static RevenueTableColumnWidths RevenueColumnWidths { get; } = new();
 
+    public static SendToAccountantModalViewModel SendToAccountantModalViewModel { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

@@ -6,6 +6,7 @@ using ZentaVia.Core.Models.Insights;
 using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Quotes;
+using ZentaVia.Core.Models.Reports;
 using ZentaVia.Core.Models.Employees;
 using ZentaVia.Core.Models.BankMatching;
 using ZentaVia.Core.Models.Transactions;
@@ -61,6 +62,9 @@ public class CompanyData
     public List<Revenue> Revenues { get; set; } = [];
 
     public List<Receipt> Receipts { get; set; } = [];
+
+    /// <summary>The saved report set-ups of the Reports page.</summary>
+    public List<ReportTemplate> ReportTemplates { get; set; } = [];
 
     /// <summary>The rules that categorise new expenses (Settings).</summary>
     public List<CategoryRule> CategoryRules { get; set; } = [];

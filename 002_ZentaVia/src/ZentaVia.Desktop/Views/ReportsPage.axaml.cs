@@ -1,5 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using ZentaVia.ViewModels;
 
 namespace ZentaVia.Views;
 
@@ -9,8 +12,17 @@ namespace ZentaVia.Views;
     Justification = "AvaloniaUI framework limitation")]
 public partial class ReportsPage : UserControl
 {
-    public ReportsPage()
+    /// <summary>Joins the code-built templates to the page's lists and loads the page.</summary>
+    private void OnLoaded(object? sender, RoutedEventArgs e)
     {
-        InitializeComponent();
+        ReportCards.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildReportCard());
+        ReportCards.ItemsPanel = new FuncTemplate<Panel?>(BuildReportCardsPanel);
+        TemplatesList.ItemsPanel = HorizontalWrapItemsPanel;
+        DateRangeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDateRangeOption());
+        PageSizeBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildFirstEnumDisplayText());
+        OrientationBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSecondEnumDisplayText());
+        PreviewList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildSectionsPanel());
+        PreviewList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildPreviewImage());
+        (DataContext as ReportsPageViewModel)?.Load();
     }
 }

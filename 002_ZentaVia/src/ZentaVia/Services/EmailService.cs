@@ -15,10 +15,10 @@ public static class EmailService
     /// <summary>True when a server or pickup folder is set.</summary>
     public static bool IsConfigured => !string.IsNullOrWhiteSpace(PickupDirectory) || !string.IsNullOrWhiteSpace(Host);
 
-    public static async Task SendAsync(string from, string to, string subject, string body, string attachmentName, byte[] attachment)
+    public static async Task SendAsync(string from, string to, string subject, string body, string attachmentName, byte[] attachment, string mediaType = "application/pdf")
     {
         using var message = new MailMessage(from, to, subject, body);
-        message.Attachments.Add(new Attachment(new MemoryStream(attachment), attachmentName, "application/pdf"));
+        message.Attachments.Add(new Attachment(new MemoryStream(attachment), attachmentName, mediaType));
         using var client = new SmtpClient();
         if (!string.IsNullOrWhiteSpace(PickupDirectory))
         {
