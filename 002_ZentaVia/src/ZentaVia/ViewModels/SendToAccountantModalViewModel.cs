@@ -149,6 +149,8 @@ public partial class SendToAccountantModalViewModel : ViewModelBase
             return;
         await Run(async () =>
         {
+            if (!EmailService.IsConfigured)
+                throw new InvalidOperationException("No mail server is set up (ZENTAVIA_SMTP_HOST).".Translate());
             var company = App.CompanyManager.CompanyData!.Settings.Company;
             using var package = new MemoryStream();
             WritePackage(package);

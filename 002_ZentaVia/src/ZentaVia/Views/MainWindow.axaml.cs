@@ -39,6 +39,7 @@ public partial class MainWindow : Window
         ("Quotes", () => new QuotesPage { DataContext = new QuotesPageViewModel() }),
         ("Expenses", () => new ExpensesPage { DataContext = new ExpensesPageViewModel() }),
         ("Employees", () => new EmployeesPage { DataContext = new EmployeesPageViewModel() }),
+        ("Reports", () => new ReportsPage { DataContext = new ReportsPageViewModel() }),
     ];
 
     /// <summary>The modal views, each bound to its App-level view model.</summary>
@@ -65,6 +66,7 @@ public partial class MainWindow : Window
         () => new EmployeeModals { DataContext = App.EmployeeModalsViewModel },
         () => new PayRunModals { DataContext = App.PayRunModalsViewModel },
         () => new YearEndModal { DataContext = App.YearEndModalViewModel },
+        () => new SendToAccountantModal { DataContext = App.SendToAccountantModalViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new WidgetCatalogPanel { DataContext = App.WidgetCatalogViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
