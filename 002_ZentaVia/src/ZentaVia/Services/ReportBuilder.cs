@@ -103,7 +103,7 @@ public static class ReportBuilder
 
         IReadOnlyList<ReportColumn> columns = type switch
         {
-            ReportType.GeneralLedger => [new("Date".Translate(), 0.14f, false), new("Description".Translate(), 0.41f, false),
+            ReportType.GeneralLedger => [new("Date".Translate(), 0.17f, false), new("Description".Translate(), 0.38f, false),
                 new("Debit".Translate(), 0.15f, true), new("Credit".Translate(), 0.15f, true), new("Balance".Translate(), 0.15f, true)],
             ReportType.TaxSummary => [new("Month".Translate(), 0.4f, false), new("Collected on sales".Translate(), 0.2f, true),
                 new("Paid on purchases".Translate(), 0.2f, true), new("Net owing".Translate(), 0.2f, true)],

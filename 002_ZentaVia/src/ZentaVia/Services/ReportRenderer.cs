@@ -106,7 +106,7 @@ public static class ReportRenderer
         {
             var columnWidth = width * columns[i].Width;
             var text = cells[i];
-            while (text.Length > 1 && font.MeasureText(text) > columnWidth - 6)
+            while (text.Length > 1 && font.MeasureText(text) > (i == 0 && cells.Skip(1).All(c => c == "") ? width : columnWidth - 6))
                 text = text[..^2] + "…";
             var textX = columns[i].IsAmount ? x + columnWidth - font.MeasureText(text) : i == 0 ? left : x;
             canvas.DrawText(text, textX, y, font, paint);

@@ -21,6 +21,8 @@ public partial class ReportsPageViewModel : ViewModelBase
 {
     public const string CustomRange = "Custom range";
 
+    private bool _applying;
+
     [ObservableProperty] private ReportPageSize _selectedPageSize;
     [ObservableProperty] private ReportOrientation _selectedOrientation;
     [ObservableProperty] private bool _includeChart = true;
@@ -94,6 +96,8 @@ public partial class ReportsPageViewModel : ViewModelBase
     /// <summary>Works out the chosen report again and draws its pages.</summary>
     public void Refresh()
     {
+        if (_applying)
+            return;
         OnPropertyChanged(nameof(IsCustomRange));
         var (from, to) = Period;
         PeriodText = "{0} to {1}".TranslateFormat(DateFormatService.Format(from), DateFormatService.Format(to));
@@ -155,9 +159,10 @@ public partial class ReportsPageViewModel : ViewModelBase
             range.IsSelected = range.Name == saved.DateRange;
         if (!DateRanges.Any(d => d.IsSelected))
             DateRanges[3].IsSelected = true;
-        (_customFrom, _customTo, _selectedPageSize, _selectedOrientation, _includeChart) =
+        _applying = true;
+        (CustomFrom, CustomTo, SelectedPageSize, SelectedOrientation, IncludeChart) =
             (saved.From ?? CustomFrom, saved.To ?? CustomTo, saved.PageSize, saved.Orientation, saved.IncludeChart);
-        OnPropertyChanged(string.Empty);
+        _applying = false;
         OpenReport(saved.Type);
     }
 
