@@ -17,7 +17,7 @@ public class DashboardTests
 {
     private static readonly DateTime LastMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
 
-    /// <summary>A company with revenue and expenses last month and one older revenue, opened in the program.</summary>
+    /// <summary>A company with revenue and expenses last month (one still scheduled) and one older revenue, opened in the program.</summary>
     private static string OpenCompany(bool sample = false)
     {
         var path = Path.Combine(TestApp.NewFolder(), "Acme.zentavia");
@@ -27,6 +27,7 @@ public class DashboardTests
         data.Revenues.Add(new Revenue { Id = "R1", Date = LastMonth.AddDays(3), LineItems = [new LineItem { Quantity = 2, UnitPrice = 600 }] });
         data.Revenues.Add(new Revenue { Id = "R2", Date = LastMonth.AddMonths(-3), LineItems = [new LineItem { UnitPrice = 999 }] });
         data.Expenses.Add(new Expense { Id = "E1", Date = LastMonth.AddDays(5), Amount = 300, Tax = 15, Category = "Rent" });
+        data.Expenses.Add(new Expense { Id = "E2", Date = LastMonth.AddDays(6), Amount = 50, IsPendingAcceptance = true });
         data.MarkAsModified();
         return path;
     }
