@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using Xunit;
+using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Modals;
 using ZentaVia.Services;
 using ZentaVia.ViewModels;
@@ -115,7 +116,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task Category_rule_errors_then_categorises_by_payee_or_description()
+    public async Task Category_rule_errors_then_categorises_a_new_expense()
     {
         App.CompanyManager.CreateCompany(Path.Combine(TestApp.NewFolder(), "Acme.zentavia"), "Acme");
         await Settings.OpenAsync();
@@ -140,9 +141,16 @@ public class SettingsTests
         await Settings.BackCommand.ExecuteAsync(null);
 
         Assert.Contains("\"Travel\"", File.ReadAllText(App.CompanyManager.FilePath!));
-        Assert.Equal("Travel", AutomationRuleService.Instance.CategoryFor("Uber BV", null));
-        Assert.Equal("Travel", AutomationRuleService.Instance.CategoryFor(null, "Ride with UBER to airport"));
-        Assert.Null(AutomationRuleService.Instance.CategoryFor("Staples", "Paper"));
+        var expense = App.ExpenseModalsViewModel;
+        expense.OpenAddModal();
+        expense.Payee = "Staples";
+        Assert.Null(expense.Category);
+        expense.Description = "Ride with UBER to the airport";
+        Assert.Equal("Travel", expense.Category);
+        App.CompanyManager.CompanyData!.Expenses.Add(new Expense { Id = "EXP-9", Payee = "Bike shop", Category = "Equipment" });
+        expense.OpenEditModal("EXP-9");
+        expense.Payee = "Uber BV";
+        Assert.Equal("Equipment", expense.Category);
     }
 
     [AvaloniaFact]

@@ -63,7 +63,7 @@ public record ReceiptSearchTaskItem(ReceiptSearchTask Task, Expense? Expense)
 /// </summary>
 public partial class ExpenseModalsViewModel : ViewModelBase
 {
-    public IReadOnlyList<string> Categories => ExpenseCategories.All;
+    public IReadOnlyList<string> Categories => ExpenseCategories.All.Union(AutomationRuleService.Instance.Rules.Select(r => r.Category)).ToList();
     public IReadOnlyList<string> PaymentMethods => ExpenseCategories.PaymentMethods;
 
     [ObservableProperty] private bool _isModalOpen;
@@ -104,6 +104,17 @@ public partial class ExpenseModalsViewModel : ViewModelBase
     public decimal Subtotal => Items.Sum(i => i.Subtotal);
     public string SubtotalDisplay => CurrencyInfo.FormatAmount(Subtotal, CurrencyService.CurrentCurrencyCode);
     public string TotalDisplay => CurrencyInfo.FormatAmount(Subtotal + (Tax ?? 0), CurrencyService.CurrentCurrencyCode);
+
+    partial void OnPayeeChanged(string value) => ApplyCategoryRule();
+
+    partial void OnDescriptionChanged(string value) => ApplyCategoryRule();
+
+    /// <summary>A new expense takes the category of the first category rule (Settings) its payee or description holds.</summary>
+    private void ApplyCategoryRule()
+    {
+        if (_editing == null && AutomationRuleService.Instance.CategoryFor(Payee, Description) is { } category)
+            Category = category;
+    }
 
     public void OpenAddModal()
     {

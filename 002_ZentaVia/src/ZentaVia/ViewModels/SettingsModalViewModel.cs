@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Models;
+using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Localization;
 using ZentaVia.Services;
 
@@ -40,7 +41,7 @@ public partial class SettingsModalViewModel : ViewModelBase
             CustomShortcuts.Add(new ShortcutItem(name, displayName.Translate(), defaultKey));
         var data = App.CompanyManager.CompanyData;
         CategoryOptions.Clear();
-        var used = data?.CategoryRules.Select(r => r.Category) ?? [];
+        var used = ExpenseCategories.All.Concat(data?.CategoryRules.Select(r => r.Category) ?? []).Concat(data?.Expenses.Select(e => e.Category) ?? []);
         foreach (var name in used.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().Order())
             CategoryOptions.Add(new CategoryOption(name));
         CategoryRules.Clear();
