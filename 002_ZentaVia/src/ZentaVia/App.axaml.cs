@@ -99,6 +99,12 @@ public partial class App : Application
 
     public static SendToAccountantModalViewModel SendToAccountantModalViewModel { get; } = new();
 
+    public static ImportMappingDialogViewModel ImportMappingDialogViewModel { get; } = new();
+
+    public static ImportFilePromptModalViewModel ImportFilePromptModalViewModel { get; } = new();
+
+    public static QuickBooksImportModalViewModel QuickBooksImportModalViewModel { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

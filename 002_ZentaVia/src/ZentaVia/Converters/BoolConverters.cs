@@ -9,6 +9,9 @@ public static class BoolConverters
     /// <summary>The error colour when true, else the tertiary text colour.</summary>
     public static readonly IValueConverter ToErrorOrTertiaryBrush =
         new FuncValueConverter<bool, Avalonia.Media.IBrush?>(error => StatusConverters.Brush(error ? "ErrorBrush" : "TextTertiaryBrush"));
+    /// <summary>One of two numbers by the value; the parameter is "valueIfTrue,valueIfFalse".</summary>
+    public static readonly IValueConverter ToHeight = new FuncValueConverter<bool, string?, double>((value, parameter) =>
+        double.Parse((parameter ?? "0,0").Split(',')[value ? 0 : 1], System.Globalization.CultureInfo.InvariantCulture));
 
     /// <summary>A bottom rule under a table header when true.</summary>
     public static readonly IValueConverter ToHeaderBorderThickness =

@@ -20,11 +20,6 @@ namespace ZentaVia.Modals;
 
 public partial class ImportMappingDialog : UserControl
 {
-    public ImportMappingDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the card that shows one sheet with its mapping header and expandable details.
     /// </summary>

@@ -165,9 +165,4 @@ public partial class ImportMappingDialog : UserControl
 
         return chip;
     }
-
-    private static void BindResource(Control control, AvaloniaProperty property, string resourceKey)
-    {
-        control.Bind(property, control.GetResourceObservable(resourceKey));
-    }
 }

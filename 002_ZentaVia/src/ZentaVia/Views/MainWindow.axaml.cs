@@ -67,6 +67,9 @@ public partial class MainWindow : Window
         () => new PayRunModals { DataContext = App.PayRunModalsViewModel },
         () => new YearEndModal { DataContext = App.YearEndModalViewModel },
         () => new SendToAccountantModal { DataContext = App.SendToAccountantModalViewModel },
+        () => new QuickBooksImportModal { DataContext = App.QuickBooksImportModalViewModel },
+        () => new ImportFilePromptModal { DataContext = App.ImportFilePromptModalViewModel },
+        () => new ImportMappingDialog { DataContext = App.ImportMappingDialogViewModel },
         () => new ConfirmModal { DataContext = App.ConfirmModalViewModel },
         () => new WidgetCatalogPanel { DataContext = App.WidgetCatalogViewModel },
         () => new FinishingUpdateModal { DataContext = App.UpdateViewModel },
@@ -135,7 +138,7 @@ public partial class MainWindow : Window
     {
         var data = App.CompanyManager.CompanyData;
         Welcome.IsVisible = data == null;
-        CompanyPanel.IsVisible = Navigation.IsVisible = CloseCompanyButton.IsVisible = data != null;
+        CompanyPanel.IsVisible = Navigation.IsVisible = CloseCompanyButton.IsVisible = QuickBooksButton.IsVisible = data != null;
         CompanyButton.Content = data?.Settings.Company.Name;
         Title = data == null ? "ZentaVia" : $"{data.Settings.Company.Name} - ZentaVia";
         if (data == null)
@@ -198,6 +201,8 @@ public partial class MainWindow : Window
     private void OnSwitchAccount(object? sender, RoutedEventArgs e) => _ = App.SwitchAccountModalViewModel.OpenAsync();
 
     private void OnProductUpdates(object? sender, RoutedEventArgs e) => App.UpdateEmailModalViewModel.Open();
+
+    private void OnImportQuickBooks(object? sender, RoutedEventArgs e) => App.QuickBooksImportModalViewModel.Open();
 
     private void OnCloseCompany(object? sender, RoutedEventArgs e) => App.CompanyManager.CloseCompany();
 }
