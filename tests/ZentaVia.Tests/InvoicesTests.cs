@@ -108,6 +108,9 @@ public class InvoicesTests
         var (page, _) = ShowPage();
         CreateInvoice(0, 300);
         InvoiceRules.MarkSent(Invoice(0), "alice@example.test");
+        Invoice(0).DueDate = DateTime.Today.AddDays(-1);
+        Assert.Equal(InvoiceStatus.Overdue, Invoice(0).CurrentStatus(DateTime.Today));
+        Invoice(0).DueDate = DateTime.Today;
 
         Modals.OpenPaymentModal("INV-001");
         Assert.Equal(300, Modals.PaymentAmount);

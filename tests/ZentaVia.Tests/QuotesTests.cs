@@ -69,6 +69,8 @@ public class QuotesTests
         Assert.Equal("Sent", page.PagedQuotes[0].Status);
 
         page.MarkAsAcceptedCommand.Execute(page.PagedQuotes[0]);
+        Modals.OpenView("QUO-001");
+        Assert.Equal(("Quote QUO-001", false), (Modals.ViewTitle, Modals.CanSendViewed));
         Assert.Equal((1, false, true), (page.AcceptedCount, page.PagedQuotes[0].CanSend, page.PagedQuotes[0].CanConvert));
         page.ConvertToInvoiceCommand.Execute(page.PagedQuotes[0]);
         var invoice = Assert.Single(App.CompanyManager.CompanyData!.Invoices);
@@ -91,6 +93,11 @@ public class QuotesTests
         CreateQuote(0, 100, validDays: 3);
         CreateQuote(1, 200);
         CreateQuote(1, 300);
+        CreateQuote(0, 50);
+        Quote(3).ExpiryDate = DateTime.Today.AddDays(-1);
+        Modals.ClearFilters();
+        Assert.Equal(("Expired", false), (page.PagedQuotes[3].Status, page.PagedQuotes[3].CanSend));
+        App.CompanyManager.CompanyData!.Quotes.RemoveAt(3);
         Quote(1).Status = QuoteStatus.Sent;
         Modals.SetOutcome("QUO-003", QuoteStatus.Declined);
         Assert.Equal((2, 0, 1, 1), (page.OpenQuotesCount, page.AcceptedCount, page.DeclinedCount, page.ExpiringSoonCount));
