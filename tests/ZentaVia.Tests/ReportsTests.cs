@@ -173,6 +173,7 @@ public class ReportsTests
         NewCompany();
         var vm = App.SendToAccountantModalViewModel;
         vm.Open();
+        vm.IncludeReports = true;
         vm.AccountantEmail = "pat@books";
         await vm.EmailToAccountantCommand.ExecuteAsync(null);
         Assert.Equal("Enter the accountant's email address.", vm.EmailError);
