@@ -105,8 +105,8 @@ public static class ReportBuilder
         {
             ReportType.GeneralLedger => [new("Date".Translate(), 0.17f, false), new("Description".Translate(), 0.38f, false),
                 new("Debit".Translate(), 0.15f, true), new("Credit".Translate(), 0.15f, true), new("Balance".Translate(), 0.15f, true)],
-            ReportType.TaxSummary => [new("Month".Translate(), 0.4f, false), new("Collected on sales".Translate(), 0.2f, true),
-                new("Paid on purchases".Translate(), 0.2f, true), new("Net owing".Translate(), 0.2f, true)],
+            ReportType.TaxSummary => [new("Month".Translate(), 0.28f, false), new("Collected on sales".Translate(), 0.24f, true),
+                new("Paid on purchases".Translate(), 0.24f, true), new("Net owing".Translate(), 0.24f, true)],
             _ => [new("", 0.7f, false), new("Amount ({0})".TranslateFormat(data.Settings.Localization.Currency), 0.3f, true)],
         };
         var period = type == ReportType.BalanceSheet
