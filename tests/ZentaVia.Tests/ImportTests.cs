@@ -172,4 +172,19 @@ public class ImportTests
         Assert.True(Dialog.IsOpen);
         Assert.Equal(["Customers", "Revenue", "Customers"], Dialog.Sheets.Select(s => s.TargetName));
     }
+
+    [AvaloniaFact]
+    public void Expenses_import_asks_before_choosing_a_file()
+    {
+        NewCompany();
+        Dialog.CloseCommand.Execute(null);
+        var page = new ExpensesPageViewModel();
+        var run = page.ImportExpensesCommand.ExecuteAsync(null);
+        Assert.True(App.ImportFilePromptModalViewModel.IsOpen);
+        Assert.Equal("Don't overwrite existing records", App.ImportFilePromptModalViewModel.OptionText);
+        App.ImportFilePromptModalViewModel.CancelCommand.Execute(null);
+        Assert.True(run.IsCompleted);
+        Assert.False(Dialog.IsOpen);
+        page.Cleanup();
+    }
 }

@@ -89,6 +89,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         EnableDeferredUndoRefresh(p => p == "Expenses", LoadTransactions);
         App.ExpenseModalsViewModel.ExpensesChanged += OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged += OnExpensesChanged;
+        App.ImportMappingDialogViewModel.Imported += OnExpensesChanged;
         OnExpensesChanged(this, EventArgs.Empty);
     }
 
@@ -97,6 +98,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         base.Cleanup();
         App.ExpenseModalsViewModel.ExpensesChanged -= OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged -= OnExpensesChanged;
+        App.ImportMappingDialogViewModel.Imported -= OnExpensesChanged;
     }
 
     private void OnExpensesChanged(object? sender, EventArgs e)
@@ -298,8 +300,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
     {
     }
 
+    /// <summary>Import: the before-you-import prompt, the file picker, then the import analysis.</summary>
     [RelayCommand]
-    private void ImportExpenses()
-    {
-    }
+    private Task ImportExpenses() => App.ImportMappingDialogViewModel.StartSpreadsheetImportAsync();
 }
