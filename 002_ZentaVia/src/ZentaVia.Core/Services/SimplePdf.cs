@@ -63,7 +63,8 @@ public sealed class SimplePdf : IDisposable
         _y += 10;
     }
 
-    private static bool IsNumber(string text) => text.Any(char.IsDigit) && text.All(c => char.IsDigit(c) || ",.$-()CA ".Contains(c));
+    /// <summary>An amount (digits, separators, a currency sign, a leading minus); dates are not.</summary>
+    private static bool IsNumber(string text) => text.Any(char.IsDigit) && text.All(c => char.IsDigit(c) || ",.$-()CA ".Contains(c)) && text.LastIndexOf('-') <= 0;
 
     private void Room(float needed)
     {
