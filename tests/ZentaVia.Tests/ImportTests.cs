@@ -57,17 +57,27 @@ public class ImportTests
         [], ["Friday, Jan 30, 2026 05:00 PM GMT-05:00"],
     ]);
 
+    /// <summary>A QuickBooks sales report grouped by customer: the customer is named only in the group heading.</summary>
+    private static (string, object[][]) SalesByCustomer() => ("Sales by Customer Detail",
+    [
+        ["Craft Co"], ["Sales by Customer Detail"], [],
+        ["", "Date", "Transaction Type", "Num", "Memo/Description", "Qty", "Sales Price", "Amount"],
+        ["Jane Doe"],
+        ["", new DateTime(2026, 1, 12), "Invoice", "1003", "Widget", 1, 50, 50],
+        ["Total for Jane Doe", "", "", "", "", 1, "", 50],
+    ]);
+
     [AvaloniaFact]
     public void QuickBooks_customer_list_and_sales_detail_import_into_customers_and_revenue()
     {
         var data = NewCompany();
-        Dialog.Open([Workbook(CustomerList(), SalesDetail(), ("Notes", [["Remember to call the bank"], ["and the landlord"]]))]);
+        Dialog.Open([Workbook(CustomerList(), SalesDetail(), SalesByCustomer(), ("Notes", [["Remember to call the bank"], ["and the landlord"]]))]);
         var window = new Window { Content = new ImportMappingDialog { DataContext = Dialog } };
         window.Show();
 
-        Assert.Equal((3, 2, 0), (Dialog.SheetCount, Dialog.DirectMappingCount, Dialog.AiProcessingCount));
-        Assert.Equal(["Customers", "Revenue"], Dialog.Sheets.Select(s => s.TargetName));
-        Assert.Equal(4, Dialog.TotalRows);
+        Assert.Equal((4, 3, 0), (Dialog.SheetCount, Dialog.DirectMappingCount, Dialog.AiProcessingCount));
+        Assert.Equal(["Customers", "Revenue", "Revenue"], Dialog.Sheets.Select(s => s.TargetName));
+        Assert.Equal(5, Dialog.TotalRows);
         Assert.True(Dialog.Sheets.All(s => s.IsHighConfidence));
         Assert.Contains(Dialog.Sheets[1].ColumnMappings, m => m.SourceColumn == "Sales Price" && m.TargetField == "UnitPrice");
         Assert.Contains("Transaction Type", Dialog.Sheets[1].UnmappedColumns);
@@ -76,7 +86,8 @@ public class ImportTests
         Dialog.PrimaryCommand.Execute(null);
         Assert.Equal(["Jane Doe", "Bob Ray", "Carl New"], data.Customers.Select(c => c.Name));
         Assert.Equal(("jane@doe.example", "555-0101", "1 Main St"), (data.Customers[0].Email, data.Customers[0].Phone, data.Customers[0].Address));
-        Assert.Equal([100m, 50m], data.Revenues.Select(r => r.Total));
+        Assert.Equal([100m, 50m, 50m], data.Revenues.Select(r => r.Total));
+        Assert.Equal(data.Customers[0].Id, data.Revenues[2].CustomerId);
         Assert.Equal((new DateTime(2026, 1, 5), data.Customers[0].Id, 2m), (data.Revenues[0].Date, data.Revenues[0].CustomerId, data.Revenues[0].LineItems[0].Quantity));
         Assert.False(Dialog.ShowActions);
 

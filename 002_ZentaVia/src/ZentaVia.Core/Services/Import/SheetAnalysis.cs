@@ -85,9 +85,17 @@ public class SheetAnalysis
     public List<string> UnmappedColumns { get; init; } = [];
     public List<string> MissingFields { get; init; } = [];
 
-    /// <summary>The rows as field values, through the column mapping.</summary>
-    public List<Dictionary<string, string>> MappedRows() =>
-        Rows.Select(r => Mappings.Where(m => m.Column < r.Length && r[m.Column].Length > 0).ToDictionary(m => m.TargetField, m => r[m.Column])).ToList();
+    /// <summary>The group heading above each row (a report grouped by customer or vendor names it only there), or null.</summary>
+    public List<string?> Groups { get; init; } = [];
+
+    /// <summary>The rows as field values, through the column mapping; a party no column gives comes from the row's group heading.</summary>
+    public List<Dictionary<string, string>> MappedRows() => Rows.Select((r, i) =>
+    {
+        var values = Mappings.Where(m => m.Column < r.Length && r[m.Column].Length > 0).ToDictionary(m => m.TargetField, m => r[m.Column]);
+        if (Groups.ElementAtOrDefault(i) is { } group && Target?.Fields.FirstOrDefault(f => f.Name is "Customer" or "Payee") is { } party)
+            values.TryAdd(party.Name, group);
+        return values;
+    }).ToList();
 }
 
 /// <summary>Reads .xlsx and .csv files into sheets, and works out what each sheet holds.</summary>
@@ -177,7 +185,19 @@ public static class SpreadsheetAnalyzer
         if (header.Row == null)
             return Unsupported(sheet, "The sheet has no table to import.");
         var headers = header.Row;
-        var rows = sheet.Rows.Skip(header.Index + 1).Where(IsDataRow).ToList();
+        var rows = new List<string[]>();
+        var groups = new List<string?>();
+        string? group = null;
+        foreach (var row in sheet.Rows.Skip(header.Index + 1))
+        {
+            if (IsDataRow(row))
+            {
+                rows.Add(row);
+                groups.Add(group);
+            }
+            else if (row.Count(c => c.Length > 0) == 1 && row.First(c => c.Length > 0) is var heading && !heading.StartsWith("Total", StringComparison.OrdinalIgnoreCase))
+                group = heading;
+        }
         if (rows.Count == 0)
             return Unsupported(sheet, "The sheet has no rows to import.");
 
@@ -197,7 +217,7 @@ public static class SpreadsheetAnalyzer
         var missing = best.Target.Fields.Where(f => best.Map.All(m => m.TargetField != f.Name)).Select(f => f.Name).ToList();
         return new SheetAnalysis
         {
-            SheetName = sheet.Name, Target = best.Target, Headers = headers, Rows = rows,
+            SheetName = sheet.Name, Target = best.Target, Headers = headers, Rows = rows, Groups = groups,
             Tier = direct.Target != null ? ImportTier.Direct : ImportTier.Ai,
             Confidence = direct.Target != null ? (fraction >= 0.6 || best.Hinted ? "High" : fraction >= 0.35 ? "Medium" : "Low") : best.Hinted ? "Medium" : "Low",
             Reason = direct.Target != null ? "" : $"The columns do not name the fields {best.Target.Name} need ({string.Join(", ", best.Target.Fields.Where(f => f.Required && missing.Contains(f.Name)).Select(f => f.Name))}); the AI service reads the rows instead.",
