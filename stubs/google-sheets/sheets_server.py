@@ -36,5 +36,6 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(answer)
 
 
+server = HTTPServer(("127.0.0.1", port), Handler)
 print(f"sheets stand-in on 127.0.0.1:{port}, drive {drive}", flush=True)
-HTTPServer(("127.0.0.1", port), Handler).serve_forever()
+server.serve_forever()
