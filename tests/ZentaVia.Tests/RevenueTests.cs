@@ -101,6 +101,11 @@ public class RevenueTests
         line.Quantity = 2.6m;
         Assert.Equal(3m, line.Quantity);
 
+        Modals.CreateProductCommand.Execute(line);
+        App.ProductModalsViewModel.Name = "Mug";
+        App.ProductModalsViewModel.SaveCommand.Execute(null);
+        Assert.Equal("Mug", line.SelectedProduct?.Name);
+
         var view = new Window { Content = new RevenueFormModal { DataContext = Modals } };
         view.Show();
         view.UpdateLayout();

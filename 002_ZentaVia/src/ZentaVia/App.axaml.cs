@@ -105,6 +105,10 @@ public partial class App : Application
 
     public static QuickBooksImportModalViewModel QuickBooksImportModalViewModel { get; } = new();
 
+    public static ReceiptModalsViewModel ReceiptModalsViewModel { get; } = new();
+
+    public static ReceiptsTableColumnWidths ReceiptsColumnWidths { get; } = new();
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

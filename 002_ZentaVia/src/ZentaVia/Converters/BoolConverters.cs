@@ -17,6 +17,20 @@ public static class BoolConverters
     public static readonly IValueConverter ToHeaderBorderThickness =
         new FuncValueConverter<bool, Thickness>(show => show ? new Thickness(0, 0, 0, 1) : default);
 
+    /// <summary>An image file's path as a bitmap (null when it can't be read); the parameter is the width to decode it at.</summary>
+    public static readonly IValueConverter ToImageSource = new FuncValueConverter<string?, string?, Avalonia.Media.IImage?>((path, width) =>
+    {
+        try
+        {
+            using var file = File.OpenRead(path!);
+            return int.TryParse(width, out var w) ? Avalonia.Media.Imaging.Bitmap.DecodeToWidth(file, w) : new Avalonia.Media.Imaging.Bitmap(file);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    });
+
     public static readonly IValueConverter ToScrollBarVisibility =
         new FuncValueConverter<bool, ScrollBarVisibility>(show => show ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled);
 }

@@ -1,18 +1,15 @@
 using System;
 using ZentaVia.Converters;
-using ZentaVia.Core.Enums;
 using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Core.Models.Common;
 using ZentaVia.Core.Services;
 using ZentaVia.ViewModels;
-using ZentaVia.ViewModels.Modals;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Layout;
-using ZentaVia.Core.Utilities;
 
 namespace ZentaVia.Modals
 {

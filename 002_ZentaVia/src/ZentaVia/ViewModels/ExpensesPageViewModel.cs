@@ -90,6 +90,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         App.ExpenseModalsViewModel.ExpensesChanged += OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged += OnExpensesChanged;
         App.ImportMappingDialogViewModel.Imported += OnExpensesChanged;
+        App.ReceiptModalsViewModel.ReceiptsChanged += OnExpensesChanged;
         OnExpensesChanged(this, EventArgs.Empty);
     }
 
@@ -99,6 +100,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         App.ExpenseModalsViewModel.ExpensesChanged -= OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged -= OnExpensesChanged;
         App.ImportMappingDialogViewModel.Imported -= OnExpensesChanged;
+        App.ReceiptModalsViewModel.ReceiptsChanged -= OnExpensesChanged;
     }
 
     private void OnExpensesChanged(object? sender, EventArgs e)
@@ -284,15 +286,16 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         return csv.ToString();
     }
 
-    // The Add menu's receipt library, scan and receipts-site entries and the import join with the receipts and import areas.
+    // The Add menu's receipts-site entry and the import join with the import area.
     [RelayCommand]
-    private void OpenReceiptLibrary()
-    {
-    }
+    private void OpenReceiptLibrary() => Views.MainWindow.Navigate("Receipts");
 
+    /// <summary>Scans a picked receipt; its review saves the expense it describes.</summary>
     [RelayCommand]
-    private void AddTransactionsFromFiles()
+    private async Task AddTransactionsFromFiles()
     {
+        if (await ReceiptFiles.PickReceiptAsync() is { } path)
+            await App.ReceiptModalsViewModel.ScanAsync(path);
     }
 
     [RelayCommand]

@@ -69,7 +69,6 @@ public partial class RevenueModalsViewModel : ViewModelBase
     public ObservableCollection<RevenueLineItemViewModel> LineItems { get; } = [];
 
     private Revenue? _editing;
-    private RevenueLineItemViewModel? _lineWaitingForProduct;
 
     public event EventHandler? RevenueChanged;
 
@@ -126,23 +125,12 @@ public partial class RevenueModalsViewModel : ViewModelBase
 
     /// <summary>Opens the product form; the product saved there goes on this line.</summary>
     [RelayCommand]
-    private void CreateProduct(RevenueLineItemViewModel? line)
+    private void CreateProduct(RevenueLineItemViewModel? line) => CreateProductThen(product =>
     {
-        _lineWaitingForProduct = line;
-        App.ProductModalsViewModel.ProductsChanged -= OnProductCreated;
-        App.ProductModalsViewModel.ProductsChanged += OnProductCreated;
-        App.ProductModalsViewModel.OpenAddModal();
-    }
-
-    private void OnProductCreated(object? sender, EventArgs e)
-    {
-        App.ProductModalsViewModel.ProductsChanged -= OnProductCreated;
-        var known = Products.ToHashSet();
         Products = Data?.Products.ToList() ?? [];
-        if (_lineWaitingForProduct != null && Products.FirstOrDefault(p => !known.Contains(p)) is { } created)
-            _lineWaitingForProduct.SelectedProduct = created;
-        _lineWaitingForProduct = null;
-    }
+        if (line != null)
+            line.SelectedProduct = product;
+    });
 
     [RelayCommand]
     private void Save()
@@ -228,7 +216,7 @@ public partial class RevenueModalsViewModel : ViewModelBase
     public void ViewReceipt(string id)
     {
         if (Find(id)?.ReceiptId is { } receiptId && Data?.Receipts.FirstOrDefault(r => r.Id == receiptId) is { } receipt)
-            ReceiptFiles.Open(receipt);
+            App.ReceiptModalsViewModel.OpenPreview(receipt);
     }
 
     /// <summary>

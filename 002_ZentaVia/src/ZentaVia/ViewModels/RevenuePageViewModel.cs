@@ -103,12 +103,14 @@ public partial class RevenuePageViewModel : SortablePageViewModelBase
         LoadRevenue();
         EnableDeferredUndoRefresh(p => p == "Revenue", LoadRevenue);
         App.RevenueModalsViewModel.RevenueChanged += OnRevenueChanged;
+        App.ReceiptModalsViewModel.ReceiptsChanged += OnRevenueChanged;
     }
 
     public override void Cleanup()
     {
         base.Cleanup();
         App.RevenueModalsViewModel.RevenueChanged -= OnRevenueChanged;
+        App.ReceiptModalsViewModel.ReceiptsChanged -= OnRevenueChanged;
     }
 
     private void OnRevenueChanged(object? sender, EventArgs e) => LoadRevenue();

@@ -35,6 +35,25 @@ public abstract class ViewModelBase : ObservableObject
         Changed();
     }
 
+    private static EventHandler? _productCreated;
+
+    /// <summary>Opens the product form; the product saved there is handed to <paramref name="created"/>.</summary>
+    protected static void CreateProductThen(Action<Core.Models.Inventory.Product> created)
+    {
+        var known = App.CompanyManager.CompanyData?.Products.ToHashSet() ?? [];
+        if (_productCreated != null)
+            App.ProductModalsViewModel.ProductsChanged -= _productCreated;
+        _productCreated = (_, _) =>
+        {
+            App.ProductModalsViewModel.ProductsChanged -= _productCreated;
+            _productCreated = null;
+            if (App.CompanyManager.CompanyData?.Products.FirstOrDefault(p => !known.Contains(p)) is { } product)
+                created(product);
+        };
+        App.ProductModalsViewModel.ProductsChanged += _productCreated;
+        App.ProductModalsViewModel.OpenAddModal();
+    }
+
     /// <summary>Adds a record to its list as an undoable change.</summary>
     protected static void AddRecord<T>(List<T> list, T record, string description, Action changed)
     {

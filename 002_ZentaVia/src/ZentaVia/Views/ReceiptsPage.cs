@@ -36,7 +36,7 @@ public partial class ReceiptsPage : UserControl
     private const string ListViewIconData = "M3 13h2v-2H3v2zm0 4h2v-2H3v2zm0-8h2V7H3v2zm4 4h14v-2H7v2zm0 4h14v-2H7v2zM7 7v2h14V7H7z";
     private const string UploadIconData = "M19.35 10.04C18.67 6.59 15.64 4 12 4 9.11 4 6.6 5.64 5.35 8.04 2.34 8.36 0 10.91 0 14c0 3.31 2.69 6 6 6h13c2.76 0 5-2.24 5-5 0-2.64-2.05-4.78-4.65-4.96zM14 13v4h-4v-4H7l5-5 5 5h-3z";
 
-    private void InitializeComponent()
+    private void BuildLayout()
     {
         DragDrop.SetAllowDrop(this, true);
 

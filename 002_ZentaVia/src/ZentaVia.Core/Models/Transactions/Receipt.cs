@@ -22,6 +22,11 @@ public class Receipt
     /// <summary>The expense or revenue this receipt is for, or null.</summary>
     public string? TransactionId { get; set; }
 
+    /// <summary>"Receipt", "Statement", "Invoice" or "Credit Note".</summary>
+    public string DocumentType { get; set; } = "Receipt";
+
     /// <summary>Read by the receipt scanner rather than typed in.</summary>
     public bool IsAiScanned { get; set; }
+
+    public Receipt Clone() => (Receipt)MemberwiseClone();
 }

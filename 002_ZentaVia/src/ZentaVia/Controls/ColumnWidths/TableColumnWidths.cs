@@ -219,3 +219,17 @@ public class RevenueTableColumnWidths() : TableColumnWidths("Revenue", new()
     public double Invoice => Width("Invoice");
     public double Actions => Width("Actions");
 }
+
+/// <summary>Column widths of the Receipts list, named as the code-built receipts header binds them.</summary>
+public class ReceiptsTableColumnWidths() : TableColumnWidths("Receipts", new()
+{
+    ["Id"] = 140, ["Supplier"] = 220, ["Date"] = 130, ["Type"] = 110, ["Amount"] = 120, ["Actions"] = 170
+})
+{
+    public double IdColumn => Width("Id");
+    public double SupplierColumn => Width("Supplier");
+    public double DateColumn => Width("Date");
+    public double TypeColumn => Width("Type");
+    public double AmountColumn => Width("Amount");
+    public double ActionsColumn => Width("Actions");
+}

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace ZentaVia.Modals;
 
@@ -7,5 +8,8 @@ public partial class ReceiptsModals : UserControl
     public ReceiptsModals()
     {
         InitializeComponent();
+        ReviewImagesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_58.Build_14(null!));
+        ReviewImagesList.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_58.Build_15(null!));
+        LineItemsList.ItemTemplate = new FuncDataTemplate<ViewModels.ReceiptLineItemViewModel>((_, _) => (Control)LineItemRowTemplate.Build(null!));
     }
 }

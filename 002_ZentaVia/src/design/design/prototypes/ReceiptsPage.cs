@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -251,7 +252,7 @@ public partial class ReceiptsPage : UserControl
     private static void SetLocalizedText(TextBlock textBlock, string key)
     {
         var value = new LocExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             textBlock[!TextBlock.TextProperty] = binding;
         else
             textBlock.Text = value?.ToString();
