@@ -55,6 +55,8 @@ public class RevenueTests
             .GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains("Alice Brown", rowTexts);
         Assert.Contains("$26.00", rowTexts);
+        Assert.Equal(["Revenue REV-001: Coffee Beans", "Revenue REV-002: Coffee Beans"],
+            CustomerModalsViewModel.History(data.Customers[0]).Select(h => h.Description));
 
         page.EditCommand.Execute(page.Revenue[0]);
         Assert.Equal("Coffee Beans", Modals.LineItems[0].SelectedProduct?.Name);

@@ -75,7 +75,10 @@ public partial class CustomerModalsViewModel : ViewModelBase
     }
 
     /// <summary>The company's records that name the customer, newest first; the revenue and invoice areas add theirs.</summary>
-    public static IEnumerable<CustomerHistoryItem> History(Customer customer) => [];
+    public static IEnumerable<CustomerHistoryItem> History(Customer customer) =>
+        (Data?.Revenues ?? []).Where(r => r.CustomerId == customer.Id).Select(r => new CustomerHistoryItem(r.Date,
+            "Revenue {0}: {1}".TranslateFormat(r.Id, string.Join(", ", r.LineItems.Select(l => l.Description))),
+            Core.Models.Common.CurrencyInfo.FormatAmount(r.Total, r.OriginalCurrency)));
 
     [RelayCommand]
     private void CloseHistory() => IsHistoryModalOpen = false;
