@@ -143,10 +143,7 @@ public partial class BankMatchingPageViewModel : SortablePageViewModelBase
     {
         var rows = _rows.Where(r => Modals.BankLineFilter.Matches(r.DateValue, r.Status)).ToList();
         BankLinesFilterCount = Modals.BankLineFilter.Count;
-        if (!string.IsNullOrWhiteSpace(BankLinesSearchQuery))
-            rows = LevenshteinDistance.RankBySearch(rows, BankLinesSearchQuery!, r => new[] { r.Description, r.Amount, r.Matched }).ToList();
-        if (string.IsNullOrWhiteSpace(BankLinesSearchQuery) || SortDirection != SortDirection.None)
-            rows = SortHelper.ApplySort(rows, SortColumn, SortDirection, new Dictionary<string, Func<BankLineRow, object?>>
+        rows = SearchAndSort(rows, BankLinesSearchQuery, r => new[] { r.Description, r.Amount, r.Matched }, SortColumn, SortDirection, new Dictionary<string, Func<BankLineRow, object?>>
             {
                 ["Date"] = r => r.DateValue, ["Description"] = r => r.Description, ["Amount"] = r => r.AmountValue, ["Status"] = r => r.Status,
             }, r => r.DateValue);
@@ -157,10 +154,7 @@ public partial class BankMatchingPageViewModel : SortablePageViewModelBase
     {
         var records = _missing.Where(r => Modals.MissingFilter.Matches(r.Date, null)).ToList();
         MissingFilterCount = Modals.MissingFilter.Count;
-        if (!string.IsNullOrWhiteSpace(MissingSearchQuery))
-            records = LevenshteinDistance.RankBySearch(records, MissingSearchQuery!, r => new[] { r.Description, Money(r.Amount) }).ToList();
-        if (string.IsNullOrWhiteSpace(MissingSearchQuery) || MissingSortDirection != SortDirection.None)
-            records = SortHelper.ApplySort(records, MissingSortColumn, MissingSortDirection, new Dictionary<string, Func<BookRecord, object?>>
+        records = SearchAndSort(records, MissingSearchQuery, r => new[] { r.Description, Money(r.Amount) }, MissingSortColumn, MissingSortDirection, new Dictionary<string, Func<BookRecord, object?>>
             {
                 ["Date"] = r => r.Date, ["Description"] = r => r.Description, ["Amount"] = r => r.Amount,
             }, r => r.Date);

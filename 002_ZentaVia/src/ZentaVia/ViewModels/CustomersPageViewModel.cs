@@ -90,13 +90,7 @@ public partial class CustomersPageViewModel : SortablePageViewModelBase
     private void FilterCustomers()
     {
         var results = _allCustomers.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, c => new[] { c.Name, c.Email, c.Phone, c.Address, c.Id }).ToList();
-
-        // The search ranking wins while searching with no explicit sort; a sort click overrides it.
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<CustomerDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, c => new[] { c.Name, c.Email, c.Phone, c.Address, c.Id }, SortColumn, SortDirection, new Dictionary<string, Func<CustomerDisplayItem, object?>>
             {
                 ["Customer"] = c => c.Name,
                 ["Phone"] = c => c.Phone,
@@ -104,7 +98,6 @@ public partial class CustomersPageViewModel : SortablePageViewModelBase
                 ["LastTransaction"] = c => c.LastTransaction,
                 ["Status"] = c => c.Status,
             }, c => c.Name);
-        }
         Customers.ReplaceAll(Paginate(results, "customer"));
     }
 

@@ -97,11 +97,7 @@ public partial class EmployeesPageViewModel : SortablePageViewModelBase
     private void FilterEmployees()
     {
         var results = _allEmployees.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, e => new[] { e.Name, e.Position, e.Id }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<EmployeeDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, e => new[] { e.Name, e.Position, e.Id }, SortColumn, SortDirection, new Dictionary<string, Func<EmployeeDisplayItem, object?>>
             {
                 ["Name"] = e => e.Name,
                 ["Position"] = e => e.Position,
@@ -109,7 +105,6 @@ public partial class EmployeesPageViewModel : SortablePageViewModelBase
                 ["PayRate"] = e => e.PayRateValue,
                 ["Status"] = e => e.Status,
             }, e => e.Name);
-        }
         Employees.ReplaceAll(Paginate(results, "employee"));
     }
 

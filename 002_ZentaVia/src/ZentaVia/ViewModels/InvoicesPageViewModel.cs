@@ -136,16 +136,11 @@ public partial class InvoicesPageViewModel : SortablePageViewModelBase
     private void FilterInvoices()
     {
         var results = _allInvoices.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, i => new[] { i.Id, i.CustomerDisplayName, i.Status, i.Total }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<InvoiceDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, i => new[] { i.Id, i.CustomerDisplayName, i.Status, i.Total }, SortColumn, SortDirection, new Dictionary<string, Func<InvoiceDisplayItem, object?>>
             {
                 ["Id"] = i => i.Id, ["Customer"] = i => i.CustomerDisplayName, ["Date"] = i => i.IssueDateValue,
                 ["DueDate"] = i => i.DueDateValue, ["Total"] = i => i.TotalValue, ["Status"] = i => i.Status,
             }, i => i.Id);
-        }
         Invoices.ReplaceAll(Paginate(results, "invoice"));
     }
 

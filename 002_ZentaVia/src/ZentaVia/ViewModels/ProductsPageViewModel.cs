@@ -86,18 +86,13 @@ public partial class ProductsPageViewModel : SortablePageViewModelBase
     private void FilterProducts()
     {
         var results = _allProducts.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, p => new[] { p.Name, p.Sku, p.CategoryName ?? "", p.SupplierName }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<ProductViewModel, object?>>
+        results = SearchAndSort(results, SearchQuery, p => new[] { p.Name, p.Sku, p.CategoryName ?? "", p.SupplierName }, SortColumn, SortDirection, new Dictionary<string, Func<ProductViewModel, object?>>
             {
                 ["Name"] = p => p.Name,
                 ["Type"] = p => p.ItemType,
                 ["Category"] = p => p.CategoryName,
                 ["Supplier"] = p => p.SupplierName,
             }, p => p.Name);
-        }
         Products.ReplaceAll(Paginate(results, "product"));
     }
 

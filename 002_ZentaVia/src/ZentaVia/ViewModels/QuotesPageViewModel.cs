@@ -126,16 +126,11 @@ public partial class QuotesPageViewModel : SortablePageViewModelBase
             && (Modals.FilterStatus == "All" || q.Status == Modals.FilterStatus)
             && (Modals.FilterCustomer is null || q.CustomerName == Modals.FilterCustomer.Name)).ToList();
         FilterCount = (Modals.FilterStatus == "All" ? 0 : 1) + (Modals.FilterCustomer is null ? 0 : 1);
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, q => new[] { q.Id, q.CustomerName, q.Status, q.TotalFormatted }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<QuoteDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, q => new[] { q.Id, q.CustomerName, q.Status, q.TotalFormatted }, SortColumn, SortDirection, new Dictionary<string, Func<QuoteDisplayItem, object?>>
             {
                 ["QuoteNumber"] = q => q.Id, ["Date"] = q => q.Date, ["Customer"] = q => q.CustomerName,
                 ["ValidUntil"] = q => q.ExpiryDate, ["Total"] = q => q.Total, ["Status"] = q => q.Status,
             }, q => q.Id);
-        }
         PagedQuotes.ReplaceAll(Paginate(results, "quote"));
     }
 

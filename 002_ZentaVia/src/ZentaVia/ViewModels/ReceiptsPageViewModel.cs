@@ -143,15 +143,10 @@ public partial class ReceiptsPageViewModel : SortablePageViewModelBase
     {
         var results = _allReceipts.Where(r => (FilterFrom == null || r.Date >= FilterFrom.Value.Date) && (FilterTo == null || r.Date <= FilterTo.Value.Date)
                                               && (FilterType == "All" || (FilterType == "Expense") == r.IsExpense)).ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, r => new[] { r.Vendor, r.Id, r.ReceiptFileName, r.Description }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<ReceiptDisplayRow, object?>>
+        results = SearchAndSort(results, SearchQuery, r => new[] { r.Vendor, r.Id, r.ReceiptFileName, r.Description }, SortColumn, SortDirection, new Dictionary<string, Func<ReceiptDisplayRow, object?>>
             {
                 ["Id"] = r => r.Id, ["Supplier"] = r => r.Vendor, ["Date"] = r => r.Date, ["Type"] = r => r.IsExpense, ["Amount"] = r => r.Amount,
             }, r => r.Id);
-        }
         Receipts.ReplaceAll(Paginate(results, "receipt"));
         UpdateSelection();
     }

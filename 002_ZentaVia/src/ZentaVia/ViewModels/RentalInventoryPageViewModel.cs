@@ -106,11 +106,7 @@ public partial class RentalInventoryPageViewModel : SortablePageViewModelBase
     private void FilterItems()
     {
         var results = _allItems.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, i => new[] { i.Name, i.Detail, i.Status, i.Id }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<RentalItemDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, i => new[] { i.Name, i.Detail, i.Status, i.Id }, SortColumn, SortDirection, new Dictionary<string, Func<RentalItemDisplayItem, object?>>
             {
                 ["Name"] = i => i.Name,
                 ["Status"] = i => i.Status,
@@ -119,7 +115,6 @@ public partial class RentalInventoryPageViewModel : SortablePageViewModelBase
                 ["WeeklyRate"] = i => i.WeeklyRate,
                 ["MonthlyRate"] = i => i.MonthlyRate,
             }, i => i.Name);
-        }
         Items.ReplaceAll(Paginate(results, "item"));
     }
 

@@ -151,13 +151,7 @@ public partial class RevenuePageViewModel : SortablePageViewModelBase
     private void FilterRevenue()
     {
         var results = _allRevenue.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, r => new[] { r.CustomerName, r.ProductName, r.Id, r.InvoiceId ?? "" }).ToList();
-
-        // The search ranking wins while searching with no explicit sort; a sort click overrides it.
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<RevenueDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, r => new[] { r.CustomerName, r.ProductName, r.Id, r.InvoiceId ?? "" }, SortColumn, SortDirection, new Dictionary<string, Func<RevenueDisplayItem, object?>>
             {
                 ["Id"] = r => r.Id,
                 ["Customer"] = r => r.CustomerName,
@@ -168,7 +162,6 @@ public partial class RevenuePageViewModel : SortablePageViewModelBase
                 ["Status"] = r => r.Status,
                 ["Invoice"] = r => r.InvoiceId,
             }, r => r.Id);
-        }
         Revenue.ReplaceAll(Paginate(results, "sale"));
         UpdateSelection();
     }

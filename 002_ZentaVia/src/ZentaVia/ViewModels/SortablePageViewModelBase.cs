@@ -3,8 +3,10 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Controls.DravonexTable;
+using ZentaVia.Helpers;
 using ZentaVia.Localization;
 using ZentaVia.Services;
+using ZentaVia.Utilities;
 
 namespace ZentaVia.ViewModels;
 
@@ -98,6 +100,20 @@ public abstract partial class SortablePageViewModelBase : ViewModelBase
             ? "No {0}s".TranslateFormat(itemNoun)
             : "Showing {0}-{1} of {2} {3}s".TranslateFormat(start + 1, Math.Min(start + PageSize, items.Count), items.Count, itemNoun);
         return items.Skip(start).Take(PageSize);
+    }
+
+    /// <summary>
+    /// The items ranked by the search, then ordered by the clicked column. The search ranking wins while searching
+    /// with no explicit sort; a sort click overrides it.
+    /// </summary>
+    protected static List<T> SearchAndSort<T>(List<T> items, string? search, Func<T, string[]> searchFields, string? column,
+        SortDirection direction, Dictionary<string, Func<T, object?>> sortKeys, Func<T, object?> defaultKey)
+    {
+        if (!string.IsNullOrWhiteSpace(search))
+            items = LevenshteinDistance.RankBySearch(items, search, searchFields).ToList();
+        return string.IsNullOrWhiteSpace(search) || direction != SortDirection.None
+            ? SortHelper.ApplySort(items, column, direction, sortKeys, defaultKey)
+            : items;
     }
 
     /// <summary>Runs the search once the user stops typing.</summary>

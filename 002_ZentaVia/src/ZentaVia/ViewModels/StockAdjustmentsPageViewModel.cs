@@ -120,16 +120,11 @@ public partial class StockAdjustmentsPageViewModel : SortablePageViewModelBase
         StatTotalRemoved = StockLevelDisplayItem.Quantity(shown.Sum(x => Math.Max(0, -x.Item.Change)));
         StatNetChange = shown.Sum(x => x.Item.Change) is var net && net > 0 ? "+" + StockLevelDisplayItem.Quantity(net) : StockLevelDisplayItem.Quantity(net);
         var results = shown.Select(x => x.Item).ToList();
-        if (!string.IsNullOrWhiteSpace(TableSearch))
-            results = LevenshteinDistance.RankBySearch(results, TableSearch!, i => new[] { i.Reference, i.ItemName, i.ItemSku, i.LocationName, i.Reason, i.Id }).ToList();
-        if (string.IsNullOrWhiteSpace(TableSearch) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<StockAdjustmentDisplayItem, object?>>
+        results = SearchAndSort(results, TableSearch, i => new[] { i.Reference, i.ItemName, i.ItemSku, i.LocationName, i.Reason, i.Id }, SortColumn, SortDirection, new Dictionary<string, Func<StockAdjustmentDisplayItem, object?>>
             {
                 ["Date"] = i => i.Date, ["Reference"] = i => i.Reference, ["Product"] = i => i.ItemName, ["Location"] = i => i.LocationName,
                 ["Quantity"] = i => i.Change, ["Previous"] = i => i.PreviousQuantityDisplay, ["New"] = i => i.NewQuantityDisplay, ["Reason"] = i => i.Reason,
             }, i => -i.Date.Ticks);
-        }
         Adjustments.ReplaceAll(Paginate(results, "adjustment"));
     }
 

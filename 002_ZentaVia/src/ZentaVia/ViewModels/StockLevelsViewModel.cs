@@ -141,17 +141,12 @@ public partial class StockLevelsViewModel : SortablePageViewModelBase
     private void FilterItems()
     {
         var results = _allItems.Where(i => SelectedTabIndex <= 0 || i.Status == TabStatuses[SelectedTabIndex]).ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, i => new[] { i.Name, i.Sku, i.CategoryName, i.LocationName }).ToList();
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<StockLevelDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, i => new[] { i.Name, i.Sku, i.CategoryName, i.LocationName }, SortColumn, SortDirection, new Dictionary<string, Func<StockLevelDisplayItem, object?>>
             {
                 ["Product"] = i => i.Name, ["Sku"] = i => i.Sku, ["Category"] = i => i.CategoryName, ["Location"] = i => i.LocationName,
                 ["InStock"] = i => i.InStockValue, ["Reserved"] = i => i.AvailableValue - i.InStockValue, ["Available"] = i => i.AvailableValue,
                 ["ReorderPoint"] = i => i.ReorderPoint, ["Status"] = i => i.Status,
             }, i => i.Name);
-        }
         PaginatedItems.ReplaceAll(Paginate(results, "item"));
     }
 

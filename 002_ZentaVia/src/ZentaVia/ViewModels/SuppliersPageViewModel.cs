@@ -89,13 +89,7 @@ public partial class SuppliersPageViewModel : SortablePageViewModelBase
     private void FilterSuppliers()
     {
         var results = _allSuppliers.ToList();
-        if (!string.IsNullOrWhiteSpace(SearchQuery))
-            results = LevenshteinDistance.RankBySearch(results, SearchQuery!, s => new[] { s.Name, s.Email, s.ContactPerson, s.Phone, s.Country, s.Id }).ToList();
-
-        // The search ranking wins while searching with no explicit sort; a sort click overrides it.
-        if (string.IsNullOrWhiteSpace(SearchQuery) || SortDirection != SortDirection.None)
-        {
-            results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<SupplierDisplayItem, object?>>
+        results = SearchAndSort(results, SearchQuery, s => new[] { s.Name, s.Email, s.ContactPerson, s.Phone, s.Country, s.Id }, SortColumn, SortDirection, new Dictionary<string, Func<SupplierDisplayItem, object?>>
             {
                 ["Supplier"] = s => s.Name,
                 ["Contact"] = s => s.ContactPerson,
@@ -103,7 +97,6 @@ public partial class SuppliersPageViewModel : SortablePageViewModelBase
                 ["Country"] = s => s.Country,
                 ["Terms"] = s => s.PaymentTerms,
             }, s => s.Name);
-        }
         Suppliers.ReplaceAll(Paginate(results, "supplier"));
     }
 
