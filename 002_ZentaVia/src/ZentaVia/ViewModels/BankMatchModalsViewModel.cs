@@ -144,15 +144,6 @@ public partial class BankMatchModalsViewModel : ViewModelBase
     [RelayCommand]
     private void CloseImportError() => IsImportErrorOpen = false;
 
-    private void Record(string description, Action undo, Action redo)
-    {
-        var data = Data;
-        void Done()
-        {
-            data?.MarkAsModified();
-            Changed?.Invoke(this, EventArgs.Empty);
-        }
-        App.UndoRedoManager.RecordAction(new DelegateAction(description, () => { undo(); Done(); }, () => { redo(); Done(); }));
-        Done();
-    }
+    private void Record(string description, Action undo, Action redo) =>
+        RecordChange(description, undo, redo, () => Changed?.Invoke(this, EventArgs.Empty));
 }

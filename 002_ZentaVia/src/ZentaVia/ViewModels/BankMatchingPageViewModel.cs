@@ -189,9 +189,7 @@ public partial class BankMatchingPageViewModel : SortablePageViewModelBase
     [RelayCommand]
     private void SortMissingBy(string? column)
     {
-        (MissingSortColumn, MissingSortDirection) = column != MissingSortColumn || MissingSortDirection == SortDirection.None
-            ? (column, SortDirection.Ascending)
-            : MissingSortDirection == SortDirection.Ascending ? (column, SortDirection.Descending) : (null, SortDirection.None);
+        (MissingSortColumn, MissingSortDirection) = NextSort(column, MissingSortColumn, MissingSortDirection);
         ShowMissing();
     }
 

@@ -57,11 +57,15 @@ public abstract partial class SortablePageViewModelBase : ViewModelBase
     [RelayCommand]
     private void Sort(string? column)
     {
-        (SortColumn, SortDirection) = column != SortColumn || SortDirection == SortDirection.None
-            ? (column, SortDirection.Ascending)
-            : SortDirection == SortDirection.Ascending ? (column, SortDirection.Descending) : (null, SortDirection.None);
+        (SortColumn, SortDirection) = NextSort(column, SortColumn, SortDirection);
         OnSortOrPageChanged();
     }
+
+    /// <summary>The sort after a click on <paramref name="column"/>, from the current one.</summary>
+    protected static (string?, SortDirection) NextSort(string? column, string? current, SortDirection direction) =>
+        column != current || direction == SortDirection.None
+            ? (column, SortDirection.Ascending)
+            : direction == SortDirection.Ascending ? (column, SortDirection.Descending) : (null, SortDirection.None);
 
     [RelayCommand]
     private void GoToPage(PageNumberItem? page)
