@@ -53,6 +53,7 @@ public class DashboardTests
 
         vm.SelectedDateRange = "All Time";
         Assert.Equal("$2,199.00", Figure(vm, "total-revenue"));
+        Assert.Contains("$2,199.00", window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
         vm.SelectedDateRange = "This Month";
         Assert.True(vm.ShowNoDataMessage);
     }

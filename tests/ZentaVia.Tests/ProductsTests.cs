@@ -127,13 +127,23 @@ public class ProductsTests
     {
         var data = NewCompany();
         AddProduct("Red Gadget", 8, reorderPoint: 2);
-        var levels = Show<StockLevelsViewModel>(new StockLevelsPage { DataContext = new StockLevelsViewModel() });
+        var page = new StockLevelsPage { DataContext = new StockLevelsViewModel() };
+        var levels = Show<StockLevelsViewModel>(page);
 
         Adjust(levels, "Red Gadget", "Main Warehouse", StockAdjustmentsModalsViewModel.TransferType, "3", to: "Shop Floor");
         Assert.Equal("5", Level(levels, "Red Gadget", "Main Warehouse").InStock);
         Assert.Equal("3", Level(levels, "Red Gadget", "Shop Floor").InStock);
         Assert.Equal("8", levels.TotalUnits);
         Assert.Single(data.StockAdjustments.Select(a => a.Reference).Distinct());
+
+        // The filter shows one location's rows, with its count on the table; clearing it shows all again.
+        levels.OpenFilterModalCommand.Execute(null);
+        levels.FilterLocation = "Shop Floor";
+        levels.ApplyFiltersCommand.Execute(null);
+        Assert.Equal("3", Assert.Single(levels.PaginatedItems).InStock);
+        Assert.Equal(1, page.GetVisualDescendants().OfType<DravonexTable>().Single().FilterCount);
+        levels.ClearFiltersCommand.Execute(null);
+        Assert.Equal((2, 0), (levels.PaginatedItems.Count, levels.ActiveFilterCount));
 
         // The same location again is refused.
         levels.TransferStockCommand.Execute(Level(levels, "Red Gadget", "Shop Floor"));

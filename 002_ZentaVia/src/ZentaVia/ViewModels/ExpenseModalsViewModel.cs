@@ -76,7 +76,7 @@ public partial class ExpenseModalsViewModel : ViewModelBase
     [ObservableProperty] private string _notes = "";
     [ObservableProperty, NotifyPropertyChangedFor(nameof(TotalDisplay))] private decimal? _tax;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasReceipt))] private string? _receiptPath;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(DateError), nameof(PayeeError), nameof(CategoryError))] private bool _showValidation;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(DateError), nameof(PayeeError), nameof(CategoryError), nameof(EndDateError))] private bool _showValidation;
     [ObservableProperty] private IReadOnlyList<Product> _products = [];
     [ObservableProperty] private IReadOnlyList<string> _supplierNames = [];
     [ObservableProperty] private bool _isRecurring;

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Controls.ColumnWidths;
 using ZentaVia.Core.Models.Transactions;
+using ZentaVia.Core.Platform;
 using ZentaVia.Core.Services;
 using ZentaVia.Helpers;
 using ZentaVia.Localization;
@@ -299,9 +300,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
     }
 
     [RelayCommand]
-    private void OpenReceiptsImportBrowser()
-    {
-    }
+    private void OpenReceiptsImportBrowser() => SystemOpener.Open(ApiConfig.Setting("RECEIPTS_SITE_URL", "https://bookkeeping.example/receipts/"));
 
     /// <summary>Import: the before-you-import prompt, the file picker, then the import analysis.</summary>
     [RelayCommand]

@@ -96,6 +96,7 @@ public partial class StockAdjustmentsModalsViewModel : ViewModelBase
         (AdjustmentQuantity, ReferenceNumber, AdjustmentReason, TransferLocationName, ValidationMessage) = ("", "", "", null, null);
         HasItemError = HasQuantityError = false;
         OnPropertyChanged(nameof(LocationNames));
+        OnPropertyChanged(nameof(CurrentStockDisplay));
         IsAddModalOpen = true;
     }
 

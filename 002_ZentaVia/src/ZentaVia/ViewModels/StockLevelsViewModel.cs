@@ -75,8 +75,17 @@ public partial class StockLevelsViewModel : SortablePageViewModelBase
     [ObservableProperty] private string _overstockCount = "0";
     [ObservableProperty] private string _emptyStateTitle = "";
     [ObservableProperty] private string _emptyStateMessage = "";
+    [ObservableProperty] private bool _isFilterModalOpen;
+    [ObservableProperty] private IReadOnlyList<string> _categoryOptions = [];
+    [ObservableProperty] private IReadOnlyList<string> _locationOptions = [];
+    [ObservableProperty] private string? _filterCategory = AllFilter;
+    [ObservableProperty] private string? _filterLocation = AllFilter;
+    [ObservableProperty] private int _activeFilterCount;
 
-    public int ActiveFilterCount => 0;
+    private const string AllFilter = "All";
+
+    /// <summary>The category and location the table shows, as applied from the filter modal.</summary>
+    private (string Category, string Location) _appliedFilter = (AllFilter, AllFilter);
 
     public bool ShowEmptyAddButton => _allItems.Count == 0;
 
@@ -140,11 +149,13 @@ public partial class StockLevelsViewModel : SortablePageViewModelBase
 
     private void FilterItems()
     {
-        var results = _allItems.Where(i => SelectedTabIndex <= 0 || i.Status == TabStatuses[SelectedTabIndex]).ToList();
+        var results = _allItems.Where(i => (SelectedTabIndex <= 0 || i.Status == TabStatuses[SelectedTabIndex])
+            && (_appliedFilter.Category == AllFilter || i.CategoryName == _appliedFilter.Category)
+            && (_appliedFilter.Location == AllFilter || i.LocationName == _appliedFilter.Location)).ToList();
         results = SearchAndSort(results, SearchQuery, i => new[] { i.Name, i.Sku, i.CategoryName, i.LocationName }, SortColumn, SortDirection, new Dictionary<string, Func<StockLevelDisplayItem, object?>>
             {
                 ["Product"] = i => i.Name, ["Sku"] = i => i.Sku, ["Category"] = i => i.CategoryName, ["Location"] = i => i.LocationName,
-                ["InStock"] = i => i.InStockValue, ["Reserved"] = i => i.AvailableValue - i.InStockValue, ["Available"] = i => i.AvailableValue,
+                ["InStock"] = i => i.InStockValue, ["Reserved"] = i => i.InStockValue - i.AvailableValue, ["Available"] = i => i.AvailableValue,
                 ["ReorderPoint"] = i => i.ReorderPoint, ["Status"] = i => i.Status,
             }, i => i.Name);
         PaginatedItems.ReplaceAll(Paginate(results, "item"));
@@ -161,6 +172,35 @@ public partial class StockLevelsViewModel : SortablePageViewModelBase
         CurrentPage = 1;
         FilterItems();
     });
+
+    [RelayCommand]
+    private void OpenFilterModal()
+    {
+        CategoryOptions = [AllFilter, .. _allItems.Select(i => i.CategoryName).Distinct().Order()];
+        LocationOptions = [AllFilter, .. _allItems.Select(i => i.LocationName).Distinct().Order()];
+        (FilterCategory, FilterLocation) = _appliedFilter;
+        IsFilterModalOpen = true;
+    }
+
+    [RelayCommand]
+    private void CloseFilterModal() => IsFilterModalOpen = false;
+
+    [RelayCommand]
+    private void ApplyFilters()
+    {
+        _appliedFilter = (FilterCategory ?? AllFilter, FilterLocation ?? AllFilter);
+        ActiveFilterCount = (_appliedFilter.Category == AllFilter ? 0 : 1) + (_appliedFilter.Location == AllFilter ? 0 : 1);
+        IsFilterModalOpen = false;
+        CurrentPage = 1;
+        FilterItems();
+    }
+
+    [RelayCommand]
+    private void ClearFilters()
+    {
+        (FilterCategory, FilterLocation) = (AllFilter, AllFilter);
+        ApplyFilters();
+    }
 
     [RelayCommand]
     private void OpenAddModal() => App.StockAdjustmentsModalsViewModel.OpenAddModal();

@@ -85,7 +85,6 @@ public partial class StockLevelsPage : UserControl
         table.Bind(DravonexTable.ItemsSourceProperty, new Binding("PaginatedItems"));
         table.Bind(DravonexTable.SearchQueryProperty, new Binding("SearchQuery") { Mode = BindingMode.TwoWay });
         SetLocalized(table, DravonexTable.SearchPlaceholderProperty, "Search inventory...");
-        table.ShowFilterButton = false;
         table.Bind(DravonexTable.FilterCommandProperty, new Binding("OpenFilterModalCommand"));
         table.Bind(DravonexTable.FilterCountProperty, new Binding("ActiveFilterCount"));
         table.Bind(DravonexTable.ClearFiltersCommandProperty, new Binding("ClearFiltersCommand"));
@@ -175,6 +174,7 @@ public partial class StockLevelsPage : UserControl
         var root = new Panel();
         root.Children.Add(mainGrid);
         root.Children.Add(columnMenu);
+        root.Children.Add(new Modals.StockLevelsFilterModal());
         Content = root;
     }
 

@@ -63,7 +63,7 @@ public partial class DashboardPageViewModel : ChartMenuViewModel
     /// <summary>The chart the right-click menu was opened on.</summary>
     public DashboardWidgetViewModel? ContextMenuWidget { get; private set; }
 
-    partial void OnSelectedDateRangeChanged(string value) => Refresh();
+    partial void OnSelectedDateRangeChanged(string value) => Layout.Changed();
 
     partial void OnSelectedChartTypeChanged(string value) => Layout.Changed();
 

@@ -27,7 +27,7 @@ public partial class ReceiptsPage : UserControl
             Cursor = new Cursor(StandardCursorType.Hand)
         };
         card.Bind(Border.BackgroundProperty, card.GetResourceObservable("SurfaceAltBrush"));
-        card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("BorderBrush"));
+        card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("BorderBrush"), BindingPriority.Style);
         card.Classes.Add("receipt-card");
         card.BindClass("selected", new Binding("IsSelected"), null);
         card.PointerPressed += OnReceiptCardPressed;
