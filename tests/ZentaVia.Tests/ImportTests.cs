@@ -99,6 +99,17 @@ public class ImportTests
     }
 
     [AvaloniaFact]
+    public void Revenue_sheet_keeps_its_product_column()
+    {
+        var data = NewCompany();
+        data.Products.Add(new Core.Models.Inventory.Product { Id = "PRD-001", Name = "Mug" });
+        Dialog.Open([Workbook(("Sales", [["Date", "Customer", "Product", "Qty", "Amount"], [new DateTime(2026, 2, 3), "Jane Doe", "Mug", 3, 30]]))]);
+        Dialog.PrimaryCommand.Execute(null);
+        var line = Assert.Single(Assert.Single(data.Revenues).LineItems);
+        Assert.Equal(("PRD-001", "Mug", 10m), (line.ProductId, line.Description, line.UnitPrice));
+    }
+
+    [AvaloniaFact]
     public void Existing_records_are_replaced_or_kept_as_the_overwrite_option_says()
     {
         var data = NewCompany();

@@ -5,6 +5,7 @@ using ClosedXML.Excel;
 using Xunit;
 using ZentaVia.Core.Data;
 using ZentaVia.Core.Models.Insights;
+using ZentaVia.Core.Models.Inventory;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Core.Services;
@@ -96,6 +97,20 @@ public class InsightsTests
         Assert.Contains("Customers owe $300.00 past the due date.", texts);
         Assert.Contains($"Rent expenses rose 125% in {ThisMonth.AddMonths(-1):MMMM}", texts);
         Assert.Contains("Check the recent Rent expenses.", texts);
+    }
+
+    [AvaloniaFact]
+    public void Insights_leave_out_an_unaccepted_expense_and_read_stock_after_adjustments()
+    {
+        var data = OpenCompany(6);
+        data.Expenses.Add(new Expense { Id = "E9", Date = ThisMonth.AddMonths(-1).AddDays(20), Amount = 88888, Category = "Rent", IsPendingAcceptance = true });
+        data.Products.Add(new Product { Id = "P1", Name = "Mug", ReorderPoint = 10, Stock = [new() { LocationId = "LOC-1", Quantity = 3 }] });
+        data.Products.Add(new Product { Id = "P2", Name = "Cup", ReorderPoint = 10, Stock = [new() { LocationId = "LOC-1", Quantity = 50 }] });
+        data.StockAdjustments.Add(new StockAdjustment { ProductId = "P1", LocationId = "LOC-1", Type = StockAdjustmentType.Add, Quantity = 100 });
+        data.StockAdjustments.Add(new StockAdjustment { ProductId = "P2", LocationId = "LOC-1", Type = StockAdjustmentType.Remove, Quantity = 45 });
+
+        var insight = Assert.Single(new AnalyticsPageViewModel().Insights);
+        Assert.Equal(("1 product(s) low on stock", "Cup at or below the reorder point."), (insight.Message, insight.Description));
     }
 
     [AvaloniaFact]

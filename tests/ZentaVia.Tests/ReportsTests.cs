@@ -140,7 +140,7 @@ public class ReportsTests
     }
 
     [AvaloniaFact]
-    public void Accountant_zip_holds_the_five_pdfs_the_transactions_and_the_receipts()
+    public async Task Accountant_zip_holds_the_five_pdfs_the_transactions_and_the_receipts()
     {
         var data = NewCompany();
         var folder = Path.GetDirectoryName(App.CompanyManager.FilePath)!;
@@ -164,7 +164,8 @@ public class ReportsTests
         Assert.Contains(rows, r => r.Cell(3).GetString() == "Payment of invoice INV-1" && r.Cell(5).GetValue<decimal>() == 1000);
 
         (vm.IncludeReports, vm.IncludeTransactions, vm.IncludeReceipts) = (false, false, false);
-        Assert.Throws<InvalidOperationException>(() => vm.WritePackage(new MemoryStream()));
+        await vm.SaveAsZipCommand.ExecuteAsync(null);
+        Assert.Equal("Choose something to include.", vm.ErrorMessage);
     }
 
     [AvaloniaFact]

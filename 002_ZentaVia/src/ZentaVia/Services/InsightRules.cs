@@ -34,7 +34,7 @@ public static class InsightRules
         {
             var last = history[^1].Month;
             var before = history[^4].Month;
-            foreach (var category in data.Expenses.GroupBy(e => e.Category).Where(g => g.Key.Length > 0))
+            foreach (var category in data.Expenses.Where(e => !e.IsPendingAcceptance && !e.IsReturned).GroupBy(e => e.Category).Where(g => g.Key.Length > 0))
             {
                 var now = category.Where(e => e.Date.Year == last.Year && e.Date.Month == last.Month).Sum(e => e.Total);
                 var average = category.Where(e => e.Date >= before && e.Date < last).Sum(e => e.Total) / 3;
@@ -57,7 +57,7 @@ public static class InsightRules
                     "Follow up with customers who bought less.".Translate()));
         }
 
-        var lowStock = data.Products.Where(p => p.IsStocked && p.ReorderPoint > 0 && p.Stock.Sum(s => s.Quantity) <= p.ReorderPoint).ToList();
+        var lowStock = data.Products.Where(p => p.IsStocked && p.ReorderPoint > 0 && StockLevels.Locations(data, p).Sum(l => StockLevels.InStock(data, p, l)) <= p.ReorderPoint).ToList();
         if (lowStock.Count > 0)
             found.Add((Warning, "{0} product(s) low on stock".TranslateFormat(lowStock.Count),
                 "{0} at or below the reorder point.".TranslateFormat(string.Join(", ", lowStock.Take(3).Select(p => p.Name))),

@@ -118,13 +118,14 @@ public static class ReportRenderer
     private static void DrawChart(SKCanvas canvas, ReportChart chart, float x, float y, float width, float height)
     {
         var labels = chart.Bars.Select(b => b.Label).ToArray();
+        var values = chart.Bars.Select(b => (double)b.Value).ToArray();
         var image = new SKCartesianChart
         {
             Width = (int)width * 2, Height = (int)height * 2, Background = SKColors.White,
             Title = new LiveChartsCore.SkiaSharpView.VisualElements.LabelVisual { Text = chart.Title, TextSize = 26, Paint = new SolidColorPaint(SKColors.DimGray) },
-            Series = [new ColumnSeries<double> { Values = chart.Bars.Select(b => (double)b.Value).ToArray(), Fill = new SolidColorPaint(new SKColor(0x25, 0x63, 0xEB)) }],
+            Series = [new ColumnSeries<double> { Values = values, Fill = new SolidColorPaint(new SKColor(0x25, 0x63, 0xEB)) }],
             XAxes = [new Axis { Labels = labels, TextSize = 18, LabelsRotation = labels.Length > 5 ? 30 : 0 }],
-            YAxes = [new Axis { TextSize = 18 }],
+            YAxes = [new Axis { TextSize = 18, MinLimit = values.Append(0).Min() }],
         }.GetImage();
         canvas.DrawImage(image, new SKRect(x, y, x + width, y + height));
     }

@@ -99,7 +99,7 @@ public partial class InvoiceTemplateDesignerViewModel : ViewModelBase
     partial void OnEditSecondaryColorChanged(string value) => UpdatePreview();
 
     private InvoiceTemplate? Edited() =>
-        _editing is null || EditName.Trim().Length == 0 || new[] { EditHeaderColor, EditAccentColor, EditTextColor, EditSecondaryColor }.Any(c => !Avalonia.Media.Color.TryParse(c, out _))
+        _editing is null || EditName.Trim().Length == 0 || new[] { EditHeaderColor, EditAccentColor, EditTextColor, EditSecondaryColor }.Any(c => !System.Text.RegularExpressions.Regex.IsMatch(c.Trim(), "^#[0-9A-Fa-f]{6}$"))
             ? null
             : Set(_editing.Clone());
 

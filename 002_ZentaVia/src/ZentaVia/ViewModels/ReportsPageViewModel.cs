@@ -102,11 +102,9 @@ public partial class ReportsPageViewModel : ViewModelBase
         var (from, to) = Period;
         PeriodText = "{0} to {1}".TranslateFormat(DateFormatService.Format(from), DateFormatService.Format(to));
         PreviewPages.Clear();
+        StatusMessage = from > to ? "The range ends before it starts.".Translate() : null;
         if (from > to)
-        {
-            StatusMessage = "The range ends before it starts.".Translate();
             return;
-        }
         if (BuildReport() is { } report)
             foreach (var page in ReportRenderer.RenderPages(report, PageSize, IncludeChart))
                 PreviewPages.Add(page);

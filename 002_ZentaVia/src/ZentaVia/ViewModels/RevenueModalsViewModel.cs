@@ -89,7 +89,7 @@ public partial class RevenueModalsViewModel : ViewModelBase
     public void OpenAddModal()
     {
         _editing = null;
-        Fill(new Revenue { Date = DateTime.Today, LineItems = [new LineItem()] });
+        Fill(new Revenue { Date = DateTime.Today, OriginalCurrency = Currency, LineItems = [new LineItem()] });
         IsEditing = false;
         IsModalOpen = true;
     }

@@ -91,7 +91,7 @@ public partial class SalesFormViewModel : ObservableObject
         (Customer, Date, DueDate, TaxRate, Notes) = (Customers.FirstOrDefault(c => c.Id == customerId), date, dueDate, taxRate, notes);
         Lines.Clear();
         foreach (var line in lines)
-            Lines.Add(new LineItemViewModel(this) { ProductId = line.ProductId, Description = line.Description, Quantity = line.Quantity, UnitPrice = line.UnitPrice });
+            Lines.Add(new LineItemViewModel(this) { Product = Products.FirstOrDefault(p => p.Id == line.ProductId), ProductId = line.ProductId, Description = line.Description, Quantity = line.Quantity, UnitPrice = line.UnitPrice });
         if (Lines.Count == 0)
             AddLine();
         Refresh();

@@ -90,10 +90,8 @@ public partial class SendToAccountantModalViewModel : ViewModelBase
     {
         var data = App.CompanyManager.CompanyData ?? throw new InvalidOperationException("No company is open.".Translate());
         var (from, to) = Period;
-        if (from > to)
-            throw new InvalidOperationException("The range ends before it starts.".Translate());
-        if (!IncludeReports && !IncludeTransactions && !IncludeReceipts)
-            throw new InvalidOperationException("Choose something to include.".Translate());
+        if (PackageError is { } error)
+            throw new InvalidOperationException(error);
         using var zip = new ZipArchive(stream, ZipArchiveMode.Create, true);
         if (IncludeReports)
             foreach (var type in Enum.GetValues<ReportType>())
@@ -126,11 +124,17 @@ public partial class SendToAccountantModalViewModel : ViewModelBase
                 zip.CreateEntryFromFile(file, "Receipts/" + Path.GetFileName(file));
     }
 
+    /// <summary>Why no package can be made of what is chosen, if so; the commands refuse with it before any file or e-mail.</summary>
+    private string? PackageError => Period.From > Period.To ? "The range ends before it starts.".Translate()
+        : !IncludeReports && !IncludeTransactions && !IncludeReceipts ? "Choose something to include.".Translate() : null;
+
     private string PackageName => $"{App.CompanyManager.CompanyData?.Settings.Company.Name} {Period.From:yyyy-MM-dd} {Period.To:yyyy-MM-dd}.zip";
 
     [RelayCommand]
     private async Task SaveAsZip()
     {
+        if ((ErrorMessage = PackageError) != null)
+            return;
         var storage = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.StorageProvider;
         var file = storage == null ? null : await storage.SaveFilePickerAsync(new FilePickerSaveOptions
         {
@@ -145,7 +149,7 @@ public partial class SendToAccountantModalViewModel : ViewModelBase
     private async Task EmailToAccountant()
     {
         EmailError = EmailAddress.IsValid(AccountantEmail) ? null : "Enter the accountant's email address.".Translate();
-        if (EmailError != null)
+        if (EmailError != null || (ErrorMessage = PackageError) != null)
             return;
         await Run(async () =>
         {

@@ -44,7 +44,7 @@ public record ImportTarget(string Name, string[] Hints, ImportField[] Fields)
         new("Revenue", ["sales", "revenue", "income"],
         [
             new("Date", true, "date", "transaction date", "txn date"), new("Customer", false, "customer", "name", "customer name"),
-            new("Description", false, "product/service", "memo/description", "description", "memo", "item"),
+            new("Description", false, "product/service", "product", "memo/description", "description", "memo", "item"),
             new("Quantity", false, "qty", "quantity"), new("UnitPrice", false, "sales price", "rate", "unit price", "price"),
             new("Amount", true, "amount", "total"),
         ]),
