@@ -100,14 +100,15 @@ public class InsightsTests
     }
 
     [AvaloniaFact]
-    public void Insights_leave_out_an_unaccepted_expense_and_read_stock_after_adjustments()
+    public void Insights_leave_out_unaccepted_and_returned_expenses_and_read_available_stock_after_adjustments()
     {
         var data = OpenCompany(6);
         data.Expenses.Add(new Expense { Id = "E9", Date = ThisMonth.AddMonths(-1).AddDays(20), Amount = 88888, Category = "Rent", IsPendingAcceptance = true });
+        data.Expenses.Add(new Expense { Id = "E10", Date = ThisMonth.AddMonths(-1).AddDays(21), Amount = 6000, Category = "Supplies", IsReturned = true });
         data.Products.Add(new Product { Id = "P1", Name = "Mug", ReorderPoint = 10, Stock = [new() { LocationId = "LOC-1", Quantity = 3 }] });
-        data.Products.Add(new Product { Id = "P2", Name = "Cup", ReorderPoint = 10, Stock = [new() { LocationId = "LOC-1", Quantity = 50 }] });
+        data.Products.Add(new Product { Id = "P2", Name = "Cup", ReorderPoint = 10, Stock = [new() { LocationId = "LOC-1", Quantity = 50, Reserved = 5 }] });
         data.StockAdjustments.Add(new StockAdjustment { ProductId = "P1", LocationId = "LOC-1", Type = StockAdjustmentType.Add, Quantity = 100 });
-        data.StockAdjustments.Add(new StockAdjustment { ProductId = "P2", LocationId = "LOC-1", Type = StockAdjustmentType.Remove, Quantity = 45 });
+        data.StockAdjustments.Add(new StockAdjustment { ProductId = "P2", LocationId = "LOC-1", Type = StockAdjustmentType.Remove, Quantity = 38 });
 
         var insight = Assert.Single(new AnalyticsPageViewModel().Insights);
         Assert.Equal(("1 product(s) low on stock", "Cup at or below the reorder point."), (insight.Message, insight.Description));

@@ -57,7 +57,7 @@ public static class InsightRules
                     "Follow up with customers who bought less.".Translate()));
         }
 
-        var lowStock = data.Products.Where(p => p.IsStocked && p.ReorderPoint > 0 && StockLevels.Locations(data, p).Sum(l => StockLevels.InStock(data, p, l)) <= p.ReorderPoint).ToList();
+        var lowStock = data.Products.Where(p => p.IsStocked && p.ReorderPoint > 0 && StockLevels.Locations(data, p).Sum(l => StockLevels.InStock(data, p, l) - StockLevels.Reserved(p, l)) <= p.ReorderPoint).ToList();
         if (lowStock.Count > 0)
             found.Add((Warning, "{0} product(s) low on stock".TranslateFormat(lowStock.Count),
                 "{0} at or below the reorder point.".TranslateFormat(string.Join(", ", lowStock.Take(3).Select(p => p.Name))),

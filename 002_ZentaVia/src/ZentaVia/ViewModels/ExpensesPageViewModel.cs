@@ -90,7 +90,6 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         EnableDeferredUndoRefresh(p => p == "Expenses", LoadTransactions);
         App.ExpenseModalsViewModel.ExpensesChanged += OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged += OnExpensesChanged;
-        App.ImportMappingDialogViewModel.Imported += OnExpensesChanged;
         App.ReceiptModalsViewModel.ReceiptsChanged += OnExpensesChanged;
         OnExpensesChanged(this, EventArgs.Empty);
     }
@@ -100,7 +99,6 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         base.Cleanup();
         App.ExpenseModalsViewModel.ExpensesChanged -= OnExpensesChanged;
         App.AssetModalsViewModel.AssetsChanged -= OnExpensesChanged;
-        App.ImportMappingDialogViewModel.Imported -= OnExpensesChanged;
         App.ReceiptModalsViewModel.ReceiptsChanged -= OnExpensesChanged;
     }
 

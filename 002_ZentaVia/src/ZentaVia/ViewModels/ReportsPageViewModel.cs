@@ -206,7 +206,7 @@ public partial class ReportsPageViewModel : ViewModelBase
     private async Task ExportPdf()
     {
         var storage = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.StorageProvider;
-        if (BuildReport() is not { } report || storage == null)
+        if (Period.From > Period.To || BuildReport() is not { } report || storage == null)
             return;
         var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
         {

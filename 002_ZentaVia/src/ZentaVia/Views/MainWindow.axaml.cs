@@ -102,6 +102,7 @@ public partial class MainWindow : Window
 
         App.CompanyManager.CompanyChanged += (_, _) => ShowCompany();
         App.CompanyManager.CompanyDataChanged += (_, _) => ShowCompany();
+        App.ImportMappingDialogViewModel.Imported += (_, _) => Navigate(App.UndoRedoManager.CurrentPage ?? "");
         if (companyFile != null)
             Open(companyFile);
         ShowCompany();

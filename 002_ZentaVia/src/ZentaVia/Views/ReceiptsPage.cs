@@ -44,6 +44,7 @@ public partial class ReceiptsPage : UserControl
         selectedCardStyle.Add(CreateResourceSetter(Border.BorderBrushProperty, "PrimaryBrush"));
         Styles.Add(selectedCardStyle);
 
+        Styles.Add(new Style(x => x.OfType<Border>().Class("receipt-row")) { Setters = { new Setter(Border.BackgroundProperty, Brushes.Transparent) } });
         var selectedRowStyle = new Style(x => x.OfType<Border>().Class("receipt-row").Class("selected"));
         selectedRowStyle.Add(CreateResourceSetter(Border.BackgroundProperty, "PrimaryLightBrush"));
         Styles.Add(selectedRowStyle);
