@@ -51,8 +51,8 @@ public static class Forecasting
         {
             var month = m;
             bool In(DateTime d) => d.Year == month.Year && d.Month == month.Month;
-            var revenues = data.Revenues.Where(r => !r.IsPendingAcceptance && !r.IsReturned && In(r.Date)).ToList();
-            months.Add(new MonthFigures(m, (double)revenues.Sum(r => r.Total), (double)data.Expenses.Where(e => !e.IsPendingAcceptance && !e.IsReturned && In(e.Date)).Sum(e => e.Total),
+            var revenues = data.Revenues.Where(r => r.IsCounted && In(r.Date)).ToList();
+            months.Add(new MonthFigures(m, (double)revenues.Sum(r => r.Total), (double)data.Expenses.Where(e => e.IsCounted && In(e.Date)).Sum(e => e.Total),
                 revenues.Select(r => r.CustomerId).Distinct().Count()));
         }
         return months;

@@ -53,7 +53,7 @@ public static class Ledger
         }
 
         Post(DateTime.MinValue, "Opening bank balance", "", (Cash, data.Settings.OpeningBankBalance, null), (OpeningBalance, -data.Settings.OpeningBankBalance, null));
-        foreach (var r in data.Revenues.Where(r => r.InvoiceId == null && !r.IsPendingAcceptance && !r.IsReturned))
+        foreach (var r in data.Revenues.Where(r => r.InvoiceId == null && r.IsCounted))
             Post(r.Date, r.Description, r.Id, (Cash, r.Total, FromCustomers), (Sales, -(r.Total - r.Tax), null), (SalesTax, -r.Tax, null));
         foreach (var i in data.Invoices.Where(i => i.Status != InvoiceStatus.Draft))
         {
@@ -61,7 +61,7 @@ public static class Ledger
             foreach (var p in i.Payments)
                 Post(p.Date, $"Payment of invoice {i.Id}", i.Id, (Cash, p.Amount, FromCustomers), (Receivables, -p.Amount, null));
         }
-        foreach (var e in data.Expenses.Where(e => !e.IsPendingAcceptance && !e.IsReturned))
+        foreach (var e in data.Expenses.Where(e => e.IsCounted))
         {
             var description = string.IsNullOrEmpty(e.Payee) ? e.Description : $"{e.Payee}: {e.Description}";
             if (ExpenseAssetLink.AssetFor(data, e.Id) is { } asset)

@@ -34,7 +34,7 @@ public static class InsightRules
         {
             var last = history[^1].Month;
             var before = history[^4].Month;
-            foreach (var category in data.Expenses.Where(e => !e.IsPendingAcceptance && !e.IsReturned).GroupBy(e => e.Category).Where(g => g.Key.Length > 0))
+            foreach (var category in data.Expenses.Where(e => e.IsCounted).GroupBy(e => e.Category).Where(g => g.Key.Length > 0))
             {
                 var now = category.Where(e => e.Date.Year == last.Year && e.Date.Month == last.Month).Sum(e => e.Total);
                 var average = category.Where(e => e.Date >= before && e.Date < last).Sum(e => e.Total) / 3;

@@ -51,6 +51,10 @@ public class Expense
 
     public decimal Total => Amount + Tax;
 
+    /// <summary>Counted in the books: accepted and not returned.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsCounted => !IsPendingAcceptance && !IsReturned;
+
     public Expense Clone()
     {
         var copy = (Expense)MemberwiseClone();

@@ -36,6 +36,10 @@ public class Revenue
     /// <summary>Closed books (a finished year) can't be edited.</summary>
     public bool IsLocked { get; set; }
 
+    /// <summary>Counted in the books: accepted and not returned.</summary>
+    [JsonIgnore]
+    public bool IsCounted => !IsPendingAcceptance && !IsReturned;
+
     [JsonIgnore]
     public decimal Subtotal => LineItems.Sum(l => l.Total);
 

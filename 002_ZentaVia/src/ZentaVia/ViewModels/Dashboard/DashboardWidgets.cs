@@ -33,9 +33,9 @@ public record DashboardRange(CompanyData Data, DateTime From, DateTime To)
 
     private bool In(DateTime date) => date.Date >= From && date.Date <= To;
 
-    public IEnumerable<Core.Models.Transactions.Expense> Expenses => Data.Expenses.Where(e => !e.IsPendingAcceptance && !e.IsReturned && In(e.Date));
+    public IEnumerable<Core.Models.Transactions.Expense> Expenses => Data.Expenses.Where(e => e.IsCounted && In(e.Date));
 
-    public IEnumerable<Core.Models.Transactions.Revenue> Revenues => Data.Revenues.Where(r => !r.IsPendingAcceptance && !r.IsReturned && In(r.Date));
+    public IEnumerable<Core.Models.Transactions.Revenue> Revenues => Data.Revenues.Where(r => r.IsCounted && In(r.Date));
 
     public bool HasData => Expenses.Any() || Revenues.Any() || Data.Invoices.Any(i => In(i.IssueDate));
 
