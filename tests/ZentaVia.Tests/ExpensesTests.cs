@@ -52,6 +52,7 @@ public class ExpensesTests
         var drill = Data.Expenses.Single();
         Assert.Equal(("EXP-001", 240m, 271.2m, "Drill", "PRD-001"), (drill.Id, drill.Amount, drill.Total, drill.Description, drill.LineItems[0].ProductId));
 
+        drill.OriginalCurrency = "EUR";
         Form.OpenEditModal("EXP-001");
         Form.Items[0].Price = 100;
         Form.AddItemCommand.Execute(null);
@@ -59,7 +60,7 @@ public class ExpensesTests
         Assert.Equal(8.5m, Form.Items[1].Price);
         Assert.Equal("$208.50", Form.SubtotalDisplay);
         Form.SaveCommand.Execute(null);
-        Assert.Equal((208.5m, 2), (drill.Amount, drill.LineItems.Count));
+        Assert.Equal((208.5m, 2, "EUR"), (drill.Amount, drill.LineItems.Count, drill.OriginalCurrency));
         App.UndoRedoManager.Undo();
         Assert.Equal((240m, 1), (drill.Amount, drill.LineItems.Count));
 

@@ -107,6 +107,13 @@ public class ImportTests
         Dialog.PrimaryCommand.Execute(null);
         var line = Assert.Single(Assert.Single(data.Revenues).LineItems);
         Assert.Equal(("PRD-001", "Mug", 10m), (line.ProductId, line.Description, line.UnitPrice));
+
+        // A line break inside a quoted CSV cell stays in the cell.
+        var csv = Path.Combine(TestApp.NewFolder(), "sales.csv");
+        File.WriteAllText(csv, "Date,Customer,Memo,Amount\n2026-02-04,Jane Doe,\"Two mugs\nand a jug\",40\n");
+        Dialog.Open([csv]);
+        Dialog.PrimaryCommand.Execute(null);
+        Assert.Equal(("Two mugs\nand a jug", 40m), (data.Revenues[1].Description, data.Revenues[1].Total));
     }
 
     [AvaloniaFact]

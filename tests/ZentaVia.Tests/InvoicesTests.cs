@@ -5,6 +5,7 @@ using SkiaSharp;
 using Xunit;
 using ZentaVia.Core.Models;
 using ZentaVia.Core.Models.Invoices;
+using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Core.Services;
 using ZentaVia.Services;
 using ZentaVia.ViewModels;
@@ -128,6 +129,9 @@ public class InvoicesTests
         App.ConfirmModalViewModel.ConfirmCommand.Execute(null);
         await refund;
         Assert.Equal((InvoiceStatus.Refunded, 300m), (Invoice(0).Status, Invoice(0).RefundedAmount));
+        var books = Ledger.Postings(App.CompanyManager.CompanyData!, DateTime.Today);
+        Assert.Equal((0m, 0m, 0m), (Ledger.Balance(books, Ledger.Cash, DateTime.Today), Ledger.Balance(books, Ledger.Sales, DateTime.Today),
+            Ledger.Balance(books, Ledger.Receivables, DateTime.Today)));
         App.UndoRedoManager.Undo();
         Assert.Equal("Paid", page.Invoices[0].Status);
 
@@ -198,6 +202,14 @@ public class InvoicesTests
         var delete = designer.DeleteTemplateCommand.ExecuteAsync(designer.Templates[2]);
         App.ConfirmModalViewModel.ConfirmCommand.Execute(null);
         Assert.Equal("TPL-001", InvoiceRules.TemplateFor(App.CompanyManager.CompanyData!, null).Id);
+
+        // Twenty lines go over two pages, the totals under the last lines.
+        var data = App.CompanyManager.CompanyData!;
+        Invoice(0).LineItems.AddRange(Enumerable.Range(2, 19).Select(n => new LineItem { Description = $"Line {n}", UnitPrice = 1 }));
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(InvoiceRenderer.RenderPdf(data, InvoiceRenderer.FromInvoice(data, Invoice(0)), InvoiceRules.TemplateFor(data, Invoice(0))));
+        Assert.Equal(2, pdf.NumberOfPages);
+        Assert.Contains("Line 20", pdf.GetPage(2).Text);
+        Assert.Contains("$29.00", pdf.GetPage(2).Text);
     }
 
     private static SKColor HeaderPixel()

@@ -105,6 +105,15 @@ public class PayrollTests
         Assert.True(Wizard.IsPeriodStep);
         Assert.Equal("Period to cannot be before period from.", Wizard.PeriodError);
 
+        // Back from the amounts to another period: the salary follows it; the second half of February is semi-monthly.
+        (Wizard.PeriodStart, Wizard.PeriodEnd) = (new DateTime(2025, 3, 1), new DateTime(2025, 3, 14));
+        Wizard.PrimaryCommand.Execute(null);
+        Wizard.SecondaryCommand.Execute(null);
+        (Wizard.PeriodStart, Wizard.PeriodEnd) = (new DateTime(2025, 2, 16), new DateTime(2025, 2, 28));
+        Wizard.PrimaryCommand.Execute(null);
+        Assert.Equal(78_000m / 24, Wizard.AmountRows.Single(r => r.EmployeeName == "Marc Roy").HoursOrPay);
+        Wizard.SecondaryCommand.Execute(null);
+
         foreach (var e in Wizard.Employees)
             e.IsSelected = false;
         Assert.True(Wizard.IsBlocked);

@@ -58,13 +58,14 @@ public class RevenueTests
         Assert.Equal(["Revenue REV-001: Coffee Beans", "Revenue REV-002: Coffee Beans"],
             CustomerModalsViewModel.History(data.Customers[0]).Select(h => h.Description));
 
+        data.Revenues[0].OriginalCurrency = "EUR";
         page.EditCommand.Execute(page.Revenue[0]);
         Assert.Equal("Coffee Beans", Modals.LineItems[0].SelectedProduct?.Name);
         Modals.SelectedCustomer = Modals.Customers[1];
         Modals.AddLineItemCommand.Execute(null);
         Modals.LineItems[1].SelectedProduct = Modals.Products[1];
         Modals.SaveCommand.Execute(null);
-        Assert.Equal(("CUS-002", 34m), (data.Revenues[0].CustomerId, data.Revenues[0].Total));
+        Assert.Equal(("CUS-002", 34m, "EUR"), (data.Revenues[0].CustomerId, data.Revenues[0].Total, data.Revenues[0].OriginalCurrency));
         Assert.Equal((" +1 more", "Bob Smith"), (page.Revenue[0].ProductSuffix, page.Revenue[0].CustomerName));
         App.UndoRedoManager.Undo();
         Assert.Equal(("CUS-001", 26m), (data.Revenues[0].CustomerId, data.Revenues[0].Total));

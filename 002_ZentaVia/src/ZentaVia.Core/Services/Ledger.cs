@@ -9,7 +9,8 @@ namespace ZentaVia.Core.Services;
 /// <list type="bullet">
 /// <item>the opening bank balance: cash against opening balance (equity), before everything else;</item>
 /// <item>a sale (revenue not made for an invoice): cash for its total against sales (subtotal + shipping − discount) and sales tax;</item>
-/// <item>an invoice not in draft: receivables for its total against sales and sales tax on its issue date; each payment moves it from receivables to cash;</item>
+/// <item>an invoice not in draft: receivables for its total against sales and sales tax on its issue date; each payment moves it from receivables to cash;
+/// a refund, on its day, pays back what was paid and takes the sale, its tax and what is still owed off the books;</item>
 /// <item>an expense: cash out for its total against its category and the tax paid (sales tax, claimed back) — but an expense that bought an
 /// asset goes to fixed assets at the asset's cost, the rest to sales tax;</item>
 /// <item>an asset bought without an expense was brought in by the owner: fixed assets against owner contributions; depreciation taken
@@ -60,6 +61,9 @@ public static class Ledger
             Post(i.IssueDate, $"Invoice {i.Id}", i.Id, (Receivables, i.Total, null), (Sales, -i.Subtotal, null), (SalesTax, -i.Tax, null));
             foreach (var p in i.Payments)
                 Post(p.Date, $"Payment of invoice {i.Id}", i.Id, (Cash, p.Amount, FromCustomers), (Receivables, -p.Amount, null));
+            if (i.Status == InvoiceStatus.Refunded && i.History.LastOrDefault(h => h.Action == "Refunded") is { } refund)
+                Post(refund.Date, $"Refund of invoice {i.Id}", i.Id, (Cash, -i.RefundedAmount, FromCustomers), (Receivables, i.RefundedAmount - i.Total, null),
+                    (Sales, i.Subtotal, null), (SalesTax, i.Tax, null));
         }
         foreach (var e in data.Expenses.Where(e => e.IsCounted))
         {

@@ -12,11 +12,12 @@ public record PayrollYearToDate(decimal PensionableEarnings, decimal Cpp, decima
 /// </summary>
 public static class PayrollCalculator
 {
-    /// <summary>Pay periods per year for a period of this length: weekly, bi-weekly, semi-monthly, monthly.</summary>
+    /// <summary>Pay periods per year for a period of this length: weekly, bi-weekly, semi-monthly, monthly
+    /// (a second half of February, the 16th to the month's end, is semi-monthly).</summary>
     public static int PeriodsPerYear(DateTime start, DateTime end) => ((end.Date - start.Date).Days + 1) switch
     {
         <= 7 => 52,
-        <= 14 => 26,
+        <= 14 when !(start.Day == 16 && end.Month == start.Month && end.AddDays(1).Day == 1) => 26,
         <= 16 => 24,
         <= 31 => 12,
         _ => 4

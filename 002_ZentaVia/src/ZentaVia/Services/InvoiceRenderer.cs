@@ -8,10 +8,16 @@ using ZentaVia.Localization;
 
 namespace ZentaVia.Services;
 
-/// <summary>Draws an invoice or quote (a letter-size page) in a template's colours and logo, as a PNG image or a PDF.</summary>
+/// <summary>
+/// Draws an invoice or quote (letter-size pages) in a template's colours and logo, as a PNG image (the pages one under
+/// the other) or a PDF. Each page holds up to <see cref="LinesPerPage"/> lines; the totals are under the last ones.
+/// </summary>
 public static class InvoiceRenderer
 {
     public const float PageWidth = 612, PageHeight = 792;
+    public const int LinesPerPage = 18;
+
+    private static int Pages(Document document) => Math.Max(1, (document.Lines.Count + LinesPerPage - 1) / LinesPerPage);
 
     /// <summary>What a page shows: the document's title, number, dates, customer and lines.</summary>
     public record Document(string Kind, string Title, string Number, DateTime Date, string DateLabel, DateTime DueDate, string DueLabel,
@@ -38,13 +44,14 @@ public static class InvoiceRenderer
         [new LineItem { Description = "Consulting", Quantity = 10, UnitPrice = 120 }, new LineItem { Description = "Materials", Quantity = 3, UnitPrice = 45 }],
         13, 0, "");
 
-    /// <summary>The page, or its top down to <paramref name="height"/>, as a PNG.</summary>
+    /// <summary>The pages, or the top of the last one down to <paramref name="height"/>, as a PNG.</summary>
     public static byte[] RenderPng(CompanyData data, Document document, InvoiceTemplate template, float scale = 1, float height = PageHeight)
     {
-        var info = new SKImageInfo((int)(PageWidth * scale), (int)(height * scale));
+        var info = new SKImageInfo((int)(PageWidth * scale), (int)((PageHeight * (Pages(document) - 1) + height) * scale));
         using var surface = SKSurface.Create(info);
         surface.Canvas.Scale(scale);
-        Draw(surface.Canvas, data, document, template);
+        for (var page = 0; page < Pages(document); page++, surface.Canvas.Translate(0, PageHeight))
+            Draw(surface.Canvas, data, document, template, page);
         using var image = surface.Snapshot();
         using var png = image.Encode(SKEncodedImageFormat.Png, 100);
         return png.ToArray();
@@ -55,14 +62,17 @@ public static class InvoiceRenderer
         using var stream = new MemoryStream();
         using (var pdf = SKDocument.CreatePdf(stream))
         {
-            Draw(pdf.BeginPage(PageWidth, PageHeight), data, document, template);
-            pdf.EndPage();
+            for (var page = 0; page < Pages(document); page++)
+            {
+                Draw(pdf.BeginPage(PageWidth, PageHeight), data, document, template, page);
+                pdf.EndPage();
+            }
             pdf.Close();
         }
         return stream.ToArray();
     }
 
-    private static void Draw(SKCanvas canvas, CompanyData data, Document doc, InvoiceTemplate template)
+    private static void Draw(SKCanvas canvas, CompanyData data, Document doc, InvoiceTemplate template, int page)
     {
         var currency = data.Settings.Localization.Currency;
         string Money(decimal amount) => CurrencyInfo.FormatAmount(amount, currency);
@@ -82,8 +92,9 @@ public static class InvoiceRenderer
         }
         var (text, secondary, accent) = (Color(template.TextColor), Color(template.SecondaryColor), Color(template.AccentColor));
 
-        canvas.Clear(SKColors.White);
+        Fill(new SKRect(0, 0, PageWidth, PageHeight), SKColors.White);
         Fill(new SKRect(0, 0, PageWidth, 110), Color(template.HeaderColor));
+        Fill(new SKRect(0, PageHeight - 8, PageWidth, PageHeight), Color(template.HeaderColor));
         var left = 48f;
         if ((template.Logo ?? data.Settings.Company.Logo) is { Length: > 0 } logo)
         {
@@ -124,13 +135,18 @@ public static class InvoiceRenderer
         Text("Price".Translate(), 460, y + 17, text, 10, SKTextAlign.Right, true);
         Text("Amount".Translate(), PageWidth - 48, y + 17, text, 10, SKTextAlign.Right, true);
         y += 46;
-        foreach (var line in doc.Lines.Take(18))
+        foreach (var line in doc.Lines.Skip(page * LinesPerPage).Take(LinesPerPage))
         {
             Text(line.Description, 48, y, text);
             Text(line.Quantity.ToString("0.##"), 360, y, text, align: SKTextAlign.Right);
             Text(Money(line.UnitPrice), 460, y, text, align: SKTextAlign.Right);
             Text(Money(line.Total), PageWidth - 48, y, text, align: SKTextAlign.Right);
             y += 22;
+        }
+        if (page < Pages(doc) - 1)
+        {
+            Text("Continued on the next page".Translate(), PageWidth - 48, y + 10, secondary, 10, SKTextAlign.Right);
+            return;
         }
 
         var subtotal = doc.Lines.Sum(l => l.Total);
@@ -149,6 +165,5 @@ public static class InvoiceRenderer
         }
         if (doc.Notes.Length > 0)
             Text(doc.Notes, 48, y + 30, secondary, 10);
-        Fill(new SKRect(0, PageHeight - 8, PageWidth, PageHeight), Color(template.HeaderColor));
     }
 }

@@ -235,7 +235,7 @@ public partial class ExpenseModalsViewModel : ViewModelBase
             Date = Date!.Value.Date, Payee = Payee.Trim(), Category = Category!, PaymentMethod = PaymentMethod ?? "",
             Description = Description.Trim(), Notes = Notes.Trim(), Tax = Tax ?? 0, ReceiptPath = ReceiptPath,
             SupplierId = data.Suppliers.FirstOrDefault(s => s.Name.Equals(Payee.Trim(), StringComparison.OrdinalIgnoreCase))?.Id,
-            OriginalCurrency = CurrencyService.CurrentCurrencyCode,
+            OriginalCurrency = _editing?.OriginalCurrency ?? CurrencyService.CurrentCurrencyCode,
             LineItems = Items.Select(i => new LineItem { ProductId = i.SelectedProduct!.Id, Description = i.SelectedProduct.Name, Quantity = i.Quantity ?? 1, UnitPrice = i.Price ?? 0 }).ToList(),
         };
         values.Amount = values.LineItems.Sum(l => l.Total);

@@ -195,8 +195,13 @@ public partial class PayRunModalsViewModel : ViewModelBase
         var kept = AmountRows.ToDictionary(r => r.Employee);
         AmountRows.Clear();
         foreach (var employee in Employees.Where(e => e.IsSelected).Select(e => e.Employee))
-            AmountRows.Add(kept.GetValueOrDefault(employee) ?? new PayRunAmountRow(employee,
-                employee.PayType == PayType.Hourly ? standardHours : Math.Round(employee.PayRate / Periods, 2, MidpointRounding.AwayFromZero), standardHours));
+        {
+            // A row is kept while the period's length is the same; else its hours or pay start again, its bonus and vacation pay stay.
+            var old = kept.GetValueOrDefault(employee);
+            AmountRows.Add(old?.StandardHours == standardHours ? old : new PayRunAmountRow(employee,
+                employee.PayType == PayType.Hourly ? standardHours : Math.Round(employee.PayRate / Periods, 2, MidpointRounding.AwayFromZero), standardHours)
+                { Bonus = old?.Bonus, VacationPay = old?.VacationPay });
+        }
         foreach (var row in AmountRows)
         {
             row.PropertyChanged -= OnAmountChanged;

@@ -276,7 +276,7 @@ public partial class ReceiptsPageViewModel : SortablePageViewModelBase
     [RelayCommand]
     private async Task DownloadReceipt(ReceiptDisplayRow? row)
     {
-        if (Find(row) is { } receipt && await ReceiptFiles.PickSaveAsync(receipt.FileName) is { } target)
+        if (Find(row) is { } receipt && File.Exists(ReceiptFiles.FullPath(receipt)) && await ReceiptFiles.PickSaveAsync(receipt.FileName) is { } target)
             File.Copy(ReceiptFiles.FullPath(receipt), target, true);
     }
 

@@ -288,7 +288,7 @@ public partial class RentalRecordsModalsViewModel : ViewModelBase
         if (_editingRecord is { } record)
         {
             var before = record.Clone();
-            values.Id = record.Id;
+            (values.Id, values.ReturnDate, values.Charge) = (record.Id, record.ReturnDate, record.Charge);
             CopyRecord(values, record);
             RecordChange($"Edit rental {record.Id}", () => CopyRecord(before, record), () => CopyRecord(values, record), Changed);
         }

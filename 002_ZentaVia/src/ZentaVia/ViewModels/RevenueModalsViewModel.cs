@@ -114,7 +114,7 @@ public partial class RevenueModalsViewModel : ViewModelBase
     private void Close() => IsModalOpen = false;
 
     [RelayCommand]
-    private void AddLineItem() => LineItems.Add(new RevenueLineItemViewModel { Currency = Currency });
+    private void AddLineItem() => LineItems.Add(new RevenueLineItemViewModel { Currency = _editing?.OriginalCurrency ?? Currency });
 
     [RelayCommand]
     private void RemoveLineItem(RevenueLineItemViewModel? line)
@@ -142,7 +142,7 @@ public partial class RevenueModalsViewModel : ViewModelBase
             return;
         var values = new Revenue
         {
-            CustomerId = SelectedCustomer!.Id, Date = (Date ?? DateTime.Today).Date, OriginalCurrency = Currency,
+            CustomerId = SelectedCustomer!.Id, Date = (Date ?? DateTime.Today).Date, OriginalCurrency = _editing?.OriginalCurrency ?? Currency,
             Shipping = Shipping ?? 0, Tax = Tax ?? 0, Discount = Discount ?? 0,
             LineItems = LineItems.Select(l => new LineItem
             {

@@ -107,7 +107,7 @@ public static class SpreadsheetAnalyzer
     public static List<RawSheet> Read(string path)
     {
         if (Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase))
-            return [new RawSheet(Path.GetFileNameWithoutExtension(path), File.ReadAllLines(path).Select(ParseCsvLine).ToList())];
+            return [new RawSheet(Path.GetFileNameWithoutExtension(path), CsvRecords(path).Select(ParseCsvLine).ToList())];
         using var workbook = new XLWorkbook(path);
         return workbook.Worksheets.Select(ws =>
         {
@@ -122,6 +122,23 @@ public static class SpreadsheetAnalyzer
         cell.DataType == XLDataType.DateTime ? cell.GetDateTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
         : cell.DataType == XLDataType.Number ? cell.GetDouble().ToString(CultureInfo.InvariantCulture)
         : cell.GetFormattedString().Trim();
+
+    /// <summary>The file's records: a line break inside a quoted cell (an address, a memo) stays in the cell.</summary>
+    private static IEnumerable<string> CsvRecords(string path)
+    {
+        string? record = null;
+        foreach (var line in File.ReadLines(path))
+        {
+            record = record == null ? line : record + "\n" + line;
+            if (record.Count(c => c == '"') % 2 == 0)
+            {
+                yield return record;
+                record = null;
+            }
+        }
+        if (record != null)
+            yield return record;
+    }
 
     private static string[] ParseCsvLine(string line)
     {
