@@ -12,8 +12,6 @@ namespace ZentaVia.Desktop.Services;
 internal sealed class SignedWebSource(string baseUrl, string publicKey)
     : SimpleWebSource(baseUrl)
 {
-    private readonly string _publicKey = publicKey;
-
     public override async Task DownloadReleaseEntry(
         IVelopackLogger logger, VelopackAsset releaseEntry, string localFile,
         Action<int> progress, CancellationToken cancelToken)
@@ -38,7 +36,7 @@ internal sealed class SignedWebSource(string baseUrl, string publicKey)
                 $"The update's signature could not be downloaded from {signatureUrl}: {ex.Message}", ex);
         }
 
-        if (!UpdateSignature.IsValid(localFile, sig, _publicKey))
+        if (!UpdateSignature.IsValid(localFile, sig, publicKey))
         {
             TryDelete(localFile);
             throw new UpdateSignatureException(

@@ -15,7 +15,7 @@ namespace ZentaVia.Desktop.Services;
 /// </summary>
 public sealed class VelopackUpdateService : IUpdateService
 {
-    // Keep in sync with PackId in ZentaVia.Desktop.csproj.
+    // Keep in sync with the pack id the releases are packed with (vpk pack --packId).
     public const string PackId = "ZentaViaApp";
 
     // The Velopack feed; downloads are checked against the public half of the release key.
