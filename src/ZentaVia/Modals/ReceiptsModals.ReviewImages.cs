@@ -15,9 +15,9 @@ namespace ZentaVia.Modals
 {
     public partial class ReceiptsModals : UserControl
     {
-        private partial class XamlClosure_58
+        private static class ReviewImageTemplates
         {
-            public static object Build_14(IServiceProvider p)
+            public static object BuildItemsPanel(IServiceProvider services)
             {
                 return new StackPanel
                 {
@@ -26,7 +26,7 @@ namespace ZentaVia.Modals
                 };
             }
 
-            public static object Build_15(IServiceProvider p)
+            public static object BuildImage(IServiceProvider services)
             {
                 var image = new Image();
                 image.Bind(Image.SourceProperty, new ReflectionBinding { Converter = BoolConverters.ToImageSource });
