@@ -22,7 +22,6 @@ public partial class YearEndModal : UserControl
     {
         InitializeComponent();
 
-        var model = new YearEndModalViewModel();
-        DataContext = model;
+        DataContext = new YearEndModalViewModel();
     }
 }
