@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZentaVia.Core.Data;
+using ZentaVia.Core.Enums;
 using ZentaVia.Core.Models.Common;
 using ZentaVia.Core.Models.Invoices;
 using ZentaVia.Core.Models.Telemetry;

@@ -1,3 +1,4 @@
+using ZentaVia.Core.Enums;
 using ZentaVia.Core.Models.Transactions;
 
 namespace ZentaVia.Core.Models.Invoices;
@@ -33,5 +34,3 @@ public class RecurringInvoice
         _ => date.AddMonths(1)
     };
 }
-
-public enum RecurrenceFrequency { Weekly, Monthly, Quarterly, Yearly }
