@@ -101,7 +101,7 @@ public static class YearEndFiling
 
     /// <summary>The T4 boxes of a slip that hold an amount.</summary>
     private static IEnumerable<(string Box, string Label, decimal Amount)> Boxes(T4Slip s, PayrollRates rates) =>
-        new (string, string, decimal)[]
+        new (string Box, string Label, decimal Amount)[]
         {
             ("14", "Employment income", s.Income),
             (s.IsQuebec ? "17" : "16", s.IsQuebec ? "Employee's QPP contributions" : "Employee's CPP contributions", s.Cpp),
@@ -112,7 +112,7 @@ public static class YearEndFiling
             ("26", "CPP/QPP pensionable earnings", Math.Min(s.Income, rates.Ympe)),
             ("55", "Employee's PPIP premiums", s.Qpip),
             ("56", "PPIP insurable earnings", s.IsQuebec ? Math.Min(s.Income, rates.QpipMaxInsurable) : 0),
-        }.Where(b => b.Item3 != 0 || b.Item1 is "14" or "22");
+        }.Where(b => b.Amount != 0 || b.Box is "14" or "22");
 
     /// <summary>The T4 return: the T619 transmitter record, one T4Slip per employee, and the T4Summary.</summary>
     public static void WriteReturnXml(string path, T4FilingDetails d, IReadOnlyList<T4Slip> slips)

@@ -45,12 +45,12 @@ public class UndoRedoManager
         _redo.Clear();
     }
 
-    private void Move(Stack<(DelegateAction, string?)> from, Stack<(DelegateAction, string?)> to, Action<DelegateAction> run)
+    private void Move(Stack<(DelegateAction Action, string? Page)> from, Stack<(DelegateAction Action, string? Page)> to, Action<DelegateAction> run)
     {
         if (!from.TryPop(out var entry))
             return;
-        run(entry.Item1);
+        run(entry.Action);
         to.Push(entry);
-        UndoRedoPerformed?.Invoke(this, entry.Item2);
+        UndoRedoPerformed?.Invoke(this, entry.Page);
     }
 }
