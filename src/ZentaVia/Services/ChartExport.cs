@@ -19,10 +19,10 @@ public static class ChartExport
     public static ISeries[] Series(WidgetContent content, bool line) => (content.Series ?? []).Select((s, i) => line
         ? (ISeries)new LineSeries<double>
         {
-            Name = s.Name, Values = s.Values, Fill = null, GeometrySize = 6, Stroke = new SolidColorPaint(Colors[i % 4], 2),
-            GeometryStroke = new SolidColorPaint(Colors[i % 4], 2), GeometryFill = new SolidColorPaint(SKColors.White)
+            Name = s.Name, Values = s.Values, Fill = null, GeometrySize = 6, Stroke = new SolidColorPaint(Colors[i % Colors.Length], 2),
+            GeometryStroke = new SolidColorPaint(Colors[i % Colors.Length], 2), GeometryFill = new SolidColorPaint(SKColors.White)
         }
-        : new ColumnSeries<double> { Name = s.Name, Values = s.Values, Fill = new SolidColorPaint(Colors[i % 4]) }).ToArray();
+        : new ColumnSeries<double> { Name = s.Name, Values = s.Values, Fill = new SolidColorPaint(Colors[i % Colors.Length]) }).ToArray();
 
     public static Axis[] XAxes(WidgetContent content) => [new Axis { Labels = content.Labels ?? [], LabelsRotation = 0, TextSize = 11 }];
 
