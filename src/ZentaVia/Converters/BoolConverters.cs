@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data.Converters;
+using ZentaVia.Localization;
 
 namespace ZentaVia.Converters;
 
@@ -46,7 +47,7 @@ public static class IntConverters
 public class TranslateConverter : IValueConverter
 {
     public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
-        value is null ? null : Localization.LocalizationService.Translate(value.ToString() ?? "");
+        value is null ? null : (value.ToString() ?? "").Translate();
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
         throw new NotSupportedException();

@@ -1,9 +1,11 @@
 using System.Globalization;
+using System.Net.Http.Json;
 using Avalonia.Threading;
 using MimeKit;
 using ZentaVia.Core.Data;
 using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Dialogs;
+using ZentaVia.Localization;
 
 namespace ZentaVia.Services;
 
@@ -165,12 +167,12 @@ public static class AiReconciliationService
     public static async Task<Core.Models.AI.AiReconciliationAnswer> ReconcileAsync(Core.Models.AI.AiReconciliationRequest request)
     {
         var url = Environment.GetEnvironmentVariable("ZENTAVIA_AI_URL")
-                  ?? throw new InvalidOperationException(Localization.LocalizationService.Translate("The AI service is not set up."));
+                  ?? throw new InvalidOperationException("The AI service is not set up.".Translate());
         var body = new StringContent(System.Text.Json.JsonSerializer.Serialize(request, System.Text.Json.JsonSerializerOptions.Web), System.Text.Encoding.UTF8, "application/json");
         using var response = await Http.PostAsync($"{url.TrimEnd('/')}/reconcile", body);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"{(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
-        return await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<Core.Models.AI.AiReconciliationAnswer>(response.Content)
+        return await response.Content.ReadFromJsonAsync<Core.Models.AI.AiReconciliationAnswer>()
                ?? throw new InvalidDataException("Empty answer");
     }
 }
