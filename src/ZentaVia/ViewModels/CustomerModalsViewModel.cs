@@ -64,7 +64,7 @@ public partial class CustomerModalsViewModel : ViewModelBase
         IsModalOpen = true;
     }
 
-    /// <summary>Shows the customer's records: the revenue and invoices that name the customer.</summary>
+    /// <summary>Shows the customer's records: the revenue that names the customer, newest first.</summary>
     public void OpenHistoryModal(string id)
     {
         if (Data?.Customers.FirstOrDefault(c => c.Id == id) is not { } customer)
@@ -74,7 +74,7 @@ public partial class CustomerModalsViewModel : ViewModelBase
         IsHistoryModalOpen = true;
     }
 
-    /// <summary>The company's records that name the customer, newest first; the revenue and invoice areas add theirs.</summary>
+    /// <summary>The company's revenue records that name the customer.</summary>
     public static IEnumerable<CustomerHistoryItem> History(Customer customer) =>
         (Data?.Revenues ?? []).Where(r => r.CustomerId == customer.Id).Select(r => new CustomerHistoryItem(r.Date,
             "Revenue {0}: {1}".TranslateFormat(r.Id, string.Join(", ", r.LineItems.Select(l => l.Description))),

@@ -58,7 +58,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
     [ObservableProperty] private int _selectedCount;
     [ObservableProperty] private bool _hasTransactions;
 
-    // The import banner and the AI output join with the receipts and import areas.
+    // The import banner and the AI output.
     [ObservableProperty] private bool _isImporting;
     [ObservableProperty] private string _importStatusText = "";
     [ObservableProperty] private double _importProgressWidth;
@@ -285,7 +285,6 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
         return csv.ToString();
     }
 
-    // The Add menu's receipts-site entry and the import join with the import area.
     [RelayCommand]
     private void OpenReceiptLibrary() => Views.MainWindow.Navigate("Receipts");
 

@@ -13,7 +13,7 @@ using ZentaVia.Utilities;
 namespace ZentaVia.ViewModels;
 
 /// <summary>
-/// One scanned line in the receipt review, as the first commit's line row binds it: the product it is matched to, or a
+/// One scanned line in the receipt review, as its line row binds it: the product it is matched to, or a
 /// suggestion to create one from the scanned name; a whole quantity from 1 and a price from 0, typed as text.
 /// </summary>
 public partial class ReceiptLineItemViewModel : ObservableObject

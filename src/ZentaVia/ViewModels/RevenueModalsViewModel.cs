@@ -247,7 +247,7 @@ public partial class RevenueModalsViewModel : ViewModelBase
         return invoice.Id;
     }
 
-    /// <summary>Shows a linked invoice in the Invoices area's view.</summary>
+    /// <summary>Shows a linked invoice in the invoice view.</summary>
     public static void OpenInvoice(string invoiceId) => App.InvoiceModalsViewModel.OpenView(invoiceId);
 
     private static CompanyData? Data => App.CompanyManager.CompanyData;
