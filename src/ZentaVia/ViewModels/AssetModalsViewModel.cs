@@ -442,7 +442,7 @@ public partial class AssetModalsViewModel : ViewModelBase
         YearlyFigureText = string.Empty;
         HasYearlyFigure = false;
 
-        if (ModalCost is not > 0 or null || ModalPurchaseDate is null)
+        if (ModalCost is not > 0 || ModalPurchaseDate is null)
         {
             return;
         }

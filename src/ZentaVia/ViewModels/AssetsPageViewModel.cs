@@ -200,7 +200,7 @@ public partial class AssetsPageViewModel : SortablePageViewModelBase
         {
             results = LevenshteinDistance.RankBySearch(
                 results,
-                SearchQuery!,
+                SearchQuery,
                 asset => new[] { asset.Name, asset.Type, asset.Id }).ToList();
         }
 

@@ -2,8 +2,8 @@ using System.Globalization;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using ZentaVia.Core.Data;
 using ZentaVia.Core.Models.AI;
-using ZentaVia.Core.Models.Transactions;
 using ZentaVia.Core.Services;
 using ZentaVia.Localization;
 using ZentaVia.Services;
@@ -80,10 +80,8 @@ public partial class ExpensesPageViewModel
             return;
         var made = RecurringExpenses.GenerateDue(data, DateTime.Today);
         if (made.Count > 0)
-            App.ExpenseModalsViewModel.Change($"Make {made.Count} scheduled expense(s)", () => made.ForEach(e => data.Expenses.Remove(e)), () => made.ForEach(e => RecordListsRestore(data.Expenses, e)));
+            App.ExpenseModalsViewModel.Change($"Make {made.Count} scheduled expense(s)", () => made.ForEach(e => data.Expenses.Remove(e)), () => made.ForEach(e => RecordLists.RestoreRecord(data.Expenses, e)));
     }
-
-    private static void RecordListsRestore(List<Expense> list, Expense expense) => Core.Data.RecordLists.RestoreRecord(list, expense);
 
     [RelayCommand]
     private void AcceptScheduledTransaction(Transaction? transaction) => Accept(transaction == null ? [] : [transaction]);
@@ -106,7 +104,7 @@ public partial class ExpensesPageViewModel
         var expenses = SelectedTransactions.Select(t => t.Expense).Where(e => e.IsPendingAcceptance).ToList();
         if (App.CompanyManager.CompanyData is { } data && expenses.Count > 0)
             App.ExpenseModalsViewModel.Change($"Deny {expenses.Count} scheduled expense(s)",
-                () => expenses.ForEach(e => RecordListsRestore(data.Expenses, e)), () => expenses.ForEach(e => data.Expenses.Remove(e)));
+                () => expenses.ForEach(e => RecordLists.RestoreRecord(data.Expenses, e)), () => expenses.ForEach(e => data.Expenses.Remove(e)));
     }
 
     [RelayCommand]

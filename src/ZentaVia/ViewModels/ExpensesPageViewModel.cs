@@ -125,7 +125,7 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
     {
         var results = _all.ToList();
         if (!string.IsNullOrWhiteSpace(SearchText))
-            results = LevenshteinDistance.RankBySearch(results, SearchText!, t => new[] { t.Category, t.Payee, t.Description, t.Id }).ToList();
+            results = LevenshteinDistance.RankBySearch(results, SearchText, t => new[] { t.Category, t.Payee, t.Description, t.Id }).ToList();
         if (string.IsNullOrWhiteSpace(SearchText) || SortDirection != SortDirection.None)
         {
             results = SortHelper.ApplySort(results, SortColumn, SortDirection, new Dictionary<string, Func<Transaction, object?>>

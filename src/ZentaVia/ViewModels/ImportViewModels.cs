@@ -274,7 +274,7 @@ public partial class QuickBooksImportModalViewModel : ObservableObject
             using var zip = ZipFile.OpenRead(path);
             foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0 && SpreadsheetAnalyzer.Extensions.Contains(Path.GetExtension(e.Name).ToLowerInvariant())))
             {
-                var target = System.IO.Path.Combine(folder, entry.Name);
+                var target = Path.Combine(folder, entry.Name);
                 entry.ExtractToFile(target, overwrite: true);
                 if (Files.All(f => f.FileName != entry.Name))
                     Files.Add(new QuickBooksFileRow(target, entry.Name, "From {0}".TranslateFormat(Path.GetFileName(path))));

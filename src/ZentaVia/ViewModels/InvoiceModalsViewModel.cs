@@ -30,7 +30,6 @@ public partial class InvoiceModalsViewModel : SalesDocumentModalsViewModel
     [ObservableProperty] private string _recurringName = "";
     [ObservableProperty] private RecurrenceFrequency _frequency = RecurrenceFrequency.Monthly;
 
-
     [ObservableProperty] private bool _isPaymentOpen;
     [ObservableProperty] private string _paymentTitle = "";
     [ObservableProperty] private string _balanceText = "";

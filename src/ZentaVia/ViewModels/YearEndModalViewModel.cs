@@ -87,10 +87,6 @@ public partial class YearEndModalViewModel : ViewModelBase
 
     private static CompanyData? Data => App.CompanyManager.CompanyData;
 
-    public YearEndModalViewModel()
-    {
-    }
-
     /// <summary>Opens on the latest year with approved pay runs.</summary>
     public void Open()
     {
