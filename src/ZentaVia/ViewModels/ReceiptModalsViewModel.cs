@@ -207,10 +207,10 @@ public partial class ReceiptModalsViewModel : ViewModelBase
     {
         foreach (var line in LineItems)
             line.HasNewItemError = line.SelectedItem == null;
-        var number = LineItems.Select((l, i) => (l, i)).FirstOrDefault(x => x.l.Quantity == null || x.l.Price == null);
-        ErrorMessage = number.l == null ? null
-            : number.l.Quantity == null ? "Line {0}: the quantity has to be a whole number of at least 1.".TranslateFormat(number.i + 1)
-            : "Line {0}: the price has to be a number of 0 or more.".TranslateFormat(number.i + 1);
+        var invalid = LineItems.Select((l, i) => (l, i)).FirstOrDefault(x => x.l.Quantity == null || x.l.Price == null);
+        ErrorMessage = invalid.l == null ? null
+            : invalid.l.Quantity == null ? "Line {0}: the quantity has to be a whole number of at least 1.".TranslateFormat(invalid.i + 1)
+            : "Line {0}: the price has to be a number of 0 or more.".TranslateFormat(invalid.i + 1);
         if (Data is not { } data || _scanPath == null || ErrorMessage != null || LineItems.Any(l => l.HasNewItemError))
             return;
 
