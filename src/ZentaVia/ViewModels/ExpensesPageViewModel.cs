@@ -228,16 +228,16 @@ public partial class ExpensesPageViewModel : SortablePageViewModelBase
     }
 
     [RelayCommand]
-    private void MarkAssetLost(Transaction? t) => SetFlag(t, "Mark expense '{0}' lost/damaged", e => e.IsLostDamaged, (e, v) => e.IsLostDamaged = v, true);
+    private void MarkAssetLost(Transaction? transaction) => SetFlag(transaction, "Mark expense '{0}' lost/damaged", e => e.IsLostDamaged, (e, v) => e.IsLostDamaged = v, true);
 
     [RelayCommand]
-    private void UndoAssetLost(Transaction? t) => SetFlag(t, "Undo lost/damaged of expense '{0}'", e => e.IsLostDamaged, (e, v) => e.IsLostDamaged = v, false);
+    private void UndoAssetLost(Transaction? transaction) => SetFlag(transaction, "Undo lost/damaged of expense '{0}'", e => e.IsLostDamaged, (e, v) => e.IsLostDamaged = v, false);
 
     [RelayCommand]
-    private void MarkAssetReturned(Transaction? t) => SetFlag(t, "Mark expense '{0}' returned", e => e.IsReturned, (e, v) => e.IsReturned = v, true);
+    private void MarkAssetReturned(Transaction? transaction) => SetFlag(transaction, "Mark expense '{0}' returned", e => e.IsReturned, (e, v) => e.IsReturned = v, true);
 
     [RelayCommand]
-    private void UndoAssetReturn(Transaction? t) => SetFlag(t, "Undo return of expense '{0}'", e => e.IsReturned, (e, v) => e.IsReturned = v, false);
+    private void UndoAssetReturn(Transaction? transaction) => SetFlag(transaction, "Undo return of expense '{0}'", e => e.IsReturned, (e, v) => e.IsReturned = v, false);
 
     private static void SetFlag(Transaction? transaction, string description, Func<Expense, bool> get, Action<Expense, bool> set, bool value)
     {

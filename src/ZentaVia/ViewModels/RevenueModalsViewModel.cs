@@ -256,20 +256,20 @@ public partial class RevenueModalsViewModel : ViewModelBase
 
     private static Revenue? Find(string id) => Data?.Revenues.FirstOrDefault(r => r.Id == id);
 
-    private void Fill(Revenue r)
+    private void Fill(Revenue revenue)
     {
         ShowValidation = false;
         Notice = null;
         Customers = Data?.Customers.ToList() ?? [];
         Products = Data?.Products.ToList() ?? [];
-        SelectedCustomer = Customers.FirstOrDefault(c => c.Id == r.CustomerId);
-        Date = r.Date;
-        (Shipping, Tax, Discount) = (r.Shipping, r.Tax, r.Discount);
+        SelectedCustomer = Customers.FirstOrDefault(c => c.Id == revenue.CustomerId);
+        Date = revenue.Date;
+        (Shipping, Tax, Discount) = (revenue.Shipping, revenue.Tax, revenue.Discount);
         LineItems.Clear();
-        foreach (var l in r.LineItems)
+        foreach (var line in revenue.LineItems)
             LineItems.Add(new RevenueLineItemViewModel
             {
-                Currency = r.OriginalCurrency, SelectedProduct = Products.FirstOrDefault(p => p.Id == l.ProductId), Quantity = l.Quantity, UnitPrice = l.UnitPrice
+                Currency = revenue.OriginalCurrency, SelectedProduct = Products.FirstOrDefault(p => p.Id == line.ProductId), Quantity = line.Quantity, UnitPrice = line.UnitPrice
             });
     }
 

@@ -130,12 +130,12 @@ public partial class SupplierModalsViewModel : ViewModelBase
 
     private static CompanyData? Data => App.CompanyManager.CompanyData;
 
-    private void Fill(Supplier s)
+    private void Fill(Supplier supplier)
     {
         ShowValidation = false;
         (Name, ContactPerson, Email, Phone, Country, PaymentTerms) =
-            (s.Name, s.ContactPerson, s.Email, s.Phone, string.IsNullOrEmpty(s.Country) ? null : s.Country, string.IsNullOrEmpty(s.PaymentTerms) ? null : s.PaymentTerms);
-        (_logo, LogoSource, LogoMessage) = (s.Logo, LogoImage(s.Logo), null);
+            (supplier.Name, supplier.ContactPerson, supplier.Email, supplier.Phone, string.IsNullOrEmpty(supplier.Country) ? null : supplier.Country, string.IsNullOrEmpty(supplier.PaymentTerms) ? null : supplier.PaymentTerms);
+        (_logo, LogoSource, LogoMessage) = (supplier.Logo, LogoImage(supplier.Logo), null);
     }
 
     private static void Copy(Supplier from, Supplier to) =>
