@@ -36,7 +36,7 @@ public abstract partial class ChartMenuViewModel : ObservableObject
     [RelayCommand]
     private void CloseChartContextMenu() => IsChartContextMenuOpen = false;
 
-    /// <summary>Only closes the menu: the chart's zoom and pan are not set back.</summary>
+    /// <summary>The chart control stand-in neither zooms nor pans, so there is no zoom to undo: the menu closes.</summary>
     [RelayCommand]
     private void ResetChartZoom() => IsChartContextMenuOpen = false;
 
