@@ -12,9 +12,9 @@ namespace ZentaVia.Controls.Dashboard
 {
     public partial class WidgetCatalogPanel : UserControl
     {
-        private partial class XamlClosure_6
+        private partial class OlderItemTemplate
         {
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object Build(IServiceProvider serviceProvider)
             {
                 var button = new Button
                 {
