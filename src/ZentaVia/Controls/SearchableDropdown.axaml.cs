@@ -26,7 +26,7 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
     #region Nested Types
 
     /// <summary>
-    /// Converter for highlight background - accent when active, cardBackground when not.
+    /// Converter for highlight background - accent when active, transparent when not.
     /// </summary>
     private class HighlightBrushMultiConverter : IMultiValueConverter
     {
@@ -39,14 +39,13 @@ public partial class SearchableDropdown : UserControl, INotifyPropertyChanged
 
             var isActive = values[0] != null && Equals(values[0], values[1]);
             var accentBrush = Application.Current?.FindResource("PrimaryLightBrush") as IBrush;
-            IBrush? cardBackground = Brushes.Transparent;
 
             if (isActive)
             {
                 return accentBrush ?? new SolidColorBrush(Color.FromRgb(59, 130, 246));
             }
 
-            return cardBackground ?? new SolidColorBrush(Color.FromRgb(26, 37, 84));
+            return Brushes.Transparent;
         }
     }
 
