@@ -113,7 +113,7 @@ public partial class App : Application
     {
         AvaloniaXamlLoader.Load(this);
         var tableStyles = new Styles();
-        CompiledAvaloniaXaml.bed.alxs(new RootServiceProvider(tableStyles, XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)), tableStyles);
+        CompiledAvaloniaXaml.TableStyles.Populate(new RootServiceProvider(tableStyles, XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)), tableStyles);
         Styles.Add(tableStyles);
     }
 

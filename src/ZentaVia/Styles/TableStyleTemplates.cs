@@ -4,12 +4,12 @@ using Avalonia.Data;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class bed
+    public partial class TableStyles
     {
         /// <summary>
-        /// The templates that <see cref="alxs"/> sets: the page-tabs TabControl, the table-rows ItemsControl and its panel.
+        /// The templates that <see cref="Populate"/> sets: the page-tabs TabControl, the table-rows ItemsControl and its panel.
         /// </summary>
-        private static class XamlClosure_84
+        private static class TableTemplates
         {
             private static T Named<T>(IServiceProvider serviceProvider, string name, T control) where T : Control
             {
@@ -19,7 +19,7 @@ namespace CompiledAvaloniaXaml
             }
 
             // TabControl.page-tabs: the tab strip over a bottom rule, then the selected page.
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildPageTabs(IServiceProvider serviceProvider)
             {
                 var items = Named(serviceProvider, "PART_ItemsPresenter", new ItemsPresenter());
                 items.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
@@ -35,14 +35,14 @@ namespace CompiledAvaloniaXaml
             }
 
             // ItemsControl.table-rows: the rows only.
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildTableRows(IServiceProvider serviceProvider)
             {
                 var items = Named(serviceProvider, "PART_ItemsPresenter", new ItemsPresenter());
                 items.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
                 return items;
             }
 
-            public static object Build_3(IServiceProvider serviceProvider) => new StackPanel();
+            public static object BuildTableRowsPanel(IServiceProvider serviceProvider) => new StackPanel();
         }
     }
 }

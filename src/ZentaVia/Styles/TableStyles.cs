@@ -14,13 +14,13 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class bed
+    public partial class TableStyles
     {
         /// <summary>
         /// Adds the styles of Styles/TableStyles.axaml: search input, page tabs, page size combo box,
         /// column headers and toggles, line item inputs and table rows.
         /// </summary>
-        public static unsafe void alxs(IServiceProvider serviceProvider, Styles styles)
+        public static unsafe void Populate(IServiceProvider serviceProvider, Styles styles)
         {
             IBrush Transparent() => new ImmutableSolidColorBrush(16777215u);
             Cursor HandCursor() => new Cursor(StandardCursorType.Hand);
@@ -66,7 +66,7 @@ namespace CompiledAvaloniaXaml
             pageTabs.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
             {
                 Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)(&XamlClosure_84.Build_1), serviceProvider)
+                    (nint)(delegate*<IServiceProvider, object>)(&TableTemplates.BuildPageTabs), serviceProvider)
             }));
             styles.Add(pageTabs);
 
@@ -218,12 +218,12 @@ namespace CompiledAvaloniaXaml
             tableRows.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
             {
                 Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)(&XamlClosure_84.Build_2), serviceProvider)
+                    (nint)(delegate*<IServiceProvider, object>)(&TableTemplates.BuildTableRows), serviceProvider)
             }));
             tableRows.Setters.Add(new Setter(ItemsControl.ItemsPanelProperty, new ItemsPanelTemplate
             {
                 Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)(&XamlClosure_84.Build_3), serviceProvider)
+                    (nint)(delegate*<IServiceProvider, object>)(&TableTemplates.BuildTableRowsPanel), serviceProvider)
             }));
             styles.Add(tableRows);
 
