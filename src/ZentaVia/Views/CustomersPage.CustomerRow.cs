@@ -12,9 +12,9 @@ namespace ZentaVia.Views
 {
     public partial class CustomersPage : UserControl
     {
-        private partial class XamlClosure_92
+        private partial class CustomerRowTemplate
         {
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object Build(IServiceProvider serviceProvider)
             {
                 var row = new Border
                 {

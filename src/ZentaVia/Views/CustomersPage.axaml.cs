@@ -4,12 +4,12 @@ using ZentaVia.ViewModels;
 
 namespace ZentaVia.Views;
 
-/// <summary>The Customers page: its rows are built by <see cref="XamlClosure_92"/>.</summary>
+/// <summary>The Customers page: its rows are built by <see cref="CustomerRowTemplate"/>.</summary>
 public partial class CustomersPage : UserControl
 {
     public CustomersPage()
     {
         InitializeComponent();
-        Rows.ItemTemplate = new FuncDataTemplate<CustomerDisplayItem>((_, _) => (Control)XamlClosure_92.Build_1(null!));
+        Rows.ItemTemplate = new FuncDataTemplate<CustomerDisplayItem>((_, _) => (Control)CustomerRowTemplate.Build(null!));
     }
 }
