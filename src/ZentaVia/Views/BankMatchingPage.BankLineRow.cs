@@ -11,9 +11,9 @@ namespace ZentaVia.Views;
 
 public partial class BankMatchingPage : UserControl
 {
-    private partial class XamlClosure_90
+    private partial class RowTemplates
     {
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object BuildBankLineRow(IServiceProvider serviceProvider)
         {
             Binding ColumnWidth(string column) => new Binding("DataContext.BankLinesColumnWidths." + column + "ColumnWidth")
             {

@@ -17,9 +17,9 @@ namespace ZentaVia.Views;
 
 public partial class BankMatchingPage : UserControl
 {
-    private partial class XamlClosure_90
+    private partial class RowTemplates
     {
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildBookRecordRow(IServiceProvider serviceProvider)
         {
             var row = new Border
             {

@@ -41,9 +41,9 @@ public partial class BankMatchingPage : UserControl
         Content = root;
     }
 
-    private static Control BuildBankLineRow() => (Control)XamlClosure_90.Build_1(null!);
+    private static Control BuildBankLineRow() => (Control)RowTemplates.BuildBankLineRow(null!);
 
-    private static Control BuildBookRecordRow() => (Control)XamlClosure_90.Build_2(null!);
+    private static Control BuildBookRecordRow() => (Control)RowTemplates.BuildBookRecordRow(null!);
 
     private static StackPanel CreateEmptyState()
     {
