@@ -18,18 +18,18 @@ using Avalonia.Media;
 
 namespace ZentaVia.Views;
 
-/// <summary>The Rental Inventory page: its rows are built by <see cref="XamlClosure_104"/>.</summary>
+/// <summary>The Rental Inventory page: its rows are built by <see cref="RentalItemRowTemplate"/>.</summary>
 public partial class RentalInventoryPage : UserControl
 {
     public RentalInventoryPage()
     {
         InitializeComponent();
-        Rows.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RentalItemDisplayItem>((_, _) => (Control)XamlClosure_104.Build_1(null!));
+        Rows.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RentalItemDisplayItem>((_, _) => (Control)RentalItemRowTemplate.Build(null!));
     }
 
-    partial class XamlClosure_104
+    partial class RentalItemRowTemplate
     {
-        public static object Build_1(IServiceProvider prov)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // Binding to a property of the row item.
             Binding ItemBinding(string property) => new(property);
