@@ -14,9 +14,9 @@ namespace ZentaVia.Views;
 
 public partial class ReportsPage : UserControl
 {
-    private partial class XamlClosure_106
+    private partial class ReportCardTemplate
     {
-        public static object Build_7(IServiceProvider param)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var card = new Button
             {
@@ -41,52 +41,52 @@ public partial class ReportsPage : UserControl
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.BackgroundProperty, ThemeResource(param, "SurfaceBrush")),
+                    new Setter(TemplatedControl.BackgroundProperty, ThemeResource(serviceProvider, "SurfaceBrush")),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(2)),
-                    new Setter(TemplatedControl.BorderBrushProperty, ThemeResource(param, "BorderBrush"))
+                    new Setter(TemplatedControl.BorderBrushProperty, ThemeResource(serviceProvider, "BorderBrush"))
                 }
             });
             card.Styles.Add(new Style(x => x.OfType<Button>().Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
             {
                 Setters =
                 {
-                    new Setter(ContentPresenter.BackgroundProperty, ThemeResource(param, "SurfaceBrush"))
+                    new Setter(ContentPresenter.BackgroundProperty, ThemeResource(serviceProvider, "SurfaceBrush"))
                 }
             });
             card.Styles.Add(new Style(x => x.OfType<Button>().Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
             {
                 Setters =
                 {
-                    new Setter(ContentPresenter.BackgroundProperty, ThemeResource(param, "SurfaceAltBrush"))
+                    new Setter(ContentPresenter.BackgroundProperty, ThemeResource(serviceProvider, "SurfaceAltBrush"))
                 }
             });
             card.Styles.Add(new Style(x => x.OfType<Button>().Class("selected"))
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.BorderBrushProperty, ThemeResource(param, "PrimaryBrush"))
+                    new Setter(TemplatedControl.BorderBrushProperty, ThemeResource(serviceProvider, "PrimaryBrush"))
                 }
             });
             card.Styles.Add(new Style(x => x.OfType<Button>().Class("selected").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
             {
                 Setters =
                 {
-                    new Setter(ContentPresenter.BorderBrushProperty, ThemeResource(param, "PrimaryBrush"))
+                    new Setter(ContentPresenter.BorderBrushProperty, ThemeResource(serviceProvider, "PrimaryBrush"))
                 }
             });
             card.Styles.Add(new Style(x => x.OfType<Button>().Class("selected").Class(":pointerover"))
             {
                 Setters =
                 {
-                    new Setter(TemplatedControl.BorderBrushProperty, ThemeResource(param, "PrimaryBrush"))
+                    new Setter(TemplatedControl.BorderBrushProperty, ThemeResource(serviceProvider, "PrimaryBrush"))
                 }
             });
             card.Styles.Add(new Style(x => x.OfType<Button>().Class("selected").Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
             {
                 Setters =
                 {
-                    new Setter(ContentPresenter.BackgroundProperty, ThemeResource(param, "SurfaceAltBrush")),
-                    new Setter(ContentPresenter.BorderBrushProperty, ThemeResource(param, "PrimaryBrush"))
+                    new Setter(ContentPresenter.BackgroundProperty, ThemeResource(serviceProvider, "SurfaceAltBrush")),
+                    new Setter(ContentPresenter.BorderBrushProperty, ThemeResource(serviceProvider, "PrimaryBrush"))
                 }
             });
 
@@ -123,9 +123,9 @@ public partial class ReportsPage : UserControl
             };
             title.Bind(TextBlock.TextProperty, new Binding("Type")
             {
-                Converter = TranslateConverter(param)
+                Converter = TranslateConverter(serviceProvider)
             });
-            title.Bind(TextBlock.ForegroundProperty, ThemeResource(param, "TextPrimaryBrush"));
+            title.Bind(TextBlock.ForegroundProperty, ThemeResource(serviceProvider, "TextPrimaryBrush"));
             panel.Children.Add(title);
 
             var description = new TextBlock
@@ -138,18 +138,18 @@ public partial class ReportsPage : UserControl
             };
             description.Bind(TextBlock.TextProperty, new Binding("Description")
             {
-                Converter = TranslateConverter(param)
+                Converter = TranslateConverter(serviceProvider)
             });
-            description.Bind(TextBlock.ForegroundProperty, ThemeResource(param, "TextTertiaryBrush"));
+            description.Bind(TextBlock.ForegroundProperty, ThemeResource(serviceProvider, "TextTertiaryBrush"));
             panel.Children.Add(description);
 
             return card;
         }
 
-        private static BindingBase ThemeResource(IServiceProvider param, string key) =>
-            new DynamicResourceExtension(key).ProvideValue(param);
+        private static BindingBase ThemeResource(IServiceProvider serviceProvider, string key) =>
+            new DynamicResourceExtension(key).ProvideValue(serviceProvider);
 
-        private static IValueConverter TranslateConverter(IServiceProvider param) =>
-            (IValueConverter)new StaticResourceExtension("TranslateConverter").ProvideValue(param);
+        private static IValueConverter TranslateConverter(IServiceProvider serviceProvider) =>
+            (IValueConverter)new StaticResourceExtension("TranslateConverter").ProvideValue(serviceProvider);
     }
 }
