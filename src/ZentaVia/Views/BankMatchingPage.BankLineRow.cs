@@ -59,9 +59,9 @@ public partial class BankMatchingPage : UserControl
             var row = new StackPanel { Orientation = Orientation.Horizontal };
             border.Child = row;
 
-            var bankCell = new DravonexTableCell();
-            bankCell.Bind(DravonexTableCell.TextProperty, new Binding("Matched"));
-            bankCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Matched"));
+            var matchedCell = new DravonexTableCell();
+            matchedCell.Bind(DravonexTableCell.TextProperty, new Binding("Matched"));
+            matchedCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Matched"));
 
             var dateCell = new DravonexTableCell();
             row.Children.Add(dateCell);
@@ -108,7 +108,7 @@ public partial class BankMatchingPage : UserControl
             statusCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Status"));
 
             var actionsCell = new DravonexTableCell { ShowSeparator = false };
-            row.Children.Add(bankCell);
+            row.Children.Add(matchedCell);
             row.Children.Add(actionsCell);
             actionsCell.Bind(DravonexTableCell.ColumnWidthProperty, ColumnWidth("Actions"));
 
