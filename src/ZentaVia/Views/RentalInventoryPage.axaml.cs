@@ -101,9 +101,8 @@ public partial class RentalInventoryPage : UserControl
                 EndElement(button);
             }
 
-            object root = new Border();
-            ((ISupportInitialize)root).BeginInit();
-            var rowBorder = (Border)root;
+            var rowBorder = new Border();
+            ((ISupportInitialize)rowBorder).BeginInit();
             rowBorder.Padding = new Thickness(24d, 0d, 0d, 0d);
             BindResource(rowBorder, Border.BorderBrushProperty, "BorderBrush");
             rowBorder.BorderThickness = new Thickness(0d, 0d, 0d, 1d);
@@ -207,8 +206,8 @@ public partial class RentalInventoryPage : UserControl
             EndElement(actionsCell);
 
             EndElement(row);
-            EndElement(root);
-            return root;
+            EndElement(rowBorder);
+            return rowBorder;
         }
     }
 }
