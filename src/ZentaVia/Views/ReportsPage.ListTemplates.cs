@@ -39,7 +39,7 @@ public partial class ReportsPage : UserControl
         return radioButton;
     }
 
-    private Control BuildFirstEnumDisplayText()
+    private Control BuildPageSizeText()
     {
         var textBlock = new TextBlock();
         textBlock.Bind(TextBlock.TextProperty, new Binding
@@ -49,7 +49,7 @@ public partial class ReportsPage : UserControl
         return textBlock;
     }
 
-    private Control BuildSecondEnumDisplayText()
+    private Control BuildOrientationText()
     {
         var textBlock = new TextBlock();
         textBlock.Bind(TextBlock.TextProperty, new Binding

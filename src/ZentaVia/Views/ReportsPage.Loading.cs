@@ -19,8 +19,8 @@ public partial class ReportsPage : UserControl
         ReportCards.ItemsPanel = new FuncTemplate<Panel?>(BuildReportCardsPanel);
         TemplatesList.ItemsPanel = HorizontalWrapItemsPanel;
         DateRangeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDateRangeOption());
-        PageSizeBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildFirstEnumDisplayText());
-        OrientationBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSecondEnumDisplayText());
+        PageSizeBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildPageSizeText());
+        OrientationBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildOrientationText());
         PreviewList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildSectionsPanel());
         PreviewList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildPreviewImage());
         (DataContext as ReportsPageViewModel)?.Load();
