@@ -95,18 +95,18 @@ public partial class RentalInventoryPage : UserControl
                 ((ISupportInitialize)icon).BeginInit();
                 button.Content = icon;
                 icon.Data = Geometry.Parse(iconData);
-                icon.Width = 16d;
-                icon.Height = 16d;
+                icon.Width = 16;
+                icon.Height = 16;
                 ((ISupportInitialize)icon).EndInit();
                 EndElement(button);
             }
 
             var rowBorder = new Border();
             ((ISupportInitialize)rowBorder).BeginInit();
-            rowBorder.Padding = new Thickness(24d, 0d, 0d, 0d);
+            rowBorder.Padding = new Thickness(24, 0, 0, 0);
             BindResource(rowBorder, Border.BorderBrushProperty, "BorderBrush");
-            rowBorder.BorderThickness = new Thickness(0d, 0d, 0d, 1d);
-            rowBorder.MinHeight = 56d;
+            rowBorder.BorderThickness = new Thickness(0, 0, 0, 1);
+            rowBorder.MinHeight = 56;
 
             var row = new StackPanel();
             ((ISupportInitialize)row).BeginInit();
@@ -124,7 +124,7 @@ public partial class RentalInventoryPage : UserControl
 
             var nameText = BeginTextBlock(nameStack);
             BindCompiled(nameText, TextBlock.TextProperty, ItemBinding("Name"));
-            nameText.FontSize = 14d;
+            nameText.FontSize = 14;
             nameText.FontWeight = FontWeight.Medium;
             BindResource(nameText, TextBlock.ForegroundProperty, "TextPrimaryBrush");
             nameText.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -132,7 +132,7 @@ public partial class RentalInventoryPage : UserControl
 
             var detailText = BeginTextBlock(nameStack);
             BindCompiled(detailText, TextBlock.TextProperty, ItemBinding("Detail"));
-            detailText.FontSize = 12d;
+            detailText.FontSize = 12;
             BindResource(detailText, TextBlock.ForegroundProperty, "TextTertiaryBrush");
             detailText.TextTrimming = TextTrimming.CharacterEllipsis;
             EndElement(detailText);
@@ -149,8 +149,8 @@ public partial class RentalInventoryPage : UserControl
             statusCell.CellContent = statusBadge;
             statusBadge.VerticalAlignment = VerticalAlignment.Center;
             statusBadge.HorizontalAlignment = HorizontalAlignment.Left;
-            statusBadge.Padding = new Thickness(8d, 4d, 8d, 4d);
-            statusBadge.CornerRadius = new CornerRadius(4d, 4d, 4d, 4d);
+            statusBadge.Padding = new Thickness(8, 4, 8, 4);
+            statusBadge.CornerRadius = new CornerRadius(4, 4, 4, 4);
             var statusBackground = ItemBinding("Status");
             statusBackground.Converter = StatusConverters.RentalItemStatusBackground;
             BindCompiled(statusBadge, Border.BackgroundProperty, statusBackground);
@@ -161,7 +161,7 @@ public partial class RentalInventoryPage : UserControl
             var statusTextBinding = ItemBinding("Status");
             statusTextBinding.Converter = (IValueConverter)Application.Current!.FindResource("TranslateConverter")!;
             BindCompiled(statusText, TextBlock.TextProperty, statusTextBinding);
-            statusText.FontSize = 12d;
+            statusText.FontSize = 12;
             statusText.FontWeight = FontWeight.Medium;
             var statusForeground = ItemBinding("Status");
             statusForeground.Converter = StatusConverters.RentalItemStatusForeground;
@@ -187,7 +187,7 @@ public partial class RentalInventoryPage : UserControl
             actions.Orientation = Orientation.Horizontal;
             actions.HorizontalAlignment = HorizontalAlignment.Left;
             actions.VerticalAlignment = VerticalAlignment.Center;
-            actions.Spacing = 4d;
+            actions.Spacing = 4;
 
             var calendarButton = BeginIconButton(actions, "View Availability Calendar", "ViewAvailabilityCommand");
             EndIconButton(calendarButton, "M19 3h-1V1h-2v2H8V1H6v2H5c-1.11 0-1.99.9-1.99 2L3 19c0 1.1.89 2 2 2h14c1.1 0 2-.9 2-2V5c0-1.1-.9-2-2-2zm0 16H5V8h14v11zM9 10H7v2h2v-2zm4 0h-2v2h2v-2zm4 0h-2v2h2v-2z");
