@@ -40,7 +40,7 @@ public partial class RentalInventoryPage : UserControl
 
             Binding ColumnWidthBinding(string column) => PageBinding($"ColumnWidths.{column}");
 
-            void BindCompiled(AvaloniaObject target, AvaloniaProperty property, Binding binding) => target.Bind(property, binding);
+            void Bind(AvaloniaObject target, AvaloniaProperty property, Binding binding) => target.Bind(property, binding);
 
             void BindResource(AvaloniaObject target, AvaloniaProperty property, string key) => target[!property] = new DynamicResourceExtension(key);
 
@@ -65,9 +65,9 @@ public partial class RentalInventoryPage : UserControl
             void AddTextCell(Panel panel, string text, string width, string visible)
             {
                 var cell = BeginCell(panel);
-                BindCompiled(cell, DravonexTableCell.TextProperty, ItemBinding(text));
-                BindCompiled(cell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding(width));
-                BindCompiled(cell, DravonexTableCell.IsColumnVisibleProperty, PageBinding(visible));
+                Bind(cell, DravonexTableCell.TextProperty, ItemBinding(text));
+                Bind(cell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding(width));
+                Bind(cell, DravonexTableCell.IsColumnVisibleProperty, PageBinding(visible));
                 EndElement(cell);
             }
 
@@ -84,8 +84,8 @@ public partial class RentalInventoryPage : UserControl
 
                 ToolTip.SetTip(button, new LocExtension(toolTip).ProvideValue(null!));
 
-                BindCompiled(button, Button.CommandProperty, PageBinding(command));
-                BindCompiled(button, Button.CommandParameterProperty, new Binding());
+                Bind(button, Button.CommandProperty, PageBinding(command));
+                Bind(button, Button.CommandParameterProperty, new Binding());
                 return button;
             }
 
@@ -115,15 +115,15 @@ public partial class RentalInventoryPage : UserControl
 
             // Name and detail column
             var nameCell = BeginCell(row);
-            BindCompiled(nameCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("NameColumnWidth"));
-            BindCompiled(nameCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding("ShowNameColumn"));
+            Bind(nameCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("NameColumnWidth"));
+            Bind(nameCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding("ShowNameColumn"));
             var nameStack = new StackPanel();
             ((ISupportInitialize)nameStack).BeginInit();
             nameCell.CellContent = nameStack;
             nameStack.VerticalAlignment = VerticalAlignment.Center;
 
             var nameText = BeginTextBlock(nameStack);
-            BindCompiled(nameText, TextBlock.TextProperty, ItemBinding("Name"));
+            Bind(nameText, TextBlock.TextProperty, ItemBinding("Name"));
             nameText.FontSize = 14;
             nameText.FontWeight = FontWeight.Medium;
             BindResource(nameText, TextBlock.ForegroundProperty, "TextPrimaryBrush");
@@ -131,7 +131,7 @@ public partial class RentalInventoryPage : UserControl
             EndElement(nameText);
 
             var detailText = BeginTextBlock(nameStack);
-            BindCompiled(detailText, TextBlock.TextProperty, ItemBinding("Detail"));
+            Bind(detailText, TextBlock.TextProperty, ItemBinding("Detail"));
             detailText.FontSize = 12;
             BindResource(detailText, TextBlock.ForegroundProperty, "TextTertiaryBrush");
             detailText.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -142,8 +142,8 @@ public partial class RentalInventoryPage : UserControl
 
             // Status badge column
             var statusCell = BeginCell(row);
-            BindCompiled(statusCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("StatusColumnWidth"));
-            BindCompiled(statusCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding("ShowStatusColumn"));
+            Bind(statusCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("StatusColumnWidth"));
+            Bind(statusCell, DravonexTableCell.IsColumnVisibleProperty, PageBinding("ShowStatusColumn"));
             var statusBadge = new Border();
             ((ISupportInitialize)statusBadge).BeginInit();
             statusCell.CellContent = statusBadge;
@@ -153,19 +153,19 @@ public partial class RentalInventoryPage : UserControl
             statusBadge.CornerRadius = new CornerRadius(4, 4, 4, 4);
             var statusBackground = ItemBinding("Status");
             statusBackground.Converter = StatusConverters.RentalItemStatusBackground;
-            BindCompiled(statusBadge, Border.BackgroundProperty, statusBackground);
+            Bind(statusBadge, Border.BackgroundProperty, statusBackground);
 
             var statusText = new TextBlock();
             ((ISupportInitialize)statusText).BeginInit();
             statusBadge.Child = statusText;
             var statusTextBinding = ItemBinding("Status");
             statusTextBinding.Converter = (IValueConverter)Application.Current!.FindResource("TranslateConverter")!;
-            BindCompiled(statusText, TextBlock.TextProperty, statusTextBinding);
+            Bind(statusText, TextBlock.TextProperty, statusTextBinding);
             statusText.FontSize = 12;
             statusText.FontWeight = FontWeight.Medium;
             var statusForeground = ItemBinding("Status");
             statusForeground.Converter = StatusConverters.RentalItemStatusForeground;
-            BindCompiled(statusText, TextBlock.ForegroundProperty, statusForeground);
+            Bind(statusText, TextBlock.ForegroundProperty, statusForeground);
             EndElement(statusText);
 
             EndElement(statusBadge);
@@ -179,7 +179,7 @@ public partial class RentalInventoryPage : UserControl
 
             // Actions column
             var actionsCell = BeginCell(row);
-            BindCompiled(actionsCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("ActionsColumnWidth"));
+            Bind(actionsCell, DravonexTableCell.ColumnWidthProperty, ColumnWidthBinding("ActionsColumnWidth"));
             actionsCell.ShowSeparator = false;
             var actions = new StackPanel();
             ((ISupportInitialize)actions).BeginInit();
@@ -193,7 +193,7 @@ public partial class RentalInventoryPage : UserControl
             EndIconButton(calendarButton, "M19 3h-1V1h-2v2H8V1H6v2H5c-1.11 0-1.99.9-1.99 2L3 19c0 1.1.89 2 2 2h14c1.1 0 2-.9 2-2V5c0-1.1-.9-2-2-2zm0 16H5V8h14v11zM9 10H7v2h2v-2zm4 0h-2v2h2v-2zm4 0h-2v2h2v-2z");
 
             var rentOutButton = BeginIconButton(actions, "Rent Out", "RentOutCommand");
-            BindCompiled(rentOutButton, Visual.IsVisibleProperty, ItemBinding("CanRentOut"));
+            Bind(rentOutButton, Visual.IsVisibleProperty, ItemBinding("CanRentOut"));
             EndIconButton(rentOutButton, "M12.65 10C11.83 7.67 9.61 6 7 6c-3.31 0-6 2.69-6 6s2.69 6 6 6c2.61 0 4.83-1.67 5.65-4H17v4h4v-4h2v-4H12.65zM7 14c-1.1 0-2-.9-2-2s.9-2 2-2 2 .9 2 2-.9 2-2 2z");
 
             var editButton = BeginIconButton(actions, "Edit", "EditItemCommand");
