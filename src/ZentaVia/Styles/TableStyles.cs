@@ -22,7 +22,7 @@ namespace CompiledAvaloniaXaml
         /// </summary>
         public static unsafe void Populate(IServiceProvider serviceProvider, Styles styles)
         {
-            IBrush Transparent() => new ImmutableSolidColorBrush(16777215u);
+            IBrush Transparent() => new ImmutableSolidColorBrush(Colors.Transparent);
             Cursor HandCursor() => new Cursor(StandardCursorType.Hand);
             DynamicResourceExtension Dynamic(string key) => new DynamicResourceExtension(key);
 

@@ -490,7 +490,7 @@ namespace ZentaVia.Views
         {
             var settingsBackdrop = new Border
             {
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                Background = new ImmutableSolidColorBrush(Colors.Transparent),
                 IsVisible = false,
                 ZIndex = 200
             };
