@@ -14,21 +14,21 @@ namespace ZentaVia.Modals {
     /// </summary>
     public partial class PurchaseOrdersModals : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_49
+        private partial class OrderLineRowTemplate
         {
-            public static object Build_2(System.IServiceProvider serviceProvider) {
-                var __item0 = new global::Avalonia.Controls.Border
+            public static object Build(System.IServiceProvider serviceProvider) {
+                var row = new global::Avalonia.Controls.Border
                 {
                     Margin = new global::Avalonia.Thickness(0d, 4d, 0d, 4d),
                     Padding = new global::Avalonia.Thickness(8d, 8d, 8d, 8d),
                     CornerRadius = new global::Avalonia.CornerRadius(6d, 6d, 6d, 6d),
                 };
-                __item0.Bind(global::Avalonia.Controls.Border.BackgroundProperty, __item0.GetResourceObservable("SurfaceBrush"));
+                row.Bind(global::Avalonia.Controls.Border.BackgroundProperty, row.GetResourceObservable("SurfaceBrush"));
 
-                var __item1 = new global::Avalonia.Controls.Grid();
-                __item1.ColumnDefinitions = new global::Avalonia.Controls.ColumnDefinitions() {new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(2d, global::Avalonia.Controls.GridUnitType.Star)), new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1d, global::Avalonia.Controls.GridUnitType.Star)), new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1d, global::Avalonia.Controls.GridUnitType.Star)), new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1d, global::Avalonia.Controls.GridUnitType.Star))}
+                var grid = new global::Avalonia.Controls.Grid();
+                grid.ColumnDefinitions = new global::Avalonia.Controls.ColumnDefinitions() {new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(2d, global::Avalonia.Controls.GridUnitType.Star)), new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1d, global::Avalonia.Controls.GridUnitType.Star)), new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1d, global::Avalonia.Controls.GridUnitType.Star)), new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1d, global::Avalonia.Controls.GridUnitType.Star))}
                     ;
-                __item0.Child = __item1;
+                row.Child = grid;
 
                 var productSkuText = new global::Avalonia.Controls.TextBlock {
                     [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.ReflectionBinding("ProductSku"),
@@ -36,7 +36,7 @@ namespace ZentaVia.Modals {
                 };
                 productSkuText.Bind(global::Avalonia.Controls.TextBlock.ForegroundProperty, productSkuText.GetResourceObservable("TextTertiaryBrush"));
 
-                __item1.Children.Add(new global::Avalonia.Controls.StackPanel {
+                grid.Children.Add(new global::Avalonia.Controls.StackPanel {
                     [Grid.ColumnProperty] = 0,
                     Children = { new global::Avalonia.Controls.TextBlock {
                                 [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.ReflectionBinding("ProductName"),
@@ -44,24 +44,24 @@ namespace ZentaVia.Modals {
                             }, productSkuText,
                         },
                 });
-                __item1.Children.Add(new global::Avalonia.Controls.TextBlock {
+                grid.Children.Add(new global::Avalonia.Controls.TextBlock {
                     [Grid.ColumnProperty] = 1,
                     [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.ReflectionBinding("QuantityDisplay"),
                     VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
                 });
-                __item1.Children.Add(new global::Avalonia.Controls.TextBlock {
+                grid.Children.Add(new global::Avalonia.Controls.TextBlock {
                     [Grid.ColumnProperty] = 2,
                     [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.ReflectionBinding("UnitCostDisplay"),
                     VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
                 });
-                __item1.Children.Add(new global::Avalonia.Controls.TextBlock {
+                grid.Children.Add(new global::Avalonia.Controls.TextBlock {
                     [Grid.ColumnProperty] = 3,
                     [!global::Avalonia.Controls.TextBlock.TextProperty] = new global::Avalonia.Data.ReflectionBinding("TotalDisplay"),
                     FontWeight = global::Avalonia.Media.FontWeight.Medium,
                     VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
                 });
 
-                return __item0;
+                return row;
             }
         }
     }
