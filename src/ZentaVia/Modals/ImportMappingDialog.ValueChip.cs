@@ -19,7 +19,7 @@ public partial class ImportMappingDialog : UserControl
         var text = new TextBlock
         {
             FontSize = 12,
-            FontFamily = new FontFamily("JetBrains Mono, Consolas, monospace"),
+            FontFamily = new FontFamily(MonospaceFontFamily),
             Opacity = 0.8
         };
         text.Bind(TextBlock.TextProperty, new Binding());
