@@ -10,7 +10,7 @@ public partial class ImportMappingDialog
 {
     private static Control BuildSheetAnalysisItem() => BuildSheetMappingCard(EmptyServiceProvider.Instance);
 
-    private static object BuildColumnMappingRow(IServiceProvider _) => CreateMappingRow();
+    private static Control BuildColumnMappingRow(IServiceProvider _) => CreateMappingRow();
 
     private static Panel BuildUnmappedColumnsPanel(IServiceProvider _) => new WrapPanel();
 

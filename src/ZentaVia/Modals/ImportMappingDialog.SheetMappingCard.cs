@@ -238,7 +238,7 @@ public partial class ImportMappingDialog : UserControl
         // Column mapping rows
         var mappingList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ColumnMappingViewModel>((_, _) => (Control)BuildColumnMappingRow(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<ColumnMappingViewModel>((_, _) => BuildColumnMappingRow(serviceProvider))
         };
         mappingList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColumnMappings"));
         mappingList.Bind(Visual.IsVisibleProperty, new Binding("!IsLlmTier"));
