@@ -15,7 +15,7 @@ namespace ZentaVia.Modals
         {
             var rowBorder = new Border
             {
-                BorderThickness = new Avalonia.Thickness(0, 0, 0, 1),
+                BorderThickness = new Thickness(0, 0, 0, 1),
             };
             BindResource(rowBorder, Border.BorderBrushProperty, "BorderBrush");
 
@@ -26,7 +26,7 @@ namespace ZentaVia.Modals
             var headerButton = new Button
             {
                 Classes = { "review-row" },
-                Padding = new Avalonia.Thickness(12, 12),
+                Padding = new Thickness(12, 12),
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Stretch
             };
@@ -42,10 +42,10 @@ namespace ZentaVia.Modals
             // Expand/collapse indicators
             var collapsedIcon = new PathIcon
             {
-                Data = Avalonia.Media.Geometry.Parse("M10 6L8.59 7.41 13.17 12l-4.58 4.59L10 18l6-6z"),
+                Data = Geometry.Parse("M10 6L8.59 7.41 13.17 12l-4.58 4.59L10 18l6-6z"),
                 Width = 12,
                 Height = 12,
-                Margin = new Avalonia.Thickness(0, 0, 10, 0),
+                Margin = new Thickness(0, 0, 10, 0),
             };
             BindResource(collapsedIcon, Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty, "TextTertiaryBrush");
             collapsedIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsExpanded"));
@@ -54,10 +54,10 @@ namespace ZentaVia.Modals
 
             var expandedIcon = new PathIcon
             {
-                Data = Avalonia.Media.Geometry.Parse("M7 10l5 5 5-5z"),
+                Data = Geometry.Parse("M7 10l5 5 5-5z"),
                 Width = 12,
                 Height = 12,
-                Margin = new Avalonia.Thickness(0, 0, 10, 0),
+                Margin = new Thickness(0, 0, 10, 0),
             };
             BindResource(expandedIcon, Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty, "TextTertiaryBrush");
             expandedIcon.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
@@ -90,7 +90,7 @@ namespace ZentaVia.Modals
             // Expanded detail panel
             var detailPanel = new StackPanel
             {
-                Margin = new Avalonia.Thickness(34, 0, 12, 12),
+                Margin = new Thickness(34, 0, 12, 12),
                 Spacing = 4,
                 MinWidth = 220,
                 MaxWidth = 420,
@@ -166,7 +166,7 @@ namespace ZentaVia.Modals
             };
             if (indented)
             {
-                grid.Margin = new Avalonia.Thickness(12, 0, 0, 0);
+                grid.Margin = new Thickness(12, 0, 0, 0);
             }
 
             grid.Children.Add(label);
