@@ -19,7 +19,14 @@ public static class ImportAiClient
         var request = new MapRequest(sheet.Target!.Name, sheet.Target.Fields.Select(f => f.Name).ToArray(), sheet.Headers, sheet.Rows);
         using var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(request, System.Text.Json.JsonSerializerOptions.Web), System.Text.Encoding.UTF8, "application/json");
         using var response = await Http.PostAsync($"{address.TrimEnd('/')}/map-rows", content);
-        var answer = await response.Content.ReadFromJsonAsync<MapAnswer>();
+        MapAnswer? answer = null;
+        try
+        {
+            answer = await response.Content.ReadFromJsonAsync<MapAnswer>();
+        }
+        catch (System.Text.Json.JsonException) when (!response.IsSuccessStatusCode)
+        {
+        }
         if (!response.IsSuccessStatusCode || answer?.Rows == null)
             throw new InvalidOperationException(answer?.Error ?? "The AI import service did not answer.");
         return answer.Rows;
