@@ -458,7 +458,7 @@ namespace ZentaVia.Views
             emptyEditMessage.Child = content;
 
             var description = CreateEmptyMessageDescription();
-            description.Text = "Use 'Add Widget' above to get started, or click 'Reset to Default' to restore the default layout.";
+            SetLocalized(description, TextBlock.TextProperty, new LocExtension("Use 'Add Widget' above to get started, or click 'Reset to Default' to restore the default layout."));
             content.Children.Add(description);
 
             return emptyEditMessage;
